@@ -1,0 +1,20 @@
+namespace SeldeVel.TransferWorker;
+
+using System.Text.Json;
+
+public sealed record ApiEnvelope(int Status, string? Code, JsonElement? Data)
+{
+    public bool Success => Status is >= 200 and < 300;
+
+    public string? DataString(string name)
+    {
+        if (Data is { ValueKind: JsonValueKind.Object } object_
+            && object_.TryGetProperty(name, out var value)
+            && value.ValueKind == JsonValueKind.String)
+        {
+            return value.GetString();
+        }
+
+        return null;
+    }
+}

@@ -1,0 +1,8 @@
+namespace SeldeVel.Agent.Telemetry.Providers.Pista;
+
+internal sealed record PistaTrackReference(
+    string? NativeId,
+    string? DisplayName,
+    string? Layout,
+    double NominalLengthMeters,
+    double StartFinishNormalizedPosition);

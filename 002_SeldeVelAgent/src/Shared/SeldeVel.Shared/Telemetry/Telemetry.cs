@@ -1,0 +1,6 @@
+namespace SeldeVel.Agent.Telemetry;
+
+public enum SessionPostOutcome
+{
+    Success, Duplicate, Suppressed, Unauthorized, Retryable, PermanentFailure
+}

@@ -1,0 +1,3 @@
+namespace SeldeVel.Shared.Challenges;
+
+public sealed record AcDriverIdentity(string Name, string Nationality, string NationCode);

@@ -1,0 +1,3 @@
+namespace SeldeVel.Shared.Challenges;
+
+public sealed record CandidateAdvance(bool AttemptTerminated, bool NextCandidateRequired);

@@ -1,0 +1,8 @@
+namespace SeldeVel.Shared.Challenges;
+
+/// <summary>Boundary-provenance state for a segmented lap-time bucket.</summary>
+public enum LapTimeEvidenceStatus
+{
+    Qualified,
+    Ambiguous
+}

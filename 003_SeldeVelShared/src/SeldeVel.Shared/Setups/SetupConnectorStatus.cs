@@ -1,0 +1,8 @@
+namespace SeldeVel.Shared.Setups;
+
+public enum SetupConnectorStatus
+{
+    Available,
+    Unavailable,
+    NotFileBased
+}

@@ -1,0 +1,26 @@
+namespace SeldeVel.Shared.Telemetry;
+
+public sealed record AcConditionSignalAggregate(
+    string ConditionId,
+    string Source,
+    string Unit,
+    AcSignalValueKind ValueKind,
+    double? InitialNumber,
+    double? FinalNumber,
+    double? MinimumNumber,
+    double? MaximumNumber,
+    bool? InitialBoolean,
+    bool? FinalBoolean,
+    bool ObservedTrue,
+    bool ObservedFalse,
+    long SampleCount,
+    long ChangeCount,
+    long FirstQpc,
+    long LastQpc,
+    bool SourceConflict,
+    AcSignalCoverageKind Coverage,
+    long ExpectedSampleCount,
+    long GapCount,
+    long LongestGapQpcTicks,
+    long UnclassifiedGapCount,
+    bool HistoryExhaustive = false);

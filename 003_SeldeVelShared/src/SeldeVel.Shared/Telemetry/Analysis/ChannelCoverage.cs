@@ -1,0 +1,9 @@
+namespace SeldeVel.Shared.Telemetry.Analysis;
+
+public enum ChannelCoverage
+{
+    Unknown,
+    PublishedInLap,
+    ObservedInEverySample,
+    ObservedInSomeSamples
+}

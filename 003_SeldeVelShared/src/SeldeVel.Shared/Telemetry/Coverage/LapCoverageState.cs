@@ -1,0 +1,8 @@
+namespace SeldeVel.Shared.Telemetry.Coverage;
+
+public enum LapCoverageState
+{
+    Complete,
+    Incomplete,
+    Conflict
+}

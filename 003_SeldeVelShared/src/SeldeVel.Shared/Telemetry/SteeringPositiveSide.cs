@@ -1,0 +1,8 @@
+namespace SeldeVel.Shared.Telemetry;
+
+public enum SteeringPositiveSide
+{
+    Unknown,
+    Left,
+    Right
+}

@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace SeldeVel.Client;
+
+public partial class MainWindow : Window
+{
+    public MainWindow()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,3 @@
+namespace SeldeVel.Client.Components;
+
+public enum TrackHeatmapMode { None, Speed, Braking }

@@ -1,0 +1,8 @@
+namespace SeldeVel.Client.Services;
+
+public enum AppToastKind
+{
+    Info,
+    Success,
+    Error
+}

@@ -1,0 +1,9 @@
+namespace SeldeVel.Client.Services.Social;
+
+public enum CancelOutcome
+{
+    Cancelled,
+    CancelledLocalOnly,
+    NotCancellable,
+    NotFound
+}

@@ -1,0 +1,15 @@
+using System.Security.Cryptography;
+using SeldeVel.Client.Services.Setups;
+using SeldeVel.Shared.Challenges;
+using SeldeVel.Shared.Runtime;
+
+namespace SeldeVel.Client.Services.Social;
+
+public interface ISavedLapEraser
+{
+    Task<SocialSetupResult<SetupLibraryStore.SavedLapDeletion>> DeleteAsync(
+        Guid localSavedCopyId,
+        CancellationToken cancellationToken = default);
+
+    Task CleanupAsync(CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,14 @@
+using SeldeVel.Client.Services.Auth;
+using SeldeVel.Client.Services.Hub;
+using SeldeVel.Client.Services.Setups;
+using SeldeVel.Shared.Challenges;
+using SeldeVel.Shared.Runtime;
+
+namespace SeldeVel.Client.Services.Social;
+
+public interface ISharedLapMemos
+{
+    Task<IReadOnlyDictionary<Guid, SharedLapMemo>> ListAsync(CancellationToken cancellationToken = default);
+
+    Task NoteAsync(SharedLapMemo memo, CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,3 @@
+namespace SeldeVel.Client.Services.Cleanup;
+
+public sealed record SessionDeletionOutcome(SessionDeletionOutcomeKind Kind, string? Code = null);

@@ -1,0 +1,7 @@
+namespace SeldeVel.Client.ViewModels;
+
+public sealed class UpdateChannelOption
+{
+    public string Code { get; init; } = "";
+    public string Label { get; init; } = "";
+}

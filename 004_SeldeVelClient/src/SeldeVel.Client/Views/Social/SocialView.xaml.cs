@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace SeldeVel.Client.Views.Social;
+
+public partial class SocialView : UserControl
+{
+    public SocialView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,16 @@
+using System.Windows;
+using System.Windows.Controls;
+using SeldeVel.Shared.Models;
+
+namespace SeldeVel.Client.Components;
+
+/// <summary>
+/// Reusable settings block. Holds no session-specific state itself.
+/// </summary>
+public partial class SessionCleanupSettings : UserControl
+{
+    public SessionCleanupSettings()
+    {
+        InitializeComponent();
+    }
+}

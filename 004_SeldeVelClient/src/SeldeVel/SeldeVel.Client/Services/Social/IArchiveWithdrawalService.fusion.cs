@@ -1,0 +1,12 @@
+using SeldeVel.Client.Services.Setups;
+using SeldeVel.Shared.DTOs;
+using SeldeVel.Shared.Telemetry.SetupPayload.Validation;
+using SeldeVel.Shared.Utils;
+
+namespace SeldeVel.Client.Services.Social;
+
+/// <summary>Toca P3 §J: tolerant session withdrawal. Partial failures are visible.</summary>
+public sealed record SessionWithdrawalResult(int Withdrawn, int Pending)
+{
+    public bool Complete => Pending == 0;
+}

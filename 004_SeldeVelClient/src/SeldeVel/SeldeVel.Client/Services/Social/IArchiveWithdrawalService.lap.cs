@@ -1,0 +1,5 @@
+using SeldeVel.Client.Services.Setups;
+using SeldeVel.Shared.DTOs;
+using SeldeVel.Shared.Utils;
+
+namespace SeldeVel.Client.Services.Social;

@@ -1,0 +1,3 @@
+using SeldeVel.Client.Services.Setups;
+
+namespace SeldeVel.Client.Services.Social;

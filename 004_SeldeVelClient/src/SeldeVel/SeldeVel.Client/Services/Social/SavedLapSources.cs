@@ -1,0 +1,1 @@
+namespace SeldeVel.Client.Services.Social;

@@ -1,0 +1,6 @@
+namespace SeldeVel.Client.Services.Social;
+
+public interface ISavedLapSource
+{
+    Task<IReadOnlyList<SavedLapEntry>> ListAsync(CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,5 @@
+namespace SeldeVel.Client.Services.Challenges;
+
+public sealed record ChallengePreparedFile(
+    string TargetPath,
+    ReadOnlyMemory<byte> PreparedBytes);

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace SeldeVel.Client.Views;
+
+public partial class GameTitleView : UserControl
+{
+    public GameTitleView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using SeldeVel.Shared.Domain;
 
 namespace SeldeVel.Shared.DTOs;
 

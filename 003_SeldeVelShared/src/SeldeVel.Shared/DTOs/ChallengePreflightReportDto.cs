@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using SeldeVel.Shared.Domain;
 
 namespace SeldeVel.Shared.DTOs;
 

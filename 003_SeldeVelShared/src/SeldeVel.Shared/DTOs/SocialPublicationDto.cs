@@ -1,4 +1,3 @@
-using SeldeVel.Domain.Models;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 

@@ -44,9 +44,9 @@ public static class DeliveryAcknowledgementHttp
         cancellationToken.ThrowIfCancellationRequested();
         origin = ApiServiceOrigin.Normalize(origin);
         if (entry.ServiceOrigin != origin)
-            return new(DeliveryAcknowledgementOutcome.AttemptSkipped);
+            return new(DeliveryAcknowledgementOutcome.UnboundService);
         if (string.IsNullOrWhiteSpace(token))
-            return new(DeliveryAcknowledgementOutcome.AuthFailed);
+            return new(DeliveryAcknowledgementOutcome.AuthenticationRequired);
         using var timeoutCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         if (http.Timeout != Timeout.InfiniteTimeSpan)
             timeoutCancellation.CancelAfter(http.Timeout);
@@ -62,9 +62,9 @@ public static class DeliveryAcknowledgementHttp
                 timeoutCancellation.Token).ConfigureAwait(false);
             if (response.RequestMessage?.RequestUri is { } finalUri &&
                 finalUri.GetLeftPart(UriPartial.Authority) != origin)
-                return new(DeliveryAcknowledgementOutcome.PermanentRejection);
+                return new(DeliveryAcknowledgementOutcome.InvalidResponse);
             if (response.StatusCode == HttpStatusCode.Unauthorized)
-                return new(DeliveryAcknowledgementOutcome.AuthFailed);
+                return new(DeliveryAcknowledgementOutcome.AuthenticationRequired);
             if (response.StatusCode is HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests
                 or >= HttpStatusCode.InternalServerError)
             {
@@ -72,13 +72,13 @@ public static class DeliveryAcknowledgementHttp
                     ?? (response.Headers.RetryAfter?.Date is { } retryDate
                         ? retryDate - DateTimeOffset.UtcNow : default(TimeSpan?));
                 var retryAfter = retryDelta > TimeSpan.Zero ? retryDelta : null;
-                return new(DeliveryAcknowledgementOutcome.TransportError, RetryAfter: retryAfter);
+                return new(DeliveryAcknowledgementOutcome.Retryable, RetryAfter: retryAfter);
             }
             if (!response.IsSuccessStatusCode)
-                return new(DeliveryAcknowledgementOutcome.RetriableRejection);
+                return new(DeliveryAcknowledgementOutcome.Rejected);
             if (!string.Equals(response.Content.Headers.ContentType?.MediaType,
                     "application/json", StringComparison.OrdinalIgnoreCase))
-                return new(DeliveryAcknowledgementOutcome.PermanentRejection);
+                return new(DeliveryAcknowledgementOutcome.InvalidResponse);
             await using var responseStream =
                 await response.Content.ReadAsStreamAsync(timeoutCancellation.Token).ConfigureAwait(false);
             using var body = new MemoryStream();
@@ -91,7 +91,7 @@ public static class DeliveryAcknowledgementHttp
                     timeoutCancellation.Token).ConfigureAwait(false);
                 if (read == 0) break;
                 if (body.Length + read > MaxResponseBytes)
-                    return new(DeliveryAcknowledgementOutcome.PermanentRejection);
+                    return new(DeliveryAcknowledgementOutcome.InvalidResponse);
                 body.Write(buffer, 0, read);
             }
             var bytes = body.ToArray();
@@ -112,7 +112,7 @@ public static class DeliveryAcknowledgementHttp
                 !jd.TryGetGuid(out var responseDeliveryId) || responseDeliveryId != entry.DeliveryId ||
                 !data.TryGetProperty("state", out var jstate) ||
                 jstate.ValueKind != JsonValueKind.String)
-                return new(DeliveryAcknowledgementOutcome.PermanentRejection);
+                return new(DeliveryAcknowledgementOutcome.InvalidResponse);
             var state = jstate.GetString() switch
             {
                 "saved" => PersonalDeliveryState.Saved,
@@ -121,33 +121,33 @@ public static class DeliveryAcknowledgementHttp
                 _ => (PersonalDeliveryState?)null,
             };
             return state is { } savedState
-                ? new(DeliveryAcknowledgementOutcome.Acknowledged,
+                ? new(DeliveryAcknowledgementOutcome.Completed,
                     new DeliverySavedAcknowledgementDto
                     {
                         DeliveryId = responseDeliveryId,
                         State = savedState,
                     })
-                : new(DeliveryAcknowledgementOutcome.PermanentRejection);
+                : new(DeliveryAcknowledgementOutcome.InvalidResponse);
         }
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
-            return new(DeliveryAcknowledgementOutcome.TransportError);
+            return new(DeliveryAcknowledgementOutcome.Retryable);
         }
         catch (HttpRequestException)
         {
-            return new(DeliveryAcknowledgementOutcome.TransportError);
+            return new(DeliveryAcknowledgementOutcome.Retryable);
         }
         catch (IOException)
         {
-            return new(DeliveryAcknowledgementOutcome.TransportError);
+            return new(DeliveryAcknowledgementOutcome.Retryable);
         }
         catch (JsonException)
         {
-            return new(DeliveryAcknowledgementOutcome.PermanentRejection);
+            return new(DeliveryAcknowledgementOutcome.InvalidResponse);
         }
         catch (DecoderFallbackException)
         {
-            return new(DeliveryAcknowledgementOutcome.PermanentRejection);
+            return new(DeliveryAcknowledgementOutcome.InvalidResponse);
         }
     }
 }

@@ -31,5 +31,8 @@ public enum DeliveryAcknowledgementOutcome
     InvalidResponse = 6,
 
     /// <summary>Non-accepted status for every other reason; retain it for diagnosis.</summary>
-    Rejected = 5
+    Rejected = 5,
+
+    /// <summary>The server confirmed the delivery's state; the queued acknowledgement is done.</summary>
+    Completed = 7
 }

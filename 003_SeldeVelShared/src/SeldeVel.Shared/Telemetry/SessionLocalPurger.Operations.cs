@@ -25,7 +25,7 @@ public sealed class SessionLocalPurger
         if (operation is null) return SessionPurgeResult.Of(PurgeStatus.NotReady, "no-operation");
         if (operation.Phase == DeletionPhase.Complete)
             return new SessionPurgeResult(PurgeStatus.Complete, null, await ResidueAsync(connection, scope, sessionId).ConfigureAwait(false));
-        if (operation.Phase is DeletionPhase.Local or DeletionPhase.RemoteInFlight) return SessionPurgeResult.Of(PurgeStatus.NotReady, "remote-not-confirmed");
+        if (operation.Phase is DeletionPhase.Intent or DeletionPhase.RemoteInFlight) return SessionPurgeResult.Of(PurgeStatus.NotReady, "remote-not-confirmed");
         if (operation.RemoteRequired && await SessionLifecycleStore.ReadReceiptAsync(connection, scope, sessionId).ConfigureAwait(false)==null)
             return SessionPurgeResult.Of(PurgeStatus.NotReady, "receipt-missing");
 
@@ -160,7 +160,7 @@ public sealed class SessionLocalPurger
         {
             using var document = System.Text.Json.JsonDocument.Parse(File.ReadAllText(path));
             foreach (var property in document.RootElement.EnumerateObject())
-                if (property.Name.Equals(nameof(PitStopPendingSession.ClientSessionId), StringComparison.OrdinalIgnoreCase))
+                if (property.Name.Equals(nameof(SeldeVel.Shared.DTOs.CreateSessionRequest.ClientSessionId), StringComparison.OrdinalIgnoreCase))
                     return Guid.TryParse(property.Value.GetString(), out Guid value) && value == sessionId;
             return false;
         }

@@ -37,5 +37,5 @@ public sealed record SessionDeletionOperation(
     string? ContentDigest,
     bool ReserveUnuploaded)
 {
-    public bool IsPendingSync => RemoteRequired && Phase is DeletionPhase.LocalTombstoned or DeletionPhase.RemoteInFlight;
+    public bool IsPendingSync => RemoteRequired && Phase is DeletionPhase.Intent or DeletionPhase.RemoteInFlight;
 }

@@ -266,7 +266,7 @@ public sealed class SessionLifecycleStore
             Account = Id(scope.AccountId),
             Session = Id(sessionId),
             Sim = simulatorId,
-            Prov = (scope.IsNoLogin ? SessionProvenance.LocalCapture : SessionProvenance.Capture).ToString(),
+            Prov = (scope.IsNoLogin ? SessionProvenance.NoLoginCapture : SessionProvenance.Capture).ToString(),
             Started = Utc(startedAtUtc),
             Fp = tokenFingerprint,
             Now = Utc(DateTimeOffset.UtcNow)

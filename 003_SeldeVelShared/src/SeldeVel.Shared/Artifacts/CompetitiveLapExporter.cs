@@ -74,7 +74,7 @@ public static class CompetitiveLapExporter
         {
             if (ids.Contains(extended.Meta.ChannelId, StringComparer.Ordinal)) continue;
             var add = channelMask is { } mask
-                ? (mask & extended.Bit) != 0 && rows.Any(row => double.IsFinite(extended.Get(row)))
+                ? (mask & (long)extended.Bit) != 0 && rows.Any(row => double.IsFinite(extended.Get(row)))
                 : rows.Any(row => double.IsFinite(extended.Get(row)) && extended.Get(row) != 0.0);
             if (!add) continue;
             accessors.Add((extended.Meta.ChannelId, extended.Get));
@@ -102,10 +102,10 @@ public static class CompetitiveLapExporter
             {
                 CaptureProfile = context.CaptureProfile,
                 PresentChannelIds = present, SourceEpochIds = context.SourceEpochIds,
-                Gaps = context.CoverageGaps.Select(code => JsonSerializer.SerializeToElement(new { code })).ToList() },
+                Gaps = context.CoverageGaps.Select(code => JsonSerializer.SerializeToElement(new { code })).ToList(),
             Provenance = [JsonSerializer.SerializeToElement(
                 new { producer = "seldevel-transfer-helper", @object = "competitive-lap" })],
-            TimeBase = "lap_time_ms" };
+            TimeBase = "lap_time_ms" } };
         if (File.Exists(destinationPath))
             throw new IOException("The export destination already exists and is never overwritten.");
 
@@ -157,7 +157,7 @@ public static class CompetitiveLapExporter
             }
             yield return JsonSerializer.SerializeToElement(new
             {
-                type = "sample", frameIndex = index, sampleTimeBasis = "lap_time_ms", values,
+                type = "sample", index, timeBase = "lap_time_ms", values,
             });
             if (index % 1024 == 1023) await Task.Yield();
         }

@@ -56,7 +56,7 @@ public sealed class AcSetupReproductionCodec
         foreach (var mapping in _profile.RequiredMappings)
         {
             if (!request.EffectiveInitial.TryGetValue(mapping.PropertyId, out var value) || !TryEncode(mapping, value, out var encoded))
-                return Result(AcSetupReproductionStatus.MissingRequiredControl, request.CarId, raw, rawDigest, [.. limitations, "required_property_missing_or_unrepresentable:" + mapping.PropertyId], represented);
+                return Result(AcSetupReproductionStatus.MissingProperty, request.CarId, raw, rawDigest, [.. limitations, "required_property_missing_or_unrepresentable:" + mapping.PropertyId], represented);
             if (!source.Sections.TryGetValue(mapping.IniSection, out var section))
             {
                 section = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -78,7 +78,7 @@ public sealed class AcSetupReproductionCodec
                 && TryGet(reparsed, mapping.IniSection, mapping.IniKey, out var read)
                 && read == encoded);
         if (!equivalent)
-            return Result(AcSetupReproductionStatus.NotEquivalent, request.CarId, raw, rawDigest,
+            return Result(AcSetupReproductionStatus.RoundtripFailed, request.CarId, raw, rawDigest,
                 [.. limitations, "profile_mapping_roundtrip_failed"], represented, mappedIni);
 
         var publicSetup = Clone(reparsed);

@@ -39,5 +39,4 @@ public sealed record AttemptClockModel(string ClockModelId, string Schema, strin
     public static BigInteger UtcTicksToQpcCeil(BigInteger ticks, BigInteger frequency) => (ticks * frequency + 9_999_999) / 10_000_000;
 }
 public sealed record CrossingQpcInterval(string EpochId, long Low, long High);
-public enum LapTimeEvidenceStatus { Computed, Ambiguous, Unavailable }
 public sealed record LapTimeEvidence(LapTimeEvidenceStatus Status, string Revision, string ClockModelId, Guid? CanonicalAnchorId, IReadOnlyList<Guid> AnchorIds, string? ComputedFinishUtcTicks, string? FinishEarliestUtcTicks, string? FinishLatestUtcTicks, IReadOnlyList<string> AmbiguityReasons);

@@ -16,9 +16,9 @@ public sealed class ChallengeSubmissionCoordinator {
     public async Task<ChallengeSubmissionPlan> EnqueueAsync(SqliteConnection connection, ChallengeSubmissionContext context, ChallengeSubmissionCandidate? candidate, bool improvesCurrentMark) {
         ArgumentNullException.ThrowIfNull(connection);
         ArgumentNullException.ThrowIfNull(context);
-        if (candidate is null) return new(ChallengeSubmissionPlanKind.NoCandidate);
+        if (candidate is null) return new(ChallengeSubmissionPlanKind.NoCandidate, null, null);
         Validate(context, candidate);
-        if (!improvesCurrentMark) return new(ChallengeSubmissionPlanKind.NotImproving);
+        if (!improvesCurrentMark) return new(ChallengeSubmissionPlanKind.NotImproving, null, null);
         var submissionId = DeriveId("submission", candidate);
         var operationId = DeriveId("operation", candidate);
         var payload = JsonSerializer.Serialize(new {
@@ -27,7 +27,7 @@ public sealed class ChallengeSubmissionCoordinator {
             participantGeneration = context.ParticipantGeneration.ToString(),
             segmentId = candidate.SegmentId,
             lapId = candidate.LapId,
-            submissionId,
+            clientSubmissionId = submissionId,
             captureSequence = candidate.CaptureSequence.ToString(),
             lapTimeMs = candidate.LapTimeMs,
             computedFinishUtcTicks = candidate.ComputedFinishUtcTicks,
@@ -49,7 +49,7 @@ public sealed class ChallengeSubmissionCoordinator {
         await using var transaction = (SqliteTransaction)await connection.BeginTransactionAsync().ConfigureAwait(false);
         await LocalActionOutbox.EnqueueOperationAsync(connection, transaction, operation).ConfigureAwait(false);
         await transaction.CommitAsync().ConfigureAwait(false);
-        return new(exists ? ChallengeSubmissionPlanKind.AlreadyQueued : ChallengeSubmissionPlanKind.Queued, operationId, submissionId);
+        return new(exists ? ChallengeSubmissionPlanKind.AlreadyQueued : ChallengeSubmissionPlanKind.Enqueued, operationId, submissionId);
     }
 
     public TransferHelperActivation ActivateHelper(bool due) {

@@ -39,10 +39,10 @@ public static class CompetitiveSubmissionQueue
                 candidate.CaptureSequence, candidate.LapTimeMs, candidate.FinishTicks,
                 file.PayloadDigestSha256, file.FileDigestSha256, file.RelativePath,
                 file.CommittedAtUtc),
-            includeSetups: true).ConfigureAwait(false);
+            improvesCurrentMark: true).ConfigureAwait(false);
         await store.SetCompetitiveCandidateStateAsync(candidate.AttemptId,
             candidate.SegmentId, candidate.LapId, CompetitiveCandidateState.Queued,
-            nowUtc: nowUtc).ConfigureAwait(false);
+            rejectionCodes: null, submissionId: null, nowUtc: nowUtc).ConfigureAwait(false);
         return plan;
     }
 }

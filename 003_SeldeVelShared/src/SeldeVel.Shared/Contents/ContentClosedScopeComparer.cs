@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using SeldeVel.Shared.Challenges;
 
 namespace SeldeVel.Shared.Contents;
 

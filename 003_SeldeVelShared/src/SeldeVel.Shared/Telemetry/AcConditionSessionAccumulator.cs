@@ -58,7 +58,7 @@ public sealed class AcConditionSessionAccumulator
         if (!hasGap) _slicesWithoutGapCodes++;
     }
 
-    public AcConditionSessionEvidence Snapshot() => new(_signals.Values.OrderBy(item => item.ConditionId, StringComparer.Ordinal).Select(item => item.Snapshot(_slices + _missedBySequence, _lastSliceQpc)).ToArray(), _epochs.Order().ToArray(), _gaps.Order(StringComparer.Ordinal).ToArray(), _physicsUnavailable, _replayObserved, Exact: false);
+    public AcConditionSessionEvidence Snapshot() => new(_signals.Values.OrderBy(item => item.ConditionId, StringComparer.Ordinal).Select(item => item.Snapshot(_slices + _missedBySequence, _lastSliceQpc)).ToArray(), _epochs.Order().ToArray(), _gaps.Order(StringComparer.Ordinal).ToArray(), _physicsUnavailable, _replayObserved, HistoryExhaustive: false);
 
     private sealed class MutableAggregate(AcTypedConditionSignal value, long qpc, long firstSliceQpc, long precedingSlices, long precedingWithoutGapCodes)
     {
@@ -116,6 +116,6 @@ public sealed class AcConditionSessionAccumulator
             _seenFalse |= value.BooleanValue == false;
         }
 
-        public AcConditionSignalAggregate Snapshot(long expectedSamples, long lastSliceQpc) => new(ConditionId, _source, _unit, _kind, _initialNumber, _finalNumber, _minimum, _maximum, _initialBoolean, _finalBoolean, _seenTrue, _seenFalse, _samples, _changes, _firstQpc, _lastQpc, _conflict, _coverage, Math.Max(expectedSamples, _samples), _gapCount, Math.Max(_longestGap, Math.Max(0, lastSliceQpc - _lastQpc)), _unclassifiedGapCount, Exact: false);
+        public AcConditionSignalAggregate Snapshot(long expectedSamples, long lastSliceQpc) => new(ConditionId, _source, _unit, _kind, _initialNumber, _finalNumber, _minimum, _maximum, _initialBoolean, _finalBoolean, _seenTrue, _seenFalse, _samples, _changes, _firstQpc, _lastQpc, _conflict, _coverage, Math.Max(expectedSamples, _samples), _gapCount, Math.Max(_longestGap, Math.Max(0, lastSliceQpc - _lastQpc)), _unclassifiedGapCount, HistoryExhaustive: false);
     }
 }

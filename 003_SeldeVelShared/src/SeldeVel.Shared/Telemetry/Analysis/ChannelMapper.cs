@@ -39,7 +39,7 @@ public static class ChannelMapper
         }
 
         var dist = ExtractDistanceAxis(frames, requireObservations);
-        var axisUnit = hasMeters ? DistanceAxisUnit.Metres : DistanceAxisUnit.NormalisedPercent;
+        var axisUnit = hasMeters ? DistanceAxisUnit.Meters : DistanceAxisUnit.PercentOfLap;
         var explicitSamples = TelemetryObservations.IsExplicit(frames, requireObservations);
 
         bool ChannelAvailable(LapChannelMask bit) =>
@@ -58,7 +58,7 @@ public static class ChannelMapper
                 var observed = values.Count(float.IsFinite);
                 if (observed == 0)
                     return;
-                coverage = observed == values.Length ? ChannelCoverage.Complete : ChannelCoverage.Partial;
+                coverage = observed == values.Length ? ChannelCoverage.ObservedInEverySample : ChannelCoverage.ObservedInSomeSamples;
                 // A nullable telemetry column decodes absent observations as zero. A masked
                 // observation is the sole sample-presence authority and must never become a
                 // phantom physical measurement.
@@ -91,14 +91,14 @@ public static class ChannelMapper
                     var values = selector(frame);
                     return values is null || values.Length <= wheel ? float.NaN : values[wheel];
                 },
-                channelMask.HasValue ? ChannelCoverage.Declared : ChannelCoverage.Unknown);
+                channelMask.HasValue ? ChannelCoverage.PublishedInLap : ChannelCoverage.Unknown);
         }
 
         // Related channels are a capability contract, not independently best-effort fields: either
         // the producer declares the group and every sample provides all wheels, or the group is
         // omitted. A sparse tyre/brake/suspension group must not become an invented wheel zero.
         AddScalar(ChannelId.DistanceNorm, f => f.DistanceNorm);
-        if (axisUnit == DistanceAxisUnit.Metres) AddScalar(ChannelId.DistanceMeters, f => f.DistanceMeters);
+        if (axisUnit == DistanceAxisUnit.Meters) AddScalar(ChannelId.DistanceMeters, f => f.DistanceMeters);
         AddScalar(ChannelId.SpeedKmh, f => f.SpeedKmh);
         AddScalar(ChannelId.Throttle, f => f.Throttle);
         AddScalar(ChannelId.Brake, f => f.Brake);

@@ -1,6 +1,3 @@
-using SeldeVel.Shared.Telemetry.Laps;
-using SeldeVel.Shared.Telemetry.Replay;
-
 namespace SeldeVel.Shared.Telemetry.Analysis;
 
 public static class TelemetryAnalysisEngine
@@ -225,7 +222,7 @@ public static class TelemetryAnalysisEngine
 
     public static float[] ResampleToDistanceGrid(LapChannelSeries series, float[] targetDistanceMeters)
     {
-        if (series.AxisUnit != SeriesAxisUnit.Meters)
+        if (series.AxisUnit != DistanceAxisUnit.Meters)
             throw new ArgumentException("A grid in meters requires a series with a meters axis.", nameof(series));
 
         var result = new float[targetDistanceMeters.Length];
@@ -448,7 +445,7 @@ public static class TelemetryAnalysisEngine
                     (ChannelCoverage.ObservedInEverySample or ChannelCoverage.ObservedInSomeSamples)
                         ? values.All(float.IsFinite) ? ChannelCoverage.ObservedInEverySample :
                             ChannelCoverage.ObservedInSomeSamples
-                        : ChannelCoverage.Unobserved
+                        : ChannelCoverage.Unknown
             };
         }
 

@@ -90,7 +90,7 @@ public static class LmuLapStore
         if (!File.Exists(path))
             return [];
         await using var fs = File.OpenRead(path);
-        var rows = await ParquetSerializer.DeserializeAsync<LmuRivalTracePoint>(fs).ConfigureAwait(false);
+        var rows = (await ParquetSerializer.DeserializeAsync<LmuRivalTracePoint>(fs).ConfigureAwait(false)).Data;
         return rows.ToList();
     }
 
@@ -354,7 +354,7 @@ public static class LmuLapStore
     private static async Task<List<LmuRivalTracePoint>> ReadRivalFileAsync(string path)
     {
         await using var fs = File.OpenRead(path);
-        var rows = await ParquetSerializer.DeserializeAsync<LmuRivalTracePoint>(fs).ConfigureAwait(false);
+        var rows = (await ParquetSerializer.DeserializeAsync<LmuRivalTracePoint>(fs).ConfigureAwait(false)).Data;
         return rows.ToList();
     }
 
@@ -439,7 +439,7 @@ public static class LmuLapStore
         if (!File.Exists(path)) return [];
 
         await using var fs = File.OpenRead(path);
-        var rows = await ParquetSerializer.DeserializeAsync<LmuScoringRow>(fs).ConfigureAwait(false);
+        var rows = (await ParquetSerializer.DeserializeAsync<LmuScoringRow>(fs).ConfigureAwait(false)).Data;
         var arr = rows
             .Where(r => string.Equals(r.Name?.Trim(), playerName.Trim(), StringComparison.OrdinalIgnoreCase))
             .OrderBy(r => r.TimestampUtcTicks)
@@ -486,7 +486,7 @@ public static class LmuLapStore
     private static async Task WriteAsync<T>(string path, IReadOnlyList<T> rows)
     {
         await using var fs = File.Create(path);
-        await ParquetSerializer.SerializeAsync(rows, fs, new ParquetSerializerOptions
+        await ParquetSerializer.SerializeAsync(rows, fs, new ParquetOptions
         {
             CompressionMethod = CompressionMethod.Brotli,
             CompressionLevel = CompressionLevel.Optimal,

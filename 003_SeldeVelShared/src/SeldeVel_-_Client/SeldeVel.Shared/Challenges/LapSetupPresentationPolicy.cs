@@ -36,13 +36,13 @@ public static class LapSetupPresentationPolicy
         var reproductionBlock = LapSetupBlock.None;
         var submissionBlock = LapSetupBlock.None;
         if (!moment.HasPayload)
-            reproductionBlock = submissionBlock = LapSetupBlock.NoSetupPayload;
+            reproductionBlock = submissionBlock = LapSetupBlock.NoPayload;
         else if (moment.Stage == LapSetupStage.History)
-            reproductionBlock = submissionBlock = LapSetupBlock.HistoryNotExecutable;
+            reproductionBlock = submissionBlock = LapSetupBlock.NotAFullSetup;
         else if (input.Coverage == LapSetupCoverage.Conflict)
-            reproductionBlock = submissionBlock = LapSetupBlock.ConflictingPayload;
-        else if (input.ConnectorStatus != ProvenConnectorStatus.Proven)
-            reproductionBlock = submissionBlock = LapSetupBlock.ConnectorUnproven;
+            reproductionBlock = submissionBlock = LapSetupBlock.CoverageConflict;
+        else if (input.ConnectorStatus != Setups.SetupConnectorStatus.Available)
+            reproductionBlock = submissionBlock = LapSetupBlock.ConnectorUnavailable;
         else if (moment.Stage != LapSetupStage.Initial || !input.InitialReproductionValid)
             submissionBlock = LapSetupBlock.ReproductionNotValid;
         return new(

@@ -3,8 +3,6 @@ using System.Text.Json.Serialization;
 
 namespace SeldeVel.Shared.DTOs;
 
-public enum EmailOutboxCategory { Transactional, ChallengeInformation, Newsletter }
-public enum EmailOutboxState { Pending, Leased, Sent, Retry, Failed, Suppressed }
 
 public sealed class EmailOutboxCategoryJsonConverter : JsonConverter<EmailOutboxCategory>
 {

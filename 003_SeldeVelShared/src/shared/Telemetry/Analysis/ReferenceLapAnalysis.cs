@@ -109,7 +109,7 @@ public sealed class SplineCrossingIndex
         var x = new double[frames.Count];
         for (int i = 0; i < frames.Count; i++)
         {
-            if (!TelemetryObservations.Has(frames[i], LapChannelMask.LapSplineDistance, allowBinary: true)
+            if (!TelemetryObservations.Has(frames[i], LapChannelMask.LapSplineDistance, explicitSamples: true)
                 || !float.IsFinite(frames[i].DistanceMeters))
                 return false;
             x[i] = frames[i].DistanceMeters;
@@ -176,7 +176,7 @@ public sealed class SplineCrossingIndex
     {
         seconds = double.NaN;
         var frame = _frames[index];
-        if (!TelemetryObservations.Has(frame, LapChannelMask.LapTime, allowBinary: true)
+        if (!TelemetryObservations.Has(frame, LapChannelMask.LapTime, explicitSamples: true)
             || frame.CurrentLapTimeMs < 0)
             return false;
         seconds = frame.CurrentLapTimeMs / 1000d;

@@ -132,7 +132,7 @@ public sealed class LapCoverageAccumulator
             channels[index] = new LapCoverageChannelResult(spec.ChannelId, spec.Unit, spec.Source, _observed[index], Math.Max(expected, _observed[index]), _gapCount[index],
                             _longest[index], _unclassified[index], observed && _firstObserved[index] - _openQpc <= _config.GapThresholdQpcTicks, observed && closeQpc - _lastObserved[index] <= _config.GapThresholdQpcTicks);
         }
-        var state = _conflict ? LapCoverageState.Conflicting : (_samples == 0 || missingOpen || _replay || _epochCount > 1 || _epochOverflow) ? LapCoverageState.Partial : LapCoverageState.Complete;
+        var state = _conflict ? LapCoverageState.Conflict : (_samples == 0 || missingOpen || _replay || _epochCount > 1 || _epochOverflow) ? LapCoverageState.Incomplete : LapCoverageState.Complete;
         var complete = new LapCoverageSummary(state, channels, _epochs.Take(_epochCount).ToArray(), _openQpc, closeQpc, _samples, _disturbances);
         _open = false;
         return complete;

@@ -205,7 +205,7 @@ public sealed class LapTelemetryStore : ILapTelemetryStore
         if (!File.Exists(path)) throw new InvalidDataException("The committed competitive lap file is missing.");
         if (await HashFileAsync(path, cancellationToken).ConfigureAwait(false) != file.FileDigestSha256) throw new InvalidDataException("The committed competitive lap file does not match its recorded digest.");
         await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, FileOptions.SequentialScan | FileOptions.Asynchronous);
-        var rows = (await ParquetSerializer.DeserializeAsync<LapParquetRow>(stream, cancellationToken: cancellationToken).ConfigureAwait(false)).ToList();
+        var rows = (await ParquetSerializer.DeserializeAsync<LapParquetRow>(stream, cancellationToken: cancellationToken).ConfigureAwait(false)).Data.ToList();
         if (rows.Count != file.FrameCount) throw new InvalidDataException("The committed competitive lap frame count changed.");
         return rows;
     }
@@ -720,7 +720,7 @@ public sealed class LapTelemetryStore : ILapTelemetryStore
         try
         {
             await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
-            actual = (await ParquetSerializer.DeserializeAsync<LapParquetRow>(stream).ConfigureAwait(false)).ToList();
+            actual = (await ParquetSerializer.DeserializeAsync<LapParquetRow>(stream).ConfigureAwait(false)).Data.ToList();
         }
         catch (Exception exception) when (exception is not IOException and not UnauthorizedAccessException)
         {
@@ -864,7 +864,7 @@ public sealed class LapTelemetryStore : ILapTelemetryStore
     {
         if (!File.Exists(path)) return new([], null);
         await using var fs = File.OpenRead(path);
-        var frames = (await ParquetSerializer.DeserializeAsync<LapParquetRow>(fs)).Select(r => r.ToFrame()).ToList();
+        var frames = (await ParquetSerializer.DeserializeAsync<LapParquetRow>(fs)).Data.Select(r => r.ToFrame()).ToList();
         if (ams2Analysis) frames = Ams2AnalysisTrace.Prepare(frames);
         FinishPlayerFrames(frames, simulatorId);
         return new LapTraceFile(frames, null);
@@ -1033,7 +1033,7 @@ public sealed class LapTelemetryStore : ILapTelemetryStore
         DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
     };
 
-    private static readonly ParquetSerializerOptions LapParquetOptions = new()
+    private static readonly ParquetOptions LapParquetOptions = new()
     {
         CompressionMethod = CompressionMethod.Brotli,
         CompressionLevel = System.IO.Compression.CompressionLevel.Optimal
@@ -1243,7 +1243,7 @@ public sealed class LapTelemetryStore : ILapTelemetryStore
         }
         await using (var file = new FileStream(tempAbs, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, 65536, FileOptions.WriteThrough | FileOptions.Asynchronous))
         {
-            await ParquetSerializer.SerializeAsync(rows, file, LapParquetOptions, cancellationToken).ConfigureAwait(false);
+            await ParquetSerializer.SerializeAsync(rows, file, LapParquetOptions, cancellationToken: cancellationToken).ConfigureAwait(false);
             await file.FlushAsync(cancellationToken).ConfigureAwait(false); file.Flush(true);
         }
         if (!await VerifyCompetitiveFileAsync(tempAbs, intent, cancellationToken).ConfigureAwait(false)) throw new InvalidDataException("The competitive lap temporary failed its digest verification.");
@@ -1265,7 +1265,7 @@ public sealed class LapTelemetryStore : ILapTelemetryStore
             if (intent.State == LocalLapCommitState.Durable)
             {
                 var valid = File.Exists(final) && await VerifyCompetitiveFileAsync(final, intent, cancellationToken).ConfigureAwait(false);
-                results.Add(ToReceipt(intent, valid ? CompetitiveLapRecoveryState.Durable : CompetitiveLapRecoveryState.Invalid, valid ? null : "durable_file_missing_or_invalid"));
+                results.Add(ToReceipt(intent, valid ? CompetitiveLapRecoveryState.Durable : CompetitiveLapRecoveryState.Unrecoverable, valid ? null : "durable_file_missing_or_invalid"));
                 continue;
             }
             if (File.Exists(final) && await VerifyCompetitiveFileAsync(final, intent, cancellationToken).ConfigureAwait(false))
@@ -1285,7 +1285,7 @@ public sealed class LapTelemetryStore : ILapTelemetryStore
                     continue;
                 }
             }
-            results.Add(ToReceipt(intent, File.Exists(final) || File.Exists(temporary) ? CompetitiveLapRecoveryState.Invalid : CompetitiveLapRecoveryState.Missing,
+            results.Add(ToReceipt(intent, CompetitiveLapRecoveryState.Unrecoverable,
                 File.Exists(final) || File.Exists(temporary) ? "commit_file_invalid" : "commit_file_missing"));
         }
         return results;
@@ -1345,7 +1345,7 @@ public sealed class LapTelemetryStore : ILapTelemetryStore
         try
         {
             await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, FileOptions.SequentialScan | FileOptions.Asynchronous);
-            var rows = (await ParquetSerializer.DeserializeAsync<LapParquetRow>(stream, cancellationToken: cancellationToken).ConfigureAwait(false)).ToList();
+            var rows = (await ParquetSerializer.DeserializeAsync<LapParquetRow>(stream, cancellationToken: cancellationToken).ConfigureAwait(false)).Data.ToList();
             if (rows.Count != intent.FrameCount) return false;
             using var evidenceDoc = JsonDocument.Parse(intent.EvidenceJson);
             var digest = ComputeCompetitiveDigest(new CompetitiveLapCommitRequest(intent.OperationId, intent.AttemptId, intent.ParticipantGeneration,

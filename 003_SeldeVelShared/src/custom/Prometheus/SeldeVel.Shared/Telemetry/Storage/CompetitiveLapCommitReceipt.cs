@@ -1,4 +1,3 @@
-using SeldeVel.Shared.Telemetry.Recording;
 
 namespace SeldeVel.Shared.Telemetry.Storage;
 

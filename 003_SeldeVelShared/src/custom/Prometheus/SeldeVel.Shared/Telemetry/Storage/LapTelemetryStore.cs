@@ -4,8 +4,6 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text.Json;
 using SeldeVel.Shared.DTOs;
-using SeldeVel.Shared.Telemetry.Recording;
-using SeldeVel.Shared.Telemetry.Retry;
 using Parquet;
 using Parquet.Data;
 

@@ -70,7 +70,7 @@ public static class AcSetupValueCodec
 
         double scale = DetectScale(raw, min, max);
         double decodedPhysical = raw * scale;
-        double decodedStep = step * scale;
+        double decodedStep = step;
         int decodedMaxClicks = decodedStep == 0
             ? 0
             : (int)Math.Round((max - min) / decodedStep, MidpointRounding.AwayFromZero);

@@ -12,6 +12,8 @@ namespace SeldeVel.Shared.Setups;
 /// </summary>
 public static class AssettoCorsaContentNames
 {
+  public const string SimulatorId = "assetto_corsa";
+
   private static readonly ConcurrentDictionary<string, string> CarCache = new(StringComparer.OrdinalIgnoreCase);
   private static readonly ConcurrentDictionary<string, string> TrackCache = new(StringComparer.OrdinalIgnoreCase);
   private static readonly Regex UiNameRegex = new("\"name\"\\s*:\\s*\"([^\"]+)\"", RegexOptions.Compiled);

@@ -104,7 +104,7 @@ public sealed class AssettoCorsaGarageAdapter : ISetupGarageAdapter
             ? SetupFieldValueKind.ReadOnly
             : displayLabels is { Count: > 0 }
                 ? SetupFieldValueKind.NamedChoice
-                : SetupFieldValueKind.Numeric;
+                : SetupFieldValueKind.Number;
 
         string display;
         if (kind == SetupFieldValueKind.NamedChoice)
@@ -131,7 +131,7 @@ public sealed class AssettoCorsaGarageAdapter : ISetupGarageAdapter
                 range = string.Empty;
         }
 
-        var canStepClick = kind == SetupFieldValueKind.Numeric &&
+        var canStepClick = kind == SetupFieldValueKind.Number &&
             (decoded.StoresClicks || (def?.ShowClicksMode ?? 0) != 0);
 
         return new SetupField
@@ -218,8 +218,8 @@ public sealed class AssettoCorsaGarageAdapter : ISetupGarageAdapter
                 {
                     Title = f.Label,
                     Kind = f.Kind == SetupFieldValueKind.NamedChoice
-                        ? SetupCardKind.ComboBox
-                        : SetupCardKind.Dropdown,
+                        ? SetupCardKind.NamedChoice
+                        : SetupCardKind.Single,
                     Fields = [f]
                 });
             }

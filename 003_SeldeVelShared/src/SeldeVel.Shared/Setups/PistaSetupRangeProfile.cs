@@ -57,7 +57,7 @@ public sealed class PistaSetupRangeProfile
 		}
 	}
 }
-public sealed record PistaSetupRange(string Id, string Kind, double Minimum, double Maximum, double Step, double DisplayDivisor, IReadOnlyList<(double Value, string Text)> Options)
+public sealed record PistaSetupRange(string Id, string Kind, double Minimum, double Maximum, double Step, double DisplayDivisor, IReadOnlyList<(double Value, string Label)> Options)
 {
 	public bool Accepts(double value) => double.IsFinite(value) && Options.Count == 0
 		? value >= Minimum && value <= Maximum

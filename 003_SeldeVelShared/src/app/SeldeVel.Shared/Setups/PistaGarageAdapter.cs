@@ -45,7 +45,7 @@ public sealed class PistaGarageAdapter : ISetupGarageAdapter
                     Label = Label(pair.Key),
                     ShortLabel = Label(pair.Key),
                     DisplayValue = display,
-                    Kind = discrete ? SetupFieldValueKind.Choice : adjustable ? SetupFieldValueKind.Numeric : SetupFieldValueKind.ReadOnly,
+                    Kind = discrete ? SetupFieldValueKind.NamedChoice : adjustable ? SetupFieldValueKind.Number : SetupFieldValueKind.ReadOnly,
                     IsReadOnly = !adjustable,
                     // Un único valor acreditado no debe parecer editable. Choice cambia mediante etiquetas desde
                     // la tarjeta, sin límites ni paso numéricos.

@@ -2,6 +2,7 @@ using System.Net.Http.Headers;
 using System.Text.Json;
 
 using SeldeVel.Shared.LocalApp;
+using CommittedArtifact = SeldeVel.Shared.Artifacts.ExportedLapArtifact;
 
 namespace SeldeVel.TransferWorker;
 

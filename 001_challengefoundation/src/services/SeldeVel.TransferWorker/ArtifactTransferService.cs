@@ -81,7 +81,7 @@ public sealed partial class ChallengeLapTransferService
     {
         var session = await ReadSessionAsync(cancellationToken).ConfigureAwait(false);
         if (session is null)
-            return new ChallengeTransferRun(0, 0, 0, HaltedOnAuthBoundary: true);
+            return new ChallengeTransferRun(0, 0, 0, Halted: true);
 
         Directory.CreateDirectory(Path.GetDirectoryName(_options.DatabasePath)!);
         await using var db = new SqliteConnection($"Data Source={_options.DatabasePath}");
@@ -258,13 +258,13 @@ public sealed partial class ChallengeLapTransferService
         var pending = StringList(response.Data, "pendingCodes");
         var decision = SubmissionOutcomeClassifier.Classify(new ServerSubmissionResponse(
             response.Status, response.Code, response.DataString("state"), codes, pending));
-        if (response.Success && decision.Disposition == SubmissionDisposition.RetryTransport
+        if (response.Success && decision.Disposition == SubmissionDisposition.RetrySame
             && decision.Reason is "artifact_not_ready" or "setup_artifact_not_ready" or "bytes_received_time_missing" or "setup_bytes_received_time_missing"
                 or "setup_history_metadata_missing")
             return await WaitForValidationAsync(db, state, decision.Reason).ConfigureAwait(false);
-        if (decision.Disposition is SubmissionDisposition.RetryLater or SubmissionDisposition.RetryTransport)
+        if (decision.Disposition is SubmissionDisposition.RecoverByIdentity or SubmissionDisposition.RetrySame)
             return await DeferAsync(db, state, decision.Reason).ConfigureAwait(false);
-        if (decision.Disposition == SubmissionDisposition.FatalAttempt)
+        if (decision.Disposition == SubmissionDisposition.KeepPendingDiagnostic)
         {
             await SaveAsync(db, state with
             {
@@ -356,7 +356,7 @@ public sealed partial class ChallengeLapTransferService
         try
         {
             using var json = JsonDocument.Parse(evidenceJson);
-            return json.RootElement.TryGetProperty("exportContext", out var context)
+            return json.RootElement.TryGetProperty("exportAudit", out var context)
                 ? JsonSerializer.Deserialize<CompetitiveExportContext>(context)
                 : null;
         }
@@ -368,7 +368,7 @@ public sealed partial class ChallengeLapTransferService
 
     private static JsonObject? ParseDraft(string evidenceJson)
     {
-        try { return JsonNode.Parse(evidenceJson)?["submissionDraft"] as JsonObject; }
+        try { return JsonNode.Parse(evidenceJson)?["body"] as JsonObject; }
         catch (JsonException) { return null; }
     }
 
@@ -412,7 +412,7 @@ public sealed partial class ChallengeLapTransferService
                 if (Text("schema") != "seldevel-challenge-lap-submission-v1") return null;
                 return new SubmissionPayload(
                     Guid.Parse(Text("attemptId")), Guid.Parse(Text("segmentId")), Guid.Parse(Text("lapId")),
-                    Guid.Parse(Text("clientSubmissionId")), long.Parse(Text("participantGeneration")),
+                    Guid.Parse(Text("submissionId")), long.Parse(Text("participantGeneration")),
                     long.Parse(Text("captureSequence")), root.GetProperty("lapTimeMs").GetInt32(),
                     Text("payloadDigestSha256"), Text("fileDigestSha256"), Text("relativePath"));
             }
@@ -569,12 +569,12 @@ public sealed partial class ChallengeLapTransferService
         malformed = false;
         try
         {
-            var node = JsonNode.Parse(evidenceJson)?["publicSetupCopy"];
+            var node = JsonNode.Parse(evidenceJson)?["setupArtifactContent"];
             if (node is null) return null;
             var sha = node["sha256"]!.GetValue<string>();
-            var base64 = node["base64"]!.GetValue<string>();
+            var base64 = node["bytesBase64"]!.GetValue<string>();
             var bytes = Convert.FromBase64String(base64);
-            if (bytes.Length == 0 || bytes.Length > 1_048_576 || node["sizeBytes"]!.GetValue<int>() != bytes.Length
+            if (bytes.Length == 0 || bytes.Length > 1_048_576 || node["byteLength"]!.GetValue<int>() != bytes.Length
                 || Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant() != sha)
             { malformed = true; return null; }
             return new DurableSetupCopy(sha, bytes);

@@ -97,9 +97,9 @@ internal static class Program
         }
 
         var options = new ArtifactTransferOptions(
-            OutboxDatabasePath: CompetitionPaths.OutboxDatabase(root),
+            DatabasePath: CompetitionPaths.OutboxDatabase(root),
             SessionPath: sessionPath,
-            CurrentLocalSubjectId: subject,
+            AccountId: subject,
             ServiceOrigin: origin,
             SupportedActionTypes: new[] { "challenge.lap.submit" });
         var client = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };

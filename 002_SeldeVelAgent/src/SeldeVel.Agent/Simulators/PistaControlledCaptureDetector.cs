@@ -7,5 +7,5 @@ namespace SeldeVel.Agent.Simulators;
 internal sealed class PistaControlledCaptureDetector : ISimulatorDetector
 {
     public SimulatorId DetectRunningSimulator() =>
-        PistaProcessBinding.FindSingle() is null ? SimulatorId.Unknown : SimulatorId.PistaMotorsport;
+        PistaProcessBinding.FindSingle() is null ? SimulatorId.Unknown : SimulatorId.PISTAMotorsport;
 }

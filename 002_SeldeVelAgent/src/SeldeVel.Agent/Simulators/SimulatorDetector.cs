@@ -13,14 +13,14 @@ public class SimulatorDetector : ISimulatorDetector
     {
         { "acs", SimulatorId.AssettoCorsa },
         { "AC2", SimulatorId.AssettoCorsaCompetizione },
-        { "iRacingSim64DX11", SimulatorId.IRacing },
+        { "iRacingSim64DX11", SimulatorId.iRacing },
         { "Le Mans Ultimate", SimulatorId.LeMansUltimate },
-        { "AMS2AVX", SimulatorId.AutomobilistaRally },
-        { "AMS2", SimulatorId.AutomobilistaRally },
+        { "AMS2AVX", SimulatorId.AMS2 },
+        { "AMS2", SimulatorId.AMS2 },
         { "F1_23", SimulatorId.F123 },
         { "F1_24", SimulatorId.F124 },
         { "F1_25", SimulatorId.F125 },
-        { "PISTAMotorsport", SimulatorId.PistaMotorsport }
+        { "PISTAMotorsport", SimulatorId.PISTAMotorsport }
     };
 
     public SimulatorId DetectRunningSimulator()

@@ -208,7 +208,7 @@ public sealed class LapAccumulator
         // LMU: the lap spline resets to zero at each new lap, which the
         // backwards-jump guard would hold at the previous lap's end, so the
         // spline value is taken as is.
-        if (frame.SimulatorId == SimulatorId.LMU)
+        if (frame.SimulatorId == SimulatorId.LeMansUltimate)
             DistanceMeters = frame.DistanceIsLapSpline ? frame.DistanceTraveled : 0;
         else if (frame.DistanceIsLapSpline)
             DistanceMeters = AdvanceOnSpline(DistanceMeters, frame.DistanceTraveled);
@@ -354,5 +354,5 @@ public sealed class LapAccumulator
     #endregion
 
     private static bool IsF1(SimulatorId id)
-        => id == SimulatorId.F1 || id == SimulatorId.F1_2025 || id == SimulatorId.F1_2022;
+        => id is SimulatorId.F123 or SimulatorId.F124 or SimulatorId.F125;
 }

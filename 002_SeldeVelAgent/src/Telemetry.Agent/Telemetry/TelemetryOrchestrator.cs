@@ -28,7 +28,7 @@ public class TelemetryOrchestrator : BackgroundService
     private readonly CompetitiveAttemptSupervisor? _competitive;
 
     private ISimulatorProvider? _activeProvider;
-    private SimulatorId _activeSimulatorId = SimulatorId.None;
+    private SimulatorId _activeSimulatorId = SimulatorId.Unknown;
     private DateTime? _firstNullFrameAt = null;
     private int _frameCount = 0;
     private int _disconnecting;
@@ -315,7 +315,7 @@ public class TelemetryOrchestrator : BackgroundService
                     {
                         _lastDetectorScan = DateTime.UtcNow;
                         var runningSim = _detector.DetectRunningSimulator();
-                        if (runningSim != SimulatorId.None)
+                        if (runningSim != SimulatorId.Unknown)
                         {
                             var provider = _providers.FirstOrDefault(p => p.SimulatorId == runningSim);
                             if (provider == null && _missingProviderLogged.Add(runningSim))
@@ -580,7 +580,7 @@ public class TelemetryOrchestrator : BackgroundService
                 catch (Exception ex) { _logger.LogWarning("Error during disconnect: " + ex.Message); }
                 _logger.LogInformation($"Disconnected from {_activeSimulatorId}.");
                 _activeProvider = null;
-                _activeSimulatorId = SimulatorId.None;
+                _activeSimulatorId = SimulatorId.Unknown;
             }
 
             if (disconnectedSimulator == SimulatorId.AssettoCorsa)

@@ -207,8 +207,8 @@ public class LocalWebSocketServer
             return await PublishStateAsync(preference, change, current);
         }
 
-        if (current != null && preference.Mode == AgentPortMode.Recommended &&
-            (_currentMode == AgentPortMode.Recommended || current.Port == 8080))
+        if (current != null && preference.Mode == AgentPortMode.Auto &&
+            (_currentMode == AgentPortMode.Auto || current.Port == 8080))
         {
             _currentMode = preference.Mode;
             change.Outcome = "applied";

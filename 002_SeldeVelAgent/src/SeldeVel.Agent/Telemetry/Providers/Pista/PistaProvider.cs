@@ -60,7 +60,7 @@ internal sealed class PistaProvider : IPistaSessionProvider
         _recordingEnabled = recordingEnabled; _modeReader = modeReader;
     }
 
-    public SimulatorId SimulatorId => SimulatorId.PistaPcars;
+    public SimulatorId SimulatorId => SimulatorId.PISTAMotorsport;
     internal Guid ControlContextId => _context;
     public PistaManualSelection? Selection => _selection;
     public SessionCaptureDto Capture

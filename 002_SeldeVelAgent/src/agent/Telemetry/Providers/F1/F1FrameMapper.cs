@@ -83,7 +83,7 @@ internal static class F1FrameMapper
                 frame.TyreTempInner = t.TyreInnerC;
                 frame.TyrePressures = t.TyrePressureBar;
                 frame.Published |=
-                    LapChannelMask.BrakeTemp | LapChannelMask.TyreTemps | LapChannelMask.TyreTempInner | LapChannelMask.TyrePressures;
+                    LapChannelMask.BrakeTemp | LapChannelMask.TyreCore | LapChannelMask.TyreInner | LapChannelMask.TyrePressure;
             }
         }
 

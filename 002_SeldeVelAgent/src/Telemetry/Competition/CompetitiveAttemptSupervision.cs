@@ -1,5 +1,4 @@
 using SeldeVel.Agent.Telemetry.Providers.Ac;
-using SeldeVel.Agent.Telemetry.Sessions;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 

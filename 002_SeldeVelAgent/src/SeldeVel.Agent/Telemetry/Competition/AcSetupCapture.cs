@@ -243,7 +243,7 @@ public sealed class AcSetupCapture
             var atOpen = lap.Initial.ContainsKey(requirement.PropertyId);
             var atClose = final.ContainsKey(requirement.PropertyId);
             var exhaustive = _policy.ProfileQualified &&
-                             requirement.ObservationMode == AcSetupObservationMode.EventDriven &&
+                             requirement.ObservationMode == AcSetupObservationMode.QualifiedEventStream &&
                              lap.Gaps.Count == 0;
             return new AcSetupPropertyCoverage(requirement.PropertyId, requirement.Source, requirement.Unit,
                 requirement.ObservationMode, atOpen, atClose, exhaustive);

@@ -127,7 +127,7 @@ public sealed class CompetitiveAttemptPipeline : IAsyncDisposable
         var commits = await _store.RecoverCompetitiveLapCommitsAsync(AttemptId, cancellationToken).ConfigureAwait(false);
         foreach (var commit in commits)
         {
-            if (commit.State is CompetitiveLapRecoveryState.Committed or CompetitiveLapRecoveryState.CompleteLocalOnly)
+            if (commit.State is CompetitiveLapRecoveryState.Durable or CompetitiveLapRecoveryState.Recovered)
             {
                 await RegisterCandidateFromCommitAsync(commit).ConfigureAwait(false);
             }
@@ -430,7 +430,7 @@ public sealed class CompetitiveAttemptPipeline : IAsyncDisposable
             return await Skip(lap, CompetitiveLapOutcome.NotEligible, reasons.Length == 0 ? ["lap_not_eligible"] : reasons).ConfigureAwait(false);
         }
         var coverage = closed.Coverage ?? new LapCoverageSummary(
-            LapCoverageState.CompleteNonRequired, [], [], low, high, 0, 0);
+            LapCoverageState.Complete, [], [], low, high, 0, 0);
         setup.Initial.TryGetValue("csp.setup_snapshot.raw_ini", out var raw);
         var initial = new Dictionary<string, JsonElement>(StringComparer.Ordinal);
         foreach (var entry in setup.Initial)
@@ -528,10 +528,10 @@ public sealed class CompetitiveAttemptPipeline : IAsyncDisposable
     private async Task RegisterCandidateFromEvidenceAsync(CompetitiveLapFileRecord file)
     {
         using var document = JsonDocument.Parse(file.EvidenceJson);
-        if (!document.RootElement.TryGetProperty("candidate", out var candidate) ||
+        if (!document.RootElement.TryGetProperty("trustedValidation", out var candidate) ||
             !candidate.TryGetProperty("lapTimeMs", out var lapTimeElement) ||
             !lapTimeElement.TryGetInt32(out var lapTimeMs) ||
-            !candidate.TryGetProperty("computedFinishUtcTicks", out var finishTicksElement) ||
+            !candidate.TryGetProperty("qpcFinishUtcTicks", out var finishTicksElement) ||
             finishTicksElement.GetString() is not { } finishTicks)
         {
             return;
@@ -543,7 +543,7 @@ public sealed class CompetitiveAttemptPipeline : IAsyncDisposable
         }
         await _store.RegisterCompetitiveCandidateAsync(new CompetitiveCandidateRecord(
             file.AttemptId, file.SegmentId, file.LapId, file.CaptureSequence, lapTimeMs, finishTicks,
-            CompetitiveCandidateState.Pending, [], null, _now())).ConfigureAwait(false);
+            CompetitiveCandidateState.Durable, [], null, _now())).ConfigureAwait(false);
     }
 
     private async Task EnqueueNextAsync()

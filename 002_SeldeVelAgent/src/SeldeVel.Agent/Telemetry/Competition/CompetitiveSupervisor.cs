@@ -1,6 +1,4 @@
-using SeldeVel.Shared.AiCoach;
 using SeldeVel.Shared.Challenges;
-using SeldeVel.Shared.Contracts.Competition;
 
 namespace SeldeVel.Agent.Telemetry.Competition;
 

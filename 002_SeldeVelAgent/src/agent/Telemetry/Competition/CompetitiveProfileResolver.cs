@@ -67,7 +67,7 @@ public static class CompetitiveProfileResolver {
   private static AcSetupReproductionProfile ResolveReproduction(JsonElement section, AgentAuthorizationBundle bundle, string revision, string setupCodecId) {
     if (!string.Equals(Text(section, "codecVersion"), setupCodecId, StringComparison.Ordinal)) throw new InvalidDataException("setup_codec_mismatch");
     var mappings = Array(section, "mappings").Select(item => {
-      var encoding = Text(item, "encoding") switch { "string" => AcSetupValueEncoding.String, "boolean-01" => AcSetupValueEncoding.Boolean01, "integer" => AcSetupValueEncoding.Integer, "linear-number" => AcSetupValueEncoding.LinearNumber, _ => throw new InvalidDataException("setup_encoding_invalid") };
+      var encoding = Text(item, "encoding") switch { "string" => AcSetupValueEncoding.String, "boolean-01" => AcSetupValueEncoding.BooleanZeroOne, "integer" => AcSetupValueEncoding.Integer, "linear-number" => AcSetupValueEncoding.LinearNumber, _ => throw new InvalidDataException("setup_encoding_invalid") };
       FixedDecimal? scale = null, offset = null; int? decimals = null;
       if (encoding == AcSetupValueEncoding.LinearNumber) {
         if (!FixedDecimal.TryParseCanonical(item.GetProperty("scale"), out var s) || !FixedDecimal.TryParseCanonical(item.GetProperty("offset"), out var o) || !item.TryGetProperty("decimalPlaces", out var d) || !d.TryGetInt32(out var n)) throw new InvalidDataException("setup_linear_invalid");

@@ -199,7 +199,7 @@ public sealed class AttemptJournal
     {
         ArgumentNullException.ThrowIfNull(receipt);
         if (receipt.AttemptId != _context.AttemptId ||
-            receipt.State is not (CompetitiveLapRecoveryState.Durable or CompetitiveLapRecoveryState.Archived))
+            receipt.State is not (CompetitiveLapRecoveryState.Durable or CompetitiveLapRecoveryState.Recovered))
         {
             throw new ArgumentException("A durable receipt for this attempt is required.", nameof(receipt));
         }

@@ -180,7 +180,7 @@ public static class CompetitiveSubmissionAssembler
         CompetitiveSubmissionInput input)
     {
         var reproduction = input.Reproduction;
-        if (reproduction.Status != AcSetupReproductionStatus.Exact ||
+        if (reproduction.Status != AcSetupReproductionStatus.EquivalentForProfile ||
             reproduction.PublicCopy is not { Length: > 0 } bytes ||
             reproduction.PublicCopyByteIdenticalToRaw)
         {

@@ -6,8 +6,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using SeldeVel.Shared.Artifacts;
 using SeldeVel.Shared.Challenges;
-using SeldeVel.Shared.Compatibility;
-using SeldeVel.Shared.Processes;
 using SeldeVel.Shared.Telemetry.Coverage;
 
 namespace SeldeVel.Agent.Telemetry.Competition;

@@ -112,7 +112,7 @@ public sealed class CompetitiveAttemptSupervisor : BackgroundService
         await _gate.WaitAsync(CancellationToken.None).ConfigureAwait(false);
         try
         {
-            if (_active is { } active) await EndAsync(active).ConfigureAwait(false);
+            if (_active is { } active) await EndAsync(active, gameExited: false).ConfigureAwait(false);
         }
         finally { _gate.Release(); }
     }
@@ -127,7 +127,7 @@ public sealed class CompetitiveAttemptSupervisor : BackgroundService
             {
                 if (!_dependencies.ProcessMatches(active.Launch))
                 {
-                    await EndAsync(active).ConfigureAwait(false);
+                    await EndAsync(active, gameExited: true).ConfigureAwait(false);
                 }
                 else if (_dependencies.Now() >= active.Lifecycle.Authorization.ClosesAtUtc &&
                          active.Lifecycle.Phase == AttemptPhase.Running)
@@ -252,18 +252,19 @@ public sealed class CompetitiveAttemptSupervisor : BackgroundService
         return null;
     }
 
-    private async Task EndAsync(ActiveAttempt active)
+    /// <summary>Detaches the attempt; only the game's exit finishes it, an Agent stop leaves it to be recovered.</summary>
+    private async Task EndAsync(ActiveAttempt active, bool gameExited)
     {
         Volatile.Write(ref _active, null);
         _capture.CompetitionObservation -= active.OnCsp;
         _laps.CompetitiveLapClosed -= active.OnLap;
         _laps.ConfigureCompetitiveCoverage(null);
-        var decision = await active.Pipeline.ExitAsync().ConfigureAwait(false);
+        var phase = gameExited ? (await active.Pipeline.ExitAsync().ConfigureAwait(false)).Phase : active.Lifecycle.Phase;
         active.Resume?.Dispose();
         await active.Anchors.DisposeAsync().ConfigureAwait(false);
         await active.Pipeline.DisposeAsync().ConfigureAwait(false);
         await _capture.DetachCompetitionAsync().ConfigureAwait(false);
-        _logger.LogInformation("Competitive attempt {Attempt} ended: {Phase}", active.Pipeline.AttemptId, decision.Phase);
+        _logger.LogInformation("Competitive attempt {Attempt} ended: {Phase}", active.Pipeline.AttemptId, phase);
     }
 
     private async Task<SqliteConnection> OpenOutboxAsync()

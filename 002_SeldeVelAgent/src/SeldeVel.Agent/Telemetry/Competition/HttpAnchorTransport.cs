@@ -2,6 +2,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using SeldeVel.Shared.Challenges;
+using SeldeVel.Shared.LocalApp;
 
 namespace SeldeVel.Agent.Telemetry.Competition;
 
@@ -23,6 +24,8 @@ public sealed class HttpAnchorTransport : IAnchorTransport
             Content = JsonContent.Create(new { requestId = request.RequestId, nonce = request.Nonce, q0 = request.Q0 })
         };
         message.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearerToken);
+        var gatewayKey = TestGateway.ReadClientKey();
+        if (!string.IsNullOrEmpty(gatewayKey)) message.Headers.TryAddWithoutValidation("X-SeldeVel-Gateway-Key", gatewayKey);
         try
         {
             using var response = await _client.SendAsync(message, deadline.Token).ConfigureAwait(false);

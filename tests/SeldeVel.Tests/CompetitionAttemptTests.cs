@@ -5,6 +5,7 @@ using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging.Abstractions;
+using SeldeVel.Agent.Telemetry;
 using SeldeVel.Agent.Telemetry.Competition;
 using SeldeVel.Backend;
 using SeldeVel.Shared.Challenges;
@@ -26,8 +27,8 @@ public sealed partial class CompetitionTests
 
         var file = await attempt.WaitForCommittedLapAsync();
         Assert.NotNull(file);
-        Assert.True(File.Exists(Path.Combine(attempt.Root, file!.RelativePath)));
-        Assert.Single(await attempt.OutboxAsync());
+        Assert.Equal(100, (await attempt.Store.ReadCommittedCompetitiveLapAsync(file!)).Count);
+        Assert.NotNull(await attempt.WaitAsync(async () => (await attempt.OutboxAsync()).SingleOrDefault()));
 
         await attempt.ExitGameAsync();
         Assert.Equal(1, attempt.Helper.Starts);

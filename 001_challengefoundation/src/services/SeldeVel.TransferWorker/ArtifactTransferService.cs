@@ -412,7 +412,7 @@ public sealed partial class ChallengeLapTransferService
                 if (Text("schema") != "seldevel-challenge-lap-submission-v1") return null;
                 return new SubmissionPayload(
                     Guid.Parse(Text("attemptId")), Guid.Parse(Text("segmentId")), Guid.Parse(Text("lapId")),
-                    Guid.Parse(Text("submissionId")), long.Parse(Text("participantGeneration")),
+                    Guid.Parse(Text("clientSubmissionId")), long.Parse(Text("participantGeneration")),
                     long.Parse(Text("captureSequence")), root.GetProperty("lapTimeMs").GetInt32(),
                     Text("payloadDigestSha256"), Text("fileDigestSha256"), Text("relativePath"));
             }

@@ -2,7 +2,6 @@ using System;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json.Serialization;
-using SeldeVel.Client.Services.Sync;
 
 namespace SeldeVel.Client.Services.Challenges;
 

@@ -1,6 +1,5 @@
 using SeldeVel.Shared.Challenges;
 using SeldeVel.Shared.DTOs;
-using SeldeVel.Shared.DTOs.Challenges;
 
 namespace SeldeVel.Client.Services.Challenges;
 

@@ -1,4 +1,3 @@
-using SeldeVel.Shared.DTOs.Challenges;
 
 namespace SeldeVel.Client.Services.Challenges;
 

@@ -5,13 +5,8 @@ using System.Security.Cryptography;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
-using SeldeVel.Client.Services.Agent;
-using SeldeVel.Client.Services.Auth;
-using SeldeVel.Client.Services.Hub;
 using SeldeVel.Client.Services.Setups;
-using SeldeVel.Client.Services.Telemetry;
 using SeldeVel.Shared.DTOs;
-using SeldeVel.Shared.Runtime;
 using SeldeVel.Shared.Telemetry.Storage;
 
 namespace SeldeVel.Client.Services.Cleanup;

@@ -183,7 +183,7 @@ public class AcProvider : ISimulatorProvider
                 staticPage.SmVersion,
                 staticPage.Track,
                 staticPage.CarModel,
-                fieldReadable: statReported >= _staticSize);
+                wholePageRead: statReported >= _staticSize);
 
             var status = gr.Status;
 

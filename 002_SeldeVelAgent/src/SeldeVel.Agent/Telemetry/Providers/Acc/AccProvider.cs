@@ -12,7 +12,7 @@ namespace SeldeVel.Agent.Telemetry.Providers.Acc;
 public sealed class AccProvider : ISimulatorProvider
 {
     private readonly AcProvider _inner;
-    public SimulatorId SimulatorId => SimulatorId.Acc;
+    public SimulatorId SimulatorId => SimulatorId.AssettoCorsaCompetizione;
 
     public AccProvider()
     {
@@ -29,7 +29,7 @@ public sealed class AccProvider : ISimulatorProvider
     public TelemetryFrame? ReadFrame()
     {
         var f = _inner.ReadFrame();
-        if (f is not null) f.SimulatorId = SimulatorId.Acc;
+        if (f is not null) f.SimulatorId = SimulatorId.AssettoCorsaCompetizione;
         return f;
     }
 }

@@ -56,7 +56,7 @@ internal sealed class PistaControlledCaptureProvider : IPistaSessionProvider
 
     internal PistaLossDiagnostics? Diagnostics { get; }
 
-    public SimulatorId SimulatorId => SimulatorId.Pista;
+    public SimulatorId SimulatorId => SimulatorId.PISTAMotorsport;
 
     public SessionCaptureDto Capture =>
         _session?.ActiveProvider?.Capture ?? throw new InvalidOperationException(

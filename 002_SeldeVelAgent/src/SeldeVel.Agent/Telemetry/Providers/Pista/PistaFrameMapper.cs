@@ -65,7 +65,7 @@ internal sealed class PistaFrameMapper
     internal TelemetryFrame? Map(PistaPacket packet, PistaManualSelection? selection,
         bool recordingEnabled = false)
     {
-        if (packet.Status != 1) { Reset(); return null; }
+        if (packet.Status != PistaPacketStatus.Accepted) { Reset(); return null; }
         if (!_catalog.TryResolve(packet, out var identity, out var failure))
         {
             LastIdentityFailure = failure;
@@ -90,7 +90,7 @@ internal sealed class PistaFrameMapper
 
         var frame = new TelemetryFrame
         {
-            SimulatorId = SimulatorId.Pista,
+            SimulatorId = SimulatorId.PISTAMotorsport,
             Timestamp = packet.PublishedUtc,
             Published = ObservedSampleChannels(packet, distanceReady),
             CarModel = packet.VehicleName,
@@ -138,7 +138,7 @@ internal sealed class PistaFrameMapper
         if (bias is >= 0 and <= 1)
         {
             frame.BrakeBias = (float)packet.RearBrakeBiasFraction;
-            frame.Published |= LapChannelMask.BrakeBiasAndSetup;
+            frame.Published |= LapChannelMask.BrakeBias;
         }
         if (packet.TyreRemainingFraction.Length == 4 &&
             packet.TyreRemainingFraction.All(t => t is >= 0 and <= 1))
@@ -193,12 +193,12 @@ internal sealed class PistaFrameMapper
         if (float.IsFinite(packet.Throttle)) channels |= LapChannelMask.Throttle;
         if (float.IsFinite(packet.Brake)) channels |= LapChannelMask.Brake;
         if (float.IsFinite(packet.Clutch)) channels |= LapChannelMask.Clutch;
-        if (float.IsFinite(packet.SteeringDegrees)) channels |= LapChannelMask.SteeringAngle;
+        if (float.IsFinite(packet.SteeringDegrees)) channels |= LapChannelMask.Steering;
         if (float.IsFinite(packet.WorldX) && float.IsFinite(packet.WorldZ))
-            channels |= LapChannelMask.CarWorldXZ;
-        if (packet.HasTrackCoordinate) channels |= LapChannelMask.TrackCoordinate;
-        if (packet.CurrentLapMs >= 0) channels |= LapChannelMask.CurrentLapMs;
-        if (distanceReady) channels |= LapChannelMask.LapSplinePosition;
+            channels |= LapChannelMask.WorldPositionXZ;
+        if (packet.HasTrackCoordinate) channels |= LapChannelMask.NormalizedPosition;
+        if (packet.CurrentLapMs >= 0) channels |= LapChannelMask.LapTime;
+        if (distanceReady) channels |= LapChannelMask.LapSplineDistance;
         return channels;
     }
 
@@ -214,7 +214,7 @@ internal sealed class PistaFrameMapper
             "native-spline-position",
             "local-build-reference",
             "sample-channel-mask:v1",
-            .. selection is { Phase: not PistaManualPhase.NotRecording } ? new[] {
+            .. selection is not null ? new[] {
                 "session-type:manual",
                 $"pista-manual-phase:{selection.Phase}",
                 $"pista-manual-selection:{selection.SelectionId:N}",

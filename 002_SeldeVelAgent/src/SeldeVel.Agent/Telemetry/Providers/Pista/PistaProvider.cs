@@ -60,7 +60,7 @@ internal sealed class PistaProvider : IPistaSessionProvider
         _recordingEnabled = recordingEnabled; _modeReader = modeReader;
     }
 
-    public SimulatorId SimulatorId => SimulatorId.PistaPcars;
+    public SimulatorId SimulatorId => SimulatorId.PISTAMotorsport;
     internal Guid ControlContextId => _context;
     public PistaManualSelection? Selection => _selection;
     public SessionCaptureDto Capture
@@ -296,7 +296,7 @@ internal sealed class PistaProvider : IPistaSessionProvider
                 try { selection = _control.ReadSelection(_context); }
                 finally { _diag?.RecordSince(PistaLossPhase.ReadSelection, read); }
                 selection ??= !_recordingEnabled ? null : _autoSelection ??= new PistaManualSelection(
-                    _context, Guid.NewGuid(), PistaManualPhase.Manual, now);
+                    _context, Guid.NewGuid(), PistaManualPhase.Unspecified, now);
                 if (selection?.SelectionId != _selection?.SelectionId)
                 {
                     _selection = selection; _pendingSelection = selection;

@@ -18,7 +18,7 @@ internal static class Ams2FrameMapper
         string compound = ReadCompound(page.mTyreCompound);
         return new TelemetryFrame
         {
-            SimulatorId = SimulatorId.Ams2,
+            SimulatorId = SimulatorId.AMS2,
             SpeedKmh = page.mSpeed * 3.6f,
             Rpm = page.mRpm,
             MaxRpm = page.mMaxRPM,

@@ -17,7 +17,7 @@ public sealed class Ams2Provider : ISimulatorProvider
     private uint? _lastSessionState;
     private string _sessionInstanceId = string.Empty;
 
-    public SimulatorId SimulatorId => SimulatorId.Ams2;
+    public SimulatorId SimulatorId => SimulatorId.AMS2;
 
     public Ams2Provider() { }
 

@@ -26,7 +26,7 @@ public sealed class IRacingProvider : ISimulatorProvider
     private string _carModel = string.Empty;
     private string _playerName = string.Empty;
 
-    public SimulatorId SimulatorId => SimulatorId.IRacing;
+    public SimulatorId SimulatorId => SimulatorId.iRacing;
 
     public bool TryConnect()
     {
@@ -121,7 +121,7 @@ public sealed class IRacingProvider : ISimulatorProvider
 
             var frame = new TelemetryFrame
             {
-                SimulatorId = SimulatorId.IRacing,
+                SimulatorId = SimulatorId.iRacing,
                 Timestamp = DateTime.UtcNow,
                 TrackName = _trackName,
                 CarModel = _carModel,
@@ -187,11 +187,11 @@ public sealed class IRacingProvider : ISimulatorProvider
             // Publish only the channels this car actually exposes.
             if (TryFloat(d, "FuelLevel", out _))
             {
-                frame.Published |= LapChannelMask.FuelLevel;
+                frame.Published |= LapChannelMask.Fuel;
             }
 
-            if (TryFloat(d, "LFtempCL", out _)) frame.Published |= LapChannelMask.TyreTemps;
-            if (TryFloat(d, "LFpressure", out _)) frame.Published |= LapChannelMask.TyrePressures;
+            if (TryFloat(d, "LFtempCL", out _)) frame.Published |= LapChannelMask.TyreCore;
+            if (TryFloat(d, "LFpressure", out _)) frame.Published |= LapChannelMask.TyrePressure;
             if (TryFloat(d, "LFwearM", out _)) frame.Published |= LapChannelMask.TyreWear;
 
             if (TryFloat(d, "dcTractionControl", out var tc))

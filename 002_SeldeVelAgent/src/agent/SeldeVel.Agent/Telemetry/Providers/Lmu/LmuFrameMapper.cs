@@ -30,7 +30,7 @@ internal static class LmuFrameMapper
 
         var frame = new TelemetryFrame
         {
-            SimulatorId = SimulatorId.LMU,
+            SimulatorId = SimulatorId.LeMansUltimate,
             SpeedKmh = speedKmh,
             Rpm = (float)player.EngineRpm,
             MaxRpm = (float)player.EngineMaxRpm,

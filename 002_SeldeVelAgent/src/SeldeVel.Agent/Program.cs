@@ -5,7 +5,12 @@ using SeldeVel.Agent.Simulators;
 using SeldeVel.Agent.Telemetry;
 using SeldeVel.Agent.Telemetry.Providers;
 using SeldeVel.Agent.Telemetry.Providers.Ac;
+using SeldeVel.Agent.Telemetry.Providers.Acc;
+using SeldeVel.Agent.Telemetry.Providers.Ams2;
 using SeldeVel.Agent.Telemetry.Providers.F1;
+using SeldeVel.Agent.Telemetry.Providers.IRacing;
+using SeldeVel.Agent.Telemetry.Providers.Lmu;
+using SeldeVel.Agent.Telemetry.Providers.Pista;
 using SeldeVel.Shared.LocalApp;
 using SeldeVel.Shared.Simulators;
 
@@ -50,6 +55,15 @@ public static class Program
         foreach (var f1 in new[] { SimulatorId.F123, SimulatorId.F124, SimulatorId.F125 })
             services.AddSingleton<ISimulatorProvider>(sp => new F1Provider(
                 f1, sp.GetRequiredService<F1UdpListener>(), sp.GetRequiredService<ILogger<F1Provider>>()));
+        services.AddSingleton<ISimulatorProvider>(sp => new AcProvider(sp.GetRequiredService<ILogger<AcProvider>>()));
+        services.AddSingleton<ISimulatorProvider>(sp => new AccProvider(sp.GetRequiredService<ILogger<AcProvider>>()));
+        services.AddSingleton<ISimulatorProvider>(sp => new Ams2Provider(sp.GetRequiredService<ILogger<Ams2Provider>>()));
+        services.AddSingleton<ISimulatorProvider>(sp => new LmuProvider(sp.GetRequiredService<ILogger<LmuProvider>>()));
+        services.AddSingleton<ISimulatorProvider>(sp => new IRacingProvider(sp.GetRequiredService<ILogger<IRacingProvider>>()));
+        // PISTA: the controlled-capture trial, else the desktop capture that requires the game's native mode.
+        services.AddSingleton<ISimulatorProvider>(sp => PistaCaptureTrial.IsEnabled
+            ? new PistaControlledCaptureProvider()
+            : PistaControlledCaptureProvider.CreateDesktop(sp.GetRequiredService<ILogger<PistaControlledCaptureProvider>>()));
 
         services.AddSingleton<TelemetryOrchestrator>();
         services.AddHostedService(sp => sp.GetRequiredService<TelemetryOrchestrator>());

@@ -1,5 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
+using SeldeVel.Shared.Artifacts;
+using SeldeVel.Shared.Challenges;
 using SeldeVel.Shared.DTOs;
 using SeldeVel.Shared.Setups;
 
@@ -160,5 +162,19 @@ public sealed class SetupTests : IDisposable
         Assert.Equal((entry.Id, "Library", "Quali", "quali"), (read[0].Id, read[0].Source, read[0].Label, read[0].Snapshot.SetupName));
         Assert.Equal(("Auto", "old"), (read[1].Source, read[1].Snapshot.SetupName));
         Assert.Empty(SessionSetupJson.Deserialize("not json"));
+    }
+
+    [Fact]
+    public async Task CompetitiveSetupCopyReadsBackAndRefusesContentThatNoLongerMatchesItsHash()
+    {
+        var lapId = Guid.NewGuid();
+        var copy = CompetitiveSetupCopy.Build(lapId, "test_gt3", "monza", Encoding.UTF8.GetBytes("[WING_1]\nVALUE=4\n"), "complete", 0, []);
+
+        var read = await SetupArtifactCodec.ReadAsync(new MemoryStream(copy.Bytes));
+        Assert.Equal(copy.DigestSha256, read.DigestSha256);
+        Assert.Equal(("4", "text"), (read.Artifact!.Payload.Sections["WING_1"]["VALUE"], read.Artifact.NativeRepresentation));
+
+        var tampered = Encoding.UTF8.GetString(copy.Bytes).Replace("VALUE=4", "VALUE=9");
+        await Assert.ThrowsAsync<InvalidDataException>(() => SetupArtifactCodec.ReadAsync(new MemoryStream(Encoding.UTF8.GetBytes(tampered))));
     }
 }

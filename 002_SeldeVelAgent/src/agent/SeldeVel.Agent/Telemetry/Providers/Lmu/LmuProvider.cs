@@ -20,6 +20,7 @@ public sealed class LmuProvider : ISimulatorProvider
     private MemoryMappedFile? _mmf;
     private MemoryMappedViewAccessor? _accessor;
     private byte[]? _buffer;
+    private int _readLength;
     private LmuGarageClient? _garage;
     private double _lastElapsed = double.NaN;
     private double _lastScoringEt = double.NaN;
@@ -45,13 +46,7 @@ public sealed class LmuProvider : ISimulatorProvider
             _mmf = _openMapping(LmuObjectOut.MapName);
             _accessor = _mmf.CreateViewAccessor(0, 0, MemoryMappedFileAccess.Read);
             _buffer = new byte[_pageSize];
-            if (_accessor.Capacity < _pageSize)
-            {
-                _logger?.LogWarning("[LmuProvider] {Map} holds {Capacity} bytes, fewer than the {Size} of its layout",
-                    LmuObjectOut.MapName, _accessor.Capacity, _pageSize);
-                Disconnect();
-                return false;
-            }
+            _readLength = (int)Math.Min(_accessor.Capacity, _pageSize);
             _garage = new LmuGarageClient();
             _garage.Start();
             _logger?.LogInformation("[LmuProvider] Connected to {Map} ({Size} bytes)", LmuObjectOut.MapName, _pageSize);
@@ -82,7 +77,7 @@ public sealed class LmuProvider : ISimulatorProvider
         if (_accessor is null || _buffer is null) return null;
         try
         {
-            _accessor.ReadArray(0, _buffer, 0, _buffer.Length);
+            _accessor.ReadArray(0, _buffer, 0, _readLength);
             var page = PinnedMarshal(_buffer);
             var info = page.Scoring.ScoringInfo;
             if (info.NumVehicles <= 0 || page.Telemetry.Vehicles is null) return null;

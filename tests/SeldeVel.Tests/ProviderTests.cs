@@ -3,6 +3,7 @@ using System.IO.MemoryMappedFiles;
 using System.Runtime.InteropServices;
 using System.Text;
 using IRSDKSharper;
+using SeldeVel.Agent.Telemetry.Competition;
 using SeldeVel.Agent.Telemetry.Providers.Ac;
 using SeldeVel.Agent.Telemetry.Providers.Ams2;
 using SeldeVel.Agent.Telemetry.Providers.IRacing;
@@ -166,6 +167,36 @@ public sealed class ProviderTests : IDisposable
         Assert.Null(CspVersionPolicy.MinimumOfEntry("0.3.0"));
         Assert.True(CspVersionPolicy.ProfileAcceptsBuild(["3100+"], "3120"));
         Assert.False(CspVersionPolicy.ProfileAcceptsBuild(["3100"], "3120"));
+    }
+
+    [Fact]
+    public async Task CspReceiver_announces_its_endpoint_and_queues_only_tokened_envelopes()
+    {
+        var limits = new BootstrapProtocolLimitsV1(4096, 8192, 16, 65536, 8, 8192, 8);
+        var descriptorPath = Path.Combine(_dir, "endpoint.json");
+        await using var receiver = new CspCompetitionReceiver();
+        var descriptor = await receiver.StartPersonalAsync(new CspPersonalSessionOptions(Guid.NewGuid(), descriptorPath, limits, limits));
+        Assert.Contains(CspCompetitionReceiver.PersonalKind, File.ReadAllText(descriptorPath));
+
+        using var http = new HttpClient();
+        async Task<int> Post(string body, string? token)
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Post, descriptor.Endpoint) { Content = new StringContent(body) };
+            if (token is not null) request.Headers.Add(descriptor.TokenHeader, token);
+            return (int)(await http.SendAsync(request)).StatusCode;
+        }
+        const string hello = "{\"type\":\"hello\",\"appEpochId\":\"e1\",\"sequence\":1,\"payload\":{}}";
+        Assert.Equal(401, await Post(hello, "wrong"));
+        Assert.Equal(202, await Post(hello, descriptor.Token));
+        Assert.Equal(409, await Post(hello, descriptor.Token));
+        Assert.Equal(400, await Post("{\"type\":\"hello\"}", descriptor.Token));
+
+        Assert.True(receiver.TryRead(out var observation));
+        Assert.Equal(("hello", "e1", 1L), (observation!.MessageType, observation.AppEpochId, observation.Sequence));
+        Assert.False(receiver.TryRead(out _));
+        Assert.Equal(["sequence_regression", "envelope_invalid"], receiver.Diagnostics.Select(d => d.Code));
+        await receiver.DisposeAsync();
+        Assert.False(File.Exists(descriptorPath));
     }
 
     private MemoryMappedFile OpenFile(string name) =>

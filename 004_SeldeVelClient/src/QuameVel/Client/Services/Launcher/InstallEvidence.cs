@@ -13,6 +13,8 @@ public enum InstallSource
     EpicStore,
     SteamLibrary,
     MicrosoftStore,
+    WindowsUninstall,
+    KnownPath,
 }
 
 public sealed class InstallEvidence

@@ -65,7 +65,7 @@ internal sealed class PistaFrameMapper
     internal TelemetryFrame? Map(PistaPacket packet, PistaManualSelection? selection,
         bool recordingEnabled = false)
     {
-        if (packet.Status != 1) { Reset(); return null; }
+        if (packet.Status != PistaPacketStatus.Accepted) { Reset(); return null; }
         if (!_catalog.TryResolve(packet, out var identity, out var failure))
         {
             LastIdentityFailure = failure;
@@ -214,7 +214,7 @@ internal sealed class PistaFrameMapper
             "native-spline-position",
             "local-build-reference",
             "sample-channel-mask:v1",
-            .. selection is { Phase: not PistaManualPhase.NotRecording } ? new[] {
+            .. selection is not null ? new[] {
                 "session-type:manual",
                 $"pista-manual-phase:{selection.Phase}",
                 $"pista-manual-selection:{selection.SelectionId:N}",

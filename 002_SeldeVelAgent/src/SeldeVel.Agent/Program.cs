@@ -3,6 +3,7 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using SeldeVel.Agent.Simulators;
 using SeldeVel.Agent.Telemetry;
+using SeldeVel.Agent.Telemetry.Competition;
 using SeldeVel.Agent.Telemetry.Providers;
 using SeldeVel.Agent.Telemetry.Providers.Ac;
 using SeldeVel.Agent.Telemetry.Providers.Acc;
@@ -46,6 +47,7 @@ public static class Program
         services.AddSingleton<SessionSummaryDrainService>();
         services.AddSingleton<SessionRecorder>();
         services.AddSingleton<AcExtendedCaptureAdapter>();
+        services.AddCompetitiveAttemptSupervision();
         if (PistaCaptureTrial.IsEnabled)
             services.AddSingleton<ISimulatorDetector, PistaControlledCaptureDetector>();
         else

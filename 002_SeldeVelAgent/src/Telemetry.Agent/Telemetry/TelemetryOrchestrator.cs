@@ -173,8 +173,8 @@ public class TelemetryOrchestrator : BackgroundService
         try
         {
             var exported = _pistaDiagnostics.TryExportOnce(
-                cancelledByHostStop: Volatile.Read(ref _stopCancelled) == 1,
-                loopStopped: Volatile.Read(ref _loopActive) == 0,
+                stopTokenCancelled: Volatile.Read(ref _stopCancelled) == 1,
+                loopQuiescent: Volatile.Read(ref _loopActive) == 0,
                 out var failure);
             if (exported)
             {

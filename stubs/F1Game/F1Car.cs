@@ -37,13 +37,14 @@ public sealed class F1Car
     public F1Car(int laps, TimeSpan lapTime)
     {
         _laps = laps;
-        // Speed(x) = top * (0.65 + 0.35 cos(8 pi x / L)) averages 0.65 top over a lap.
-        _topSpeed = TrackLengthMetres / lapTime.TotalSeconds / 0.65;
+        // Speed(x) = top * (0.65 + 0.35 cos(8 pi x / L)) takes L / (top * sqrt(0.65^2 - 0.35^2)) for a lap.
+        _topSpeed = TrackLengthMetres / lapTime.TotalSeconds / Math.Sqrt(0.3);
     }
 
     public IReadOnlyList<F1Lap> Laps => _done;
 
-    /// <summary>Drives the laps, sending every tick, then finishes and sends a second of cool-down.</summary>
+    /// <summary>Drives the laps, sending every tick, then finishes (result status "finished") and sends a
+    /// second more.</summary>
     public async Task DriveAsync(IPEndPoint target, CancellationToken cancellationToken, Action<F1Lap>? lapDone = null)
     {
         using var udp = new UdpClient(target.AddressFamily);
@@ -52,9 +53,9 @@ public sealed class F1Car
         var coolDownTicks = 0;
         while (!cancellationToken.IsCancellationRequested && coolDownTicks < 60)
         {
-            var finished = _done.Count >= _laps;
-            if (finished) coolDownTicks++;
+            if (_done.Count >= _laps) coolDownTicks++;
             else if (Step() is { } lap) lapDone?.Invoke(lap);
+            var finished = _done.Count >= _laps;
 
             foreach (var packet in Packets(ticks, finished))
                 await udp.SendAsync(packet, target, cancellationToken).ConfigureAwait(false);
@@ -167,7 +168,7 @@ public sealed class F1Car
         BinaryPrimitives.WriteSingleLittleEndian(car[20..], (float)_distance);
         BinaryPrimitives.WriteSingleLittleEndian(car[24..], (float)(_done.Count * TrackLengthMetres + _distance));
         car[32] = 1;                        // position
-        car[33] = (byte)(_done.Count + 1);  // current lap number
+        car[33] = (byte)(finished ? _done.Count : _done.Count + 1); // current lap number, kept at the finish
         car[34] = 0;                        // not pitting
         car[36] = (byte)(_sector2Ms > 0 ? 2 : _sector1Ms > 0 ? 1 : 0);
         car[43] = 1;                        // grid position

@@ -94,7 +94,7 @@ internal static class F1FrameMapper
             frame.Sector1TimeMs = lap.Sector1TimeMs;
             frame.Sector2TimeMs = lap.Sector2TimeMs;
             frame.CurrentSectorIndex = lap.SectorIndex;
-            frame.LapCount = lap.CurrentLapNumber;
+            frame.LapCount = F1UdpPackets.CompletedLapsFrom(lap.CurrentLapNumber, lap.ResultStatus);
             frame.Position = lap.CarPosition;
             frame.IsValidLap = !lap.CurrentLapInvalid;
             frame.ResultStatus = lap.ResultStatus;

@@ -45,6 +45,10 @@ public sealed class AgentTests
             await socket.ConnectAsync(new Uri($"ws://localhost:{port}/"), stop.Token);
             using var hello = await ReceiveAsync(socket, stop.Token);
             Assert.Equal("hello", hello.RootElement.GetProperty("type").GetString());
+            using var events = new ClientWebSocket();
+            events.Options.AddSubProtocol("seldevel.agent.v1");
+            await events.ConnectAsync(new Uri($"ws://localhost:{port}/events"), stop.Token);
+            (await ReceiveAsync(events, stop.Token)).Dispose();
 
             var car = new F1Car(3, TimeSpan.FromSeconds(2));
             var drive = car.DriveAsync(new IPEndPoint(IPAddress.Loopback, 20777), stop.Token);
@@ -60,6 +64,9 @@ public sealed class AgentTests
             Assert.Equal([1, 2, 3], laps.Select(lap => lap.GetProperty("lapNumber").GetInt32()));
             Assert.All(laps, lap => Assert.InRange(lap.GetProperty("lapTimeMs").GetInt32(), 1900, 2100));
             Assert.Equal($"Bearer {Jwt(account)}", backend.Authorization);
+            using var available = await ReceiveAsync(events, stop.Token);
+            Assert.Equal("session-available", available.RootElement.GetProperty("Type").GetString());
+            Assert.Equal(sessionId, available.RootElement.GetProperty("SessionId").GetGuid());
 
             await using var db = new SqliteConnection($"Data Source={Path.Combine(data, "telemetry.db")};Pooling=false");
             await db.OpenAsync();

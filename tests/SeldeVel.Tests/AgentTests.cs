@@ -50,6 +50,8 @@ public sealed class AgentTests
             await events.ConnectAsync(new Uri($"ws://localhost:{port}/events"), stop.Token);
             (await ReceiveAsync(events, stop.Token)).Dispose();
 
+            // The car leaves once the Agent has found the game and listens on the game's telemetry port.
+            await WaitForAsync(() => UdpPortTaken(20777) ? true : (bool?)null, stop.Token);
             var car = new F1Car(3, TimeSpan.FromSeconds(2));
             var drive = car.DriveAsync(new IPEndPoint(IPAddress.Loopback, 20777), stop.Token);
             using var frame = await ReceiveAsync(socket, stop.Token);
@@ -101,6 +103,19 @@ public sealed class AgentTests
         catch (Exception ex) when (ex is IOException or JsonException or KeyNotFoundException or InvalidOperationException)
         {
             return null;
+        }
+    }
+
+    private static bool UdpPortTaken(int port)
+    {
+        try
+        {
+            using var probe = new UdpClient(new IPEndPoint(IPAddress.Any, port));
+            return false;
+        }
+        catch (SocketException)
+        {
+            return true;
         }
     }
 

@@ -1,4 +1,4 @@
-namespace SeldeVel.Client.Services.Challenges;
+namespace SeldeVel.Client.Services;
 
 /// <summary>
 /// A backend answer: whether it succeeded, the data it carried and the error code it named

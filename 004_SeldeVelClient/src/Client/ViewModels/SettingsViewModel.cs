@@ -14,8 +14,6 @@ using SeldeVel.Client.ViewModels.Social;
 using SeldeVel.Client.Services.Setups;
 using SeldeVel.Client.Services.Cleanup;
 using SeldeVel.Client.Services.Challenges;
-using SeldeVel.Client.Services.ObdTelemetry;
-using SeldeVel.Client.Services.Results;
 using SeldeVel.Client.Localization;
 using SeldeVel.Client.Dialogs;
 using SeldeVel.Shared.DTOs;
@@ -292,7 +290,7 @@ public partial class SettingsViewModel : ObservableObject
             return;
         }
         await ApplyAgentPortCoreAsync(
-            AgentPortIsCustom ? AgentPortMode.Custom : AgentPortMode.Automatic,
+            AgentPortIsCustom ? AgentPortMode.Custom : AgentPortMode.Auto,
             AgentCustomPortText);
     }
 
@@ -307,7 +305,7 @@ public partial class SettingsViewModel : ObservableObject
     private async Task UseAutomaticAgentPortAsync()
     {
         AgentPortIsCustom = false;
-        await ApplyAgentPortCoreAsync(AgentPortMode.Automatic, null);
+        await ApplyAgentPortCoreAsync(AgentPortMode.Auto, null);
     }
 
     private async Task ApplyAgentPortCoreAsync(

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using SeldeVel.Shared.Models;
 
 namespace SeldeVel.Client.Components;
 

@@ -224,7 +224,7 @@ public partial class GameTitleViewModel : ObservableObject
             Name = Path.GetFileNameWithoutExtension(dlg.FileName),
             Path = WindowsPathFormat.Normalize(dlg.FileName),
         };
-        _titles.AddTool(CatalogId, tool, makePlayIfFirst: Tools.Count == 0);
+        _titles.AddTool(CatalogId, tool, markAsPlay: Tools.Count == 0);
         ReloadTools();
     }
 

@@ -32,7 +32,7 @@ public static class SimulatorCatalog
         new(CatalogId.Acc, "Assetto Corsa Competizione", SimulatorFamily.PcFiles, [".json"], SetupConnectorStatus.Unavailable),
         new(CatalogId.IRacing, "iRacing", SimulatorFamily.PcFiles, [".sto"], SetupConnectorStatus.Unavailable),
         new(CatalogId.Lmu, "Le Mans Ultimate", SimulatorFamily.PcFiles, [".svm"], SetupConnectorStatus.Available),
-        new(CatalogId.Ams2, "Automobilista 2", SimulatorFamily.PcFiles, [".json"], SetupConnectorStatus.Available),
+        new(CatalogId.Ams2, "Automobilista 2", SimulatorFamily.PcFiles, Ams2SetupIO.NativeExtensions, SetupConnectorStatus.Available),
         new(CatalogId.F123, "F1 23", SimulatorFamily.ConsoleUdp, [], SetupConnectorStatus.NotFileBased),
         new(CatalogId.F124, "F1 24", SimulatorFamily.ConsoleUdp, [], SetupConnectorStatus.NotFileBased),
         new(CatalogId.F125, "F1 25", SimulatorFamily.ConsoleUdp, [], SetupConnectorStatus.NotFileBased),

@@ -5,13 +5,11 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using SeldeVel.Client.Localization;
-using SeldeVel.Client.PanelHost;
 using SeldeVel.Client.Services;
 using SeldeVel.Client.Services.Setups;
 using SeldeVel.Client.Services.Social;
 using SeldeVel.Shared.DTOs;
 using SeldeVel.Shared.Setups;
-using ErrorDialog = SeldeVel.Client.Views.ErrorDialog;
 
 namespace SeldeVel.Client.ViewModels;
 
@@ -248,7 +246,7 @@ public partial class SetupLibraryViewModel : ObservableObject, IHistoryNavigable
 
         foreach (var simulator in Simulators)
         {
-            if (_lib.Registry.Get(simulator.Id).Status == SetupConnectorStatus.Connected)
+            if (_lib.Registry.Get(simulator.Id).Status == SetupConnectorStatus.Available)
                 ImportableSimulators.Add(simulator);
         }
 
@@ -316,7 +314,7 @@ public partial class SetupLibraryViewModel : ObservableObject, IHistoryNavigable
 
     public string BackButtonLabel => IsVersionsSurface ? Loc.T("setups.backToSetup") : Loc.T("setups.back");
 
-    public bool CanBrowseRoot => ConnectorAvailable && SelectedSimulator?.Family == SimulatorFamily.FileBased;
+    public bool CanBrowseRoot => ConnectorAvailable && SelectedSimulator?.Family == SimulatorFamily.PcFiles;
 
     public bool NeedsImportCarTrack => SelectedSimulator?.Id == "ams2";
 

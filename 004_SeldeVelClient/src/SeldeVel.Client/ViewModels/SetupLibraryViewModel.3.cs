@@ -2,13 +2,11 @@ using System.Runtime.CompilerServices;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SeldeVel.Client.Dialogs;
-using SeldeVel.Client.Infrastructure;
 using SeldeVel.Client.Localization;
 using SeldeVel.Client.Services;
 using SeldeVel.Client.Services.Social;
 using SeldeVel.Client.Services.Setups;
 using SeldeVel.Shared.DTOs;
-using SeldeVel.Shared.DTOs.Sync;
 using SeldeVel.Shared.Setups;
 
 namespace SeldeVel.Client.ViewModels;
@@ -133,7 +131,7 @@ public partial class SetupLibraryViewModel : ObservableObject, IHistoryNavigable
         SocialCompareSummary = string.Empty;
         IsSocialCompare = true;
         IsSocialViewerOpen = true;
-        if (SocialFeaturesEnabled) await AddReceivedCompareCandidatesAsync(source, cts.Token);
+        if (SocialFeaturesEnabled) await LoadSocialCompareCandidatesAsync(source, cts.Token);
     }
 
     [RelayCommand]
@@ -294,7 +292,7 @@ public partial class SetupLibraryViewModel : ObservableObject, IHistoryNavigable
     {
         var item = SelectedSocialSetup;
         var delivery = SelectedSocialDelivery;
-        if (item is null || delivery?.State != PersonalDeliveryState.Active || IsSocialBusy ||
+        if (item is null || delivery?.State != PersonalDeliveryState.Pending || IsSocialBusy ||
             !ConfirmDialog.Confirm(Loc.T("setups.socialRevokeRecipientConfirm"), Loc.T("setups.socialRevokeRecipient"), ConfirmDialogKind.Warning)) return;
         IsSocialBusy = true;
         try
@@ -306,15 +304,6 @@ public partial class SetupLibraryViewModel : ObservableObject, IHistoryNavigable
         finally { IsSocialBusy = false; }
         await RefreshSocialSetupsAsync();
     }
-
-    [ObservableProperty]
-    private SimulatorCatalogEntry? selectedSimulator;
-
-    [ObservableProperty]
-    private SetupSummaryDto? selectedSetup;
-
-    [ObservableProperty]
-    private SetupVersionDto? selectedVersion;
 
     public bool HasPendingRemovals => PendingRemovals.Count > 0;
     public bool HasSourceRemovalStatus => !string.IsNullOrEmpty(SourceRemovalStatus);

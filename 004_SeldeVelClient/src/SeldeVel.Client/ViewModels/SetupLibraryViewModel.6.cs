@@ -1,11 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using SeldeVel.Client.Services.Carriers;
-using SeldeVel.Client.Services.Carriers.Files;
 using SeldeVel.Client.Services.Setups;
 using SeldeVel.Client.Services.Social;
 using SeldeVel.Client.Localization;
 using SeldeVel.Shared.DTOs;
-using SeldeVel.Shared.Social;
 
 namespace SeldeVel.Client.ViewModels;
 
@@ -64,7 +61,7 @@ public partial class SetupLibraryViewModel : ObservableObject, IHistoryNavigable
                     IsOwn = false,
                     SimulatorId = opened.Value.Artifact.Payload.SimulatorId,
                     CarId = opened.Value.Artifact.Payload.CarId,
-                    Snapshot = () => opened.Value!.Artifact.Payload.Snapshot,
+                    Snapshot = () => SocialSetupReferenceService.SnapshotOf(opened.Value!),
                 });
                 RefreshSocialCompareCards();
                 NotifySocialViewer();

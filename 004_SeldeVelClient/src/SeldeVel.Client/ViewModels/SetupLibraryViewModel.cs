@@ -352,20 +352,20 @@ public partial class SetupLibraryViewModel
 
         var carIdInSession = CurrentSessionCar?.Invoke();
         var confirmMismatch = false;
-        var result = _lib.Apply(SelectedSetup.Id, SelectedVersion?.Id, replaceLive: false, api: _api, confirmMismatch: confirmMismatch, carIdInSession: carIdInSession);
+        var result = _lib.Apply(SelectedSetup.Id, SelectedVersion?.Id, confirmOverwrite: false, api: _api, confirmCarMismatch: confirmMismatch, sessionCar: carIdInSession);
         if (result.Error == SetupLibraryError.NeedsCarConfirm)
         {
             if (!ConfirmDialog.Confirm(result.Message, Loc.T("setups.applyToSim"), ConfirmDialogKind.Warning))
                 return;
             confirmMismatch = true;
-            result = _lib.Apply(SelectedSetup.Id, SelectedVersion?.Id, replaceLive: false, api: _api, confirmMismatch: confirmMismatch, carIdInSession: carIdInSession);
+            result = _lib.Apply(SelectedSetup.Id, SelectedVersion?.Id, confirmOverwrite: false, api: _api, confirmCarMismatch: confirmMismatch, sessionCar: carIdInSession);
         }
 
         if (result.Error == SetupLibraryError.NeedsOverwriteConfirm)
         {
             if (!ConfirmDialog.Confirm(Loc.T("setups.overwriteQ", result.Message), Loc.T("setups.applyToSim"), ConfirmDialogKind.Warning))
                 return;
-            result = _lib.Apply(SelectedSetup.Id, SelectedVersion?.Id, replaceLive: true, api: _api, confirmMismatch: confirmMismatch, carIdInSession: carIdInSession);
+            result = _lib.Apply(SelectedSetup.Id, SelectedVersion?.Id, confirmOverwrite: true, api: _api, confirmCarMismatch: confirmMismatch, sessionCar: carIdInSession);
         }
 
         if (result.Ok)
@@ -462,7 +462,7 @@ public partial class SetupLibraryViewModel
                 Loc.T("setups.sendToTrash"), ConfirmDialogKind.Warning))
             return;
         var removed = SelectedSetup;
-        var outcome = await RemoveSourceAsync(removed.Id, SeldeVel.Client.Services.Social.SourceRemovalAction.Trash);
+        var outcome = await RemoveSourceAsync(removed.Id, SeldeVel.Client.Services.Social.SourceRemovalAction.MoveToTrash);
         switch (outcome.Kind)
         {
             case SeldeVel.Client.Services.Social.RemovalOutcomeKind.Completed:

@@ -1,12 +1,10 @@
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using SeldeVel.Client.Services;
-using SeldeVel.Client.Services.Carriers.Files;
 using SeldeVel.Client.Services.Setups;
 using SeldeVel.Client.Services.Social;
 using SeldeVel.Client.Localization;
 using SeldeVel.Shared.DTOs;
-using SeldeVel.Shared.Social;
 
 namespace SeldeVel.Client.ViewModels;
 

@@ -110,7 +110,7 @@ public sealed class SetupLibraryService
     public SetupLibraryResult<NativeSetupFileInfo> IdentifyNativeFile(string simulatorId, string filePath)
     {
         var connector = _registry.Get(simulatorId);
-        if (connector.Status != SetupConnectorStatus.Supported)
+        if (connector.Status != SetupConnectorStatus.Available)
             return Fail<NativeSetupFileInfo>(SetupLibraryError.ConnectorUnavailable, SetupSupportMessage.Unsupported(connector));
 
         if (IsPista(simulatorId)) return IdentifyPistaFile(filePath);
@@ -164,7 +164,7 @@ public sealed class SetupLibraryService
     public SetupLibraryResult<IReadOnlyList<NativeSetupFileInfo>> ListNative(string simulatorId, string carId, string trackId)
     {
         var connector = _registry.Get(simulatorId);
-        if (connector.Status != SetupConnectorStatus.Supported)
+        if (connector.Status != SetupConnectorStatus.Available)
             return Fail<IReadOnlyList<NativeSetupFileInfo>>(SetupLibraryError.ConnectorUnavailable, SetupSupportMessage.Unsupported(connector));
 
         var root = _paths.GetRoot(simulatorId);
@@ -189,7 +189,7 @@ public sealed class SetupLibraryService
         string? forcedName = null)
     {
         var connector = _registry.Get(simulatorId);
-        if (connector.Status != SetupConnectorStatus.Supported)
+        if (connector.Status != SetupConnectorStatus.Available)
             return Fail<SetupSummaryDto>(SetupLibraryError.ConnectorUnavailable, SetupSupportMessage.Unsupported(connector));
 
         var libraryFileName = string.IsNullOrWhiteSpace(forcedName) ? libraryName : forcedName;
@@ -256,7 +256,7 @@ public sealed class SetupLibraryService
         string? trackId = null)
     {
         var connector = _registry.Get(simulatorId);
-        if (connector.Status != SetupConnectorStatus.Supported)
+        if (connector.Status != SetupConnectorStatus.Available)
             return Fail<SetupSummaryDto>(SetupLibraryError.ConnectorUnavailable, SetupSupportMessage.Unsupported(connector));
 
         var root = _paths.GetRoot(simulatorId);
@@ -338,7 +338,7 @@ public sealed class SetupLibraryService
         ApiClient? api)
     {
         var connector = _registry.Get(simulatorId);
-        if (connector.Status != SetupConnectorStatus.Supported)
+        if (connector.Status != SetupConnectorStatus.Available)
             return Fail<SetupSummaryDto>(SetupLibraryError.ConnectorUnavailable, SetupSupportMessage.Unsupported(connector));
         if (IsPista(simulatorId))
             return Fail<SetupSummaryDto>(SetupLibraryError.LiveCaptureNotWritable, Loc.T("setups.pista.readOnly"));
@@ -506,7 +506,7 @@ public sealed class SetupLibraryService
         var setup = _store.GetSetup(setupId);
         if (setup == null) return Fail<bool>(SetupLibraryError.NotFound, Loc.T("setups.notFound"));
         var connector = _registry.Get(setup.SimulatorId);
-        if (connector.Status != SetupConnectorStatus.Supported)
+        if (connector.Status != SetupConnectorStatus.Available)
             return Fail<bool>(SetupLibraryError.ConnectorUnavailable, SetupSupportMessage.Unsupported(connector));
 
         var version = _store.GetVersion(versionId ?? setup.ActiveVersionId);

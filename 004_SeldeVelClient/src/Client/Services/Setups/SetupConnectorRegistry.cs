@@ -28,7 +28,7 @@ public sealed class SetupConnectorRegistry
     public IReadOnlyList<ISetupConnector> All => _map.Values.ToList();
 
     public bool SupportsSetups(string simulatorId) =>
-        _map.TryGetValue(simulatorId, out var c) && c.Status == SetupConnectorStatus.Implemented;
+        _map.TryGetValue(simulatorId, out var c) && c.Status == SetupConnectorStatus.Available;
 
     public ISetupConnector Get(string simulatorId) =>
         _map.TryGetValue(simulatorId, out var c)

@@ -18,7 +18,7 @@ public static class SetupSupportMessage
     /// Returns the message for an unsupported game by status and name.
     /// </summary>
     public static string Unsupported(SetupConnectorStatus status, string displayName) =>
-        status == SetupConnectorStatus.SnapshotOnly
+        status == SetupConnectorStatus.NotFileBased
             ? SeldeVel.Client.Localization.Loc.T("diary.simSetupsNotFileBased", displayName)
             : SeldeVel.Client.Localization.Loc.T("diary.simSupportSoon", displayName);
 }

@@ -1,7 +1,5 @@
 using SeldeVel.Shared.Challenges;
 using SeldeVel.Shared.DTOs;
-using SeldeVel.Shared.DTOs.Challenges;
-using SeldeVel.Shared.Presentation;
 using SeldeVel.Shared.Telemetry.Storage;
 
 namespace SeldeVel.Client.Services.Setups;

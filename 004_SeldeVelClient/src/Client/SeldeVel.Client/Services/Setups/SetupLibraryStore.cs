@@ -278,7 +278,7 @@ public sealed partial class SetupLibraryStore : ISourceRemovalStore
         PublishReceivedFile(ReceivedOriginalPath(intent), original, intent.ArtifactDigestSha256);
         PublishReceivedFile(ReceivedPayloadPath(intent), SerializeReceivedPayload(prepared),
             intent.PayloadDigestSha256);
-        await CompleteReceivedSetupAsync(conn, intent);
+        await CommitReceivedAsync(intent, conn);
         return Receipt(intent);
     }
 
@@ -301,7 +301,7 @@ public sealed partial class SetupLibraryStore : ISourceRemovalStore
             if (!File.Exists(originalPath) || !File.Exists(payloadPath)) continue;
             VerifyReceivedFile(originalPath, intent.ArtifactDigestSha256);
             VerifyReceivedFile(payloadPath, intent.PayloadDigestSha256);
-            await CompleteReceivedSetupAsync(conn, intent);
+            await CommitReceivedAsync(intent, conn);
             recovered++;
         }
         return recovered;

@@ -128,7 +128,7 @@ public sealed class SavedLapReferenceOpener
         }
     }
 
-    internal static async Task<(LapArtifactReadResult Read, List<TelemetryFrameSlim> Frames, Dictionary<string, int> Observed)> ReadFramesAsync(
+    internal static async Task<(LapArtifactReadResult Result, List<TelemetryFrameSlim> Frames, Dictionary<string, int> Counts)> ReadFramesAsync(
         Stream stream, CancellationToken cancellationToken)
     {
         var frames = new List<TelemetryFrameSlim>();

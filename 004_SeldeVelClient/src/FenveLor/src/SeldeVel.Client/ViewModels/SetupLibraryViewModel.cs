@@ -10,31 +10,10 @@ namespace SeldeVel.Client.ViewModels;
 
 public partial class SetupLibraryViewModel : ObservableObject, IHistoryNavigable
 {
-    // ── Social: entregas, visor y comparación ────────────────────────────────
-
-    [ObservableProperty] private PersonalDeliveryDto? _selectedSocialDelivery;
-    [ObservableProperty] private SocialDeliveryChoice? _selectedSocialDeliveryChoice;
-    [ObservableProperty] private bool _isSocialViewerOpen;
-    [ObservableProperty] private bool _isSocialCompare;
-    [ObservableProperty] private SocialSetupListItem? _socialViewerItem;
-    [ObservableProperty] private string _socialViewerIntro = string.Empty;
-    [ObservableProperty] private string _socialCompareSummary = string.Empty;
-    [ObservableProperty] private CompareCandidate? _socialCompareSource;
-    [ObservableProperty] private CompareCandidate? _selectedSocialCompare;
-    [ObservableProperty] private string _socialCompareFilter = string.Empty;
-    [ObservableProperty] private bool _isSocialCompareLoading;
-    [ObservableProperty] private string _socialCompareSearch = string.Empty;
-    [ObservableProperty] private int _socialCompareShown;
-    [ObservableProperty] private bool _hasMoreSocialCompare;
-    [ObservableProperty] private bool _hasNoSocialCompareMatches;
-    [ObservableProperty] private string _socialCompareMoreText = string.Empty;
-    [ObservableProperty] private string _sourceRemovalStatus = string.Empty;
-    [ObservableProperty] private bool _isSourceRemovalBusy;
-
     partial void OnSelectedSimulatorChanged(SimulatorCatalogEntry? value)
     {
         ConnectorAvailable = value is not null
-            && _lib.Registry.Get(value.Id).Status == SetupConnectorStatus.Ok;
+            && _lib.Registry.Get(value.Id).Status == SetupConnectorStatus.Available;
         OnPropertyChanged(nameof(CanBrowseRoot));
         OnPropertyChanged(nameof(AllowsFileSetupActions));
         OnPropertyChanged(nameof(LibraryEmptyHint));
@@ -132,7 +111,7 @@ public partial class SetupLibraryViewModel : ObservableObject, IHistoryNavigable
                 friend + " · " + SocialSetupListItem.DeliveryState(delivery.State)));
         }
         SelectedSocialDeliveryChoice = SelectedSocialDeliveries
-            .FirstOrDefault(choice => choice.Delivery.State == PersonalDeliveryState.Active);
+            .FirstOrDefault(choice => choice.Delivery.State == PersonalDeliveryState.Pending);
         SelectedSocialDelivery = SelectedSocialDeliveryChoice?.Delivery;
     }
 

@@ -112,7 +112,7 @@ public partial class RaceDiaryViewModel : ObservableObject, IHistoryNavigable, I
         }
         string simId = SimulatorIdMap.ToCatalogId(SelectedSession?.SimulatorId);
         var connector = _setupLibrary.Library.Registry.Get(simId);
-        if (connector.Status != SetupConnectorStatus.Supported)
+        if (connector.Status != SetupConnectorStatus.Available)
         {
             ConfirmDialog.Error(SetupSupportMessage.Unsupported(connector));
             return;

@@ -2,24 +2,14 @@ using System.Data.Common;
 using Dapper;
 using Microsoft.Data.Sqlite;
 using SeldeVel.Client.Services.Social;
-using SeldeVel.Shared.Contracts;
 using SeldeVel.Shared.DTOs;
 using SeldeVel.Shared.LocalApp;
 using SeldeVel.Shared.Setups;
-using SeldeVel.Shared.Setups.Formatting;
 using System.Text.Json;
 using System.Linq;
 namespace SeldeVel.Client.Services.Setups;
 public sealed partial class SetupLibraryStore : ISourceRemovalStore
 {
-    public sealed record SavedLapRecord(
-        Guid LocalSavedCopyId,
-        SavedLapOrigin Origin,
-        SavedLapMeta Meta,
-        string ArtifactDigestSha256,
-        DateTimeOffset SavedAtUtc,
-        bool FileAvailable);
-
     private sealed class SavedLapRow
     {
         public string AckId { get; set; }
@@ -140,98 +130,5 @@ public sealed partial class SetupLibraryStore : ISourceRemovalStore
             intent,
             transaction);
         await transaction.CommitAsync();
-    }
-
-    public async Task<SavedLapDeletion> DeleteSavedCopyAsync(
-        Guid accountId,
-        Guid localSavedCopyId)
-    {
-        await using var conn = CreateConnection();
-        await conn.OpenAsync();
-        string? cleanupDigest = null;
-        SavedLapDeletion result;
-        await using (var transaction = conn.BeginTransaction())
-        {
-            result = new SavedLapDeletion(false, false);
-            var row = await conn.QuerySingleOrDefaultAsync<SavedLapRow>(@"
-SELECT AccountId,Origin,SourceId,LocalSavedCopyId,ArtifactDigestSha256,MetaJson,SavedAtUtc,State,ActionId,AckId,ServiceOrigin
-FROM SavedLapSaves
-WHERE AccountId=@AccountId AND LocalSavedCopyId=@LocalSavedCopyId;",
-                new { AccountId = accountId, LocalSavedCopyId = localSavedCopyId },
-                transaction);
-            if (row is null)
-            {
-                await transaction.RollbackAsync();
-                return result;
-            }
-            if (row.State == "pending")
-            {
-                throw new SavedLapDeletedException();
-            }
-            var publication = row.Origin == nameof(SavedLapOrigin.Received)
-                ? Guid.Parse(row.AckId)
-                : Guid.Parse(row.SourceId);
-            var deletedAt = DateTimeOffset.UtcNow;
-            await conn.ExecuteAsync(@"
-DELETE FROM SavedLapSaves WHERE AccountId=@AccountId AND LocalSavedCopyId=@LocalSavedCopyId;
-DELETE FROM SavedLapByCarTrack WHERE AccountId=@AccountId AND LocalSavedCopyId=@LocalSavedCopyId;
-DELETE FROM SavedLapBySensitivity WHERE AccountId=@AccountId AND LocalSavedCopyId=@LocalSavedCopyId;
-INSERT INTO SavedLapTombstones(
-  LocalSavedCopyId,AccountId,Origin,PublicationId,ArtifactDigestSha256,
-  ActionId,AckId,ServiceOrigin,DeletedAtUtc,CleanupPending)
-VALUES(
-  @LocalSavedCopyId,@AccountId,@Origin,@PublicationId,@ArtifactDigestSha256,
-  @ActionId,@AckId,@ServiceOrigin,@DeletedAtUtc,0);",
-                new
-                {
-                    LocalSavedCopyId = localSavedCopyId,
-                    AccountId = accountId,
-                    Origin = row.Origin,
-                    PublicationId = publication,
-                    row.ArtifactDigestSha256,
-                    row.ActionId,
-                    row.AckId,
-                    row.ServiceOrigin,
-                    DeletedAtUtc = deletedAt
-                },
-                transaction);
-            long count;
-            if (row.Origin == nameof(SavedLapOrigin.Received))
-            {
-                await conn.ExecuteAsync(@"
-DELETE FROM ReceivedSetupSaves
-WHERE AccountId=@AccountId AND AckId=@AckId;
-DELETE FROM LocalActionOutbox
-WHERE ActionKind='saved-delivery-ack' AND ActionId=@AckId;",
-                    new { AccountId = accountId, AckId = publication },
-                    transaction);
-                count = await conn.ExecuteScalarAsync<long>(
-                    "SELECT COUNT(1) FROM SavedLapSaves WHERE ArtifactDigestSha256=@Digest;",
-                    new { Digest = row.ArtifactDigestSha256 },
-                    transaction);
-            }
-            else
-            {
-                await conn.ExecuteAsync(@"
-UPDATE SavedLapShares SET SourceDeleted=1,SavedCopyDeletedAtUtc=@DeletedAtUtc
-WHERE AccountId=@AccountId AND ShareId=@ShareId;
-DELETE FROM LocalActionOutbox
-WHERE ActionKind='share-from-save' AND AccountId=@AccountId AND ActionId=@ShareId;",
-                    new { AccountId = accountId, ShareId = publication, DeletedAtUtc = deletedAt },
-                    transaction);
-                count = await conn.ExecuteScalarAsync<long>(
-                    "SELECT COUNT(1) FROM SavedLapSaves WHERE SourceId=@SourceId;",
-                    new { SourceId = row.SourceId },
-                    transaction);
-            }
-            await transaction.CommitAsync();
-            result = new SavedLapDeletion(true, count == 0);
-            cleanupDigest = row.ArtifactDigestSha256;
-        }
-        if (result.Deleted && result.CleanupPending)
-        {
-            DeleteSavedLapFile(cleanupDigest);
-        }
-        return result;
     }
 }

@@ -295,8 +295,8 @@ public partial class TelemetryInputsChart : UserControl
             w.UserInputProcessor.UserActionResponses.RemoveAll(r =>
                 r.GetType().Name.Contains("KeyboardAutoscale", StringComparison.Ordinal));
 
-            w.UserInputProcessor.LeftClickDragPan(pan: true, vertical: true, fixedZoom: false);
-            w.UserInputProcessor.RightClickDragZoom(zoom: true, vertical: true, fixedZoom: false);
+            w.UserInputProcessor.LeftClickDragPan(enable: true, horizontal: true, vertical: true);
+            w.UserInputProcessor.RightClickDragZoom(enable: true, horizontal: true, vertical: true);
         }
     }
 
@@ -473,8 +473,8 @@ public partial class TelemetryInputsChart : UserControl
                 secondaryLapFrames,
                 secondaryLabel ?? Loc.T("chart.comparison"),
                 OverlayColorPalette[0],
-                HasDriverInputs: true,
-                HasGear: true));
+                hasDriverInputs: true,
+                hasGear: true));
         }
         PlotLapFrames(primaryLapFrames, primaryLabel ?? Loc.T("diary.primaryLap"), overlays);
     }
@@ -599,10 +599,10 @@ public partial class TelemetryInputsChart : UserControl
         _inputSeries.Clear();
         if (primaryOk)
         {
-            AddSeries(PlotSpeed, primaryXs, ObservedValues(primaryFrames, LapChannelMask.SpeedKmh, f => UnitDisplay.Instance.FromKmh(f.SpeedKmh), exactX), PrimaryColorHex, 2.0f);
+            AddSeries(PlotSpeed, primaryXs, ObservedValues(primaryFrames, LapChannelMask.Speed, f => UnitDisplay.Instance.FromKmh(f.SpeedKmh), exactX), PrimaryColorHex, 2.0f);
             AddSeries(PlotThrottle, primaryXs, ObservedValues(primaryFrames, LapChannelMask.Throttle, f => f.Throttle * 100.0, exactX), thThrottle, 1.8f);
             AddSeries(PlotBrake, primaryXs, ObservedValues(primaryFrames, LapChannelMask.Brake, f => f.Brake * 100.0, exactX), thBrake, 1.8f);
-            AddSeries(PlotSteering, primaryXs, ObservedValues(primaryFrames, LapChannelMask.SteeringAngle, f => SteeringConvention.ToChart(f.SteeringAngle, steerSide), exactX), thSteering, 1.5f);
+            AddSeries(PlotSteering, primaryXs, ObservedValues(primaryFrames, LapChannelMask.Steering, f => SteeringConvention.ToChart(f.SteeringAngle, steerSide), exactX), thSteering, 1.5f);
             AddGearSeries(PlotGear, primaryXs, primaryFrames, thGear, 1.8f, exactX);
 
             bool explicitPrimary = TelemetryObservations.IsExplicit(primaryFrames, exactX);
@@ -627,7 +627,7 @@ public partial class TelemetryInputsChart : UserControl
 
             if (overlay.HasSpeed)
             {
-                AddSeries(PlotSpeed, oxs, ObservedValues(overlay.Frames, LapChannelMask.SpeedKmh, f => UnitDisplay.Instance.FromKmh(f.SpeedKmh), exactX), overlay.ColorHex, lw);
+                AddSeries(PlotSpeed, oxs, ObservedValues(overlay.Frames, LapChannelMask.Speed, f => UnitDisplay.Instance.FromKmh(f.SpeedKmh), exactX), overlay.ColorHex, lw);
             }
 
             var delta = primaryOk
@@ -690,7 +690,7 @@ public partial class TelemetryInputsChart : UserControl
             }
             if (overlay.HasSteering)
             {
-                AddSeries(PlotSteering, oxs, ObservedValues(overlay.Frames, LapChannelMask.SteeringAngle, f => SteeringConvention.ToChart(f.SteeringAngle, steerSide), exactX), overlay.ColorHex, lwi);
+                AddSeries(PlotSteering, oxs, ObservedValues(overlay.Frames, LapChannelMask.Steering, f => SteeringConvention.ToChart(f.SteeringAngle, steerSide), exactX), overlay.ColorHex, lwi);
             }
         }
 
@@ -787,7 +787,8 @@ public partial class TelemetryInputsChart : UserControl
 
         // Every panel for this lap shares the width, so the vertical cursor lines line up.
         var label = plot.Axes.Left.TickLabelStyle;
-        var width = MathF.Max(label.Measure(Loc.T("telemetry.steerLeft")).Size.Width, label.Measure(Loc.T("telemetry.steerRight")).Size.Width) + 18;
+        using var paint = Paint.NewDisposablePaint();
+        var width = MathF.Max(label.Measure(Loc.T("telemetry.steerLeft"), paint).Size.Width, label.Measure(Loc.T("telemetry.steerRight"), paint).Size.Width) + 18;
         foreach (var other in _allPlots)
         {
             other.Plot.Axes.Left.MinimumSize = width;
@@ -838,10 +839,10 @@ public partial class TelemetryInputsChart : UserControl
                 {
                     var a = frames[i];
                     var b = frames[i + 1];
-                    if (!TelemetryObservations.Has(a, LapChannelMask.CurrentLapTimeMs, true)
-                        || !TelemetryObservations.Has(b, LapChannelMask.CurrentLapTimeMs, true)
-                        || !TelemetryObservations.Has(a, LapChannelMask.DistanceMeters, true)
-                        || !TelemetryObservations.Has(b, LapChannelMask.DistanceMeters, true)
+                    if (!TelemetryObservations.Has(a, LapChannelMask.LapTime, true)
+                        || !TelemetryObservations.Has(b, LapChannelMask.LapTime, true)
+                        || !TelemetryObservations.Has(a, LapChannelMask.LapSplineDistance, true)
+                        || !TelemetryObservations.Has(b, LapChannelMask.LapSplineDistance, true)
                         || a.CurrentLapTimeMs < 0
                         || a.CurrentLapTimeMs > elapsed
                         || b.CurrentLapTimeMs < elapsed
@@ -907,7 +908,7 @@ public partial class TelemetryInputsChart : UserControl
         var items = new List<LapTraceSeries>();
         if (!string.IsNullOrWhiteSpace(primaryLabel))
         {
-            items.Add(new LapTraceSeries([], primaryLabel!, PrimaryColorHex, HasDriverInputs: true, HasGear: true));
+            items.Add(new LapTraceSeries([], primaryLabel!, PrimaryColorHex, hasDriverInputs: true, hasGear: true));
         }
         items.AddRange(overlays);
         ColorLegend.ItemsSource = items;
@@ -925,7 +926,7 @@ public partial class TelemetryInputsChart : UserControl
 
     private static double[] ToXs(IReadOnlyList<TelemetryFrameSlim> frames, bool hasMeters) =>
         hasMeters
-            ? frames.Select(f => f.DistanceMeters).ToArray()
+            ? frames.Select(f => (double)f.DistanceMeters).ToArray()
             : frames.Select(f => f.DistanceNorm * 100.0).ToArray();
 
     /// <summary>NaN where the channel wasn't observed, so the line breaks instead of
@@ -1467,7 +1468,7 @@ public partial class TelemetryInputsChart : UserControl
             MaxWidth = 260,
         });
 
-        if (series.Shows("speed", LapChannelMask.SpeedKmh, frame) && float.IsFinite(frame.SpeedKmh))
+        if (series.Shows("speed", LapChannelMask.Speed, frame) && float.IsFinite(frame.SpeedKmh))
         {
             AddRow(block, Loc.Instance["telemetry.chartSpeed"], UnitDisplay.Instance.FormatSpeed(frame.SpeedKmh));
         }
@@ -1481,7 +1482,7 @@ public partial class TelemetryInputsChart : UserControl
             {
                 AddRow(block, Loc.Instance["telemetry.chartBrake"], $"{frame.Brake * 100.0:0}%");
             }
-            if (series.Shows("steering", LapChannelMask.SteeringAngle, frame) && float.IsFinite(frame.SteeringAngle))
+            if (series.Shows("steering", LapChannelMask.Steering, frame) && float.IsFinite(frame.SteeringAngle))
             {
                 AddRow(block, Loc.Instance["telemetry.chartSteering"],
                     $"{SteeringConvention.ToChart(frame.SteeringAngle, SteeringConvention.ForSession(_lastSimulatorId)):0.0}");

@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using Path = System.Windows.Shapes.Path;
 using SeldeVel.Client.Services;
 using SeldeVel.Shared.Telemetry;
 using SeldeVel.Shared.Telemetry.Analysis;
@@ -162,7 +163,7 @@ public partial class TrackMapControl : UserControl
         var colorBit = _heatmapMode == TrackHeatmapMode.Speed
             ? LapChannelMask.Speed
             : LapChannelMask.Brake;
-        bool Observed(int index) => TelemetryObservations.Has(frames[index], colorBit | LapChannelMask.WorldX, explicitSamples)
+        bool Observed(int index) => TelemetryObservations.Has(frames[index], colorBit | LapChannelMask.WorldPositionXZ, explicitSamples)
                                     && float.IsFinite(metrics[index])
                                     && float.IsFinite(frames[index].WorldX)
                                     && float.IsFinite(frames[index].WorldZ);
@@ -235,7 +236,7 @@ public partial class TrackMapControl : UserControl
             || meters < frames[0].DistanceMeters || meters > frames[^1].DistanceMeters)
             return;
         var frame = frames.MinBy(value => Math.Abs(value.DistanceMeters - meters));
-        if (!TelemetryObservations.Has(frame, LapChannelMask.WorldX, true)
+        if (!TelemetryObservations.Has(frame, LapChannelMask.WorldPositionXZ, true)
             || !float.IsFinite(frame.WorldX) || !float.IsFinite(frame.WorldZ))
             return;
         float minX = _outlinePoints.Min(point => point[0]);

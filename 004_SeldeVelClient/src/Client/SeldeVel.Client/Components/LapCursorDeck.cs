@@ -398,7 +398,7 @@ public partial class LapCursorDeck : ObservableObject
         if (explicitSamples
             && (!TelemetryObservations.Has(
                     frame,
-                    LapChannelMask.CurrentLapTime,
+                    LapChannelMask.LapTime,
                     true)
                 || time < 0))
             return distance + "  ·  " + Loc.T("analysis.na");
@@ -418,7 +418,7 @@ public partial class LapCursorDeck : ObservableObject
 
     private static int Nearest(IReadOnlyList<TelemetryFrameSlim> frames, double norm)
     {
-        var metres = TelemetryObservations.IsExplicit(frames, fallback: false);
+        var metres = TelemetryObservations.IsExplicit(frames, requireObservations: false);
         for (var i = 0; i < frames.Count; i++)
             if (frames[i].DistanceMeters > 0)
             {

@@ -46,7 +46,7 @@ internal static class LapCursorFormatter
         if (mask == null)
         {
             return legacyPlayer && bit is
-                LapChannelMask.TyreTemp or LapChannelMask.TyrePressure or
+                LapChannelMask.TyreCore or LapChannelMask.TyrePressure or
                 LapChannelMask.BrakeTemp or LapChannelMask.Suspension;
         }
         return (mask.Value & (long)bit) != 0;
@@ -75,7 +75,7 @@ internal static class LapCursorFormatter
                 : Loc.T("telemetry.cursor.biasFront");
             rows.Add(new LapCursorRow(biasLabel, Percent(frame.BrakeBias)));
         }
-        if (Has(mask, legacy, LapChannelMask.BrakeMigration))
+        if (Has(mask, legacy, LapChannelMask.Migration))
             rows.Add(new LapCursorRow(Loc.T("telemetry.cursor.migration"), Level(frame.BrakeMigration, 0)));
         if (Has(mask, legacy, LapChannelMask.Drs))
             rows.Add(new LapCursorRow(Loc.T("telemetry.cursor.drs"),
@@ -143,13 +143,13 @@ internal static class LapCursorFormatter
             pressureKpa
                 ? (Func<float, string>)LmuPressure.Format
                 : UnitDisplay.Instance.FormatPressure);
-        Wheels(rows, mask, legacy, LapChannelMask.TyreTemp,
+        Wheels(rows, mask, legacy, LapChannelMask.TyreCore,
             Loc.T("telemetry.cursor.temp"), frame.TyreTemps, UnitDisplay.Instance.FormatTemp);
-        Wheels(rows, mask, legacy, LapChannelMask.TyreTempInner,
+        Wheels(rows, mask, legacy, LapChannelMask.TyreInner,
             Loc.T("telemetry.cursor.inner"), frame.TyreTempInner, UnitDisplay.Instance.FormatTemp);
-        Wheels(rows, mask, legacy, LapChannelMask.TyreTempMiddle,
+        Wheels(rows, mask, legacy, LapChannelMask.TyreMiddle,
             Loc.T("telemetry.cursor.middle"), frame.TyreTempMiddle, UnitDisplay.Instance.FormatTemp);
-        Wheels(rows, mask, legacy, LapChannelMask.TyreTempOuter,
+        Wheels(rows, mask, legacy, LapChannelMask.TyreOuter,
             Loc.T("telemetry.cursor.outer"), frame.TyreTempOuter, UnitDisplay.Instance.FormatTemp);
         Wheels(rows, mask, legacy, LapChannelMask.TyreCarcass,
             Loc.T("telemetry.cursor.carcass"), frame.TyreCarcass, UnitDisplay.Instance.FormatTemp);

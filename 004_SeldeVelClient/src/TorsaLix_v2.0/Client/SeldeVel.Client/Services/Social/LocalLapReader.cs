@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using Microsoft.Data.Sqlite;
-using SeldeVel.Client.Paths;
 using SeldeVel.Shared.DTOs;
 using SeldeVel.Shared.Telemetry;
 using SeldeVel.Shared.Telemetry.Storage;

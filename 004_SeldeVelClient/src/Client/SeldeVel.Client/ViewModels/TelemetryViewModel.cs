@@ -406,7 +406,7 @@ public partial class TelemetryViewModel : ObservableObject
         // (-1..1), scaled by the car's visual wheel range when reported, else 450°.
         var lmuWheelRange = frame.Lmu?.VisualSteeringWheelRange ?? 0f;
         var displayRange = lmuWheelRange > 1f ? lmuWheelRange : 450f;
-        SteeringAngle = frame.SimulatorId == SimulatorId.SeldeVelLocalApp
+        SteeringAngle = frame.SimulatorId == SimulatorId.PISTAMotorsport
             ? HasSteering ? frame.SteeringAngle : 0f
             : frame.SteeringAngle * displayRange;
         if (previousPistaChannels != _pistaLiveChannels)
@@ -546,7 +546,7 @@ public partial class TelemetryViewModel : ObservableObject
     public bool HasThrottle => HasLiveChannel(LapChannelMask.Throttle);
     public bool HasBrake => HasLiveChannel(LapChannelMask.Brake);
     public bool HasClutch => HasLiveChannel(LapChannelMask.Clutch);
-    public bool HasSteering => HasLiveChannel(LapChannelMask.StationarySteering);
+    public bool HasSteering => HasLiveChannel(LapChannelMask.Steering);
 
     public string SpeedText => HasSpeed
         ? DisplaySpeed.ToString("0", CultureInfo.CurrentCulture)
@@ -561,17 +561,17 @@ public partial class TelemetryViewModel : ObservableObject
 
     private static LapChannelMask? PistaLiveChannels(TelemetryFrame frame)
     {
-        if (frame.SimulatorId != SimulatorId.SeldeVelLocalApp) return null;
+        if (frame.SimulatorId != SimulatorId.PISTAMotorsport) return null;
         const LapChannelMask displayChannels =
             LapChannelMask.Speed | LapChannelMask.Gear | LapChannelMask.Throttle |
-            LapChannelMask.Brake | LapChannelMask.Clutch | LapChannelMask.StationarySteering;
+            LapChannelMask.Brake | LapChannelMask.Clutch | LapChannelMask.Steering;
         var channels = frame.Published & displayChannels;
         if (!float.IsFinite(frame.SpeedKmh)) channels &= ~LapChannelMask.Speed;
         if (frame.Gear < -1) channels &= ~LapChannelMask.Gear;
         if (!float.IsFinite(frame.Throttle)) channels &= ~LapChannelMask.Throttle;
         if (!float.IsFinite(frame.Brake)) channels &= ~LapChannelMask.Brake;
         if (!float.IsFinite(frame.Clutch)) channels &= ~LapChannelMask.Clutch;
-        if (!float.IsFinite(frame.SteeringAngle)) channels &= ~LapChannelMask.StationarySteering;
+        if (!float.IsFinite(frame.SteeringAngle)) channels &= ~LapChannelMask.Steering;
         return channels;
     }
 

@@ -36,7 +36,7 @@ public sealed class DiaryDeletionService
     {
         foreach (var op in await _store.ListDueRemoteWorkAsync(Owner(scope), DateTimeOffset.UtcNow, 50, ct))
         {
-            if (op.Reason == DeletionReason.Automatic && op.BatchId != activeBatch)
+            if (op.Reason == DeletionReason.AutoCleanup && op.BatchId != activeBatch)
                 await AdvanceAsync(scope, op, ct);
         }
     }
@@ -50,7 +50,7 @@ public sealed class DiaryDeletionService
         foreach (var c in set.Candidates)
         {
             if (c.ClosedAtUtc >= cutoff || _isSessionInUse(c.SessionId)) continue;
-            if (c.Provenance != SessionProvenance.Local && c.Provenance != SessionProvenance.LocalSealed) continue;
+            if (c.Provenance != SessionProvenance.Capture && c.Provenance != SessionProvenance.LocalImport) continue;
             list.Add(new() { SessionId = c.SessionId, EndedAtUtc = c.ClosedAtUtc.UtcDateTime });
         }
         return list;
@@ -60,7 +60,7 @@ public sealed class DiaryDeletionService
     {
         var owner = Owner(scope);
         var r = await _store.RequestDeletionAsync(new(
-                owner, sessionId, Guid.NewGuid(), DeletionReason.Manual, true, null, null, null, null, null), ct: ct);
+                owner, sessionId, Guid.NewGuid(), DeletionReason.Manual, true, null, null, null, null, null), cancellationToken: ct);
         var op = r.Operation;
         if (op is null) return new(SessionDeletionOutcomeKind.Failed, r.Reason);
         return await AdvanceAsync(scope, op, ct);
@@ -75,13 +75,13 @@ public sealed class DiaryDeletionService
             return new(SessionDeletionOutcomeKind.Pending);
         var owner = Owner(scope);
         if (!entry.LocalOnly)
-            await _store.RecordRemoteEvidenceAsync(owner, entry.SessionId, entry.EndedAtUtc, ct: ct);
+            await _store.RecordRemoteEvidenceAsync(owner, entry.SessionId, entry.EndedAtUtc, null, ct);
         var ownership = await _store.GetOwnershipAsync(owner, entry.SessionId, ct);
-        if (entry.LocalOnly && ownership?.Provenance is not (SessionProvenance.Local or SessionProvenance.LocalSealed))
+        if (entry.LocalOnly && ownership?.Provenance is not (SessionProvenance.Capture or SessionProvenance.LocalImport))
             return new(SessionDeletionOutcomeKind.Pending);
         if (ownership?.ClosedDateCorrupt == true ||
-            ownership?.State is SessionCaptureState.Open or SessionCaptureState.Recovering ||
-            (ownership?.Provenance == SessionProvenance.RemoteOnly && ownership.ClosedAtUtc is null))
+            ownership?.State is SessionCaptureState.Open or SessionCaptureState.Interrupted ||
+            (ownership?.Provenance == SessionProvenance.RemoteEvidence && ownership.ClosedAtUtc is null))
             return new(SessionDeletionOutcomeKind.Pending);
         if (ownership?.ClosedAtUtc is { } closedAt &&
             closedAt.ToUnixTimeMilliseconds() != new DateTimeOffset(entry.EndedAtUtc).ToUnixTimeMilliseconds())
@@ -91,9 +91,9 @@ public sealed class DiaryDeletionService
         var existing = await _store.GetOperationAsync(owner, entry.SessionId, ct);
         if (existing is not null) return await AdvanceAsync(scope, existing, ct);
         var request = new SessionDeletionRequest(
-            owner, entry.SessionId, key, DeletionReason.Automatic, true,
+            owner, entry.SessionId, key, DeletionReason.AutoCleanup, true,
             serviceNow.AddDays(-30), batchId, entry.SessionId, entry.EndedAtUtc, null);
-        var r = await _store.RequestDeletionAsync(request, ct: ct);
+        var r = await _store.RequestDeletionAsync(request, cancellationToken: ct);
         return r.Operation is { } op ? await AdvanceAsync(scope, op, ct)
                                      : new(SessionDeletionOutcomeKind.Skipped, r.Reason);
     }
@@ -101,9 +101,9 @@ public sealed class DiaryDeletionService
     private async Task<SessionDeletionOutcome> AdvanceAsync(
         CleanupScope scope, SessionDeletionOperation op, CancellationToken ct)
     {
-        if (op.Phase == DeletionPhase.Completed) return new(SessionDeletionOutcomeKind.Completed);
+        if (op.Phase == DeletionPhase.Complete) return new(SessionDeletionOutcomeKind.Completed);
         if (_isSessionInUse(op.SessionId)) return new(SessionDeletionOutcomeKind.Pending);
-        if (op.Phase is DeletionPhase.Requested or DeletionPhase.RemotePending)
+        if (op.Phase is DeletionPhase.Intent or DeletionPhase.RemoteInFlight)
         {
             using var callLease = _store.TryAcquireMaintenance(op.SessionId);
             if (callLease is null) return new(SessionDeletionOutcomeKind.Pending);
@@ -112,41 +112,41 @@ public sealed class DiaryDeletionService
             if (!begin.Started) return new(SessionDeletionOutcomeKind.Pending, begin.Reason);
             var capabilities = await _api.CapabilitiesAsync(scope, ct);
             if (!capabilities.Succeeded || capabilities.Data?.Supported != true ||
-                (op.Reason == DeletionReason.Automatic && !capabilities.Data.AutomaticCleanup))
+                (op.Reason == DeletionReason.AutoCleanup && !capabilities.Data.AutomaticCleanup))
             {
                 var incompatible = capabilities.Status == CleanupApiStatus.NotFound ||
                                    capabilities.Succeeded || capabilities.Code == "HTTP_501"
-                    ? RemoteOutcomeKind.Incompatible : FailureKind(capabilities.Status);
+                    ? RemoteOutcomeKind.Unavailable : FailureKind(capabilities.Status);
                 await _store.RecordRemoteOutcomeAsync(
                     op.Scope, op.SessionId, op.OperationId,
-                    new(incompatible, ErrorCode: capabilities.Code, RetryAfter: capabilities.RetryAfter),
+                    new(incompatible, Error: capabilities.Code, RetryAfter: capabilities.RetryAfter),
                     DateTimeOffset.UtcNow, ct);
                 return new(SessionDeletionOutcomeKind.Pending,
-                    incompatible == RemoteOutcomeKind.Incompatible
+                    incompatible == RemoteOutcomeKind.Unavailable
                         ? "coordinated-cleanup-unavailable" : capabilities.Code);
             }
             var ownership = await _store.GetOwnershipAsync(op.Scope, op.SessionId, ct);
             if (op.Reason == DeletionReason.Manual &&
-                ownership?.Provenance is SessionProvenance.Local or SessionProvenance.LocalSealed &&
+                ownership?.Provenance is SessionProvenance.Capture or SessionProvenance.LocalImport &&
                 RegisterLocalSources is not null &&
                 !await RegisterLocalSources(scope, op.SessionId, ct))
             {
                 await _store.RecordRemoteOutcomeAsync(
                     op.Scope, op.SessionId, op.OperationId,
-                    new(RemoteOutcomeKind.TransientFailure, ErrorCode: "sources-pending"), DateTimeOffset.UtcNow, ct);
+                    new(RemoteOutcomeKind.Transient, Error: "sources-pending"), DateTimeOffset.UtcNow, ct);
                 return new(SessionDeletionOutcomeKind.Pending, "sources-pending");
             }
             var result = await _api.RequestDeletionAsync(scope, new()
             {
                 OperationId = op.OperationId,
                 SessionId = op.SessionId,
-                Reason = op.Reason == DeletionReason.Automatic ? "automatic" : "manual",
+                Reason = op.Reason == DeletionReason.AutoCleanup ? "automatic" : "manual",
                 BatchId = op.BatchId?.ToString("D"),
                 ReserveUnuploaded = op.ReserveUnuploaded ? true : null
             }, ct);
             if (result.Status == CleanupApiStatus.Conflict &&
                 result.Code == "AUTOMATIC_NOT_ELIGIBLE" &&
-                op.Reason == DeletionReason.Automatic)
+                op.Reason == DeletionReason.AutoCleanup)
             {
                 // The service found the unclaimed automatic request no longer eligible; abandon it
                 // locally, otherwise keep it pending.
@@ -160,15 +160,15 @@ public sealed class DiaryDeletionService
                 ack.SessionId == op.SessionId;
             var kind = acknowledged && result.Status == CleanupApiStatus.Accepted &&
                 ack.State == "complete" && ack.Sequence > 0
-                ? RemoteOutcomeKind.Acknowledged
+                ? RemoteOutcomeKind.Completed
                 : acknowledged && ack.State == "pending" ? RemoteOutcomeKind.Pending
-                : result.Code == "SOURCE_IDENTITY_UNKNOWN" ? RemoteOutcomeKind.TransientFailure
+                : result.Code == "SOURCE_IDENTITY_UNKNOWN" ? RemoteOutcomeKind.Transient
                 : FailureKind(result.Status);
             await _store.RecordRemoteOutcomeAsync(
                 op.Scope, op.SessionId, op.OperationId,
-                new(kind, kind == RemoteOutcomeKind.Acknowledged ? ack!.Sequence : null,
-                    ErrorCode: result.Code, RetryAfter: result.RetryAfter), DateTimeOffset.UtcNow, ct);
-            if (kind != RemoteOutcomeKind.Acknowledged)
+                new(kind, kind == RemoteOutcomeKind.Completed ? ack!.Sequence : null,
+                    Error: result.Code, RetryAfter: result.RetryAfter), DateTimeOffset.UtcNow, ct);
+            if (kind != RemoteOutcomeKind.Completed)
                 return new(SessionDeletionOutcomeKind.Pending, result.Code);
         }
         return await PurgeAsync(op.Scope, op.SessionId, ct);
@@ -176,18 +176,18 @@ public sealed class DiaryDeletionService
 
     private static RemoteOutcomeKind FailureKind(CleanupApiStatus status) => status switch
     {
-        CleanupApiStatus.Unauthorized or CleanupApiStatus.ScopeChanged => RemoteOutcomeKind.Reauthenticate,
-        CleanupApiStatus.NotFound => RemoteOutcomeKind.Terminated,
+        CleanupApiStatus.Unauthorized or CleanupApiStatus.ScopeChanged => RemoteOutcomeKind.Unauthorized,
+        CleanupApiStatus.NotFound => RemoteOutcomeKind.NotAcknowledged,
         CleanupApiStatus.Conflict => RemoteOutcomeKind.Conflict,
         CleanupApiStatus.RateLimited => RemoteOutcomeKind.RateLimited,
-        _ => RemoteOutcomeKind.TransientFailure,
+        _ => RemoteOutcomeKind.Transient,
     };
 
     private async Task<SessionDeletionOutcome> PurgeAsync(SessionOwnerScope owner, Guid id, CancellationToken ct)
     {
         if (_isSessionInUse(id)) return new(SessionDeletionOutcomeKind.Pending);
-        var result = await _purger.PurgeAsync(owner, id, ct: ct);
-        if (result.Status != PurgeStatus.Completed)
+        var result = await _purger.PurgeAsync(owner, id, cancellationToken: ct);
+        if (result.Status != PurgeStatus.Complete)
             return new(SessionDeletionOutcomeKind.Pending, result.Reason);
         Deleted?.Invoke(new CleanupScope(owner.AccountId, owner.ServiceOrigin), id);
         return new(SessionDeletionOutcomeKind.Completed);
@@ -224,9 +224,9 @@ public sealed class DiaryDeletionService
         if (authenticated)
             await _store.ResumeAfterReauthenticationAsync(owner, DateTimeOffset.UtcNow, ct);
         // Purge confirmed or interrupted work and resume manual requests.
-        foreach (var op in await _store.ListOperationsAsync(owner, limit: 500, ct: ct))
+        foreach (var op in await _store.ListOperationsAsync(owner, limit: 500, cancellationToken: ct))
         {
-            if (op.Phase is DeletionPhase.Confirmed or DeletionPhase.LocalPurging)
+            if (op.Phase is DeletionPhase.RemoteConfirmed or DeletionPhase.Purging)
                 { await PurgeAsync(owner, op.SessionId, ct); continue; }
             if (op.Reason == DeletionReason.Manual)
                 await AdvanceAsync(scope, op, ct);

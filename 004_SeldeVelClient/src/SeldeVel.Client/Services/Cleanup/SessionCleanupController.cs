@@ -156,7 +156,7 @@ public sealed partial class SessionCleanupController : ObservableObject
             _asked = true;
             var choice = firstInstallDefault ? CleanupChoice.Enable : await _presenter.ShowChoiceAsync(ct);
             ct.ThrowIfCancellationRequested();
-            if (choice is CleanupChoice.Enable or CleanupChoice.Disable)
+            if (choice is CleanupChoice.Enable or CleanupChoice.KeepDisabled)
             {
                 var pendingChange = new PendingPolicyChange(choice == CleanupChoice.Enable ? "enabled" : "disabled", policy.Revision, firstInstallDefault ? "firstInstall" : "choice");
                 await ChangeAsync(scope, s => s with { PendingPolicy = pendingChange }, ct);

@@ -6,6 +6,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using SeldeVel.Client.Services.Challenges;
 using SeldeVel.Client;
 using SeldeVel.Client.Localization;
 using SeldeVel.Client.Services;

@@ -366,7 +366,7 @@ public partial class SetupLibraryViewModel : ObservableObject, IHistoryNavigable
 
     public bool HasSocialSetups => CurrentSocialSetups.Count > 0;
     public bool HasSocialDiff => SocialDiffRows.Count > 0;
-    public bool CanRevokeSelectedDelivery => SelectedSocialDelivery?.State == PersonalDeliveryState.Active;
+    public bool CanRevokeSelectedDelivery => SelectedSocialDelivery?.State == PersonalDeliveryState.Pending;
     public bool CanRegrantSelectedDelivery => SelectedSocialDelivery?.State == PersonalDeliveryState.Revoked
         && SelectedSocialSetup?.Publication.State is not "active" and not "delivery_completed";
     public ObservableCollection<SocialSetupListItem> CurrentSocialSetups => IsReceivedSetupSection ? ReceivedSetups : SharedSetups;

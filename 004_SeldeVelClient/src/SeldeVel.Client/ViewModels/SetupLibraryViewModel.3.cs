@@ -294,7 +294,7 @@ public partial class SetupLibraryViewModel : ObservableObject, IHistoryNavigable
     {
         var item = SelectedSocialSetup;
         var delivery = SelectedSocialDelivery;
-        if (item is null || delivery?.State != PersonalDeliveryState.Active || IsSocialBusy ||
+        if (item is null || delivery?.State != PersonalDeliveryState.Pending || IsSocialBusy ||
             !ConfirmDialog.Confirm(Loc.T("setups.socialRevokeRecipientConfirm"), Loc.T("setups.socialRevokeRecipient"), ConfirmDialogKind.Warning)) return;
         IsSocialBusy = true;
         try

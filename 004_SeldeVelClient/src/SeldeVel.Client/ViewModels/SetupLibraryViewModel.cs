@@ -462,7 +462,7 @@ public partial class SetupLibraryViewModel
                 Loc.T("setups.sendToTrash"), ConfirmDialogKind.Warning))
             return;
         var removed = SelectedSetup;
-        var outcome = await RemoveSourceAsync(removed.Id, SeldeVel.Client.Services.Social.SourceRemovalAction.Trash);
+        var outcome = await RemoveSourceAsync(removed.Id, SeldeVel.Client.Services.Social.SourceRemovalAction.MoveToTrash);
         switch (outcome.Kind)
         {
             case SeldeVel.Client.Services.Social.RemovalOutcomeKind.Completed:

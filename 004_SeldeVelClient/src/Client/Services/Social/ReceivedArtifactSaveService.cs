@@ -116,7 +116,7 @@ public sealed class ReceivedLapPreviewService(ISocialLapApi api, string? workDir
             ChallengeApiResult<SeldeVel.Shared.DTOs.PersonalDeliveryDto> deliveryResult =
                 await _api.DeliveryAsync(deliveryId, cancellationToken).ConfigureAwait(false);
             if (!deliveryResult.Success
-                || deliveryResult.Data is not { State: SeldeVel.Shared.DTOs.PersonalDeliveryState.Available } delivery
+                || deliveryResult.Data is not { State: SeldeVel.Shared.DTOs.PersonalDeliveryState.Pending } delivery
                 || string.IsNullOrEmpty(delivery.ContentPath)
                 || delivery.PublicationId != publication.Id)
                 return new SocialSetupResult<LapPreview>(false, null, Generic(deliveryResult.Code));

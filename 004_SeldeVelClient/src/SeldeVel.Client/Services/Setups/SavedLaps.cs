@@ -56,7 +56,7 @@ public sealed partial class SetupLibraryStore : Services.Social.ISourceRemovalSt
     }
 
     /// <summary>Fetches a committed saved lap copy together with its artifact path.</summary>
-    public async Task<(SavedLapRecord record, string artifactPath)?> GetSavedLapComparisonCandidateAsync(Guid accountId, Guid localSavedCopyId) {
+    public async Task<(SavedLapRecord Record, string Path)?> GetSavedLapAsync(Guid accountId, Guid localSavedCopyId) {
         await using SqliteConnection connection = Open();
         await EnsureSavedLapSchemaAsync(connection);
         SavedLapRow? row = await connection.QuerySingleOrDefaultAsync<SavedLapRow>(

@@ -28,9 +28,9 @@ public sealed class ReceivedSetupAcknowledgementDrain
         try
         {
             if (!_api.TryGetSocialSessionScope(out var employeeId, out var sessionAccessToken))
-                return new PassResult(0, DeliveryAcknowledgementOutcome.RetryLater);
+                return new PassResult(0, DeliveryAcknowledgementOutcome.AuthenticationRequired);
 
-            var entries = await _setups.ListReceivedSetupAcknowledgementsAsync(
+            var entries = await _setups.GetSavedLapDeliveryAcksAsync(
                     employeeId, 64,
                     sessionAccessToken)
                 .ConfigureAwait(false);

@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
-using SeldeVel.Shared.Baseline;
 
 namespace SeldeVel.Client.Services.Social;
 

@@ -1,3 +1,4 @@
+using SeldeVel.Client.Services.Challenges;
 using SeldeVel.Shared.Artifacts;
 using SeldeVel.Shared.DTOs;
 using System.Security.Cryptography;

@@ -1,4 +1,3 @@
-using SeldeVel.Shared.Api.Dto;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -171,7 +170,7 @@ namespace SeldeVel.Client.Services.Social
                 case SourceRemovalState.Rejected:
                     return new RemovalOutcome(RemovalOutcomeKind.Rejected, removal, removal.FailureCode);
                 case SourceRemovalState.Requested:
-                    removal = await store.AdvanceAsync(removal, SourceRemovalState.PreviewingRemoteImpact,
+                    removal = await store.AdvanceAsync(removal, SourceRemovalState.WaitingForRemoteWithdrawal,
                         cancellationToken: cancellationToken).ConfigureAwait(false);
                     return await SendAsync(removal, askFirst: false, cancellationToken).ConfigureAwait(false);
                 case SourceRemovalState.WaitingForRemoteWithdrawal:

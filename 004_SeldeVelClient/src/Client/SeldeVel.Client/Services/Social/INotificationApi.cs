@@ -8,9 +8,9 @@ public interface INotificationApi
     Guid? CurrentAccountId { get; }
 
     Task<ChallengeApiResult<InboxPageModel>> InboxAsync(
-        string? cursor,
-        int? limit,
-        bool unreadOnly,
+        string? cursor = null,
+        int? limit = null,
+        bool unreadOnly = false,
         CancellationToken cancellationToken = default);
 
     Task<NotificationOutcome> MarkReadAsync(

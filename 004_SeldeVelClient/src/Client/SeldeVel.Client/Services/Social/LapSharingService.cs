@@ -1,3 +1,4 @@
+using SeldeVel.Client.Services.Challenges;
 using SeldeVel.Shared.Artifacts;
 using SeldeVel.Shared.DTOs;
 using SeldeVel.Shared.Telemetry.Storage;
@@ -172,8 +173,8 @@ public sealed class LapSharingService(ISocialLapApi api, string? workDirectory =
         .GroupBy(delivery => delivery.RecipientId)
         .ToDictionary(group => group.Key, group => group.OrderByDescending(delivery => delivery.DeliveryGeneration).First().State switch
         {
-            PersonalDeliveryState.Withdrawn => LapRecipientStanding.Revoked,
-            PersonalDeliveryState.Pending or PersonalDeliveryState.Delivered
+            PersonalDeliveryState.Revoked => LapRecipientStanding.Revoked,
+            PersonalDeliveryState.Pending or PersonalDeliveryState.Saved
                 => LapRecipientStanding.HasIt,
             _ => LapRecipientStanding.CanSend,
         });

@@ -1,4 +1,3 @@
-using SeldeVel.Client.Services.Hub;
 
 namespace SeldeVel.Client.Services.Social;
 

@@ -1,8 +1,5 @@
-using SeldeVel.Client.Services.Auth;
-using SeldeVel.Client.Services.Hub;
 using SeldeVel.Client.Services.Setups;
 using SeldeVel.Shared.Challenges;
-using SeldeVel.Shared.Runtime;
 
 namespace SeldeVel.Client.Services.Social;
 

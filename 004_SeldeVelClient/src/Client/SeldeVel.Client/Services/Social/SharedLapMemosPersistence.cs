@@ -1,4 +1,3 @@
-using SeldeVel.Client.Services.Auth;
 using SeldeVel.Client.Services.Setups;
 using SeldeVel.Shared.Challenges;
 

@@ -1,3 +1,4 @@
+using SeldeVel.Client.Services.Challenges;
 using SeldeVel.Client.Services.Setups;
 using SeldeVel.Shared.Artifacts;
 using System.Security.Cryptography;
@@ -27,7 +28,7 @@ public sealed class SocialSetupReferenceService
         var publication = await _api.PublicationAsync(publicationId, cancellationToken).ConfigureAwait(false);
         if (!publication.Success || publication.Data?.DeliveryId != deliveryId) return new(false, null, Generic(publication.Code));
         var delivery = await _api.DeliveryAsync(deliveryId, cancellationToken).ConfigureAwait(false);
-        if (!delivery.Success || delivery.Data is not { State: PersonalDeliveryState.Active, ContentPath.Length: > 0 } active || active.PublicationId != publicationId) return new(false, null, Generic(delivery.Code));
+        if (!delivery.Success || delivery.Data is not { State: PersonalDeliveryState.Pending, ContentPath.Length: > 0 } active || active.PublicationId != publicationId) return new(false, null, Generic(delivery.Code));
         using var bytes = new MemoryStream();
         var download = await _api.DownloadSocialAsync(active.ContentPath, MaxDownloadBytes, bytes, cancellationToken).ConfigureAwait(false);
         if (!download.Ok) return new(false, null, Generic(download.Code));

@@ -132,7 +132,7 @@ public partial class SetupLibraryViewModel : ObservableObject, IHistoryNavigable
                 friend + " · " + SocialSetupListItem.DeliveryState(delivery.State)));
         }
         SelectedSocialDeliveryChoice = SelectedSocialDeliveries
-            .FirstOrDefault(choice => choice.Delivery.State == PersonalDeliveryState.Active);
+            .FirstOrDefault(choice => choice.Delivery.State == PersonalDeliveryState.Pending);
         SelectedSocialDelivery = SelectedSocialDeliveryChoice?.Delivery;
     }
 

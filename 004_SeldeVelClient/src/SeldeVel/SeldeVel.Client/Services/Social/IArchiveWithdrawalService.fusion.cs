@@ -1,7 +1,5 @@
 using SeldeVel.Client.Services.Setups;
 using SeldeVel.Shared.DTOs;
-using SeldeVel.Shared.Telemetry.SetupPayload.Validation;
-using SeldeVel.Shared.Utils;
 
 namespace SeldeVel.Client.Services.Social;
 

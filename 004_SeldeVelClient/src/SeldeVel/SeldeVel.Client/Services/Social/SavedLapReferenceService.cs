@@ -1,7 +1,6 @@
 using SeldeVel.Client.Services.Challenges;
 using SeldeVel.Client.Services.Setups;
 using SeldeVel.Shared.DTOs;
-using SeldeVel.Shared.Telemetry.SetupPayload.Validation;
 namespace SeldeVel.Client.Services.Social;
 
 /// <summary>One lap saved from social content: its local copy and whether the user
@@ -40,7 +39,7 @@ public sealed partial class SavedLapReferenceService
         if (!pub.Success || pub.Data is not { Kind: "lap" } p || p.DeliveryId != deliveryId)
             return new SocialSetupResult<SavedSocialLap>(false, null, Generic(pub.Code));
         var del = await _api.DeliveryAsync(deliveryId, cancellationToken).ConfigureAwait(false);
-        if (!del.Success || del.Data is not { State: PersonalDeliveryState.Delivered, ContentPath.Length: > 0 } d
+        if (!del.Success || del.Data is not { State: PersonalDeliveryState.Pending, ContentPath.Length: > 0 } d
             || d.PublicationId != publicationId)
             return new SocialSetupResult<SavedSocialLap>(false, null, Generic(del.Code));
         return await DownloadAndSaveAsync(

@@ -1,0 +1,9 @@
+namespace SeldeVel.Client.Services.Social;
+
+public enum PilotProfileLoadState
+{
+    Loaded,
+    NotAvailable,
+    SignedOut,
+    Failed
+}

@@ -100,10 +100,10 @@ public partial class LapSetupCardViewModel : ObservableObject
         {
             null => string.Empty,
             LapSetupBlock.NoPayload => SeldeVel.Client.Localization.Loc.T("lapSetup.blockNoPayload"),
-            LapSetupBlock.Connector => SeldeVel.Client.Localization.Loc.T("lapSetup.blockConnector"),
-            LapSetupBlock.Reproduction => SeldeVel.Client.Localization.Loc.T("lapSetup.blockReproduction"),
-            LapSetupBlock.ChangePoint => SeldeVel.Client.Localization.Loc.T("lapSetup.blockChange"),
-            LapSetupBlock.Conflict => SeldeVel.Client.Localization.Loc.T("lapSetup.blockConflict"),
+            LapSetupBlock.ConnectorUnavailable => SeldeVel.Client.Localization.Loc.T("lapSetup.blockConnector"),
+            LapSetupBlock.ReproductionNotValid => SeldeVel.Client.Localization.Loc.T("lapSetup.blockReproduction"),
+            LapSetupBlock.NotAFullSetup => SeldeVel.Client.Localization.Loc.T("lapSetup.blockChange"),
+            LapSetupBlock.CoverageConflict => SeldeVel.Client.Localization.Loc.T("lapSetup.blockConflict"),
             _ => string.Empty,
         };
     }

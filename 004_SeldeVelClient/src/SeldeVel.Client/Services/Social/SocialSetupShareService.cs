@@ -1,4 +1,3 @@
-using SeldeVel.Client.Services.Challenges;
 using SeldeVel.Shared.Artifacts;
 using SeldeVel.Shared.DTOs;
 using System.Security.Cryptography;

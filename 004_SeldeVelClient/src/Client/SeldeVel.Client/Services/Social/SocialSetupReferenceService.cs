@@ -1,4 +1,3 @@
-using SeldeVel.Client.Services.Challenges;
 using SeldeVel.Client.Services.Setups;
 using SeldeVel.Shared.Artifacts;
 using System.Security.Cryptography;

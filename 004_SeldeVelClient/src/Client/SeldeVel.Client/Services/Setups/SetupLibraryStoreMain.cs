@@ -22,12 +22,9 @@ public sealed partial class SetupLibraryStore
     private readonly string _dbPath;
     private readonly string _payloadDir;
 
-    public SetupLibraryStore() : this(Path.Combine(LocalAppSettings.DirectoryPath, "setups")) { }
-
-    public SetupLibraryStore(string dir)
+    public SetupLibraryStore()
     {
-        if (!Path.IsPathFullyQualified(dir))
-            throw new ArgumentException("An absolute library root is required.", nameof(dir));
+        var dir = Path.Combine(LocalAppSettings.DirectoryPath, "setups");
         _dbPath = Path.Combine(dir, "library.db");
         _payloadDir = Path.Combine(dir, "payloads");
         Directory.CreateDirectory(_payloadDir);

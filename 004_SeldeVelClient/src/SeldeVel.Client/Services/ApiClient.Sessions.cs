@@ -14,13 +14,13 @@ public sealed partial class ApiClient
         string? sessionType = null,
         string? carModel = null,
         string? trackName = null,
-        DateTime? fromUtc = null,
-        DateTime? toUtc = null,
+        string? date = null,
+        string? duration = null,
         CancellationToken cancellationToken = default)
     {
         var result = await CallAsync<List<SessionSummaryDto>>(HttpMethod.Get, "/api/sessions" + Query(
             ("page", page), ("pageSize", pageSize), ("simulatorId", simulatorId), ("sessionType", sessionType),
-            ("carModel", carModel), ("trackName", trackName), ("from", fromUtc), ("to", toUtc)),
+            ("carModel", carModel), ("trackName", trackName), ("date", date), ("duration", duration)),
             cancellationToken: cancellationToken);
         return result.Success ? result.Data ?? [] : null;
     }

@@ -10,7 +10,6 @@ using SeldeVel.Client.Helpers;
 using SeldeVel.Client.Localization;
 using SeldeVel.Client.Services;
 using SeldeVel.Client.Services.Setups;
-using SeldeVel.Client.Telemetry;
 using SeldeVel.Shared.DTOs;
 using SeldeVel.Shared.LocalApp;
 using SeldeVel.Shared.Setups;

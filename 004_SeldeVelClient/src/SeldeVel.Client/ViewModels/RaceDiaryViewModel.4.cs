@@ -5,7 +5,6 @@ using SeldeVel.Client.Dialogs;
 using SeldeVel.Client.Localization;
 using SeldeVel.Client.Services;
 using SeldeVel.Client.Services.Social;
-using SeldeVel.Client.Tracking;
 using SeldeVel.Shared.DTOs;
 using SeldeVel.Shared.Telemetry;
 using System.Collections.Generic;
@@ -107,77 +106,4 @@ public partial class RaceDiaryViewModel : ObservableObject, IHistoryNavigable, I
         await SocialLaps.UpdateSessionAsync(SelectedSession);
         OnPropertyChanged(nameof(CanShareSelectedLap));
     }
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ShowFavoritesEmpty))]
-    [NotifyPropertyChangedFor(nameof(ShowFavoritesLoadError))]
-    [NotifyCanExecuteChangedFor(nameof(LoadSessionsCommand))]
-    [NotifyCanExecuteChangedFor(nameof(NextPageCommand))]
-    [NotifyCanExecuteChangedFor(nameof(PrevPageCommand))]
-    [NotifyCanExecuteChangedFor(nameof(DeleteSessionCommand))]
-    [NotifyCanExecuteChangedFor(nameof(DeleteSelectedSessionsCommand))]
-    [NotifyCanExecuteChangedFor(nameof(SelectAllOnPageCommand))]
-    [NotifyCanExecuteChangedFor(nameof(ClearBulkSelectionCommand))]
-    [NotifyCanExecuteChangedFor(nameof(ToggleBulkSelectModeCommand))]
-    private bool _isLoading;
-
-    [ObservableProperty]
-    private bool _isDetailLoading;
-
-    [ObservableProperty]
-    private bool _isDetailTabLoading;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(BulkSelectToggleLabel))]
-    [NotifyCanExecuteChangedFor(nameof(DeleteSelectedSessionsCommand))]
-    [NotifyCanExecuteChangedFor(nameof(SelectAllOnPageCommand))]
-    [NotifyCanExecuteChangedFor(nameof(ClearBulkSelectionCommand))]
-    [NotifyCanExecuteChangedFor(nameof(ToggleBulkSelectModeCommand))]
-    private bool _isBulkSelectMode;
-
-    [ObservableProperty]
-    private int _currentPage = 1;
-
-    [ObservableProperty]
-    private bool _canGoBack;
-
-    [ObservableProperty]
-    private bool _canGoNext;
-
-    [ObservableProperty]
-    private SessionDetailDto? _selectedSession;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanNavigateBack))]
-    private bool _isDetailVisible;
-
-    [ObservableProperty]
-    private bool _isFiltersExpanded;
-
-    [ObservableProperty]
-    private bool _isCustomDateVisible;
-
-    [ObservableProperty]
-    private LapDisplayModel? _selectedLap;
-
-    [ObservableProperty]
-    private LapDisplayModel? _primaryChartLap;
-
-    [ObservableProperty]
-    private LapDisplayModel? _lapToAdd;
-
-    [ObservableProperty]
-    private int _sessionSectorCount;
-
-    [ObservableProperty]
-    private int _totalLapsCount;
-
-    [ObservableProperty]
-    private int _selectedDetailTabIndex;
-
-    [ObservableProperty]
-    private List<TelemetryFrameSlim> _loadedLapFrames = new();
-
-    [ObservableProperty]
-    private List<LapTraceSeries> _chartOverlays = new();
 }

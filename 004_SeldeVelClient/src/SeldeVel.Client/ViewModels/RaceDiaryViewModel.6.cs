@@ -7,39 +7,20 @@ using SeldeVel.Client.Components;
 using SeldeVel.Client.Localization;
 using SeldeVel.Client.Services;
 using SeldeVel.Client.Services.Social;
-using SeldeVel.Client.Services.LocalApp;
-using SeldeVel.Client.Services.Garage;
 using SeldeVel.Client.Services.Setups;
-using SeldeVel.Client.Services.Updates;
 using SeldeVel.Client.Services.Cleanup;
-using SeldeVel.Client.Telemetry;
-using SeldeVel.Client.Windows;
-using SeldeVel.Client.Windows.Telemetry;
 using System.Windows;
 using SeldeVel.Shared.DTOs;
 using SeldeVel.Shared.LocalApp;
 using SeldeVel.Shared.Setups;
 using SeldeVel.Shared.Telemetry;
-using Microsoft.Extensions.DependencyInjection;
 using SeldeVel.Shared.Telemetry.Analysis;
-using SeldeVel.Shared.Tracks;
-using SeldeVel.Client.Themes;
 
 namespace SeldeVel.Client.ViewModels;
 
 public partial class RaceDiaryViewModel : ObservableObject, IHistoryNavigable, SeldeVel.Client.Components.ILapCursorHost
 {
-    [ObservableProperty]
-    private bool _favoritesOnly;
-
-    partial void OnFavoritesOnlyChanged(bool value)
-    {
-        var s = AppSettings.I;
-        s.DiaryFilterFavoritesOnly = value;
-        s.Save();
-        CurrentPage = 0;
-        _ = LoadSessionsAsync();
-    }
+    public bool FavoritesOnly { get => ShowFavoritesOnly; set => ShowFavoritesOnly = value; }
 
     [RelayCommand]
     private async Task DeleteSelectedSessionsAsync()
@@ -69,7 +50,7 @@ public partial class RaceDiaryViewModel : ObservableObject, IHistoryNavigable, S
                         : new SessionDeletionOutcome(SessionDeletionOutcomeKind.Failed, null);
                     switch (outcome.Kind)
                     {
-                        case SessionDeletionOutcomeKind.RemoteDeleted:
+                        case SessionDeletionOutcomeKind.Completed:
                             deleted.Add(session.Id);
                             break;
                         case SessionDeletionOutcomeKind.Pending:
@@ -115,6 +96,7 @@ public partial class RaceDiaryViewModel : ObservableObject, IHistoryNavigable, S
         }
     }
 
+    [RelayCommand]
     private async Task AttachPickedSetupToSessionAsync()
     {
         if (_setupLibrary is null || _quickPicked is null)
@@ -152,25 +134,5 @@ public partial class RaceDiaryViewModel : ObservableObject, IHistoryNavigable, S
             : result.Value.Name;
         if (snap is not null) await AttachSnapshotToSessionAsync(snap, "File", label);
         else ConfirmDialog.Success(Loc.T("diary.setupInLibrary", result.Value.Name));
-    }
-
-    private static SeldeVel.Shared.DTOs.SetupSnapshot? ReadLmuFile(string path)
-    {
-        try
-        {
-            if (!File.Exists(path) || new FileInfo(path).Length > 512 * 1024) return null;
-            var parsed = SeldeVel.Shared.LocalApp.LmuSetupNativeReader.Parse(
-                File.ReadAllText(path), path, new FileInfo(path).LastWriteTimeUtc);
-            var snap = parsed.Car;
-            if (snap is not null && string.IsNullOrWhiteSpace(snap.NativeTrackId)) { snap.NativeTrackId = parsed.TrackName; snap.TrackName = parsed.TrackName; }
-            return snap;
-        }
-        catch { return null; }
-    }
-
-    internal static void StampSetupText(SeldeVel.Shared.DTOs.SetupSnapshot? snap, string? raw)
-    {
-        if (snap is null || !string.Equals(snap.Simulator, SeldeVel.Shared.Setups.SimulatorIds.Lmu, StringComparison.Ordinal)) return;
-        if (SeldeVel.Shared.Setups.LmuSetupTextEncoding.Create(raw) is { } text) snap.NativeTextEncoding = text;
     }
 }

@@ -1,5 +1,6 @@
 using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using SeldeVel.Client.Components;
 using SeldeVel.Client.Dialogs;
 using SeldeVel.Client.Localization;
@@ -22,6 +23,7 @@ public partial class RaceDiaryViewModel : ObservableObject, IHistoryNavigable, I
     /// <summary>
     /// Removes the selected setup from the diary and persists that edit.
     /// </summary>
+    [RelayCommand]
     private async Task RemoveSetupAsync(SessionAttachedSetup? item)
     {
         if (item is null || SelectedSession is null || !item.CanRemove)

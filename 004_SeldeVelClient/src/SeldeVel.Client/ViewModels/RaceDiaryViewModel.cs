@@ -6,7 +6,6 @@ using SeldeVel.Client.Components;
 using SeldeVel.Client.Localization;
 using SeldeVel.Client.ViewModels;
 using SeldeVel.Shared.DTOs;
-using SeldeVel.Shared.Enums;
 using SeldeVel.Shared.Telemetry;
 using SeldeVel.Shared.Telemetry.Analysis;
 using SeldeVel.Shared.Telemetry.Storage;

@@ -8,8 +8,6 @@ using SeldeVel.Client.Localization;
 using SeldeVel.Client.Services;
 using SeldeVel.Shared;
 using SeldeVel.Shared.DTOs;
-using SeldeVel.Shared.DTOs.Social;
-using SeldeVel.Shared.DTOs.Streaming;
 using SeldeVel.Shared.LocalApp;
 using SeldeVel.Shared.Setups;
 using ScottPlot.Plottables;
@@ -18,32 +16,6 @@ namespace SeldeVel.Client.ViewModels;
 
 public partial class RaceDiaryViewModel : ObservableObject, IHistoryNavigable, ILapCursorHost
 {
-    [ObservableProperty] private string _setupCandidateQuery = string.Empty;
-    [ObservableProperty] private bool _showSuggestedSetupCandidatesOnly = true;
-    [ObservableProperty] private bool _showSetupMatchPicker;
-    [ObservableProperty] private SessionSetupCandidate? _selectedSetupCandidate;
-    [ObservableProperty] private SessionAttachedSetup? _selectedAttachedSetup;
-    [ObservableProperty] private bool _lmuRivalScreenOpen;
-    [ObservableProperty] private string _lmuRivalTitle = string.Empty;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanUseDependentFilters))]
-    private bool _isFilterOptionsLoading = false;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanUseDependentFilters))]
-    private string _filterOptionsError = null!;
-
-    [ObservableProperty]
-    private PistaManualPhase _pistaPhaseEdit = PistaManualPhase.Unknown;
-
-    [ObservableProperty] private string _pistaPhaseStatus = string.Empty;
-
-    [ObservableProperty]
-    private bool _pistaPhaseReadFailed = false;
-
-    [ObservableProperty] private string _diarySection = "SessionsSection";
-
     partial void OnIsDetailLoadingChanged(bool value) => NotifyDetailChrome();
 
     partial void OnIsDetailTabLoadingChanged(bool value) => NotifyDetailChrome();
@@ -261,25 +233,4 @@ public partial class RaceDiaryViewModel : ObservableObject, IHistoryNavigable, I
         OnPropertyChanged(nameof(IsSavedSection));
         RefreshFavoritePageIfReady();
     }
-
-    [RelayCommand]
-    private void AddComparison() => AddComparisonFromGrid();
-
-    [RelayCommand]
-    private Task AddRivalComparison() => AddRivalByComId();
-
-    [RelayCommand]
-    private void RemoveComparison(ComparisonLapEntry? entry) => RemoveComparisonLap(entry);
-
-    [RelayCommand]
-    private void ClearComparison() => ClearComparisonLaps();
-
-    [RelayCommand]
-    private void OpenLmuDriver(FieldTimingRow? row) => OpenLmuDriverCore(row);
-
-    [RelayCommand]
-    private void CloseLmuRival() => CloseLmuRivalCore();
-
-    [RelayCommand]
-    private Task CompareLmuRival(LmuRivalLapRow? row) => CompareLmuRivalCore(row);
 }

@@ -10,7 +10,6 @@ using SeldeVel.Client.Localization;
 using SeldeVel.Client.Services;
 using SeldeVel.Client.Services.Setups;
 using SeldeVel.Shared.DTOs;
-using SeldeVel.Shared.Helpers;
 using SeldeVel.Shared.Setups;
 using SeldeVel.Shared.Telemetry.Storage;
 

@@ -20,7 +20,7 @@ public partial class ChannelPickItem : ObservableObject
         Id = def.Id;
         DisplayName = def.DisplayName;
         Group = def.Group;
-        IsSelected = def.Id is ChannelId.Speed or ChannelId.Throttle or ChannelId.Brake
+        IsSelected = def.Id is ChannelId.SpeedKmh or ChannelId.Throttle or ChannelId.Brake
             or ChannelId.Rpm;
     }
 }

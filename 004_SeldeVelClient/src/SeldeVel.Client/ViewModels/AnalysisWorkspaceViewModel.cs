@@ -56,14 +56,14 @@ public partial class AnalysisWorkspaceViewModel : ObservableObject, ILapCursorHo
     [ObservableProperty] private LapOverlayItem? _lapToAdd;
 
     [ObservableProperty] private string _mathExpression = "abs(AccGLateral)";
-    [ObservableProperty] private ChannelId _selectedChannel = ChannelId.Speed;
+    [ObservableProperty] private ChannelId _selectedChannel = ChannelId.SpeedKmh;
     [ObservableProperty] private string? _selectedChannelProfileName;
     private long? _primaryChannelMask;
     [ObservableProperty] private List<TelemetryFrameSlim> _primaryFrames = new();
     [ObservableProperty] private List<TelemetryFrameSlim> _referenceFrames = new();
     [ObservableProperty] private List<LapTraceSeries> _chartOverlays = new();
     [ObservableProperty] private List<float[]> _trackOutline = new();
-    [ObservableProperty] private List<ChannelId> _visibleChannels = new() { ChannelId.Speed, ChannelId.Gear, ChannelId.Throttle, ChannelId.Brake };
+    [ObservableProperty] private List<ChannelId> _visibleChannels = new() { ChannelId.SpeedKmh, ChannelId.Gear, ChannelId.Throttle, ChannelId.Brake };
     [NotifyPropertyChangedFor(nameof(HasLapSetup))]
     [ObservableProperty] private LapSetupCardViewModel? _lapSetup;
     [ObservableProperty] private IReadOnlyList<string> _referenceAbsentChannels = Array.Empty<string>();
@@ -401,7 +401,7 @@ public partial class AnalysisWorkspaceViewModel : ObservableObject, ILapCursorHo
         TheoreticalBestText = theoreticalMs > 0 ? FormatMs(theoreticalMs) : Loc.T("analysis.na");
         PotentialGainText = potentialGainMs > 0 ? $"-{potentialGainMs / 1000f:0.000}s" : Loc.T("analysis.na");
 
-        VisibleChannels = Channels.Where(c => c.IsSelected).Select(c => c.Id).DefaultIfEmpty(ChannelId.Speed).ToList();
+        VisibleChannels = Channels.Where(c => c.IsSelected).Select(c => c.Id).DefaultIfEmpty(ChannelId.SpeedKmh).ToList();
         StatusMessage = PrimaryFrames.Count > 0
             ? Loc.T("analysis.summary", PrimaryFrames.Count, ComparisonEntries.Count, DebriefItems.Count)
             : Loc.T("analysis.noLocal");
@@ -420,7 +420,7 @@ public partial class AnalysisWorkspaceViewModel : ObservableObject, ILapCursorHo
         if (RequiresSampleObservations && PrimaryFrames.Count > 0)
         {
             if (!TelemetryObservations.Complete(PrimaryFrames,
-                    LapChannelMask.SteeringAngle | LapChannelMask.SteeringTorque | LapChannelMask.Throttle |
+                    LapChannelMask.Steering | LapChannelMask.Throttle |
                     LapChannelMask.Brake | LapChannelMask.Gear | LapChannelMask.Rpm | LapChannelMask.Speed,
                     requireCurrentLap: true))
                 StatusMessage += " " + Loc.T("analysis.cornersIncomplete");
@@ -1022,7 +1022,7 @@ public partial class AnalysisWorkspaceViewModel : ObservableObject, ILapCursorHo
         var reader = reset || _sessionPageReader == null
             ? new AnalysisSessionPageReader(filter, (batch, size, criteria, ct) =>
                 _apiClient.GetSessionsAsync(batch, size, criteria.SimulatorId, null,
-                    criteria.CarModel, criteria.TrackName, null, null, ct: ct))
+                    criteria.CarModel, criteria.TrackName, null, null, cancellationToken: ct))
             : _sessionPageReader;
         IsSessionListLoading = true;
         SessionListError = "";

@@ -22,6 +22,15 @@ public sealed record ReferenceChannelCoverage(
     public static IReadOnlyList<string> SupportedChannelIds { get; } =
         LapExportChannelCatalog.Ids.Where(id => id != "lapTimeMs").ToArray();
 
+    /// <summary>A reference that names only what it lacks: every other supported channel counts as comparable.</summary>
+    public static ReferenceChannelCoverage FromAbsentAndPartial(
+        IReadOnlyList<string> absent, IReadOnlyList<string>? partial)
+    {
+        var partialIds = partial ?? Array.Empty<string>();
+        return new(SupportedChannelIds.Except(absent).Except(partialIds).ToArray(),
+            partialIds.ToArray(), absent.ToArray(), Array.Empty<string>());
+    }
+
     public bool IsComparable(string channelId) =>
         Comparable.Contains(channelId, StringComparer.Ordinal);
 

@@ -67,11 +67,11 @@ public partial class AnalysisWorkspaceView : UserControl
             vm.PrimaryFrames,
             primaryName,
             overlays,
-            minHDataPoints: 3,
+            sectorCount: 3,
             s1Ms: isPista ? primaryLap?.S1Ms ?? 0 : 0,
             s2Ms: isPista ? primaryLap?.S2Ms ?? 0 : 0,
             s3Ms: isPista ? primaryLap?.S3Ms ?? 0 : 0,
             simulatorId: summary?.SimulatorId,
-            lapTimeMs: isPista ? primaryLap?.LapTimeMs ?? 0 : 0);
+            officialLapMs: isPista ? primaryLap?.LapTimeMs ?? 0 : 0);
     }
 }

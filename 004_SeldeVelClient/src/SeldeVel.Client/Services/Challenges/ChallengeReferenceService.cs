@@ -106,8 +106,8 @@ public sealed class ChallengeReferenceService
         LapRunUpRepair.Repair(frames);
         if (frames.Count == 0)
             return new(false, null, "INVALID_ARTIFACT");
-        var imported = new ImportedChallengeLap(lap, SupportedChannelIds.Except(missing).ToArray(), missing, read.DigestSha256){PartialChannelIds = partial};
-        imported.ExtendedChannelIds = LapExportExtendedChannelCatalog.All.Select(item => item.Meta.ChannelId).Where(extendedObserved.Contains).ToArray();
+        var imported = new ImportedChallengeLap(lap, SupportedChannelIds.Except(missing).ToArray(), missing, read.DigestSha256){PartialChannelIds = partial,
+            ExtendedChannelIds = LapExportExtendedChannelCatalog.All.Select(item => item.Meta.ChannelId).Where(extendedObserved.Contains).ToArray() };
         return new(true, imported, null);
     }
 

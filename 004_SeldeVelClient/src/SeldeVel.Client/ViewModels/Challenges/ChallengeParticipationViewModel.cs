@@ -249,7 +249,7 @@ public partial class ChallengeParticipationViewModel : ObservableObject
                     Loc.T("challenges.extendedRequiredTitle"),
                     Loc.T("challenges.extendedRequiredCheck"),
                     kind: ConfirmDialogKind.Question,
-                    primaryText: Loc.T("challenges.activateAndContinue"),
+                    confirmText: Loc.T("challenges.activateAndContinue"),
                     cancelText: Loc.T("common.cancel"));
                 if (!activate)
                 {

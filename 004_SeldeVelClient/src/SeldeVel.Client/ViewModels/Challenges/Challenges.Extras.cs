@@ -577,8 +577,8 @@ public partial class ChallengesViewModel
             return null;
         }
 
-        var otherSpeed = other.Select(frame => frame.SpeedKmh).ToArray();
-        var mineSpeed = mine.Select(frame => frame.SpeedKmh).ToArray();
+        var otherSpeed = other.Select(frame => (double)frame.SpeedKmh).ToArray();
+        var mineSpeed = mine.Select(frame => (double)frame.SpeedKmh).ToArray();
         var deltaSeries = raw.Select(value => (double)value).ToArray();
 
         // Evenly spaced display grid.

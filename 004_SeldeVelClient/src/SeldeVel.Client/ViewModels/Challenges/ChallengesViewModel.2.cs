@@ -22,6 +22,7 @@ public sealed class ChallengeCardItem
 }
 public sealed class LeaderboardRowItem
 {
+    public LeaderboardRowItem(LeaderboardRowDto row, bool canOpenProfile) => (Row, CanOpenProfile) = (row, canOpenProfile);
     public LeaderboardRowDto Row { get; }
     public int Position => Row.Position;
     public string Nickname => Row.Nickname;

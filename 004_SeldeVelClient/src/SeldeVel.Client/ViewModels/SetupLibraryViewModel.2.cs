@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using SeldeVel.Client.Dialogs;
 using SeldeVel.Client.Localization;
-using SeldeVel.Client.Telemetry;
 using SeldeVel.Client.Services;
 using SeldeVel.Client.Services.Setups;
 using SeldeVel.Client.Services.Social;

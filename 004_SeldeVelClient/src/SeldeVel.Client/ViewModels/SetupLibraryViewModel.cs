@@ -352,20 +352,20 @@ public partial class SetupLibraryViewModel
 
         var carIdInSession = CurrentSessionCar?.Invoke();
         var confirmMismatch = false;
-        var result = _lib.Apply(SelectedSetup.Id, SelectedVersion?.Id, replaceLive: false, api: _api, confirmMismatch: confirmMismatch, carIdInSession: carIdInSession);
+        var result = _lib.Apply(SelectedSetup.Id, SelectedVersion?.Id, confirmOverwrite: false, api: _api, confirmCarMismatch: confirmMismatch, sessionCar: carIdInSession);
         if (result.Error == SetupLibraryError.NeedsCarConfirm)
         {
             if (!ConfirmDialog.Confirm(result.Message, Loc.T("setups.applyToSim"), ConfirmDialogKind.Warning))
                 return;
             confirmMismatch = true;
-            result = _lib.Apply(SelectedSetup.Id, SelectedVersion?.Id, replaceLive: false, api: _api, confirmMismatch: confirmMismatch, carIdInSession: carIdInSession);
+            result = _lib.Apply(SelectedSetup.Id, SelectedVersion?.Id, confirmOverwrite: false, api: _api, confirmCarMismatch: confirmMismatch, sessionCar: carIdInSession);
         }
 
         if (result.Error == SetupLibraryError.NeedsOverwriteConfirm)
         {
             if (!ConfirmDialog.Confirm(Loc.T("setups.overwriteQ", result.Message), Loc.T("setups.applyToSim"), ConfirmDialogKind.Warning))
                 return;
-            result = _lib.Apply(SelectedSetup.Id, SelectedVersion?.Id, replaceLive: true, api: _api, confirmMismatch: confirmMismatch, carIdInSession: carIdInSession);
+            result = _lib.Apply(SelectedSetup.Id, SelectedVersion?.Id, confirmOverwrite: true, api: _api, confirmCarMismatch: confirmMismatch, sessionCar: carIdInSession);
         }
 
         if (result.Ok)

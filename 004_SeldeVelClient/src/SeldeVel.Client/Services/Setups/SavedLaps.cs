@@ -23,7 +23,7 @@ public sealed partial class SetupLibraryStore : Services.Social.ISourceRemovalSt
     }
 
     /// <summary>Tombstones and deletes a saved lap copy.</summary>
-    public async Task<SavedLapDeletion?> DeleteSavedLapCopyAsync(Guid accountId, Guid localSavedCopyId) {
+    public async Task<SavedLapDeletion?> DeleteSavedLapAsync(Guid accountId, Guid localSavedCopyId) {
         if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException();
         if (accountId == Guid.Empty || localSavedCopyId == Guid.Empty) throw new ArgumentException("A copy of this account is required.");
         await using SqliteConnection connection = Open();

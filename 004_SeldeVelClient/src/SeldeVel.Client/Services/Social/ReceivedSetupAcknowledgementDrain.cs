@@ -28,7 +28,7 @@ public sealed class ReceivedSetupAcknowledgementDrain
         try
         {
             if (!_api.TryGetSocialSessionScope(out var employeeId, out var sessionAccessToken))
-                return new PassResult(0, DeliveryAcknowledgementOutcome.AuthenticationRequired);
+                return new PassResult(0, DeliveryAcknowledgementOutcome.Retryable);
 
             var entries = await _setups.GetSavedLapDeliveryAcksAsync(
                     employeeId, 64,

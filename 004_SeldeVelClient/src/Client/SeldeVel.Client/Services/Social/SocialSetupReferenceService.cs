@@ -1,8 +1,8 @@
-using SeldeVel.Client.Services.Challenges;
 using SeldeVel.Client.Services.Setups;
 using SeldeVel.Shared.Artifacts;
 using System.Security.Cryptography;
 using SeldeVel.Shared.DTOs;
+using SeldeVel.Shared.Setups;
 
 namespace SeldeVel.Client.Services.Social;
 

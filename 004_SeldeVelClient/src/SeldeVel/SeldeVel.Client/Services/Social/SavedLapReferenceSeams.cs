@@ -48,7 +48,7 @@ public sealed class SavedLapEraser : ISavedLapEraser
             return new SocialSetupResult<SetupLibraryStore.SavedLapDeletion>(false, null, "INVALID_REQUEST");
         try
         {
-            var deletion = await _store.DeleteSavedLapCopyAsync(accountId, localSavedCopyId).ConfigureAwait(false);
+            var deletion = await _store.DeleteSavedLapAsync(accountId, localSavedCopyId).ConfigureAwait(false);
             return deletion is null
                 ? new SocialSetupResult<SetupLibraryStore.SavedLapDeletion>(false, null, "NOT_FOUND")
                 : new SocialSetupResult<SetupLibraryStore.SavedLapDeletion>(true, deletion);

@@ -21,6 +21,8 @@ public sealed class AgentTests
     [Fact]
     public async Task F1_session_reaches_socket_disk_and_service()
     {
+        // The game's UDP port and the F1_25 process name are machine-wide: one such run at a time on this machine.
+        using var machineWide = await MachineLockAsync();
         var data = Directory.CreateTempSubdirectory("seldevel-agent-").FullName;
         var previousDataDir = Environment.GetEnvironmentVariable("SELDEVEL_DATA_DIR");
         Environment.SetEnvironmentVariable("SELDEVEL_DATA_DIR", data);
@@ -103,6 +105,22 @@ public sealed class AgentTests
         catch (Exception ex) when (ex is IOException or JsonException or KeyNotFoundException or InvalidOperationException)
         {
             return null;
+        }
+    }
+
+    private static async Task<FileStream> MachineLockAsync()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "seldevel-agent-f1-tests.lock");
+        for (var waited = 0; ; waited++)
+        {
+            try
+            {
+                return new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            }
+            catch (IOException) when (waited < 600)
+            {
+                await Task.Delay(200);
+            }
         }
     }
 

@@ -82,7 +82,7 @@ public static class Program
     /// tandas, the service's deletions and the summaries still queued for upload.</summary>
     private static async Task RunStartupWorkAsync(IServiceProvider services)
     {
-        var logger = services.GetRequiredService<ILogger<TelemetryOrchestrator>>();
+        var logger = services.GetRequiredService<ILoggerFactory>().CreateLogger(typeof(Program));
         try
         {
             var store = services.GetRequiredService<LocalFrameStore>();

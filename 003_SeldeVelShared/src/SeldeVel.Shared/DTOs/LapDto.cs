@@ -11,6 +11,8 @@ public class LapDto
     public int LapNumber { get; set; }
     public int LapTimeMs { get; set; }
     public bool IsValid { get; set; }
+    public int SectorCount { get; set; }
+    public bool IsUnderSafetyCar { get; set; }
     public int S1Ms { get; set; }
     public int S2Ms { get; set; }
     public int S3Ms { get; set; }

@@ -315,14 +315,14 @@ public partial class AnalysisWorkspaceViewModel : ObservableObject, ILapCursorHo
             ChartOverlays = ComposeOverlays(Array.Empty<LapTraceSeries>()).Overlays;
             _primaryChannelMask = null;
             CursorDeck.Sync(
-                lapName: null,
-                compoundLabel: null,
+                primaryTitle: null,
+                primaryCompound: null,
                 primaryColorHex: TelemetryInputsChart.PrimaryColorHex,
                 primaryMask: null,
                 primaryFrames: PrimaryFrames,
                 comparisons: ComparisonEntries,
-                lapTimeMs: 0,
-                simulatorIsLmu: IsLmuSession,
+                primaryLapMs: 0,
+                pressureKpa: IsLmuSession,
                 requireObservations: RequiresSampleObservations);
             ExplainIncompatibleImportedReference();
             return;
@@ -386,12 +386,12 @@ public partial class AnalysisWorkspaceViewModel : ObservableObject, ILapCursorHo
             if (!IsAnalysisRefreshCurrent(version)) return;
             var ms = TelemetryAnalysisEngine.ComputeMiniSectors(
                 trace,
-                miniSectorCount: 24,
-                minCornersPerSector: 3,
-                referenceTrackLengthMeters: RequiresSampleObservations &&
+                binCount: 24,
+                sectorCount: 3,
+                lapSplineLengthMeters: RequiresSampleObservations &&
                     SelectedSession.Id == _referenceCaptureSessionId
                     ? _referenceCapture?.LapSplineLengthMeters : null,
-                actualLapTimeMs: lap.LapTimeMs,
+                officialLapTimeMs: lap.LapTimeMs,
                 requireObservations: RequiresSampleObservations);
             if (ms.HasData) miniSectorResults.Add(ms);
             if (fastestLapMs == 0 || lap.LapTimeMs < fastestLapMs) fastestLapMs = lap.LapTimeMs;
@@ -407,14 +407,14 @@ public partial class AnalysisWorkspaceViewModel : ObservableObject, ILapCursorHo
             : Loc.T("analysis.noLocal");
         var lapName = $"L{PrimaryLap.LapNumber}";
         CursorDeck.Sync(
-            lapName: lapName,
-            compoundLabel: PrimaryLap.TyreCompound,
+            primaryTitle: lapName,
+            primaryCompound: PrimaryLap.TyreCompound,
             primaryColorHex: TelemetryInputsChart.PrimaryColorHex,
             primaryMask: _primaryChannelMask,
             primaryFrames: PrimaryFrames,
             comparisons: ComparisonEntries,
-            lapTimeMs: PrimaryLap.LapTimeMs,
-            simulatorIsLmu: IsLmuSession,
+            primaryLapMs: PrimaryLap.LapTimeMs,
+            pressureKpa: IsLmuSession,
             requireObservations: RequiresSampleObservations);
         ExplainIncompatibleImportedReference();
         if (RequiresSampleObservations && PrimaryFrames.Count > 0)
@@ -422,7 +422,7 @@ public partial class AnalysisWorkspaceViewModel : ObservableObject, ILapCursorHo
             if (!TelemetryObservations.Complete(PrimaryFrames,
                     LapChannelMask.Steering | LapChannelMask.Throttle |
                     LapChannelMask.Brake | LapChannelMask.Gear | LapChannelMask.Rpm | LapChannelMask.Speed,
-                    requireCurrentLap: true))
+                    requireObservations: true))
                 StatusMessage += " " + Loc.T("analysis.cornersIncomplete");
             if (theoreticalMs <= 0)
                 StatusMessage += " " + Loc.T("analysis.theoreticalIncomplete");
@@ -884,7 +884,7 @@ public partial class AnalysisWorkspaceViewModel : ObservableObject, ILapCursorHo
         return Loc.T("analysis.savedRef.provenance",
             string.IsNullOrWhiteSpace(meta.AuthorDisplay) ? Loc.T("diary.social.unknownAuthor") : meta.AuthorDisplay,
             saved.Record.SavedAtUtc.ToLocalTime().ToString("dd/MM/yyyy HH:mm"),
-            saved.Record.Origin == SavedLapOrigin.Delivery ? Loc.T("diary.social.viaDelivery")
+            saved.Record.Origin == SetupLibraryStore.SavedLapOrigin.Delivery ? Loc.T("diary.social.viaDelivery")
                 : Loc.T("diary.social.viaFriends"),
             meta.SimulatorId, meta.CarId, meta.TrackId + " · " + layout,
             SocialLapPresentation.ProfileLabel(meta.CaptureProfile),

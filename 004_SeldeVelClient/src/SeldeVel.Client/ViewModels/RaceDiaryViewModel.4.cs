@@ -69,7 +69,7 @@ public partial class RaceDiaryViewModel : ObservableObject, IHistoryNavigable, I
         var keys = await new LocalTelemetryService().IndexedLapKeysAsync(sessionId, ct);
         foreach (var chunk in keys.Chunk(128))
         {
-            var sources = new SessionDeletionSourcesDto(chunk.Select(key => new SessionDeletionLapKeyDto(key.LapId, key.LapNumber)).ToList());
+            var sources = new SessionDeletionSourcesDto(chunk.Select(key => new SessionDeletionLapKeyDto(key.SequenceIndex, key.LapNumber)).ToList());
             if (!(await _apiClient.RegisterDeletionSourcesAsync(owner, sessionId, sources, ct)).Succeeded) return false;
         }
         return true;

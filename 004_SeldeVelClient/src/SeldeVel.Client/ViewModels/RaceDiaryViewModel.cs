@@ -371,7 +371,7 @@ public partial class RaceDiaryViewModel : ObservableObject, IHistoryNavigable, I
         DebriefItems.Clear();
         if (LoadedLapFrames.Count > 0 && overlays.Count > 0 && overlays[0].HasDriverInputs)
         {
-            var corners = TelemetryAnalysisEngine.DetectCorners(LoadedLapFrames, minCornerAbsDeg: 1.1f, minCurveAbs: 0.08f, isPista: IsPistaSession);
+            var corners = TelemetryAnalysisEngine.DetectCorners(LoadedLapFrames, requireObservations: IsPistaSession);
             var comparison = TelemetryAnalysisEngine.BuildCornerDebrief(
                 LoadedLapFrames,
                 overlays[0].Frames.ToList(),

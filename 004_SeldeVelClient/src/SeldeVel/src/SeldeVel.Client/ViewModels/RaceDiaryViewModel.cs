@@ -180,7 +180,7 @@ public partial class RaceDiaryViewModel : ObservableObject, IHistoryNavigable, I
         }
 
         var frame = TryGetLiveFrame?.Invoke();
-        if (frame == null || frame.SimulatorId != Shared.Simulators.SimulatorId.Ams2)
+        if (frame == null || frame.SimulatorId != Shared.Simulators.SimulatorId.AMS2)
         {
             ConfirmDialog.Error(Loc.T("diary.noLiveAms2"));
             return;

@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using SeldeVel.Client.Services.Setups;
 using SeldeVel.Shared.Challenges;
 using SeldeVel.Shared.DTOs;
 

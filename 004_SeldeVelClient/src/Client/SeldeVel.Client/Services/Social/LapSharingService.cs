@@ -172,8 +172,8 @@ public sealed class LapSharingService(ISocialLapApi api, string? workDirectory =
         .GroupBy(delivery => delivery.RecipientId)
         .ToDictionary(group => group.Key, group => group.OrderByDescending(delivery => delivery.DeliveryGeneration).First().State switch
         {
-            PersonalDeliveryState.Withdrawn => LapRecipientStanding.Revoked,
-            PersonalDeliveryState.Pending or PersonalDeliveryState.Delivered
+            PersonalDeliveryState.Revoked => LapRecipientStanding.Revoked,
+            PersonalDeliveryState.Pending or PersonalDeliveryState.Saved
                 => LapRecipientStanding.HasIt,
             _ => LapRecipientStanding.CanSend,
         });

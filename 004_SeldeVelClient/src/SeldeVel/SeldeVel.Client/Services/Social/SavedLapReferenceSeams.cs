@@ -1,9 +1,6 @@
-using SeldeVel.Client.Features.Analysis.Sources;
 using SeldeVel.Client.Services.Setups;
 using SeldeVel.Shared.Telemetry;
 using SeldeVel.Shared.Telemetry.Analysis;
-using SeldeVel.Shared.Telemetry.SetupPayload.Validation;
-using SeldeVel.Shared.Utils;
 
 namespace SeldeVel.Client.Services.Social;
 

@@ -203,7 +203,7 @@ public sealed class LapSharingService(ISocialLapApi api, string? workDirectory =
         var standing = StandingOf(open);
         var regrants = recipientIds.Where(id =>
             regrantRecipientIds is not null && regrantRecipientIds.Contains(id) && standing.TryGetValue(id, out var s) && s == LapRecipientStanding.Revoked).ToHashSet();
-        var toSend = recipientIds.Where(id => !standing.TryGetValue(id, out var s) || s == LapRecipientStanding.NotOffered || regrants.Contains(id)).ToList();
+        var toSend = recipientIds.Where(id => !standing.TryGetValue(id, out var s) || s is LapRecipientStanding.NotOffered or LapRecipientStanding.CanSend || regrants.Contains(id)).ToList();
         if (toSend.Count > 0)
         {
             var previouslyRevoked = regrants.Count > 0;

@@ -6,14 +6,10 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SeldeVel.Client.Services;
-using SeldeVel.Client.Services.Capture;
-using SeldeVel.Client.Services.Reference;
 using SeldeVel.Client.Services.Setups;
 using SeldeVel.Client.Services.Social;
 using SeldeVel.Client.Localization;
 using SeldeVel.Shared.DTOs;
-using SeldeVel.Shared.Models;
-using SeldeVel.Shared.Models.Telemetry;
 using SeldeVel.Shared.Setups;
 
 namespace SeldeVel.Client.ViewModels;

@@ -769,7 +769,7 @@ namespace SeldeVel.Client.ViewModels
                     ?? AcPlayProgramResolver.ResolveChallengeExecutable(config.DetectedInstallPath);
             if (!config.IsConfigured || executable is null)
             {
-                if (!_play.TryConfigureFirstLaunch("assetto_corsa", required: true)) return;
+                if (!_play.TryConfigureFirstLaunch("assetto_corsa", forChallenge: true)) return;
                 config = _titleStore.Get("assetto_corsa");
                 executable = AcPlayProgramResolver.ResolveFromLauncher(
                     config.Tools.LastOrDefault()?.Path);

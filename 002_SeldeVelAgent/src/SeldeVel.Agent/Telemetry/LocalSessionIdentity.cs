@@ -1,7 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using SeldeVel.Shared.LocalApp;
+using SeldeVel.TransferWorker;
 
 namespace SeldeVel.Agent.Telemetry;
 
@@ -34,7 +34,7 @@ public static class LocalSessionIdentity
             return false;
         }
 
-        if (!TryReadSubject(token, out var accountId)
+        if (!ArtifactTransferService.TryReadJwtSubject(token, out var accountId)
             || !LocalAppSettings.TryNormalizeBackendUrl(LocalAppSettings.ReadBackendUrl(), out var origin))
             return false;
 
@@ -42,27 +42,5 @@ public static class LocalSessionIdentity
         snapshot = new LocalSessionSnapshot(token,
             new VerifiedLocalSession(SessionOwnerScope.Create(accountId, origin), fingerprint));
         return true;
-    }
-
-    private static bool TryReadSubject(string token, out Guid subject)
-    {
-        subject = Guid.Empty;
-        var parts = token.Split('.');
-        if (parts.Length != 3) return false;
-        try
-        {
-            var payload = parts[1].Replace('-', '+').Replace('_', '/');
-            payload = payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
-            using var json = JsonDocument.Parse(Convert.FromBase64String(payload));
-            return json.RootElement.ValueKind == JsonValueKind.Object
-                && json.RootElement.TryGetProperty("sub", out var sub)
-                && sub.ValueKind == JsonValueKind.String
-                && Guid.TryParse(sub.GetString(), out subject)
-                && subject != Guid.Empty;
-        }
-        catch (Exception ex) when (ex is FormatException or JsonException)
-        {
-            return false;
-        }
     }
 }

@@ -455,7 +455,7 @@ public sealed partial class SetupLibraryStore
     {
         if (accountId == Guid.Empty || sourceId == Guid.Empty)
             throw new ArgumentException("A recipient and source are required.");
-        serviceOrigin = ApiServiceOrigin.Normalize(serviceOrigin);
+        if (origin == SavedLapOrigin.Delivery) serviceOrigin = ApiServiceOrigin.Normalize(serviceOrigin);
         await using var conn = Open();
         await EnsureSavedLapSchemaAsync(conn);
         var key = new { a = accountId.ToString("D"), o = origin.ToString(), s = sourceId.ToString("D") };

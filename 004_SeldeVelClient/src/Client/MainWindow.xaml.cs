@@ -1,5 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
+using SeldeVel.Client.Services;
+using SeldeVel.Client.ViewModels;
 
 namespace SeldeVel.Client;
 
@@ -8,6 +10,7 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        DataContext = new MainViewModel(new ApiClient());
     }
 
     /// <summary>Shows the window in front of the others (a second launch hands its activation here).</summary>
@@ -20,6 +23,14 @@ public partial class MainWindow : Window
         Topmost = true;
         Topmost = false;
         Focus();
+    }
+
+    /// <summary>With "minimize to the tray" on, a minimized window leaves the taskbar until it is brought back.</summary>
+    protected override void OnStateChanged(EventArgs e)
+    {
+        base.OnStateChanged(e);
+        if (WindowState == WindowState.Minimized && DataContext is MainViewModel { MinimizeToTray: true })
+            Hide();
     }
 
     private void LanguageList_SelectionChanged(object sender, SelectionChangedEventArgs e) =>

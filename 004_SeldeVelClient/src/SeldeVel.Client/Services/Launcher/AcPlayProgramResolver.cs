@@ -34,7 +34,7 @@ public static class AcPlayProgramResolver
     /// </summary>
     public static string? ResolveFromLauncher(
         string? playPath,
-        string? detectedRoot,
+        string? detectedRoot = null,
         Func<string, bool>? fileExists = null)
     {
         fileExists ??= File.Exists;

@@ -1,5 +1,5 @@
 using System.Windows;
-using System.Windows.Controls;
+using System.Windows.Input;
 using SeldeVel.Client.Services;
 using SeldeVel.Client.ViewModels;
 
@@ -33,6 +33,7 @@ public partial class MainWindow : Window
             Hide();
     }
 
-    private void LanguageList_SelectionChanged(object sender, SelectionChangedEventArgs e) =>
+    // A click on a language picks it (the list's selection is bound) and closes the choice.
+    private void LanguageList_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e) =>
         LanguageToggle.IsChecked = false;
 }

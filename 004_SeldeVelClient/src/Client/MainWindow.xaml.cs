@@ -1,5 +1,7 @@
 using System.Windows;
-using System.Windows.Controls;
+using System.Windows.Input;
+using SeldeVel.Client.Services;
+using SeldeVel.Client.ViewModels;
 
 namespace SeldeVel.Client;
 
@@ -8,6 +10,7 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        DataContext = new MainViewModel(new ApiClient());
     }
 
     /// <summary>Shows the window in front of the others (a second launch hands its activation here).</summary>
@@ -22,6 +25,15 @@ public partial class MainWindow : Window
         Focus();
     }
 
-    private void LanguageList_SelectionChanged(object sender, SelectionChangedEventArgs e) =>
+    /// <summary>With "minimize to the tray" on, a minimized window leaves the taskbar until it is brought back.</summary>
+    protected override void OnStateChanged(EventArgs e)
+    {
+        base.OnStateChanged(e);
+        if (WindowState == WindowState.Minimized && DataContext is MainViewModel { MinimizeToTray: true })
+            Hide();
+    }
+
+    // A click on a language picks it (the list's selection is bound) and closes the choice.
+    private void LanguageList_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e) =>
         LanguageToggle.IsChecked = false;
 }

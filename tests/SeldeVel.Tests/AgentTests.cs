@@ -60,6 +60,12 @@ public sealed class AgentTests
             Assert.Equal((int)SimulatorId.F125, frame.RootElement.GetProperty("SimulatorId").GetInt32());
             Assert.Equal("Monaco", frame.RootElement.GetProperty("TrackName").GetString());
             await drive;
+            // The game closes once the Agent has seen its last lap completed, however late it reads the packets.
+            while (true)
+            {
+                using var live = await ReceiveAsync(socket, stop.Token);
+                if (live.RootElement.GetProperty("LapCount").GetInt32() >= 3) break;
+            }
             gameProcess!.Kill();
 
             using var summary = await backend.Session.Task.WaitAsync(stop.Token);

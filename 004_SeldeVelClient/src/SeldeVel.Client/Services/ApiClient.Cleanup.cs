@@ -63,17 +63,17 @@ public sealed partial class ApiClient : ISessionCleanupApi
     public Task<CleanupApiResult<SessionDeletionFeedDto>> ListDeletionsAsync(
         CleanupScope scope, long cursor, CancellationToken cancellationToken = default) =>
         CleanupCallAsync<SessionDeletionFeedDto>(scope, HttpMethod.Get,
-            "/api/sessions/deletions" + Query(("cursor", cursor), ("limit", 100)), null, cancellationToken);
+            "/api/sessions/deletions" + Query(("cursor", cursor), ("limit", 100)), null, cancellationToken, atRoot: true);
 
     private async Task<CleanupApiResult<T>> CleanupCallAsync<T>(
         CleanupScope scope, HttpMethod method, string path, object? body, CancellationToken cancellationToken,
-        string? idempotencyKey = null)
+        string? idempotencyKey = null, bool atRoot = false)
     {
         if (!TryGetSocialSessionScope(out var accountId, out var origin)
             || accountId != scope.AccountId || origin != scope.ServiceOrigin)
             return new(CleanupApiStatus.ScopeChanged);
 
-        var reply = await SendAsync(method, path, body, true, cancellationToken, idempotencyKey: idempotencyKey);
+        var reply = await SendAsync(method, path, body, true, cancellationToken, idempotencyKey: idempotencyKey, atRoot: atRoot);
         var status = reply.Status switch
         {
             0 => CleanupApiStatus.Network,

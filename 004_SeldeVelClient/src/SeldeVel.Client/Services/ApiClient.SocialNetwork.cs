@@ -54,11 +54,11 @@ public sealed partial class ApiClient : ISocialNetworkApi, IPilotProfiles
         CallAsync<PilotProfileModel>(HttpMethod.Get, $"/api/social/pilots/{pilotId:D}", cancellationToken: cancellationToken);
 
     public Task<ChallengeApiResult<PrivacyPreferencesModel>> PrivacyAsync(CancellationToken cancellationToken = default) =>
-        CallAsync<PrivacyPreferencesModel>(HttpMethod.Get, "/api/social/privacy", cancellationToken: cancellationToken);
+        CallAsync<PrivacyPreferencesModel>(HttpMethod.Get, "/api/social/me/privacy", cancellationToken: cancellationToken);
 
     public Task<ChallengeApiResult<PrivacyPreferencesModel>> SavePrivacyAsync(
         bool showRealName, bool showSimRig, bool showPc, string friendRequests, long expectedVersion,
         CancellationToken cancellationToken = default) =>
-        CallAsync<PrivacyPreferencesModel>(HttpMethod.Put, "/api/social/privacy",
+        CallAsync<PrivacyPreferencesModel>(HttpMethod.Put, "/api/social/me/privacy",
             new { showRealName, showSimRig, showPc, friendRequests, expectedVersion }, cancellationToken);
 }

@@ -282,7 +282,7 @@ public sealed partial class ApiClient
 
     internal async Task<ApiReply> SendAsync(
         HttpMethod method, string path, object? body, bool authenticated, CancellationToken cancellationToken,
-        HttpContent? content = null, string? idempotencyKey = null)
+        HttpContent? content = null, string? idempotencyKey = null, bool atRoot = false)
     {
         using var request = new HttpRequestMessage(method, BaseUrl.TrimEnd('/') + path);
         var token = authenticated ? JwtToken : null;
@@ -293,7 +293,7 @@ public sealed partial class ApiClient
         {
             using var response = await _http.SendAsync(request, cancellationToken);
             var status = (int)response.StatusCode;
-            var (code, data) = await ReadEnvelopeAsync(response, cancellationToken);
+            var (code, data) = await ReadEnvelopeAsync(response, cancellationToken, atRoot);
             if (response.StatusCode == HttpStatusCode.Unauthorized && token is not null && token == JwtToken)
             {
                 Logout();
@@ -352,7 +352,7 @@ public sealed partial class ApiClient
         }
     }
 
-    private static async Task<(string? Code, JsonElement? Data)> ReadEnvelopeAsync(HttpResponseMessage response, CancellationToken cancellationToken)
+    private static async Task<(string? Code, JsonElement? Data)> ReadEnvelopeAsync(HttpResponseMessage response, CancellationToken cancellationToken, bool atRoot = false)
     {
         var text = await response.Content.ReadAsStringAsync(cancellationToken);
         if (string.IsNullOrWhiteSpace(text)) return (null, null);
@@ -362,7 +362,7 @@ public sealed partial class ApiClient
             var root = doc.RootElement;
             if (root.ValueKind != JsonValueKind.Object) return (null, null);
             var code = root.TryGetProperty("code", out var c) && c.ValueKind == JsonValueKind.String ? c.GetString() : null;
-            JsonElement? data = root.TryGetProperty("data", out var d) ? d.Clone() : null;
+            JsonElement? data = atRoot ? root.Clone() : root.TryGetProperty("data", out var d) ? d.Clone() : null;
             return (code, data);
         }
         catch (JsonException)

@@ -25,6 +25,10 @@ public sealed partial class ApiClient
         return result.Success ? result.Data ?? [] : null;
     }
 
+    /// <summary>Sends a session's summary to <c>POST /api/sessions</c>, as the Agent sends a captured one.</summary>
+    public async Task<bool> CreateSessionAsync(CreateSessionRequest request, CancellationToken cancellationToken = default) =>
+        (await SendAsync(HttpMethod.Post, "/api/sessions", request, true, cancellationToken)).Success;
+
     public async Task<SessionDetailDto?> GetSessionDetailAsync(Guid sessionId, CancellationToken cancellationToken = default) =>
         (await CallAsync<SessionDetailDto>(HttpMethod.Get, $"/api/sessions/{sessionId:D}",
             cancellationToken: cancellationToken)).Data;

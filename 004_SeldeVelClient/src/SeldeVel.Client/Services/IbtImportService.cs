@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using SeldeVel.Client.Localization;
+using SeldeVel.Shared.DTOs;
 using SeldeVel.Shared.LocalApp;
 using SeldeVel.Shared.Telemetry;
 using SeldeVel.Shared.Telemetry.Storage;
@@ -11,7 +12,8 @@ namespace SeldeVel.Client.Services;
 /// <summary>
 /// Imports an iRacing disk telemetry file (.ibt) into the local telemetry store as one session:
 /// the file's header, variable table and session text name the channels, car and track; its
-/// samples are cut into laps by the "Lap" counter and saved like captured laps.
+/// samples are cut into laps by the "Lap" counter and saved like captured laps, under the signed-in
+/// account, whose service then lists the session from the summary sent as the Agent sends a captured one.
 /// </summary>
 public sealed class IbtImportService
 {
@@ -23,7 +25,7 @@ public sealed class IbtImportService
     private readonly SessionLifecycleStore _lifecycle = new();
 
     /// <summary>Returns the imported session (empty when nothing was imported), its lap count and a message for the pilot.</summary>
-    public async Task<(Guid SessionId, int Laps, string Message)> ImportAsync(string path, CancellationToken ct = default)
+    public async Task<(Guid SessionId, int Laps, string Message)> ImportAsync(string path, ApiClient api, CancellationToken ct = default)
     {
         var bytes = await File.ReadAllBytesAsync(path, ct);
         if (!TryRead(bytes, out var file, out var error))
@@ -34,22 +36,41 @@ public sealed class IbtImportService
         var laps = file.Laps;
         if (laps.Count == 0)
             return (Guid.Empty, 0, Loc.T("analysis.ibtNoLaps"));
+        if (!api.TryGetSocialSessionScope(out var accountId, out var origin))
+            return (Guid.Empty, 0, Loc.T("analysis.ibtFailed"));
 
-        await _lifecycle.RecordImportedAsync(SessionOwnerScope.NoLogin, sessionId, Convert.ToHexString(digest), ct);
+        await _lifecycle.RecordImportedAsync(SessionOwnerScope.Create(accountId, origin), sessionId, Convert.ToHexString(digest), ct);
         await _store.RegisterSessionAsync(sessionId, "iRacing", file.TrackName, file.CarName);
-        var sequence = 0;
+        var summary = new CreateSessionRequest
+        {
+            ClientSessionId = sessionId,
+            SimulatorId = "iRacing",
+            TrackName = file.TrackName,
+            CarModel = file.CarName,
+            TotalLaps = laps.Count,
+            StartedAt = file.StartedAt,
+            EndedAt = file.EndedAt,
+        };
         foreach (var (lapNumber, frames) in laps)
-            await _store.SaveLapFramesAsync(sessionId, lapNumber, ++sequence, frames);
+        {
+            var lap = new LapDto { SequenceIndex = summary.Laps.Count + 1, LapNumber = lapNumber, LapTimeMs = frames[^1].CurrentLapTimeMs, IsValid = true };
+            summary.Laps.Add(lap);
+            await _store.SaveLapFramesAsync(sessionId, lapNumber, lap.SequenceIndex, frames);
+        }
+        summary.BestLapTimeMs = summary.Laps.Min(l => l.LapTimeMs);
+        if (!await api.CreateSessionAsync(summary, ct))
+            return (Guid.Empty, 0, Loc.T("analysis.ibtFailed"));
         return (sessionId, laps.Count, Loc.T("analysis.ibtLaps", laps.Count, file.TrackName, file.CarName));
     }
 
-    private sealed record IbtFile(string TrackName, string CarName, List<(int LapNumber, List<TelemetryFrameSlim> Frames)> Laps);
+    private sealed record IbtFile(string TrackName, string CarName, DateTime StartedAt, DateTime EndedAt,
+        List<(int LapNumber, List<TelemetryFrameSlim> Frames)> Laps);
 
     private sealed record IbtVar(int Type, int Offset);
 
     private static bool TryRead(byte[] data, out IbtFile file, out string error)
     {
-        file = new IbtFile(string.Empty, string.Empty, new());
+        file = new IbtFile(string.Empty, string.Empty, default, default, new());
         error = Loc.T("analysis.ibtFailed");
         if (data.Length < HeaderSize + DiskSubHeaderSize) return false;
         int Int(int at) => BitConverter.ToInt32(data, at);
@@ -127,7 +148,10 @@ public sealed class IbtImportService
             });
         }
 
-        file = new IbtFile(track, car, laps);
+        // The disk sub-header: the recording's start date (Unix seconds), then its start and end in session seconds.
+        var started = DateTimeOffset.FromUnixTimeSeconds(BitConverter.ToInt64(data, HeaderSize)).UtcDateTime;
+        var seconds = BitConverter.ToDouble(data, HeaderSize + 16) - BitConverter.ToDouble(data, HeaderSize + 8);
+        file = new IbtFile(track, car, started, started.AddSeconds(seconds), laps);
         return true;
     }
 

@@ -550,7 +550,7 @@ public partial class AnalysisWorkspaceViewModel : ObservableObject, ILapCursorHo
         IsLoading = true;
         try
         {
-            var (sessionId, _, msg) = await _ibtImport.ImportAsync(ofd.FileName);
+            var (sessionId, _, msg) = await _ibtImport.ImportAsync(ofd.FileName, _apiClient);
             if (sessionId != Guid.Empty)
             {
                 // Reload the session list so the imported session shows up.

@@ -41,8 +41,6 @@ public sealed class F1Car
         _topSpeed = TrackLengthMetres / lapTime.TotalSeconds / Math.Sqrt(0.3);
     }
 
-    public IReadOnlyList<F1Lap> Laps => _done;
-
     /// <summary>Drives the laps, sending every tick, then finishes (result status "finished") and sends a
     /// second more.</summary>
     public async Task DriveAsync(IPEndPoint target, CancellationToken cancellationToken, Action<F1Lap>? lapDone = null)

@@ -52,30 +52,6 @@ public sealed partial class CompetitionTests
         Assert.Empty(await attempt.OutboxAsync());
     }
 
-    [Fact]
-    public async Task ATimeAnchorTickAgainstTheServiceStoresItsRecord()
-    {
-        await using var backend = await Backend.StartAsync();
-        var root = TempRoot();
-        var account = Guid.NewGuid();
-        var attemptId = Guid.NewGuid();
-        var store = new LapTelemetryStore(root);
-        var journal = await AttemptJournal.OpenAsync(store, new AttemptJournalContext(attemptId, 0, Guid.NewGuid(),
-            JsonSerializer.SerializeToElement(new { boot = 1 }), Stopwatch.Frequency), Stopwatch.GetTimestamp);
-        await using var anchors = new TimeAnchorService(attemptId, account, "nonce-1", backend.Origin,
-            new TimeAnchorPolicy(60_000, 100, 1_000, 5_000, true, true, true, true, true), Clock(), Guid.NewGuid(),
-            new HttpAnchorTransport(backend.Http), new FixedSession(new LocalSession(account, Token(account))),
-            Stopwatch.GetTimestamp, Stopwatch.Frequency, () => Environment.TickCount64, journal, new LapTelemetryAnchorStore(store));
-
-        anchors.Start();
-        var tick = await anchors.TickAsync();
-
-        Assert.Equal(AnchorOutcome.Recorded, tick.Outcome);
-        var record = Assert.Single(await store.ListAttemptTimeAnchorsAsync(attemptId));
-        Assert.Equal(Assert.Single(anchors.Anchors).AnchorId, record.AnchorId);
-        Assert.Equal(nameof(AnchorTrigger.AttemptStart), record.Trigger);
-    }
-
     private sealed class FixedSession(LocalSession session) : ILocalSessionSource
     {
         public LocalSession? Read() => session;

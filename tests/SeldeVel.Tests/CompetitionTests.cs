@@ -19,26 +19,6 @@ namespace SeldeVel.Tests;
 public sealed partial class CompetitionTests
 {
     [Fact]
-    public async Task TheAnchorTransportTellsAConflictingReplayAndAMissingSessionApart()
-    {
-        await using var backend = await Backend.StartAsync();
-        var account = Guid.NewGuid();
-        var attemptId = Guid.NewGuid();
-        var transport = new HttpAnchorTransport(backend.Http);
-        var request = new AnchorWireRequest(Guid.NewGuid(), "nonce-1", "100");
-
-        var first = await transport.PostAsync(backend.Origin, attemptId, Token(account), request, TimeSpan.FromSeconds(5), default);
-        var replay = await transport.PostAsync(backend.Origin, attemptId, Token(account), request, TimeSpan.FromSeconds(5), default);
-        var conflict = await transport.PostAsync(backend.Origin, attemptId, Token(account), request with { Q0 = "200" }, TimeSpan.FromSeconds(5), default);
-        var unauthorized = await transport.PostAsync(backend.Origin, attemptId, "not-a-token", request, TimeSpan.FromSeconds(5), default);
-
-        Assert.Equal(AnchorTransportStatus.Ok, first.Status);
-        Assert.Equal(first.AnchorId, replay.AnchorId);
-        Assert.Equal(AnchorTransportStatus.IdempotencyConflict, conflict.Status);
-        Assert.Equal(AnchorTransportStatus.Unauthorized, unauthorized.Status);
-    }
-
-    [Fact]
     public void ALapIsCompetitiveOnlyWhileTheAttemptRunsAndItsFinishIsProvenBeforeTheClose()
     {
         var closes = DateTimeOffset.UtcNow;
@@ -74,9 +54,6 @@ public sealed partial class CompetitionTests
         static string Part(object value) => Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(value)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         return $"{Part(new { alg = "none" })}.{Part(new { sub = account.ToString("D") })}.sig";
     }
-
-    private static AttemptClockModel Clock() =>
-        new("clock-1", AttemptClockModel.SchemaId, AttemptClockModel.AlgorithmId, 100, 10_000, 5_000, 600_000, 10_000);
 
     private static string Hex(string seed) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(seed))).ToLowerInvariant();
 

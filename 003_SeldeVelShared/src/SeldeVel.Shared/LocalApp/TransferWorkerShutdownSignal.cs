@@ -13,8 +13,6 @@ public sealed class TransferWorkerShutdownSignal : IDisposable
 
     /// <summary>True if a shutdown has been requested.</summary>
     public bool IsRequested => File.Exists(_path);
-    /// <summary>Requests shutdown.</summary>
-    public void Request() => File.WriteAllBytes(_path, []);
     /// <summary>Clears any pending request.</summary>
     public void Reset() => File.Delete(_path);
     /// <summary>Nothing is held between calls.</summary>

@@ -20,7 +20,6 @@ namespace SeldeVel.Client.ViewModels;
 
 public partial class RaceDiaryViewModel : ObservableObject, IHistoryNavigable, SeldeVel.Client.Components.ILapCursorHost
 {
-    public bool FavoritesOnly { get => ShowFavoritesOnly; set => ShowFavoritesOnly = value; }
 
     [RelayCommand]
     private async Task DeleteSelectedSessionsAsync()

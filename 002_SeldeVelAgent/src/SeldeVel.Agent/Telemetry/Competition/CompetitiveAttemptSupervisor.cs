@@ -77,9 +77,6 @@ public sealed class CompetitiveAttemptSupervisor : BackgroundService
 
     public IReadOnlyList<SupervisorRejection> Rejections { get { lock (_rejections) return [.. _rejections]; } }
 
-    /// <summary>The running attempt's id, or null while no attempt runs.</summary>
-    public Guid? ActiveAttemptId => Volatile.Read(ref _active)?.Pipeline.AttemptId;
-
     /// <summary>Turns the game's shared-memory lap counter into corroborating lap transitions.</summary>
     public void OnFrame(TelemetryFrame frame)
     {

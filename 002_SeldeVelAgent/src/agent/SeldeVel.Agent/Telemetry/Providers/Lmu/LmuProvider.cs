@@ -27,8 +27,6 @@ public sealed class LmuProvider : ISimulatorProvider
 
     public SimulatorId SimulatorId => SimulatorId.LeMansUltimate;
 
-    public LmuProvider() { }
-
     public LmuProvider(ILogger<LmuProvider> logger)
     {
         _logger = logger;

@@ -53,7 +53,9 @@ public sealed class IbtImportService
         };
         foreach (var (lapNumber, frames) in laps)
         {
-            var lap = new LapDto { SequenceIndex = summary.Laps.Count + 1, LapNumber = lapNumber, LapTimeMs = frames[^1].CurrentLapTimeMs, IsValid = true };
+            var lap = LapSummaryCalculator.FromFrames(frames, frames[^1].CurrentLapTimeMs)!;
+            lap.SequenceIndex = summary.Laps.Count + 1;
+            lap.LapNumber = lapNumber;
             summary.Laps.Add(lap);
             await _store.SaveLapFramesAsync(sessionId, lapNumber, lap.SequenceIndex, frames);
         }

@@ -92,7 +92,8 @@ public sealed class AcLapCorrelator
 
         AcCspLapCompletedRaw callback;
         try { callback = ParseCallback(observation); }
-        catch (Exception exception) when (exception is JsonException or InvalidDataException or OverflowException)
+        catch (Exception exception) when (exception is JsonException or InvalidDataException or OverflowException
+            or KeyNotFoundException or InvalidOperationException or FormatException)
         {
             return Reject("CSP_LAP_PAYLOAD_INVALID", csp: observation.Sequence);
         }

@@ -34,6 +34,7 @@ public sealed class CompetitiveAttemptPipeline : IAsyncDisposable
     private long _overflowHandled;
     private Task? _loop;
     private CancellationTokenSource? _stop;
+    private readonly SemaphoreSlim _processing = new(1, 1);
 
     public CompetitiveAttemptPipeline(
         CompetitiveAttemptPipelineOptions options,
@@ -162,21 +163,29 @@ public sealed class CompetitiveAttemptPipeline : IAsyncDisposable
     public async Task<AttemptLifecycleDecision> ExitAsync()
     {
         await DrainAsync().ConfigureAwait(false);
-        var pending = _correlator.Pending;
-        foreach (var closed in _closed)
+        await _processing.WaitAsync().ConfigureAwait(false);
+        try
         {
-            await _journal.AppendAsync("LAP_CROSSING", JsonSerializer.SerializeToElement(new
+            var pending = _correlator.Pending;
+            foreach (var closed in _closed)
             {
-                outcome = CompetitiveLapOutcome.EvidenceMissing.ToString(),
-                reason = "crossing_not_corroborated",
-                providerLapCount = closed.LapNumber,
-                lapTimeMs = closed.LapTimeMs,
-                pendingCorrelation = pending.Where(source =>
-                        source.ProviderLapCount == closed.LapNumber || source.OfficialLapTimeMs == closed.LapTimeMs)
-                    .ToArray()
-            }), segmentId: _correlator.SegmentId).ConfigureAwait(false);
+                await _journal.AppendAsync("LAP_CROSSING", JsonSerializer.SerializeToElement(new
+                {
+                    outcome = CompetitiveLapOutcome.EvidenceMissing.ToString(),
+                    reason = "crossing_not_corroborated",
+                    providerLapCount = closed.LapNumber,
+                    lapTimeMs = closed.LapTimeMs,
+                    pendingCorrelation = pending.Where(source =>
+                            source.ProviderLapCount == closed.LapNumber || source.OfficialLapTimeMs == closed.LapTimeMs)
+                        .ToArray()
+                }), segmentId: _correlator.SegmentId).ConfigureAwait(false);
+            }
+            _closed.Clear();
         }
-        _closed.Clear();
+        finally
+        {
+            _processing.Release();
+        }
         var decision = _lifecycle.Exit();
         if (decision.Accepted)
         {
@@ -227,11 +236,16 @@ public sealed class CompetitiveAttemptPipeline : IAsyncDisposable
     {
         await foreach (var work in _queue.Reader.ReadAllAsync(cancellationToken).ConfigureAwait(false))
         {
+            await _processing.WaitAsync().ConfigureAwait(false);
             try { await ProcessAsync(work).ConfigureAwait(false); }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 Record(new(CompetitiveLapOutcome.CommitFailed, null, [ex.GetType().Name]));
                 work.Barrier?.TrySetResult();
+            }
+            finally
+            {
+                _processing.Release();
             }
         }
     }

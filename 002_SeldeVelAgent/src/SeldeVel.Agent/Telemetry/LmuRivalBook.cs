@@ -129,6 +129,7 @@ internal sealed class LmuRivalBook
             this.VehFilename = car.VehFilename;
             Slot = car.Slot;
             Id = car.Id;
+            _lastPublishedMs = car.LastLapTimeMs;
             Begin(car);
         }
 

@@ -32,6 +32,7 @@ public sealed class LogFileWriter : IDisposable
     private FileStream? _file;
     private long _fileBytes;
     private bool _isFailing;
+    private bool _isRotationFailing;
     private int _droppedByFailure;
     private int _droppedByQueue;
     private volatile ILogger? _failureReporter;
@@ -207,10 +208,18 @@ public sealed class LogFileWriter : IDisposable
             CloseFile();
             ShiftArchives();
             OpenActiveFile();
+            _isRotationFailing = false;
         }
         catch (Exception ex)
         {
-            OnWriteFailed(ex);
+            if (!_isRotationFailing)
+            {
+                _isRotationFailing = true;
+                ReportOutOfBand(
+                    LogLevel.Error,
+                    $"Cannot rotate the Agent log at {_options.FilePath}. Entries keep going to the active file.",
+                    ex);
+            }
 
             if (_file is null)
             {
@@ -413,7 +422,10 @@ public sealed class LogFileWriter : IDisposable
                 CloseFile();
             }
 
-            _queue.Dispose();
+            if (!_writerThread.IsAlive)
+            {
+                _queue.Dispose();
+            }
         }
     }
 }

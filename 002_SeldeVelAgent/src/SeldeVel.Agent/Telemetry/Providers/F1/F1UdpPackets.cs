@@ -521,7 +521,11 @@ internal static class F1UdpPackets
         entries = Array.Empty<FinalClassificationEntry>();
 
         var maxCars = MaxCars(header.PacketFormat);
-        var requiredSize = HeaderSize + FinalClassificationLeading + FinalClassificationStride * maxCars;
+        // F1 2023 and 2024 entries lack the result reason byte after the result status, so they
+        // are one byte shorter and the best lap time comes one byte earlier.
+        var stride = header.PacketFormat >= 2025 ? FinalClassificationStride : FinalClassificationStride - 1;
+        var bestLapOffset = header.PacketFormat >= 2025 ? 7 : 6;
+        var requiredSize = HeaderSize + FinalClassificationLeading + stride * maxCars;
         if (header.PacketId != PacketIdFinalClassification || data.Length < requiredSize)
         {
             return false;
@@ -536,7 +540,7 @@ internal static class F1UdpPackets
         entries = new FinalClassificationEntry[maxCars];
         for (var i = 0; i < maxCars; i++)
         {
-            if (!TrySliceAt(data, header, FinalClassificationStride, FinalClassificationLeading, i, out var car))
+            if (!TrySliceAt(data, header, stride, FinalClassificationLeading, i, out var car))
             {
                 return false;
             }
@@ -545,7 +549,7 @@ internal static class F1UdpPackets
                 Position: car[0],
                 NumLaps: car[1],
                 ResultStatus: car[5],
-                BestLapTimeMs: (int)BinaryPrimitives.ReadUInt32LittleEndian(car[7..]));
+                BestLapTimeMs: (int)BinaryPrimitives.ReadUInt32LittleEndian(car[bestLapOffset..]));
         }
         return true;
     }

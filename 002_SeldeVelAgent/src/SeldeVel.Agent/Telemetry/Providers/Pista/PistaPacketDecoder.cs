@@ -50,7 +50,7 @@ public static class PistaPacketDecoder
         if (clutch < 0 || clutch > 1)
             return false;
         var steering = F32(bytes, 52);
-        if (steering < 0 || steering > 1)
+        if (steering < -1 || steering > 1)
             return false;
         try
         {

@@ -58,6 +58,8 @@ public sealed class ChallengeCandidateSelector
         if (!value.ArtifactDurable) reasons.Add("artifact_not_durable");
         if (value.SportValidity != AcSportValidity.Valid) reasons.Add("sport_validity_not_valid");
         if (!value.TimeBeforeClose) reasons.Add("time_not_before_close");
+        if (!value.CaptureComplete) reasons.Add("capture_not_complete");
+        if (!value.SetupReproducible) reasons.Add("setup_not_reproducible");
         reasons.AddRange(value.IneligibilityCodes.Where(code => !string.IsNullOrWhiteSpace(code)));
         return reasons.Distinct(StringComparer.Ordinal).ToList();
     }

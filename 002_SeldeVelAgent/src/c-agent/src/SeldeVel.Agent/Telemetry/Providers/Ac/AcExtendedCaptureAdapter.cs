@@ -184,7 +184,8 @@ public sealed class AcExtendedCaptureAdapter : IAsyncDisposable, ICompetitionCap
     {
         ObjectDisposedException.ThrowIf(Volatile.Read(ref _disposed) != 0, this);
         var configuration = _configurationReader();
-        if (configuration is null || !string.Equals(configuration.Status, "QUALIFIED", StringComparison.Ordinal))
+        if (configuration is null || !string.Equals(configuration.Status, "QUALIFIED", StringComparison.Ordinal) ||
+            !CspVersionPolicy.MeetsMinimum(configuration.CspVersion))
         {
             throw new InvalidOperationException("A qualified CSP configuration is required for a competitive attempt.");
         }

@@ -1025,6 +1025,7 @@ public sealed class LapTelemetryStore : ILapTelemetryStore
         finally
         {
             _queueLock.Release();
+            if (!_writeQueue.IsEmpty) await DrainWriteQueueAsync();
         }
     }
 

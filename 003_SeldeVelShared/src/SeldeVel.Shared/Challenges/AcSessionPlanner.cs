@@ -98,7 +98,7 @@ public static class AcSessionPlanner
         [
             ("SESSION_START", "100"), ("RANDOMNESS", "0"), ("LAP_GAIN", "1"), ("SESSION_TRANSFER", "100"),
         ], ref ini);
-        Section("WEATHER", [("NAME", InterimWeather)], ref ini);
+        Section("WEATHER", [("NAME", cmV2Conditions ? "3_clear_2" : InterimWeather)], ref ini);
         Section("LIGHTING",
         [
             ("SUN_ANGLE", (cmV2Conditions ? -16 : InterimSunAngle).ToString(CultureInfo.InvariantCulture)),

@@ -22,6 +22,7 @@ public static class LocalAppSettings
 
     private static readonly object MigrationGate = new();
     private static bool _legacyMigrated;
+    private static string? _legacyFallbackPath;
 
     /// <summary>
     /// Environment variable that, when set, overrides the per-user data directory. Must point to an
@@ -52,7 +53,7 @@ public static class LocalAppSettings
             }
 
             EnsureMigratedFromLegacyLocalAppData();
-            return CanonicalDocumentsDirectoryPath;
+            return _legacyFallbackPath ?? CanonicalDocumentsDirectoryPath;
         }
     }
 
@@ -181,8 +182,12 @@ public static class LocalAppSettings
             }
             catch
             {
-                // Sin datos antiguos o volumen sin espacio — seguir con Documents cuando exista.
-                try
+                // Si el traslado falla y los datos antiguos siguen ahí, seguir usándolos; si no, Documents.
+                if (!Directory.Exists(CanonicalDocumentsDirectoryPath) && Directory.Exists(LegacyLocalAppDataDirectoryPath))
+                {
+                    _legacyFallbackPath = LegacyLocalAppDataDirectoryPath;
+                }
+                else try
                 {
                     Directory.CreateDirectory(CanonicalDocumentsDirectoryPath);
                 }

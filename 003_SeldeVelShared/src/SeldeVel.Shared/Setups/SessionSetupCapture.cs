@@ -89,6 +89,7 @@ public static class SessionSetupCapture
     private static string FormatJsonNumber(JsonElement element)
     {
         if (element.ValueKind == JsonValueKind.String) return element.GetString() ?? string.Empty;
+        if (element.ValueKind != JsonValueKind.Number) return element.ToString();
         if (element.TryGetInt64(out var i)) return i.ToString(CultureInfo.InvariantCulture);
         if (element.TryGetDouble(out var d)) return d.ToString(CultureInfo.InvariantCulture);
         return element.ToString();

@@ -486,8 +486,10 @@ public static class TelemetryAnalysisEngine
             var refBrake = FindBrakePoint(reference, corner.EntryDistanceM, corner.ApexDistanceM, x);
             var userExitThrottle = SampleAtDistance(driver, corner.ExitDistanceM, x, f => f.Throttle);
             var refExitThrottle = SampleAtDistance(reference, corner.ExitDistanceM, x, f => f.Throttle);
-            var userTime = InterpolateLapTimeMs(driver, corner.ExitDistanceM, x);
-            var refTime = InterpolateLapTimeMs(reference, corner.ExitDistanceM, x);
+            var userTime = InterpolateLapTimeMs(driver, corner.ExitDistanceM, x) -
+                           InterpolateLapTimeMs(driver, corner.EntryDistanceM, x);
+            var refTime = InterpolateLapTimeMs(reference, corner.ExitDistanceM, x) -
+                          InterpolateLapTimeMs(reference, corner.EntryDistanceM, x);
             var delta = userTime - refTime;
 
             if (refApexSpeed - userApexSpeed > 3)

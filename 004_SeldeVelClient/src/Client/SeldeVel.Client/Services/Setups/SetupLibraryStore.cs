@@ -82,7 +82,7 @@ public sealed partial class SetupLibraryStore : ISourceRemovalStore
             var ordinal = r.GetOrdinal(column);
             return r.IsDBNull(ordinal) ? string.Empty : r.GetString(ordinal);
         }
-        catch (IndexOutOfRangeException)
+        catch (Exception e) when (e is IndexOutOfRangeException or ArgumentOutOfRangeException)
         {
             return string.Empty;
         }

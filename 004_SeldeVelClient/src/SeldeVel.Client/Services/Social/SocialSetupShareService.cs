@@ -80,7 +80,7 @@ public sealed class SocialSetupShareService
             reservation = await _api.ReserveSetupArtifactAsync(exported.DigestSha256,
                 exported.OriginalBytes.Length, currentKey, cancellationToken).ConfigureAwait(false);
             if (!reservation.Success || reservation.Data is null) return new(false, null, reservation.Code);
-            if (reservation.Data.ExpiresAtUtc > DateTimeOffset.UtcNow) break;
+            if (reservation.Data.ExpiresAtUtc > DateTimeOffset.UtcNow || currentKey != reserveKeyBase) break;
             currentKey = $"{reserveKeyBase}-{reservation.Data.ReservationId:N}";
         }
         if (!string.Equals(reservation.Data.DigestSha256, exported.DigestSha256, StringComparison.Ordinal) ||

@@ -63,6 +63,11 @@ public sealed class LapSharingService(ISocialLapApi api, string? workDirectory =
             {
                 return new(false, null, reshared.Code);
             }
+            existing = await FindOwnPublicationAsync(lapId, exportId, cancellationToken).ConfigureAwait(false);
+            if (!existing.Success)
+            {
+                return new(false, null, existing.Code);
+            }
         }
 
         // [INV-128-10] A previously withdrawn (or source-deleted) publication must not be
@@ -348,7 +353,7 @@ public sealed class LapSharingService(ISocialLapApi api, string? workDirectory =
             {
                 return (Guid.Empty, reservation.Code);
             }
-            if (reservation.Data.ExpiresAtUtc > DateTimeOffset.UtcNow)
+            if (reservation.Data.ExpiresAtUtc > DateTimeOffset.UtcNow || idempotencyKey != reserveBase)
             {
                 break;
             }

@@ -303,7 +303,10 @@ public partial class TelemetryViewModel : ObservableObject
         ClearPistaLiveReadouts();
         IsConnected = false;
         ClearLmuLatch();
-        SetStatus("telemetry.disconnected");
+        if (_statusKey != "telemetry.agentOffline")
+        {
+            SetStatus("telemetry.disconnected");
+        }
     }
 
     private async Task ConnectAndListenAsync(CancellationToken token)

@@ -154,7 +154,7 @@ public partial class LoginViewModel : ObservableObject
         try
         {
             var response = await _apiClient.ForgotPasswordAsync(Email);
-            IsResettingPassword = false;
+            IsResettingPassword = true;
             ErrorMessage = response.Message;
         }
         finally { IsLoading = false; }

@@ -490,7 +490,7 @@ public partial class SettingsViewModel : ObservableObject
     partial void OnUseExtendedAcTelemetryChanged(bool value)
     {
         OnPropertyChanged(nameof(UseReducedAcTelemetry));
-        if (_suppressAcModeChange) return;
+        if (_suppressAcModeChange || _loadingSettings) return;
         if (value && !IsExtendedAcTelemetryAvailable)
         {
             _suppressAcModeChange = true;

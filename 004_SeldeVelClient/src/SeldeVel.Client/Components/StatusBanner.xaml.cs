@@ -70,6 +70,7 @@ public partial class StatusBanner : UserControl
     private Window? _parentWindow;
     private DispatcherTimer? _timer;
     private bool _brushesFromCaller;
+    private bool _brushSourceKnown;
 
     public StatusBanner()
     {
@@ -78,7 +79,11 @@ public partial class StatusBanner : UserControl
 
         Loaded += (_, _) =>
         {
-            _brushesFromCaller = BackgroundBrush != null;
+            if (!_brushSourceKnown)
+            {
+                _brushesFromCaller = BackgroundBrush != null;
+                _brushSourceKnown = true;
+            }
             ApplyKindVisuals();
         };
     }

@@ -70,6 +70,7 @@ public sealed class TelemetrySparkline : FrameworkElement
                 bool started = false;
                 for (int i = 0; i < points.Length; i++)
                 {
+                    if (double.IsNaN(points[i])) { started = false; continue; }
                     double clampedValue = Math.Clamp(points[i], min, max);
                     double clampedX = width * i / (points.Length - 1);
                     var point = new Point(clampedX, YOf(clampedValue));

@@ -59,7 +59,7 @@ public partial class ImageCropDialog : Window
         catch (Exception ex)
         {
             SeldeVel.Client.Dialogs.ConfirmDialog.Error(Loc.T("profile.cropLoadFailed"), ex);
-            Close();
+            Loaded += (_, _) => Close();
         }
     }
 

@@ -19,7 +19,7 @@ public partial class LaunchProgressDialog : Window
 
     private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key != Key.Enter)
+        if (e.Key != Key.Escape)
         {
             return;
         }

@@ -23,6 +23,9 @@ namespace SeldeVel.Client.Helpers
             if (e.Handled || sender is not ScrollViewer viewer)
                 return;
 
+            if (HasInnerScrollViewer(viewer, e.OriginalSource))
+                return;
+
             if (CanScrollInWheelDirection(viewer, e.Delta))
                 return;
 
@@ -37,6 +40,20 @@ namespace SeldeVel.Client.Helpers
                 Source = sender
             };
             parent.RaiseEvent(forwarded);
+        }
+
+        private static bool HasInnerScrollViewer(ScrollViewer viewer, object source)
+        {
+            var current = source as DependencyObject;
+            while (current != null && current != viewer)
+            {
+                if (current is ScrollViewer)
+                    return true;
+                current = current is Visual
+                    ? VisualTreeHelper.GetParent(current)
+                    : LogicalTreeHelper.GetParent(current);
+            }
+            return false;
         }
 
         private static bool CanScrollInWheelDirection(ScrollViewer viewer, int delta)

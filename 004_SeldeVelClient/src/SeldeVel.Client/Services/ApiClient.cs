@@ -321,7 +321,10 @@ public sealed partial class ApiClient
             ? absolute.ToString()
             : BaseUrl.TrimEnd('/') + "/" + contentPath.TrimStart('/');
         using var request = new HttpRequestMessage(HttpMethod.Get, address);
-        if (JwtToken is { } token) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        var sameOrigin = Uri.TryCreate(address, UriKind.Absolute, out var target)
+            && Uri.TryCreate(BaseUrl, UriKind.Absolute, out var service)
+            && Uri.Compare(target, service, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0;
+        if (sameOrigin && JwtToken is { } token) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         try
         {
             using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);

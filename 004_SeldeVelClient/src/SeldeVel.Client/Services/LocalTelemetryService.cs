@@ -206,7 +206,8 @@ public class LocalTelemetryService : ILocalLapReader
         await connection.OpenAsync();
 
         int offset = Math.Max(0, sequenceIndex - 1);
-        string? result = await connection.QueryFirstOrDefaultAsync<string>(
+        bool byLapNumber = sequenceIndex == 0 && lapNumber > 0;
+        string? result = byLapNumber ? null : await connection.QueryFirstOrDefaultAsync<string>(
             """
             SELECT FramesJson
             FROM LapFrames
@@ -228,7 +229,7 @@ public class LocalTelemetryService : ILocalLapReader
                 new { SessionId = sessionId.ToString(), LapNumber = lapNumber });
         }
 
-        if (string.IsNullOrEmpty(result))
+        if (string.IsNullOrEmpty(result) && !byLapNumber)
         {
             result = await connection.QueryFirstOrDefaultAsync<string>(
                 """

@@ -31,6 +31,7 @@ public sealed class RefreshCoalescer
 
     private async Task RunAfterAsync(Task previous)
     {
+        await Task.Yield();
         await Task.Delay(_delay);
         try { await previous; }
         catch (Exception) { }

@@ -314,6 +314,11 @@ public partial class AnalysisWorkspaceViewModel : ObservableObject, ILapCursorHo
             PrimaryFrames = new();
             ChartOverlays = ComposeOverlays(Array.Empty<LapTraceSeries>()).Overlays;
             _primaryChannelMask = null;
+            ReferenceFrames = new();
+            Corners.Clear();
+            DebriefItems.Clear();
+            TheoreticalBestText = Loc.T("analysis.na");
+            PotentialGainText = Loc.T("analysis.na");
             CursorDeck.Sync(
                 primaryTitle: null,
                 primaryCompound: null,

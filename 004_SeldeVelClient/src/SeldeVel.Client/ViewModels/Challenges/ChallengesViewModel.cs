@@ -856,6 +856,8 @@ public partial class ChallengesViewModel : ObservableObject, IHistoryNavigable
 
     private int _boardVersion;
 
+    private int _boardLoadingVersion;
+
     /// <summary>
     /// Reloads the caller's entry on fresh loads only (P-029): reloading on
     /// pagination or nickname filtering returns a different <c>me</c> snapshot
@@ -881,6 +883,7 @@ public partial class ChallengesViewModel : ObservableObject, IHistoryNavigable
 
         if (!silent)
         {
+            _boardLoadingVersion = version;
             IsLoadingBoard = true;
         }
 
@@ -938,7 +941,7 @@ public partial class ChallengesViewModel : ObservableObject, IHistoryNavigable
         }
         finally
         {
-            if (version == _boardVersion && !silent)
+            if (!silent && version == _boardLoadingVersion)
             {
                 IsLoadingBoard = false;
             }

@@ -419,6 +419,8 @@ public partial class ProfilePreviewViewModel : ObservableObject
             (PilotProfileLoadState state, VisitedProfile? profile) =
                 await _loader.LoadAsync(pilotId).ConfigureAwait(true);
 
+            if (!IsVisited || _visitedPilotId != pilotId) return;
+
             if (state == PilotProfileLoadState.Loaded && profile is not null)
             {
                 // The viewer is this very account: it becomes the own profile,
@@ -429,8 +431,8 @@ public partial class ProfilePreviewViewModel : ObservableObject
                     return;
                 }
 
-                ApplyVisited(profile);
                 VisitStatusText = string.Empty;
+                ApplyVisited(profile);
                 return;
             }
 

@@ -46,7 +46,10 @@ namespace SeldeVel.Client.ViewModels
                     }
                     else if (AvatarUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase))
                     {
-                        return new BitmapImage(new Uri(AvatarUrl));
+                        var url = AvatarUrl.Contains("dicebear.com", StringComparison.OrdinalIgnoreCase)
+                            ? AvatarUrl.Replace("/svg?", "/png?", StringComparison.OrdinalIgnoreCase)
+                            : AvatarUrl;
+                        return new BitmapImage(new Uri(url));
                     }
                     else if (System.IO.File.Exists(AvatarUrl))
                     {

@@ -283,7 +283,10 @@ public partial class ProfilePreviewViewModel : ObservableObject
                 }
                 else if (AvatarUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (Uri.TryCreate(AvatarUrl, UriKind.Absolute, out Uri? web) &&
+                    string url = AvatarUrl.Contains("dicebear.com", StringComparison.OrdinalIgnoreCase)
+                        ? AvatarUrl.Replace("/svg?", "/png?", StringComparison.OrdinalIgnoreCase)
+                        : AvatarUrl;
+                    if (Uri.TryCreate(url, UriKind.Absolute, out Uri? web) &&
                         (web.Scheme == Uri.UriSchemeHttp || web.Scheme == Uri.UriSchemeHttps))
                     {
                         return new BitmapImage(web);

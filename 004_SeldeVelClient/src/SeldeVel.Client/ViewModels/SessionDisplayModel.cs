@@ -87,7 +87,8 @@ namespace SeldeVel.Client.ViewModels
                 var sim = Dto.SimulatorId;
                 if (IsPista)
                 {
-                    return $"[{SimulatorIdMap.ToDisplayName(sim).ToUpper()}]";
+                    var pistaLabel = $"[{SimulatorIdMap.ToDisplayName(sim).ToUpper()}]";
+                    return _pistaPhase.HasValue ? $"{pistaLabel} {Loc.T($"pista.manual.phase.{_pistaPhase.Value}").ToUpper()}" : pistaLabel;
                 }
                 return $"[{SimulatorIdMap.ToDisplayName(sim)}] {Dto.SessionType.ToUpper()}";
             }

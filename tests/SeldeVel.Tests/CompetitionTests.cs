@@ -40,6 +40,15 @@ public sealed partial class CompetitionTests
         Assert.False(lifecycle.Invalidate().Accepted);
     }
 
+    [Fact]
+    public void ALapCallbackWhosePayloadLacksAFieldIsRejectedAsInvalid()
+    {
+        var envelope = Encoding.UTF8.GetBytes("""{"type":"lap_completed_raw","payload":{"carIndex":0,"lapTimeMs":"fast"}}""");
+        var result = new AcLapCorrelator(Guid.NewGuid()).ObserveCsp(new CspCompetitionObservation("lap_completed_raw", "app-epoch-1", 1, 1, envelope));
+
+        Assert.Equal((AcLapCorrelationOutcome.Rejected, "CSP_LAP_PAYLOAD_INVALID"), (result.Outcome, result.Diagnostic!.Code));
+    }
+
     // ---------------------------------------------------------------------------------------------
 
     private static string TempRoot()

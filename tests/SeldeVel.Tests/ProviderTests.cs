@@ -6,6 +6,7 @@ using IRSDKSharper;
 using SeldeVel.Agent.Telemetry.Competition;
 using SeldeVel.Agent.Telemetry.Providers.Ac;
 using SeldeVel.Agent.Telemetry.Providers.Ams2;
+using SeldeVel.Agent.Telemetry.Providers.F1;
 using SeldeVel.Agent.Telemetry.Providers.IRacing;
 using SeldeVel.Agent.Telemetry.Providers.Lmu;
 using SeldeVel.Agent.Telemetry.Providers.Pista;
@@ -128,6 +129,23 @@ public sealed class ProviderTests : IDisposable
     }
 
     [Fact]
+    public void F1_final_classification_reads_the_2024_and_the_2025_entries()
+    {
+        foreach (var (format, stride, bestLapAt) in new[] { (2024, 45, 6), (2025, 46, 7) })
+        {
+            var packet = new byte[F1UdpPackets.HeaderSize + 1 + F1UdpPackets.MaxCars(format) * stride];
+            packet[F1UdpPackets.HeaderSize] = 1;
+            var car = packet.AsSpan(F1UdpPackets.HeaderSize + 1, stride);
+            (car[0], car[1], car[5]) = (1, 3, 3);
+            BinaryPrimitives.WriteUInt32LittleEndian(car[bestLapAt..], 78_123);
+            var header = new F1UdpPackets.Header(format, format % 100, F1UdpPackets.PacketIdFinalClassification, 1, 0, 0);
+
+            Assert.True(F1UdpPackets.TryReadFinalClassification(packet, header, out var cars, out var entries));
+            Assert.Equal((1, new F1UdpPackets.FinalClassificationEntry(1, 3, 3, 78_123)), (cars, entries[0]));
+        }
+    }
+
+    [Fact]
     public void IRacingProvider_reads_telemetry_through_the_sdk()
     {
         var path = Path.Combine(_dir, "irsdk");
@@ -229,7 +247,7 @@ public sealed class ProviderTests : IDisposable
         I(0, PistaPacket.Magic); I(4, PistaPacket.ProtocolVersion); I(8, PistaPacket.ByteCount);
         I(12, PistaPacketStatus.Accepted); I(16, sequence);
         BinaryPrimitives.WriteInt64LittleEndian(b.AsSpan(32), DateTime.UtcNow.Ticks);
-        F(20, 120f); I(24, 3); I(28, 6500); F(40, 0.5f); F(44, 0.2f); F(72, 0.25f); F(80, 20f); F(84, 40f);
+        F(20, 120f); I(24, 3); I(28, 6500); F(40, 0.5f); F(44, 0.2f); F(52, -0.25f); F(72, 0.25f); F(80, 20f); F(84, 40f);
         I(124, 61_000); I(136, 2); I(152, laps); I(156, 1);
         T(168, vehicle); T(424, track); T(680, layout);
         BinaryPrimitives.WriteDoubleLittleEndian(b.AsSpan(936), length);

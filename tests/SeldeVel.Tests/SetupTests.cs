@@ -165,6 +165,15 @@ public sealed class SetupTests : IDisposable
     }
 
     [Fact]
+    public void AnLmuGarageEntryThatIsNotANumberIsKeptAsText()
+    {
+        var read = SessionSetupCapture.FromLmuPlayerGarage("""{"TC":{"value":3,"minValue":0,"maxValue":9},"Lights":{"value":true,"minValue":false}}""");
+
+        Assert.Equal(("3", "9"), (read!.Sections["TC"]["value"], read.Sections["TC"]["maxValue"]));
+        Assert.Equal(("True", false), (read.Sections["Lights"]["value"], read.Sections["Lights"].ContainsKey("minValue")));
+    }
+
+    [Fact]
     public async Task CompetitiveSetupCopyReadsBackAndRefusesContentThatNoLongerMatchesItsHash()
     {
         var lapId = Guid.NewGuid();

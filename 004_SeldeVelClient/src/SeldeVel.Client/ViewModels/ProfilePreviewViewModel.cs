@@ -283,7 +283,10 @@ public partial class ProfilePreviewViewModel : ObservableObject
                 }
                 else if (AvatarUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (Uri.TryCreate(AvatarUrl, UriKind.Absolute, out Uri? web) &&
+                    string url = AvatarUrl.Contains("dicebear.com", StringComparison.OrdinalIgnoreCase)
+                        ? AvatarUrl.Replace("/svg?", "/png?", StringComparison.OrdinalIgnoreCase)
+                        : AvatarUrl;
+                    if (Uri.TryCreate(url, UriKind.Absolute, out Uri? web) &&
                         (web.Scheme == Uri.UriSchemeHttp || web.Scheme == Uri.UriSchemeHttps))
                     {
                         return new BitmapImage(web);
@@ -419,6 +422,8 @@ public partial class ProfilePreviewViewModel : ObservableObject
             (PilotProfileLoadState state, VisitedProfile? profile) =
                 await _loader.LoadAsync(pilotId).ConfigureAwait(true);
 
+            if (!IsVisited || _visitedPilotId != pilotId) return;
+
             if (state == PilotProfileLoadState.Loaded && profile is not null)
             {
                 // The viewer is this very account: it becomes the own profile,
@@ -429,8 +434,8 @@ public partial class ProfilePreviewViewModel : ObservableObject
                     return;
                 }
 
-                ApplyVisited(profile);
                 VisitStatusText = string.Empty;
+                ApplyVisited(profile);
                 return;
             }
 

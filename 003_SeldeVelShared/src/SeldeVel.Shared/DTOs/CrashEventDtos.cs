@@ -1,6 +1,6 @@
 namespace SeldeVel.Shared.DTOs;
 
-// Crash-event diagnostic page parts referenced by LapRecordDtos.cs. No caller reads their contents, so they carry
+// Crash-event diagnostic page parts referenced by CrashEventExportPageDtos.cs. No caller reads their contents, so they carry
 // no members of their own.
 
 /// <summary>One lightweight crash-event row of a diagnostic export page.</summary>

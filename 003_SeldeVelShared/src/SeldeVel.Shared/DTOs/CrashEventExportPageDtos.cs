@@ -37,7 +37,7 @@ public sealed record CrashEventSidecarMetadataDto(
     bool LastWriteObserved);
 
 /// <summary>
-/// Per-item metadata envelope for dense-page callers that select §3.20 through
+/// Per-item metadata envelope for dense-page callers that select it through
 /// the `?include=` projection. Items missing from that map either have no
 /// current-host sidecar or could not be safely expanded under the top-10 byte
 /// budget; callers should follow `NextCursor` instead of relying on positional

@@ -92,7 +92,7 @@ public static class CompetitiveLapExporter
         }
         var header = new LapArtifactHeaderDto
         {
-            Type = "header", Format = "mpw-lap-v1", SchemaVersion = 1, ExportId = ExportIdFor(lapId),
+            Type = "header", Format = "mpw-lap-v1", SchemaVersion = LapArtifactCodec.SchemaVersion, ExportId = ExportIdFor(lapId),
             Purpose = "challenge-entry", SourceSimulator = context.SourceSimulator, CarId = context.CarId,
             TrackId = context.TrackId, LayoutId = string.IsNullOrWhiteSpace(context.LayoutId) ? null : context.LayoutId,
             ContentRevisions = context.ContentRevisions, ContentFingerprints = context.ContentFingerprints,

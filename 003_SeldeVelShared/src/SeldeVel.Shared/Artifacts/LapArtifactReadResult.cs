@@ -10,5 +10,5 @@ public sealed record LapArtifactReadResult(string DigestSha256, long CompressedB
     int SchemaVersion, LapArtifactHeaderDto? Header, LapArtifactFooterDto? Footer,
     IReadOnlyDictionary<string, long> ObservedRecordCounts, IReadOnlySet<string> ObservedChannelIds)
 {
-    public bool CanInterpret => Header is not null && Footer is not null && SchemaVersion == 1;
+    public bool CanInterpret => Header is not null && Footer is not null && SchemaVersion == LapArtifactCodec.SchemaVersion;
 }

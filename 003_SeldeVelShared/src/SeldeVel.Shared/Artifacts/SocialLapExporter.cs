@@ -126,7 +126,7 @@ public static class SocialLapExporter
         {
             Type = "header",
             Format = "mpw-lap-v1",
-            SchemaVersion = 1,
+            SchemaVersion = LapArtifactCodec.SchemaVersion,
             ExportId = ExportIdFor(lapSourceId),
             Purpose = "social-lap",
             SourceSimulator = context.SourceSimulator,

@@ -43,7 +43,7 @@ public static class PistaSocialLapContract
         Func<LapParquetRow, double> Read)
     {
         internal double ObservedValue(LapParquetRow row) => row.PublishedChannels is { } value &&
-            ((long)value & (long)Required) == (long)Required ? Read(row) : double.NaN;
+            (value & (long)Required) == (long)Required ? Read(row) : double.NaN;
     }
     public const string CaptureSchema =
         "pista-shm-v2.2-local-reference-v1";

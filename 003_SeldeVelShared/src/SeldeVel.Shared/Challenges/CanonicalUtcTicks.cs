@@ -24,12 +24,11 @@ public static class CanonicalUtcTicks
     {
         ticks = BigInteger.Zero;
         if (value is null) return false;
-        var text = value;
-        if (text.Length == 0 || text.Length > OrderKeyWidth
-            || !text.All(char.IsAsciiDigit)
-            || (text.Length > 1 && text[0] == '0')) return false;
+        if (value.Length == 0 || value.Length > OrderKeyWidth
+            || !value.All(char.IsAsciiDigit)
+            || (value.Length > 1 && value[0] == '0')) return false;
 
-        ticks = BigInteger.Parse(text, CultureInfo.InvariantCulture);
+        ticks = BigInteger.Parse(value, CultureInfo.InvariantCulture);
         return ticks <= MaxValue;
     }
 

@@ -40,7 +40,7 @@ public static class TelemetryAnalysisEngine
         {
             var target = (float)(length.Value * i / count);
             if (target < axis[0] || target > axis[^1]) return Unavailable("spline_span_incomplete", length);
-            boundaries[i] = (int)Math.Round((double)Interpolate(axis, clocks, target));
+            boundaries[i] = (int)Math.Round(Interpolate(axis, clocks, target));
         }
 
         var bins = new List<MiniSectorBin>(count);

@@ -33,7 +33,7 @@ public class TelemetryOrchestrator : BackgroundService
     private int _frameCount = 0;
     private int _disconnecting;
 
-    // PISTA-2: loss-path diagnostics and high-resolution poll waiting. The
+    // PISTA loss-path diagnostics and high-resolution poll waiting. The
     // diagnostics are owned by the provider; the orchestrator instruments only the
     // polling loop around it.
     private readonly PistaLossDiagnostics? _pistaDiagnostics;
@@ -86,7 +86,7 @@ public class TelemetryOrchestrator : BackgroundService
                 ? $"{p.SimulatorId}(experimental, native-mode-required)"
                 : p.SimulatorId.ToString())));
 
-        // AC-2: outside the exclusive PISTA trial, start the AC extended capture; if it
+        // Outside the exclusive PISTA trial, start the AC extended capture; if it
         // cannot start, shared-memory capture remains available.
         if (!Shared.LocalApp.PistaCaptureTrial.IsEnabled)
         {
@@ -127,7 +127,7 @@ public class TelemetryOrchestrator : BackgroundService
         }
         finally
         {
-            // PISTA-2: export the loss metrics. When the polling loop is still
+            // Export the PISTA loss metrics. When the polling loop is still
             // running, the export is deferred until the loop stops.
             Volatile.Write(ref _stopCancelled, cancellationToken.IsCancellationRequested ? 1 : 0);
             Volatile.Write(ref _exportDeferred, 1);
@@ -356,7 +356,7 @@ public class TelemetryOrchestrator : BackgroundService
                     continue;
                 }
 
-                // PISTA-2: PISTA's poll interval (8 ms) should be honoured precisely.
+                // PISTA's poll interval (8 ms) should be honoured precisely.
                 // Only that provider opts in; the other providers keep the 16 ms
                 // Task.Delay pacing.
                 var isPistaPaced = _activeProvider is PistaControlledCaptureProvider;
@@ -453,7 +453,7 @@ public class TelemetryOrchestrator : BackgroundService
 
                 if (_activeProvider is PistaControlledCaptureProvider)
                 {
-                    // PISTA-2: high-resolution wait (fallback Task.Delay) instead of
+                    // High-resolution wait (fallback Task.Delay) instead of
                     // relying on Task.Delay granularity. The waiter is stored through
                     // setWaiter so its owner disposes it.
                     var waiter = getWaiter();
@@ -495,7 +495,7 @@ public class TelemetryOrchestrator : BackgroundService
         }
     }
 
-    /// <summary>PISTA-2: records and logs how the poll waits are being delivered.</summary>
+    /// <summary>Records and logs how the poll waits are being delivered.</summary>
     private void OnPistaWaitStrategy(PistaWaitStrategy strategy, int error)
     {
         _pistaDiagnostics?.RecordWaitStrategy(strategy.ToString(), error);

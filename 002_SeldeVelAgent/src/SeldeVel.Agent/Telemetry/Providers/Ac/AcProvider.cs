@@ -241,7 +241,7 @@ public class AcProvider : ISimulatorProvider
             {
                 SimulatorId = SimulatorId.AssettoCorsa,
                 SpeedKmh = physics.SpeedKmh,
-                Rpm = (float)physics.Rpms,
+                Rpm = physics.Rpms,
                 Gear = physics.Gear - 1, // AC 0=R, 1=N, 2=1st.  -1=R, 0=N, 1=1st
                 FuelLiters = physics.Fuel,
                 MaxFuelLiters = staticPage.MaxFuel,

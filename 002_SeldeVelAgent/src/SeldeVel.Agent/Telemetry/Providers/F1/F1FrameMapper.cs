@@ -65,7 +65,7 @@ internal static class F1FrameMapper
 
         if (bundle.Telemetry is { } t)
         {
-            frame.SpeedKmh = (float)t.SpeedKmh;
+            frame.SpeedKmh = t.SpeedKmh;
             frame.Throttle = Clamp01(t.Throttle);
             frame.Brake = Clamp01(t.Brake);
             frame.Clutch = Clamp01(t.ClutchPercent / 100f);
@@ -112,9 +112,9 @@ internal static class F1FrameMapper
             frame.TrackId = session.TrackId < 0 ? string.Empty : session.TrackId.ToString();
             frame.SessionType = SessionTypeName(bundle.PacketFormat, session.SessionType);
             frame.NumberOfLaps = session.TotalLaps;
-            frame.SessionTimeLeft = (float)session.SessionTimeLeftSeconds;
-            frame.AirTemp = (float)session.AirTemperature;
-            frame.RoadTemp = (float)session.TrackTemperature;
+            frame.SessionTimeLeft = session.SessionTimeLeftSeconds;
+            frame.AirTemp = session.AirTemperature;
+            frame.RoadTemp = session.TrackTemperature;
             frame.SectorCount = 3;
 
             if (bundle.Lap is { } timingLap && session.TrackLengthMetres > 0)
@@ -178,10 +178,10 @@ internal static class F1FrameMapper
             frame.FuelLiters = status.FuelInTank;
             frame.MaxFuelLiters = status.FuelCapacity;
             frame.MaxRpm = status.MaxRpm;
-            frame.BrakeBias = (float)status.FrontBrakeBias;
+            frame.BrakeBias = status.FrontBrakeBias;
             frame.PitLimiterOn = status.PitLimiterOn;
-            frame.Tc = (float)status.TractionControl;
-            frame.Abs = (float)status.AntiLockBrakes;
+            frame.Tc = status.TractionControl;
+            frame.Abs = status.AntiLockBrakes;
             frame.MotorMap = status.FuelMix;
             frame.DrsAvailable = status.DrsAllowed;
             frame.Published |= LapChannelMask.Tc | LapChannelMask.Abs | LapChannelMask.MotorMap;

@@ -6,7 +6,7 @@ public sealed class PistaMemoryReader : IDisposable, IPistaPacketReader
 {
     private const string DefaultMapName = "Local\\PISTASharedMemoryV2.2";
     private const string DefaultMutexName = "Local\\PISTASharedMemoryV2.2.Data";
-    private const int PacketSize = 1376;
+    private const int PacketSize = PistaPacket.ByteCount;
 
     private readonly string _mapName;
     private readonly string _mutexName;

@@ -12,7 +12,7 @@ public static class PistaPacketDecoder
     public static bool TryDecode(ReadOnlySpan<byte> bytes, out PistaPacket? packet)
     {
         packet = null;
-        if (bytes.Length < 1376 || I32(bytes, 0) != 0x32545350 || I32(bytes, 4) != 2 || I32(bytes, 8) != 1376)
+        if (bytes.Length < PistaPacket.ByteCount || I32(bytes, 0) != PistaPacket.Magic || I32(bytes, 4) != PistaPacket.ProtocolVersion || I32(bytes, 8) != PistaPacket.ByteCount)
             return false;
         var status = I32(bytes, 12);
         var utcTicks = BinaryPrimitives.ReadInt64LittleEndian(bytes[32..]);

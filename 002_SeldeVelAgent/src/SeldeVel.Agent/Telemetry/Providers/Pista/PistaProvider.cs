@@ -243,7 +243,7 @@ internal sealed class PistaProvider : IPistaSessionProvider
         }
         _previous = packet;
         _lastFreshPacket = now;
-        if (packet.Status != 2)
+        if (packet.Status != PistaPacketStatus.Accepted)
         {
             ResetContext(now);
             LastState = "SourceUnavailable";

@@ -94,7 +94,7 @@ public sealed partial class ChallengeLapTransferService
         var diagnostics = 0;
         var halted = false;
         var operations = await LocalActionOutbox.ListOperationsAsync(
-            db, _options.AccountId, "challenge.lap.submit", ScanWindow, _options.ServiceOrigin).ConfigureAwait(false);
+            db, _options.AccountId, ChallengeSubmissionCoordinator.OperationKind, ScanWindow, _options.ServiceOrigin).ConfigureAwait(false);
         var budget = _options.BatchSize;
         foreach (var operation in operations)
         {

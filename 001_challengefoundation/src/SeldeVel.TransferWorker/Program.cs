@@ -101,7 +101,7 @@ internal static class Program
             SessionPath: sessionPath,
             AccountId: subject,
             ServiceOrigin: origin,
-            SupportedActionTypes: new[] { "challenge.lap.submit" });
+            SupportedActionTypes: new[] { Shared.Challenges.ChallengeSubmissionCoordinator.OperationKind });
         var client = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
         return new ChallengeLapTransferService(
             options,

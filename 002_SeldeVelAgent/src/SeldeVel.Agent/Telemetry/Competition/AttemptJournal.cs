@@ -84,7 +84,7 @@ public sealed class AttemptJournal
         journal._previousDigest = analysis.LastEventDigest;
         if (events.Count > 0 && events[^1].AgentEpochId != context.AgentEpochId)
         {
-            await journal.AppendAsync("RECOVERY_OBSERVATION", Payload(new
+            await journal.AppendAsync(AttemptJournalEventTypes.RecoveryObservation, Payload(new
             {
                 previousAgentEpochId = events[^1].AgentEpochId,
                 lastKnownSequence = analysis.LastSequence,
@@ -175,7 +175,7 @@ public sealed class AttemptJournal
         string source,
         string previousEpochId,
         string newEpochId,
-        Guid? segmentId = null) => AppendAsync("SOURCE_EPOCH_CHANGED", Payload(new
+        Guid? segmentId = null) => AppendAsync(AttemptJournalEventTypes.SourceEpochChanged, Payload(new
     {
         source,
         previousEpochId,
@@ -183,13 +183,13 @@ public sealed class AttemptJournal
     }), segmentId);
 
     public Task<AttemptJournalReceipt> RecordGapAsync(string code, Guid? segmentId = null, string? source = null) =>
-        AppendAsync("GAP", Payload(new { code, source }), segmentId);
+        AppendAsync(AttemptJournalEventTypes.Gap, Payload(new { code, source }), segmentId);
 
     public Task<AttemptJournalReceipt> RecordLapCommitIntentAsync(
         Guid segmentId,
         Guid lapId,
         Guid operationId,
-        string payloadDigestSha256) => AppendAsync("LAP_COMMIT_INTENT", Payload(new
+        string payloadDigestSha256) => AppendAsync(AttemptJournalEventTypes.LapCommitIntent, Payload(new
     {
         operationId,
         payloadDigestSha256
@@ -204,7 +204,7 @@ public sealed class AttemptJournal
             throw new ArgumentException("A durable receipt for this attempt is required.", nameof(receipt));
         }
 
-        return AppendAsync("LAP_DURABLE", Payload(new
+        return AppendAsync(AttemptJournalEventTypes.LapDurable, Payload(new
         {
             captureSequence = receipt.CaptureSequence,
             digestSha256 = receipt.DigestSha256,
@@ -318,17 +318,17 @@ public sealed class AttemptJournal
 
             switch (item.EventType)
             {
-                case "SEGMENT_OPEN" when item.SegmentId is { } start:
+                case AttemptJournalEventTypes.SegmentOpen when item.SegmentId is { } start:
                     openSegments.Add(start);
                     breaks.TryAdd(start, []);
                     break;
-                case "SEGMENT_CLOSE" when item.SegmentId is { } finish:
+                case AttemptJournalEventTypes.SegmentClose when item.SegmentId is { } finish:
                     openSegments.Remove(finish);
                     break;
-                case "SOURCE_EPOCH_CHANGED":
+                case AttemptJournalEventTypes.SourceEpochChanged:
                     Break(item.SegmentId, "source_epoch_changed");
                     break;
-                case "GAP":
+                case AttemptJournalEventTypes.Gap:
                     var code = item.Payload.TryGetProperty("code", out var codeValue) &&
                                codeValue.ValueKind == JsonValueKind.String
                         ? codeValue.GetString()

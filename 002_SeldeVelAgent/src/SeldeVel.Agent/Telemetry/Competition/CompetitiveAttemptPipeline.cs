@@ -169,7 +169,7 @@ public sealed class CompetitiveAttemptPipeline : IAsyncDisposable
             var pending = _correlator.Pending;
             foreach (var closed in _closed)
             {
-                await _journal.AppendAsync("LAP_CROSSING", JsonSerializer.SerializeToElement(new
+                await _journal.AppendAsync(AttemptJournalEventTypes.LapCrossing, JsonSerializer.SerializeToElement(new
                 {
                     outcome = CompetitiveLapOutcome.EvidenceMissing.ToString(),
                     reason = "crossing_not_corroborated",
@@ -339,7 +339,7 @@ public sealed class CompetitiveAttemptPipeline : IAsyncDisposable
             _segments.Add(segmentId);
         }
         _segmentSequence = _segments.IndexOf(segmentId);
-        await _journal.AppendAsync("SEGMENT_OPEN", JsonSerializer.SerializeToElement(new
+        await _journal.AppendAsync(AttemptJournalEventTypes.SegmentOpen, JsonSerializer.SerializeToElement(new
         {
             sequence = _segmentSequence
         }), segmentId: segmentId).ConfigureAwait(false);
@@ -518,7 +518,7 @@ public sealed class CompetitiveAttemptPipeline : IAsyncDisposable
         var reason = string.Join(',', codes);
         if (outcome is CompetitiveLapOutcome.NotCompetitive or CompetitiveLapOutcome.NotEligible)
         {
-            await _journal.AppendAsync("LAP_CROSSING", JsonSerializer.SerializeToElement(new
+            await _journal.AppendAsync(AttemptJournalEventTypes.LapCrossing, JsonSerializer.SerializeToElement(new
             {
                 outcome = outcome.ToString(),
                 reason

@@ -1122,16 +1122,13 @@ public class SessionRecorder : IClosedLapSource
         if (_current.Capture?.PresentSignals.Contains("pista-controlled-capture:v1") == true)
         {
             var sessionId = _current.SessionId;
-            var savedLapNumber = lapNumber;
             var sequence = lap.SequenceIndex;
-            var savedFrames = framesToSave;
-            var savedOutline = trackOutline;
             var lapMetadataMask = (long)acc.ChannelMask;
             var checkpoint = FreezeRequest(BuildRequest(DateTime.UtcNow));
             // The checkpoint is an owned snapshot, so later laps cannot mutate its trace or counters.
-            AddLocalWriteUnlocked(_current, $"lap {savedLapNumber}", () => _localFrameStore
+            AddLocalWriteUnlocked(_current, $"lap {lapNumber}", () => _localFrameStore
                 .SavePistaLapFramesConfirmedAsync(
-                    sessionId, savedLapNumber, sequence, savedFrames, savedOutline, lapMetadataMask, checkpoint));
+                    sessionId, lapNumber, sequence, framesToSave, trackOutline, lapMetadataMask, checkpoint));
         }
         else
         {

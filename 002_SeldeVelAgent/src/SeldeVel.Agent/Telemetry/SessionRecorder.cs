@@ -578,11 +578,11 @@ public class SessionRecorder : IClosedLapSource
     private void AddLocalWriteUnlocked(SessionContext context, string label, Func<Task> write)
     {
         // Safety net: a tanda born without the standard capture-start path still batches its writes.
-        context.Persistence ??= batches(context.SessionId);
+        context.Persistence ??= NewBatch(context.SessionId);
         context.Persistence.Writes.Add(new LocalWrite(label, write));
         FlushUnlocked(context.Persistence);
 
-        PersistenceBatch batches(Guid id)
+        PersistenceBatch NewBatch(Guid id)
         {
             var batch = new PersistenceBatch(id);
             _batches.Add(batch);

@@ -8,8 +8,8 @@ public sealed record ApiEnvelope(int Status, string? Code, JsonElement? Data)
 
     public string? DataString(string name)
     {
-        if (Data is { ValueKind: JsonValueKind.Object } object_
-            && object_.TryGetProperty(name, out var value)
+        if (Data is { ValueKind: JsonValueKind.Object } data
+            && data.TryGetProperty(name, out var value)
             && value.ValueKind == JsonValueKind.String)
         {
             return value.GetString();

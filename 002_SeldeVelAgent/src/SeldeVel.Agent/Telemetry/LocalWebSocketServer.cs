@@ -552,7 +552,7 @@ public class LocalWebSocketServer
     /// because once a WebSocket is accepted the response is already committed.
     /// </summary>
     internal static bool RequestsProtocol(string? header) =>
-        header != null && header.Split(',').Any(p => string.Equals(p.Trim(), "seldevel.agent.v1", StringComparison.Ordinal));
+        header != null && header.Split(',').Any(p => string.Equals(p.Trim(), AgentLocalProtocol.SubProtocol, StringComparison.Ordinal));
 
     private async Task ProcessWebSocketRequestAsync(HttpListenerContext context, bool eventChannel, ListenerInstance instance)
     {
@@ -564,9 +564,9 @@ public class LocalWebSocketServer
 
         try
         {
-            var wsContext = await context.AcceptWebSocketAsync("seldevel.agent.v1");
+            var wsContext = await context.AcceptWebSocketAsync(AgentLocalProtocol.SubProtocol);
             webSocket = wsContext.WebSocket;
-            if (!string.Equals(webSocket.SubProtocol, "seldevel.agent.v1", StringComparison.Ordinal))
+            if (!string.Equals(webSocket.SubProtocol, AgentLocalProtocol.SubProtocol, StringComparison.Ordinal))
             {
                 // Guards against a handshake that completed without our subprotocol.
                 throw new InvalidOperationException("Subprotocol was not negotiated.");

@@ -16,7 +16,7 @@ public sealed class HttpChallengeTransferTransport : IChallengeTransferTransport
         _origin = new Uri(serviceOrigin);
     }
 
-    public Task<ApiEnvelope> ReserveAsync(string idempotencyKey, long sizeBytes, string digestSha256, string bearerToken, CancellationToken cancellationToken, string format = "mpw-lap-v1")
+    public Task<ApiEnvelope> ReserveAsync(string idempotencyKey, long sizeBytes, string digestSha256, string bearerToken, CancellationToken cancellationToken, string format = Shared.Artifacts.LapArtifactCodec.Format)
     {
         var request = Build(HttpMethod.Post, "/api/artifact-uploads", bearerToken);
         request.Headers.Add("Idempotency-Key", idempotencyKey);

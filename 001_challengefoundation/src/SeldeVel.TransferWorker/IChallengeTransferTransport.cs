@@ -10,7 +10,7 @@ public interface IChallengeTransferTransport
         string digestSha256,
         string bearerToken,
         CancellationToken cancellationToken,
-        string format = "mpw-lap-v1");
+        string format = Shared.Artifacts.LapArtifactCodec.Format);
 
     Task<ApiEnvelope> UploadAsync(Guid artifactId, Func<Stream> content, long length, string bearerToken, CancellationToken cancellationToken);
 

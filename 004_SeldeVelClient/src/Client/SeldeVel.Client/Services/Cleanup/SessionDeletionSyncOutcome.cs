@@ -1,5 +1,0 @@
-using SeldeVel.Client.Services.Setups;
-using SeldeVel.Shared.DTOs;
-using SeldeVel.Shared.Telemetry.Storage;
-
-namespace SeldeVel.Client.Services.Cleanup;

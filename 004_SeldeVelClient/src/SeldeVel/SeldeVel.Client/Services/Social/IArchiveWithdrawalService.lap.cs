@@ -1,4 +1,0 @@
-using SeldeVel.Client.Services.Setups;
-using SeldeVel.Shared.DTOs;
-
-namespace SeldeVel.Client.Services.Social;

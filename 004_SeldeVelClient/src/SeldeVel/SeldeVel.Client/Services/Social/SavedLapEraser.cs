@@ -1,3 +1,0 @@
-using SeldeVel.Client.Services.Setups;
-
-namespace SeldeVel.Client.Services.Social;

@@ -1,1 +1,0 @@
-namespace SeldeVel.Client.Services.Social;

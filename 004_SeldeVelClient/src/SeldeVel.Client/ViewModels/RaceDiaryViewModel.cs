@@ -1,550 +1,562 @@
-using System.Windows;
-using System.Windows.Threading;
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SeldeVel.Client.Components;
 using SeldeVel.Client.Localization;
-using SeldeVel.Client.ViewModels;
+using SeldeVel.Client.Services;
+using SeldeVel.Client.Services.Cleanup;
+using SeldeVel.Client.Services.Setups;
 using SeldeVel.Shared.DTOs;
+using SeldeVel.Shared.Setups;
 using SeldeVel.Shared.Telemetry;
 using SeldeVel.Shared.Telemetry.Analysis;
-using SeldeVel.Shared.Telemetry.Storage;
 
 namespace SeldeVel.Client.ViewModels;
 
-/// <summary>ViewModel del Diario de Carreras.</summary>
+/// <summary>
+/// Represents the view model RaceDiaryViewModel.
+/// </summary>
 public partial class RaceDiaryViewModel : ObservableObject, IHistoryNavigable, ILapCursorHost
 {
-    public bool CanAddRivalComparison => ComparisonEntries.Count < 3 && AvailableRivalsToAdd.Count > 0;
+    /// <summary>
+    /// Gets a value indicating whether has game context.
+    /// </summary>
+    public bool HasGameContext => !string.IsNullOrWhiteSpace(GameContextCatalogId);
 
-    private void NotifyDetailChrome()
+    /// <summary>
+    /// Gets a value indicating whether can navigate back.
+    /// </summary>
+    public bool CanNavigateBack => IsDetailVisible;
+
+    /// <summary>
+    /// Clears game context.
+    /// </summary>
+    public void ClearGameContext()
     {
-        OnPropertyChanged(nameof(IsDetailBusy));
-        OnPropertyChanged(nameof(DetailLoadingText));
-        OnPropertyChanged(nameof(ShowLapTable));
-        OnPropertyChanged(nameof(ShowFieldPanel));
-        OnPropertyChanged(nameof(ShowFuelBanner));
-        OnPropertyChanged(nameof(ShowEnergyBanner));
-        OnPropertyChanged(nameof(ShowTyrePanel));
-        OnPropertyChanged(nameof(ShowTelemetry));
-        OnPropertyChanged(nameof(ShowSetup));
+        GameContextCatalogId = null;
     }
 
-    private async Task RevealDetailTabAsync(int tab)
+    /// <summary>
+    /// Attempts to navigate back.
+    /// </summary>
+    /// <returns>
+    /// <see langword="true" /> if the condition is met; otherwise, <see langword="false" />.
+    /// </returns>
+    public bool TryNavigateBack()
     {
-        var generation = ++_tabReveal;
-        IsDetailTabLoading = true;
-        try
+        if (!IsDetailVisible)
         {
-            var dispatcher = Application.Current?.Dispatcher;
-            if (dispatcher is not null)
+            return false;
+        }
+
+        CloseDetail();
+        return true;
+    }
+
+    public Func<TelemetryFrame?>? TryGetLiveFrame { get; set; }
+
+    private string LmuOptionalNumber(float? value, bool repairField)
+    {
+        var g = SelectedSession?.Lmu?.Garage;
+        if (g is null)
+        {
+            return Loc.T("diary.lmuUnavailable");
+        }
+
+        return repairField
+                   ? (!g.RepairReadEnabled || value is null ? Loc.T("diary.lmuUnavailable") : value!.Value.ToString("0.##"))
+                   : (value is null ? Loc.T("diary.lmuUnavailable") : value.Value.ToString("0.##"));
+    }
+
+    private string LmuPitText()
+    {
+        var g = SelectedSession?.Lmu?.Garage;
+        return g?.PitStopSeconds is null && g?.RepairSeconds is null
+                   ? Loc.T("diary.lmuUnavailable")
+                   : Loc.T("diary.lmuPitValue", FormatNullable(g!.PitStopSeconds), FormatNullable(g.RepairSeconds));
+    }
+
+    private string LmuDamageText()
+    {
+        var g = SelectedSession?.Lmu?.Garage;
+        if (g is null || !g.RepairReadEnabled || (g.AeroDamage is null && g.BrakeWearFL is null && g.SuspensionDamageFL is null))
+        {
+            return Loc.T("diary.lmuUnavailable");
+        }
+
+        return Loc.T(
+            "diary.lmuDamageValue",
+            FormatNullable(g.AeroDamage),
+            FormatNullable(g.BrakeWearFL),
+            FormatNullable(g.BrakeWearFR),
+            FormatNullable(g.BrakeWearRL),
+            FormatNullable(g.BrakeWearRR));
+    }
+
+    private string LmuForecastText()
+    {
+        var g = SelectedSession?.Lmu?.Garage;
+        return g is null || (g.ForecastPractice is null && g.ForecastQualify is null && g.ForecastRace is null)
+                   ? Loc.T("diary.lmuUnavailable")
+                   : Loc.T("diary.lmuForecastValue", g.ForecastPractice ?? "—", g.ForecastQualify ?? "—", g.ForecastRace ?? "—");
+    }
+
+    private static bool IsCompleteRacingLap(LapDisplayModel lap) => lap.Lap.IsValid && lap.Lap.LapTimeMs > 0;
+    private static bool IsCompleteRacingLap(LapDto lap) => lap.IsValid && lap.LapTimeMs > 0;
+
+    private static bool IsTimedLap(LapDisplayModel lap) => lap.Lap.LapTimeMs > 0;
+    private static bool IsTimedLap(LapDto lap) => lap.LapTimeMs > 0;
+
+    private static bool IsPistaSimulator(string? simulatorId) =>
+        SimulatorIdMap.ToCatalogId(simulatorId) == "pista_motorsport";
+
+    private static bool IsOutLap(LapDto lap) => lap.SequenceIndex == 1 || lap.LapNumber == 1;
+
+    /// <summary>
+    /// Gets the flying laps.
+    /// </summary>
+    /// <param name="laps">The laps.</param>
+    /// <param name="isPista">The is pista.</param>
+    /// <returns>The result.</returns>
+    public static List<LapDto> GetFlyingLaps(IReadOnlyList<LapDto> laps, bool isPista = false)
+    {
+        var candidates = laps.Where(l => IsCompleteRacingLap(l) && (isPista || !IsOutLap(l))).ToList();
+        if (candidates.Count == 0)
+        {
+            return candidates;
+        }
+
+        var best = candidates.Min(l => l.LapTimeMs);
+        var limitMs = best * 1.35;
+        return candidates.Where(l => l.LapTimeMs <= limitMs).ToList();
+    }
+
+    private static int InferSessionSectorCount(IReadOnlyList<LapDto> laps)
+    {
+        var complete = laps.Where(IsCompleteRacingLap).ToList();
+        if (complete.Count == 0)
+        {
+            return 3;
+        }
+
+        var preferred = complete.Count(l => l.SectorCount == 3);
+        var two = complete.Count(l => l.SectorCount == 2);
+        var other = complete.Count(l => l.SectorCount > 0 && l.SectorCount is not (2 or 3));
+
+        if (preferred * 2 >= complete.Count)
+        {
+            return 3;
+        }
+        if (two * 2 >= complete.Count)
+        {
+            return 2;
+        }
+
+        if (other > 0)
+        {
+            var avgOther = complete.Where(l => l.SectorCount > 0 && l.SectorCount is not (2 or 3))
+                                   .Average(l => l.SectorCount);
+            var fallback = complete.Where(l => l.SectorCount is 1 or 2 or 3)
+                                   .Select(l => (double)l.SectorCount)
+                                   .DefaultIfEmpty(avgOther)
+                                   .Average();
+            if (fallback > 0 && avgOther >= fallback * 0.85)
             {
-                await dispatcher.InvokeAsync(() => { }, DispatcherPriority.Render);
+                return 1;
+            }
+        }
+
+        return 3;
+    }
+
+    private static bool HasUsableMiniSectors(MiniSectorResult mini, int lapTimeMs)
+    {
+        if (!mini.HasData || lapTimeMs <= 0)
+        {
+            return false;
+        }
+
+        if (mini.Bins.Count(b => b.TimeMs <= 0) > mini.Bins.Count / 4)
+        {
+            return false;
+        }
+
+        var sum = mini.Bins.Sum(b => b.TimeMs);
+        return sum >= lapTimeMs * 0.85 && sum <= lapTimeMs * 1.20;
+    }
+
+    /// <summary>Gets the quick setup hint.</summary>
+    public string QuickSetupHint
+    {
+        get
+        {
+            var catalog = SimulatorIdMap.ToCatalogId(SelectedSession?.SimulatorId);
+            if (catalog == "pista_motorsport") return Loc.T("diary.pista.hint");
+            if (catalog == "ams2") return Loc.T("diary.ams2LiveHint");
+            if (catalog == "lmu") return Loc.T("diary.lmuHint");
+            return Loc.T("diary.iniHint");
+        }
+    }
+
+    /// <summary>Gets a value indicating whether can capture live setup.</summary>
+    public bool CanCaptureLiveSetup
+    {
+        get
+        {
+            var catalog = SimulatorIdMap.ToCatalogId(SelectedSession?.SimulatorId);
+            if (catalog == "ams2") return true;
+            return catalog == "lmu" && _sessionSetup is not null && LmuGarageAdapter.IsCapture(_sessionSetup);
+        }
+    }
+
+    /// <summary>
+    /// Gets a value indicating whether has session setup.
+    /// </summary>
+    public bool HasSessionSetup => AttachedSetups.Count > 0;
+
+    /// <summary>
+    /// Gets a value indicating whether has session setup fields.
+    /// </summary>
+    public bool HasSessionSetupFields => SessionSetupFieldGroups.Count > 0;
+
+    /// <summary>
+    /// Gets a value indicating whether has session setup fallback.
+    /// </summary>
+    public bool HasSessionSetupFallback => !HasSessionSetupFields && !string.IsNullOrWhiteSpace(SessionSetupFallbackName);
+
+    /// <summary>
+    /// Gets a value indicating whether has setup candidates.
+    /// </summary>
+    public bool HasSetupCandidates => VisibleSetupCandidates.Count > 0;
+
+    /// <summary>
+    /// Gets a value indicating whether can load setup candidate.
+    /// </summary>
+    public bool CanLoadSetupCandidate => SelectedSetupCandidate is not null && !SelectedSetupCandidate.AlreadyOnStint;
+
+    /// <summary>
+    /// Gets the load setup candidate label.
+    /// </summary>
+    public string LoadSetupCandidateLabel => SelectedSetupCandidate is null
+        ? Loc.T("diary.addToStint")
+        : SelectedSetupCandidate.AlreadyOnStint
+            ? Loc.T("diary.alreadyOnStint")
+            : Loc.T("diary.addNamed", SelectedSetupCandidate.Title);
+
+    /// <summary>
+    /// Gets the toggle setup match picker label.
+    /// </summary>
+    public string ToggleSetupMatchPickerLabel => ShowSetupMatchPicker
+        ? Loc.T(IsPistaSession ? "diary.pista.hideFiles" : "diary.hideMatches")
+        : Loc.T("diary.addAnotherSetup");
+
+    /// <summary>
+    /// Gets the setup candidate summary.
+    /// </summary>
+    public string SetupCandidateSummary
+    {
+        get
+        {
+            if (IsPistaSession)
+            {
+                return Loc.T("diary.pista.summary", _setupCandidatePool.Count);
             }
 
-            if (generation != _tabReveal) return; // el usuario pasó a otro tab — no pisar su vista
+            var suggested = _setupCandidatePool.Count(c => c.IsSuggested);
+            var total = _setupCandidatePool.Count;
+            return total == 0 ? string.Empty : Loc.T("diary.candidateSummary", suggested, total);
+        }
+    }
 
-            if (tab == 7)
+    /// <summary>
+    /// Gets the setup candidate empty hint.
+    /// </summary>
+    public string SetupCandidateEmptyHint
+    {
+        get
+        {
+            if (_setupCandidatePool.Count > 0 && VisibleSetupCandidates.Count == 0)
             {
-                RebuildSetupCandidates();
+                return Loc.T("diary.noFilterResults");
             }
-        }
-        finally
-        {
-            if (generation == _tabReveal)
+            if (!_setupFolderExists && _setupCandidatePool.Count == 0)
             {
-                IsDetailTabLoading = false;
+                return Loc.T("diary.noSetupFolder");
             }
+
+            var catalog = SimulatorIdMap.ToCatalogId(SelectedSession?.SimulatorId);
+            if (catalog == "pista_motorsport") return Loc.T("diary.pista.empty");
+            if (catalog == "ams2") return Loc.T("diary.ams2EmptyHint");
+            if (catalog == "lmu") return Loc.T("diary.lmuEmptyHint");
+            return Loc.T("diary.iniEmptyHint");
         }
     }
+    [ObservableProperty]
+    private int _currentPage = 1;
 
-    [RelayCommand]
-    private void AddComparison()
+    [ObservableProperty]
+    private bool _isFiltersExpanded = true;
+
+    [ObservableProperty]
+    private int _sessionSectorCount = 3;
+
+    private readonly List<LapDisplayModel> _allLaps = new();
+
+    /// <summary>Gets complete laps.</summary>
+    public ObservableCollection<LapDisplayModel> CompleteLaps { get; } = new();
+
+    private readonly LocalTelemetryService _localTelemetryService = new();
+
+    [ObservableProperty]
+    private List<TelemetryFrameSlim> _loadedLapFrames = new();
+
+    [ObservableProperty]
+    private List<LapTraceSeries> _chartOverlays = new();
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(TheoreticalBestDisplay))]
+    private string _theoreticalBestText = "N/D";
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(PotentialGainDisplay))]
+    private string _potentialGainText = "N/D";
+
+    [ObservableProperty]
+    private string _fieldTimingHint = string.Empty;
+
+    [ObservableProperty]
+    private string _rivalCompareHint = string.Empty;
+
+    /// <summary>Gets comparison entries.</summary>
+    public ObservableCollection<ComparisonLapEntry> ComparisonEntries { get; } = new();
+
+    /// <summary>Gets the cursor deck.</summary>
+    public LapCursorDeck CursorDeck { get; } = new();
+
+    /// <summary>Gets available laps to add.</summary>
+    public ObservableCollection<LapDisplayModel> AvailableLapsToAdd { get; } = new();
+
+    /// <summary>Gets field timing rows.</summary>
+    public ObservableCollection<FieldTimingRow> FieldTimingRows { get; } = new();
+
+    /// <summary>Gets available rivals to add.</summary>
+    public ObservableCollection<FieldTimingRow> AvailableRivalsToAdd { get; } = new();
+
+    /// <summary>Gets the debrief items.</summary>
+    public ObservableCollection<CornerDebriefItem> DebriefItems { get; } = new();
+
+    /// <summary>Gets sector breakdown rows.</summary>
+    public ObservableCollection<SectorBreakdownRow> SectorBreakdownRows { get; } = new();
+
+    /// <summary>Gets LMU close lines.</summary>
+    public ObservableCollection<string> LmuCloseLines { get; } = new();
+
+    [ObservableProperty]
+    private string _sessionAvgLapTimeString = "--:--.---";
+
+    [ObservableProperty]
+    private string _sessionAvgEnergyDelta = "—";
+
+    [ObservableProperty]
+    private string _sessionAvgEnergyRemaining = "—";
+
+    [ObservableProperty]
+    private string _sessionAvgEnergyDeploy = "—";
+
+    /// <summary>Selected filter simulator.</summary>
+    [ObservableProperty]
+    private string _selectedFilterSimulator = Loc.T("diary.filterAny");
+
+    /// <summary>Selected filter session type.</summary>
+    [ObservableProperty]
+    private string _selectedFilterSessionType = Loc.T("diary.filterAny");
+
+    /// <summary>Selected filter car.</summary>
+    [ObservableProperty]
+    private string _selectedFilterCar = Loc.T("diary.filterAny");
+
+    /// <summary>Selected filter track.</summary>
+    [ObservableProperty]
+    private string _selectedFilterTrack = Loc.T("diary.filterAny");
+
+    /// <summary>Selected filter duration.</summary>
+    [ObservableProperty]
+    private string _selectedFilterDuration = Loc.T("diary.filterAny");
+
+    /// <summary>Selected filter date.</summary>
+    [ObservableProperty]
+    private string _selectedFilterDate = Loc.T("diary.filterAny");
+
+    /// <summary>Gets sessions.</summary>
+    public ObservableCollection<SessionDisplayModel> Sessions { get; } = new();
+
+    /// <summary>Gets laps.</summary>
+    public ObservableCollection<LapDisplayModel> Laps { get; } = new();
+
+    /// <summary>Gets filter simulators.</summary>
+    public ObservableCollection<string> FilterSimulators { get; } = new() { Loc.T("diary.filterAny") };
+
+    /// <summary>Gets filter session types.</summary>
+    public ObservableCollection<string> FilterSessionTypes { get; } = new() { Loc.T("diary.filterAny") };
+
+    /// <summary>Gets filter cars.</summary>
+    public ObservableCollection<string> FilterCars { get; } = new() { Loc.T("diary.filterAny") };
+
+    /// <summary>Gets filter tracks.</summary>
+    public ObservableCollection<string> FilterTracks { get; } = new() { Loc.T("diary.filterAny") };
+
+    /// <summary>Gets filter durations.</summary>
+    public ObservableCollection<string> FilterDurations { get; } = new();
+
+    /// <summary>Gets filter dates.</summary>
+    public ObservableCollection<string> FilterDates { get; } = new();
+
+    [ObservableProperty]
+    private string _quickSetupName = string.Empty;
+
+    [ObservableProperty]
+    private string _quickSetupNote = string.Empty;
+
+    [ObservableProperty]
+    private string _quickSetupStatus = string.Empty;
+
+    [ObservableProperty]
+    private string _quickDetectedCar = string.Empty;
+
+    [ObservableProperty]
+    private string _quickDetectedTrack = string.Empty;
+
+    /// <summary>Gets session setup field groups.</summary>
+    public ObservableCollection<SetupFieldGroup> SessionSetupFieldGroups { get; } = new();
+
+    /// <summary>Gets attached setups.</summary>
+    public ObservableCollection<SessionAttachedSetup> AttachedSetups { get; } = new();
+
+    /// <summary>Gets visible setup candidates.</summary>
+    public ObservableCollection<SessionSetupCandidate> VisibleSetupCandidates { get; } = new();
+
+    private readonly List<SessionSetupCandidate> _setupCandidatePool = new();
+
+
+    /// <summary>Gets session setup fallback name.</summary>
+    public string SessionSetupFallbackName { get; private set; } = string.Empty;
+
+
+    [ObservableProperty]
+    private string _setupCandidateQuery = string.Empty;
+
+    [ObservableProperty]
+    private bool _showSuggestedSetupCandidatesOnly = true;
+
+    private bool _setupFolderExists = true;
+
+    [ObservableProperty] private string _lmuRivalTitle = string.Empty;
+
+    /// <summary>Gets LMU rival laps.</summary>
+    public ObservableCollection<LmuRivalLapRow> LmuRivalLaps { get; } = new();
+
+    private readonly HashSet<(CleanupScope Scope, Guid Id)> _changingFavorites = new();
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CanUseDependentFilters))]
+    private string _filterOptionsError = "";
+
+    /// <summary>Gets pista phase options for the session-detail dropdown.</summary>
+    public IReadOnlyList<PistaPhaseOption> PistaPhaseOptions { get; private set; } = BuildPistaPhaseOptions();
+
+    [ObservableProperty]
+    private string _pistaPhaseStatus = string.Empty;
+
+    /// <summary>Selected diary section.</summary>
+    [ObservableProperty]
+    private string _diarySection = "sessions";
+
+    private readonly SetupLibraryStore _savedLapStore = new();
+
+    /// <summary>
+    /// Initializes a new instance of the <see cref="RaceDiaryViewModel" /> class.
+    /// </summary>
+    /// <param name="apiClient">The API client.</param>
+    /// <param name="onPlanStrategy">The on plan strategy.</param>
+    public RaceDiaryViewModel(ApiClient apiClient,
+        Action<double, int, double, double>? onPlanStrategy = null,
+        Func<PistaSessionSetupStore>? pistaAttachments = null,
+        Func<PistaSessionPhaseStore>? pistaPhases = null,
+        Func<Guid, Task<SessionCaptureDto>>? localCapture = null)
     {
-        if (LapToAdd is null || ComparisonEntries.Count >= 3) return;
-        if (!IsTimedLap(LapToAdd)) return;
-        if (PrimaryChartLap is not null && LapToAdd.SequenceNumber == PrimaryChartLap.SequenceNumber) return;
-        if (ComparisonEntries.Any(c => c.SequenceIndex == LapToAdd.SequenceNumber)) return;
-
-        var color = TelemetryInputsChart.OverlayColorPalette[
-            ComparisonEntries.Count % TelemetryInputsChart.OverlayColorPalette.Length];
-        ComparisonEntries.Add(new ComparisonLapEntry(LapToAdd.Lap, color, LapToAdd.CompareLabel, LapToAdd.SequenceNumber));
-        RebuildAvailableLapsToAdd();
-        OnPropertyChanged(nameof(CanAddComparison));
-        OnPropertyChanged(nameof(CanAddRivalComparison));
-        _ = RefreshSessionTelemetryAsync();
+        _localCaptureLoader = localCapture
+            ?? (id => _localTelemetryService.CaptureAsync(id, CancellationToken.None));
+        _pistaPhasesFactory = pistaPhases;
+        _apiClient = apiClient;
+        _sessionFilterOptions = new SessionFilterOptionsService(apiClient);
+        _pistaAttachmentsFactory = pistaAttachments;
+        _onPlanStrategy = onPlanStrategy;
+        SeldeVel.Client.Localization.Loc.Instance.LanguageChanged += OnDisplayUnitsChanged;
+        SeldeVel.Client.Localization.UnitDisplay.Instance.UnitsChanged += OnDisplayUnitsChanged;
+        // Hovering a chart moves every subscribed comparison's position readout live.
+        TelemetryChartSyncService.HoveredDistanceChanged += CursorDeck.ApplyDistance;
+        TelemetryChartSyncService.HoveredSplineMetersChanged += CursorDeck.ApplySplineDistance;
+        RebuildStaticFilterLists();
     }
 
-    [RelayCommand]
-    private async Task AddRivalComparison()
+    private static string AnyLabel => Loc.T("diary.filterAny");
+    private static bool IsAny(string? value) =>
+        string.IsNullOrWhiteSpace(value) || value.Equals(AnyLabel, StringComparison.OrdinalIgnoreCase);
+
+    private string? DurationApiValue()
     {
-        if (RivalToAdd is null || ComparisonEntries.Count >= 3) return;
-        if (!RivalToAdd.HasTrace) return; // no ofrecer en Añadir lo que no existe
-        if (ComparisonEntries.Any(c => c.IsRival && c.RivalCarIndex == RivalToAdd.CarIndex)) return;
-
-        var color = TelemetryInputsChart.OverlayColorPalette[
-            ComparisonEntries.Count % TelemetryInputsChart.OverlayColorPalette.Length];
-        var entry = ComparisonLapEntry.FromRival(RivalToAdd.Participant, color);
-
-        if (IsLmuSession && SelectedSession is not null)
-        {
-            await AttachLmuBestLapInputsAsync(entry, RivalToAdd.Participant);
-        }
-
-        ComparisonEntries.Add(entry);
-        RebuildAvailableRivalsToAdd();
-        OnPropertyChanged(nameof(CanAddComparison));
-        OnPropertyChanged(nameof(CanAddRivalComparison));
-        await RefreshSessionTelemetryAsync();
+        if (IsAny(SelectedFilterDuration)) return null;
+        if (SelectedFilterDuration == Loc.T("diary.durUnder10")) return "short";
+        if (SelectedFilterDuration == Loc.T("diary.dur10to30")) return "medium";
+        if (SelectedFilterDuration == Loc.T("diary.dur30to60")) return "long";
+        if (SelectedFilterDuration == Loc.T("diary.durOver60")) return "endurance";
+        return SelectedFilterDuration;
     }
 
-    /// <summary>Adjunta a la entrada la mejor vuelta guardada del rival (traza e inputs).</summary>
-    private async Task AttachLmuBestLapInputsAsync(ComparisonLapEntry entry, SessionParticipantDto participant)
+    private string? DateApiValue()
     {
-        var best = MatchBestStoredLap(participant);
-        if (best is null || SelectedSession is null) return;
-
-        var folder = LmuLapStore.FindRivalFolder(SelectedSession.Id, participant.Name, participant.VehFilename)
-                     ?? LmuLapStore.RivalFolder(participant.Name, participant.VehFilename);
-        var points = await LmuLapStore.ReadRivalLapAsync(SelectedSession.Id, folder, best.LapNumber);
-
-        if (entry.Frames.Count == 0 && points.Count >= 8)
+        if (IsAny(SelectedFilterDate)) return null;
+        if (SelectedFilterDate == Loc.T("diary.filterSpecificDate"))
         {
-            var mapped = LmuRivalTrace.Map(points, best.IsValid);
-            var maxD = 0f;
-            foreach (var f in mapped.Frames) if (f.DistanceMeters > maxD) maxD = f.DistanceMeters;
-            if (maxD > 1f)
-            {
-                foreach (var f in mapped.Frames) f.DistanceNorm = f.DistanceMeters / maxD;
-            }
-            entry.Frames = mapped.Frames;
-            entry.HasGear = mapped.HasGear;
-            if (mapped.ChannelMask != 0) entry.ChannelMask = mapped.ChannelMask;
+            return SelectedFilterCustomDate is { } d ? d.ToString("yyyy-MM-dd") : null;
         }
-
-        entry.AttachDriverInputs(points, best);
+        if (SelectedFilterDate == Loc.T("diary.filterToday")) return "today";
+        if (SelectedFilterDate == Loc.T("diary.filterYesterday")) return "yesterday";
+        if (SelectedFilterDate == Loc.T("diary.filterLast7")) return "week";
+        if (SelectedFilterDate == Loc.T("diary.filterLast30")) return "month";
+        return null;
     }
 
-    /// <summary>Mejor vuelta de la tabla del rival matcheando por tiempo de vuelta (fallback: más rápida).</summary>
-    private static LmuRivalLap? MatchBestStoredLap(SessionParticipantDto participant)
+    private void RebuildStaticFilterLists()
     {
-        var laps = participant.LmuLaps;
-        if (laps is null || laps.Count == 0) return null;
-        if (participant.BestLapTimeMs > 0)
-        {
-            LmuRivalLap? match = null;
-            var best = int.MaxValue;
-            foreach (var l in laps)
-            {
-                if (l.LapTimeMs <= 0) continue;
-                var d = Math.Abs(l.LapTimeMs - participant.BestLapTimeMs);
-                if (d < best)
-                {
-                    best = d;
-                    match = l;
-                }
-            }
-            return match;
-        }
+        FilterDurations.Clear();
+        FilterDurations.Add(AnyLabel);
+        FilterDurations.Add(Loc.T("diary.durUnder10"));
+        FilterDurations.Add(Loc.T("diary.dur10to30"));
+        FilterDurations.Add(Loc.T("diary.dur30to60"));
+        FilterDurations.Add(Loc.T("diary.durOver60"));
 
-        LmuRivalLap? fastest = null;
-        foreach (var l in laps)
-        {
-            if (l.LapTimeMs <= 0) continue;
-            if (fastest is null || l.LapTimeMs < fastest.LapTimeMs) fastest = l;
-        }
-        return fastest;
+        FilterDates.Clear();
+        FilterDates.Add(AnyLabel);
+        FilterDates.Add(Loc.T("diary.filterToday"));
+        FilterDates.Add(Loc.T("diary.filterYesterday"));
+        FilterDates.Add(Loc.T("diary.filterLast7"));
+        FilterDates.Add(Loc.T("diary.filterLast30"));
+        FilterDates.Add(Loc.T("diary.filterSpecificDate"));
     }
 
-    [RelayCommand]
-    private void RemoveComparison(ComparisonLapEntry entry)
+    private static void RelabelAny(ObservableCollection<string> items)
     {
-        if (entry is null) return;
-        ComparisonEntries.Remove(entry);
-        for (var i = 0; i < ComparisonEntries.Count; i++)
+        if (items.Count == 0)
         {
-            ComparisonEntries[i].SetColor(
-                TelemetryInputsChart.OverlayColorPalette[i % TelemetryInputsChart.OverlayColorPalette.Length]);
-        }
-        RebuildAvailableLapsToAdd();
-        RebuildAvailableRivalsToAdd();
-        OnPropertyChanged(nameof(CanAddComparison));
-        OnPropertyChanged(nameof(CanAddRivalComparison));
-        _ = RefreshSessionTelemetryAsync();
-    }
-
-    [RelayCommand]
-    private void ClearComparison()
-    {
-        if (ComparisonEntries.Count == 0) return;
-        ComparisonEntries.Clear();
-        RebuildAvailableLapsToAdd();
-        RebuildAvailableRivalsToAdd();
-        OnPropertyChanged(nameof(CanAddComparison));
-        OnPropertyChanged(nameof(CanAddRivalComparison));
-        _ = RefreshSessionTelemetryAsync();
-    }
-
-    private void RebuildCompleteLaps()
-    {
-        CompleteLaps.Clear();
-        foreach (var lap in _allLaps.Where(IsTimedLap))
-        {
-            CompleteLaps.Add(lap);
-        }
-        if (PrimaryChartLap is not null && !CompleteLaps.Contains(PrimaryChartLap))
-        {
-            var best = CompleteLaps.Where(IsCompleteRacingLap).OrderBy(l => l.Lap.LapTimeMs).FirstOrDefault()
-                       ?? CompleteLaps.OrderBy(l => l.Lap.LapTimeMs).FirstOrDefault();
-            PrimaryChartLap = best;
-        }
-        else if (PrimaryChartLap is null)
-        {
-            var best = CompleteLaps.Where(IsCompleteRacingLap).OrderBy(l => l.Lap.LapTimeMs).FirstOrDefault()
-                       ?? CompleteLaps.OrderBy(l => l.Lap.LapTimeMs).FirstOrDefault();
-            PrimaryChartLap = best;
-        }
-    }
-
-    private void RebuildAvailableLapsToAdd()
-    {
-        AvailableLapsToAdd.Clear();
-        foreach (var lap in CompleteLaps)
-        {
-            if (PrimaryChartLap is not null && lap.SequenceNumber == PrimaryChartLap.SequenceNumber)
-            {
-                continue;
-            }
-            if (ComparisonEntries.Any(c => c.SequenceIndex == lap.SequenceNumber))
-            {
-                continue;
-            }
-            AvailableLapsToAdd.Add(lap);
-        }
-        if (LapToAdd is not null && !AvailableLapsToAdd.Contains(LapToAdd))
-        {
-            LapToAdd = AvailableLapsToAdd.FirstOrDefault();
-        }
-        else if (LapToAdd is null)
-        {
-            LapToAdd = AvailableLapsToAdd.FirstOrDefault();
-        }
-        OnPropertyChanged(nameof(CanAddComparison));
-        OnPropertyChanged(nameof(CanAddRivalComparison));
-    }
-
-    private void RebuildAvailableRivalsToAdd()
-    {
-        AvailableRivalsToAdd.Clear();
-        foreach (var row in FieldTimingRows)
-        {
-            if (row.IsPlayer || !row.HasTrace) continue;
-            if (ComparisonEntries.Any(c => c.IsRival && c.RivalCarIndex == row.CarIndex)) continue;
-            AvailableRivalsToAdd.Add(row);
-        }
-        if (RivalToAdd is not null && !AvailableRivalsToAdd.Contains(RivalToAdd))
-        {
-            RivalToAdd = AvailableRivalsToAdd.FirstOrDefault();
-        }
-        else if (RivalToAdd is null)
-        {
-            RivalToAdd = AvailableRivalsToAdd.FirstOrDefault();
-        }
-        OnPropertyChanged(nameof(CanAddRivalComparison));
-        OnPropertyChanged(nameof(ShowRivalCompare));
-        UpdateRivalCompareHint();
-    }
-
-    private static bool HasUsefulRivalTiming(SessionDetailDto? session)
-    {
-        if (session?.Participants is null) return false;
-        foreach (var p in session.Participants)
-        {
-            if (p.IsPlayer) continue;
-            if (p.BestLapTimeMs > 0 || p.LastLapTimeMs > 0) return true;
-        }
-        return false;
-    }
-
-    private void RebuildFieldTiming()
-    {
-        FieldTimingRows.Clear();
-        FieldTimingHint = string.Empty;
-        if (SelectedSession is null || !HasUsefulRivalTiming(SelectedSession))
-        {
-            RebuildAvailableRivalsToAdd();
-            OnPropertyChanged(nameof(ShowFieldTab));
-            if (SelectedDetailTabIndex == 1)
-            {
-                SelectedDetailTabIndex = 0;
-            }
+            items.Add(AnyLabel);
             return;
         }
-
-        var participants = SelectedSession.Participants ?? new List<SessionParticipantDto>();
-        var ownBest = participants
-            .Where(p => p.BestLapTimeMs > 0)
-            .Select(p => p.BestLapTimeMs)
-            .DefaultIfEmpty(0)
-            .Min();
-        foreach (var p in participants
-                     .OrderBy(p => p.LeaderboardPosition > 0 ? p.LeaderboardPosition : int.MaxValue)
-                     .ThenBy(p => p.BestLapTimeMs > 0 ? p.BestLapTimeMs : int.MaxValue)
-                     .ThenBy(p => p.CarIndex))
-        {
-            FieldTimingRows.Add(new FieldTimingRow(p, ownBest));
-        }
-        OnPropertyChanged(nameof(ShowFieldTab));
-        if (!ShowFieldTab && SelectedDetailTabIndex == 1)
-        {
-            SelectedDetailTabIndex = 0;
-        }
-        RebuildAvailableRivalsToAdd();
-    }
-
-    private void UpdateRivalCompareHint()
-    {
-        RivalCompareHint = ShowRivalCompare ? Loc.T("diary.rivalTraceHint") : string.Empty;
-    }
-
-    private async Task RefreshSessionTelemetryAsync()
-    {
-        if (SelectedSession is null)
-        {
-            LoadedLapFrames = new List<TelemetryFrameSlim>();
-            ChartOverlays = new List<LapTraceSeries>();
-            DebriefItems.Clear();
-            SectorBreakdownRows.Clear();
-            _primaryChannelMask = null;
-            CursorDeck.Sync(null, null, TelemetryInputsChart.PrimaryColorHex, null,
-                LoadedLapFrames, ComparisonEntries, 0, IsLmuSession, IsPistaSession);
-            return;
-        }
-
-        var frames = new List<TelemetryFrameSlim>();
-        _primaryChannelMask = null;
-        if (PrimaryChartLap is not null)
-        {
-            var primaryTrace = await _localTelemetryService.GetLapTraceAsync(
-                SelectedSession.Id,
-                PrimaryChartLap.SequenceNumber,
-                PrimaryChartLap.SimLapNumber,
-                PrimaryChartLap.Lap.LapTimeMs);
-            frames = primaryTrace.Frames;
-            _primaryChannelMask = primaryTrace.ChannelMask;
-            // LMU: re-project the own trace onto the scoring lap distance.
-            if (IsLmuSession)
-            {
-                await LmuLapStore.UseScoringLapDistanceAsync(SelectedSession.Id, SelectedSession.PlayerName, frames);
-            }
-        }
-
-        LoadedLapFrames = frames;
-        var overlays = new List<LapTraceSeries>();
-        foreach (var entry in ComparisonEntries)
-        {
-            if (entry.Frames.Count == 0 && !entry.IsRival)
-            {
-                var trace = await _localTelemetryService.GetLapTraceAsync(
-                    SelectedSession.Id,
-                    entry.SequenceIndex,
-                    entry.Lap.LapNumber > 0 ? entry.Lap.LapNumber : entry.SequenceIndex,
-                    entry.Lap.LapTimeMs);
-                entry.Frames = trace.Frames;
-                entry.ChannelMask = trace.ChannelMask;
-            }
-            if (entry.Frames.Count == 0)
-            {
-                continue;
-            }
-
-            overlays.Add(new LapTraceSeries(
-                entry.Frames,
-                entry.Label,
-                entry.ColorHex,
-                !entry.IsRival || entry.PublishDriverInputs,
-                !entry.IsRival || entry.HasGear));
-        }
-
-        ChartOverlays = overlays;
-        RebuildSectorBreakdown();
-        DebriefItems.Clear();
-        if (LoadedLapFrames.Count > 0 && overlays.Count > 0 && overlays[0].HasDriverInputs)
-        {
-            var corners = TelemetryAnalysisEngine.DetectCorners(LoadedLapFrames, requireObservations: IsPistaSession);
-            var comparison = TelemetryAnalysisEngine.BuildCornerDebrief(
-                LoadedLapFrames,
-                overlays[0].Frames.ToList(),
-                corners,
-                IsPistaSession);
-            foreach (var item in comparison)
-            {
-                DebriefItems.Add(item);
-            }
-        }
-        CursorDeck.Sync(
-            LoadedLapFrames.Count > 0 ? PrimaryChartLap?.CompareLabel : null,
-            PrimaryChartLap?.Lap.TyreCompound,
-            TelemetryInputsChart.PrimaryColorHex,
-            _primaryChannelMask,
-            LoadedLapFrames,
-            ComparisonEntries,
-            PrimaryChartLap?.Lap.LapTimeMs ?? 0,
-            IsLmuSession,
-            IsPistaSession);
-    }
-
-    /// <summary>Avanza el cursor de pestañas en la dirección indicada.</summary>
-    public void StepCursorTab(int direction) => CursorDeck.Step(direction);
-
-    private void RebuildSectorBreakdown()
-    {
-        SectorBreakdownRows.Clear();
-        var sectorCount = Math.Clamp(SessionSectorCount, 1, 3);
-        if (PrimaryChartLap is not null)
-        {
-            SectorBreakdownRows.Add(
-                SectorBreakdownRow.FromLap(PrimaryChartLap.CompareLabel, TelemetryInputsChart.PrimaryColorHex, PrimaryChartLap.Lap, sectorCount));
-        }
-        foreach (var entry in ComparisonEntries)
-        {
-            SectorBreakdownRows.Add(SectorBreakdownRow.FromLap(entry.Label, entry.ColorHex, entry.Lap, sectorCount));
-        }
-        RebuildLmuClose();
-    }
-
-    private void RebuildLmuClose()
-    {
-        LmuCloseLines.Clear();
-        if (!IsLmuSession)
-        {
-            OnPropertyChanged(nameof(ShowLmuClose));
-            return;
-        }
-        if (PrimaryChartLap is not null)
-        {
-            LmuCloseLines.Add(FormatOwnClose(PrimaryChartLap.CompareLabel, PrimaryChartLap.Lap));
-        }
-        foreach (var entry in ComparisonEntries)
-        {
-            if (entry.LmuClose is not null)
-            {
-                var line = FormatRivalClose(entry.Label, entry.LmuClose);
-                if (line is not null) LmuCloseLines.Add(line);
-            }
-            else if (!entry.IsRival)
-            {
-                LmuCloseLines.Add(FormatOwnClose(entry.Label, entry.Lap));
-            }
-        }
-        OnPropertyChanged(nameof(ShowLmuClose));
-    }
-
-    private static string FormatOwnClose(string label, LapDto lap) => Loc.T("diary.lmuOwnClose",
-        label, UnitDisplay.Instance.FormatFuel(lap.FuelConsumed, "F2"),
-        FormatNullable(lap.VirtualEnergyConsumed),
-        FormatNullable(lap.StateOfChargeDelta), FormatNullable(lap.BatteryFractionConsumed),
-        FormatTemp(lap.MaxTyreTempFL), FormatTemp(lap.MaxTyreTempFR),
-        FormatTemp(lap.MaxTyreTempRL), FormatTemp(lap.MaxTyreTempRR),
-        UnitDisplay.Instance.FormatWear(lap.TyreWearDeltaFL), UnitDisplay.Instance.FormatWear(lap.TyreWearDeltaFR),
-        UnitDisplay.Instance.FormatWear(lap.TyreWearDeltaRL), UnitDisplay.Instance.FormatWear(lap.TyreWearDeltaRR));
-
-    /// <summary>Rival close line — null when the lap carries no virtual-energy data.</summary>
-    private static string? FormatRivalClose(string label, LmuRivalLap lap) =>
-        !LmuRivalHasVirtualEnergy(lap)
-            ? null
-            : Loc.T("diary.lmuRivalClose", label, lap.VirtualEnergyConsumed.ToString("0.###"));
-
-    private static string FormatNullable(float? value) => value is { } v ? v.ToString("0.###") : "—";
-
-    private static string FormatTemp(float value) => UnitDisplay.Instance.FormatTemp(value);
-
-    [RelayCommand]
-    private void OpenLmuDriver(FieldTimingRow? row)
-    {
-        if (row is null || !IsLmuSession) return;
-        if (row.IsPlayer) { SelectedDetailTabIndex = 0; return; }
-
-        _lmuOpenRival = row.Participant;
-        LmuRivalTitle = $"{row.Name} · {row.Car}";
-        LmuRivalLaps.Clear();
-        var anyVe = false;
-        if (row.Participant.LmuLaps is not null)
-        {
-            foreach (var l in row.Participant.LmuLaps.OrderBy(l => l.LapNumber))
-            {
-                if (LmuRivalHasVirtualEnergy(l)) anyVe = true;
-                LmuRivalLaps.Add(new LmuRivalLapRow(l));
-            }
-        }
-        ShowLmuRivalVirtualEnergy = anyVe;
-        LmuRivalScreenOpen = true;
-        OnPropertyChanged(nameof(LmuRivalEmpty));
-    }
-
-    [RelayCommand]
-    private void CloseLmuRival()
-    {
-        LmuRivalScreenOpen = false;
-        ShowLmuRivalVirtualEnergy = false;
-        _lmuOpenRival = null;
-        LmuRivalLaps.Clear();
-    }
-
-    [RelayCommand]
-    private async Task CompareLmuRival(LmuRivalLapRow? row)
-    {
-        if (row is null || SelectedSession is null || _lmuOpenRival is null) return;
-
-        var own = Laps.FirstOrDefault(l => l.SimLapNumber == row.Lap.LapNumber);
-
-        var points = await LmuLapStore.ReadRivalLapAsync(SelectedSession.Id,
-            LmuLapStore.RivalFolder(_lmuOpenRival.Name, _lmuOpenRival.VehFilename), row.Lap.LapNumber);
-        var rivalMapped = LmuRivalTrace.Map(points, row.Lap.IsValid);
-
-        var label = ComparisonLapEntry.FormatRivalLabel(
-            _lmuOpenRival.Name, _lmuOpenRival.CarModel, row.Lap.LapNumber, row.Lap.LapTimeMs);
-        var close = row.Lap;
-        var rivalLap = new LapDto
-        {
-            LapNumber = row.Lap.LapNumber,
-            LapTimeMs = row.Lap.LapTimeMs,
-            S1Ms = row.Lap.S1Ms,
-            S2Ms = row.Lap.S2Ms,
-            S3Ms = row.Lap.S3Ms,
-            IsValid = row.Lap.IsValid,
-            SequenceIndex = -1 - row.Lap.LapNumber,
-        };
-        var chartEntry = new ComparisonLapEntry(
-            rivalLap,
-            "#E8B931",
-            label,
-            rivalLap.SequenceIndex,
-            isRival: true,
-            rivalCarIndex: _lmuOpenRival.CarIndex)
-        {
-            Frames = rivalMapped.Frames,
-            PublishDriverInputs = rivalMapped.Frames.Count > 0,
-            HasGear = rivalMapped.HasGear,
-            LmuClose = close,
-            ChannelMask = rivalMapped.ChannelMask,
-            CarModel = _lmuOpenRival.CarModel?.Trim() ?? string.Empty,
-        };
-
-        if (ComparisonEntries.Count >= 3)
-        {
-            ComparisonEntries.RemoveAt(0);
-        }
-        ComparisonEntries.Add(chartEntry);
-
-        SelectedDetailTabIndex = 6;
-        if (own is not null)
-        {
-            PrimaryChartLap = own;
-        }
-        else
-        {
-            await RefreshSessionTelemetryAsync();
-        }
+        items[0] = AnyLabel;
     }
 }

@@ -1,559 +1,344 @@
-using System.IO;
+using System.Collections.ObjectModel;
+using System.Security.Cryptography;
+using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using SeldeVel.Client.Dialogs;
+using Microsoft.Win32;
 using SeldeVel.Client.Localization;
 using SeldeVel.Client.Services;
 using SeldeVel.Client.Services.Setups;
-using Microsoft.Win32;
+using SeldeVel.Client.Services.Social;
 using SeldeVel.Shared.DTOs;
 using SeldeVel.Shared.Setups;
 
 namespace SeldeVel.Client.ViewModels;
 
-public partial class SetupLibraryViewModel
+public partial class SetupLibraryViewModel : ObservableObject, IHistoryNavigable
 {
-    public string ApplyActionLabel => SelectedSimulator?.Id switch
+    private readonly ApiClient _api;
+    private readonly SetupLibraryService _lib;
+    private SetupDocument? _garageDocument;
+
+    [ObservableProperty]
+    private SimulatorCatalogEntry? _selectedSimulator;
+
+    [ObservableProperty]
+    private SetupSummaryDto? _selectedSetup;
+
+    [ObservableProperty]
+    private SetupVersionDto? _selectedVersion;
+
+    [ObservableProperty]
+    private SetupVersionDto? _compareLeft;
+
+    [ObservableProperty]
+    private SetupVersionDto? _compareRight;
+
+    [ObservableProperty]
+    private NativeSetupFileInfo? _selectedNativeFile;
+
+    [ObservableProperty]
+    private bool _hasPickedNativeFile;
+
+    [ObservableProperty]
+    private bool _importNameInvalid;
+
+    [ObservableProperty]
+    private SetupVersionDto? _selectedHistoryVersion;
+
+    [ObservableProperty]
+    private bool _limitsAvailable;
+
+    [ObservableProperty]
+    private bool _connectorAvailable;
+
+    [ObservableProperty]
+    private bool _isChoosingImportSource;
+
+    [ObservableProperty]
+    private SimulatorCatalogEntry? _importSimulator;
+
+    [ObservableProperty]
+    private string? _gameContextCatalogId;
+
+    private static string DefaultImportNote => Loc.T("setups.importedFromSim");
+
+
+    public ObservableCollection<SimulatorCatalogEntry> Simulators { get; } = new();
+    public ObservableCollection<SimulatorCatalogEntry> ImportableSimulators { get; } = new();
+    public ObservableCollection<SetupSummaryDto> Setups { get; } = new();
+    public ObservableCollection<SetupVersionDto> Versions { get; } = new();
+    public ObservableCollection<NativeSetupFileInfo> NativeFiles { get; } = new();
+    public ObservableCollection<SetupDiffRow> DiffRows { get; } = new();
+    public ObservableCollection<SetupSummaryDto> TrashItems { get; } = new();
+    public ObservableCollection<SetupFieldGroup> FieldGroups { get; } = new();
+
+    [ObservableProperty]
+    private string _carId = string.Empty;
+
+    [ObservableProperty]
+    private string _trackId = string.Empty;
+
+    [ObservableProperty]
+    private string _detectedCarDisplay = string.Empty;
+
+    [ObservableProperty]
+    private string _detectedTrackDisplay = string.Empty;
+
+    [ObservableProperty]
+    private string _detectedNativePath = string.Empty;
+
+    [ObservableProperty]
+    private string _searchText = string.Empty;
+
+    [ObservableProperty]
+    private string _importName = string.Empty;
+
+    [ObservableProperty]
+    private string _importNote = DefaultImportNote;
+
+    [ObservableProperty]
+    private string _versionNote = string.Empty;
+
+    [ObservableProperty]
+    private string _contextWarning = string.Empty;
+
+    [ObservableProperty]
+    private string _rootPathDisplay = string.Empty;
+
+    [ObservableProperty]
+    private string _activeTab = "Resumen";
+
+    [ObservableProperty]
+    private string _hubSurface = "Library";
+
+    private string _versionsReturnSurface = "View";
+
+    [ObservableProperty]
+    private string _compareHint = string.Empty;
+
+    [ObservableProperty]
+    private string _tagsText = string.Empty;
+
+    [ObservableProperty]
+    private string _renameDraft = string.Empty;
+
+    // --- Social ------------------------------------------------------------
+
+    public ObservableCollection<SocialSetupListItem> ReceivedSetups { get; } = new();
+    public ObservableCollection<SocialSetupListItem> SharedSetups { get; } = new();
+
+    /// <summary>Diferencias de la "Vista previa" de un setup social.</summary>
+    public ObservableCollection<SetupDiffRow> SocialDiffRows { get; } = new();
+
+    /// <summary>Campos ordenados del setup social seleccionado.</summary>
+    public ObservableCollection<SetupFieldGroup> SocialViewerGroups { get; } = new();
+
+    public ObservableCollection<SocialShareFriend> SocialShareFriends { get; } = new();
+
+    [ObservableProperty]
+    private bool _isSocialBusy;
+
+    [ObservableProperty]
+    private string _setupSection = "local";
+
+    [ObservableProperty]
+    private string _socialStatus = string.Empty;
+
+    [ObservableProperty]
+    private bool _isShareSetupOpen;
+
+    [ObservableProperty]
+    private SetupSummaryDto? _shareSetupDraft;
+
+    [ObservableProperty]
+    private bool _shareFriendsAudience = true;
+
+    public ObservableCollection<SocialDeliveryChoice> SelectedSocialDeliveries { get; } = new();
+    private readonly Dictionary<Guid, string> _socialFriendNames = new();
+
+    [ObservableProperty]
+    private SocialSetupListItem? _selectedSocialSetup;
+
+    [ObservableProperty]
+    private PersonalDeliveryDto? _selectedSocialDelivery;
+
+    // Selección explícita del destinatario para operar desde "Mis setups", donde
+    // un mismo setup puede tener varias copias (varios destinatarios).
+    [ObservableProperty]
+    private SocialDeliveryChoice? _selectedSocialDeliveryChoice;
+
+    [ObservableProperty]
+    private bool _isSocialViewerOpen;
+
+    // La vista previa reutiliza el diseño de comparar y alterna entre los dos.
+    [ObservableProperty]
+    private bool _isSocialCompare;
+
+    [ObservableProperty]
+    private string _socialViewerIntro = string.Empty;
+
+    [ObservableProperty]
+    private SocialSetupListItem? _socialViewerItem;
+
+    [ObservableProperty]
+    private CompareCandidate? _socialCompareSource;
+
+    [ObservableProperty]
+    private CompareCandidate? _selectedSocialCompare;
+
+    [ObservableProperty]
+    private bool _isSocialCompareLoading;
+
+    [ObservableProperty]
+    private string _socialCompareSummary = string.Empty;
+
+    private readonly List<CompareCandidate> _socialCompareAll = new();
+    public ObservableCollection<SocialCompareCard> SocialCompareCards { get; } = new();
+
+    [ObservableProperty]
+    private string _socialCompareFilter = "all";
+
+    [ObservableProperty]
+    private string _socialCompareSearch = string.Empty;
+
+    private const int SocialComparePageSize = 6;
+
+    // Progresivo (DESIGN §6.18): 6 por página.
+    [ObservableProperty]
+    private int _socialCompareShown = SocialComparePageSize;
+
+    [ObservableProperty]
+    private string _socialCompareMoreText = string.Empty;
+
+    private CancellationTokenSource? _socialCompareCts;
+
+    public ObservableCollection<PendingSourceRemovalItem> PendingRemovals { get; } = new();
+
+    [ObservableProperty]
+    private string _sourceRemovalStatus = string.Empty;
+
+    [ObservableProperty]
+    private bool _isSourceRemovalBusy;
+
+    private SocialSetupReferenceService? _socialReferences;
+
+    private SocialSetupShareService? _socialShares;
+
+    // Coordina el retiro seguro del origen.
+    private SourceRemovalCoordinator? _sourceRemovals;
+
+    private ReceivedSetupAcknowledgementDrain? _receivedSetupAcks;
+
+    [ObservableProperty]
+    private bool _hasMoreSocialCompare;
+
+    // Cuando un filtro/búsqueda no arroja resultados se informa en claro
+    [ObservableProperty]
+    private bool _hasNoSocialCompareMatches;
+
+    public SetupLibraryViewModel(ApiClient apiClient, SetupLibraryService? library = null)
     {
-        "pista_motorsport" => Loc.T("setups.pista.copy"),
-        _ => Loc.T("setups.loadInSim")
-    };
+        _api = apiClient;
+        _lib = library ?? new SetupLibraryService();
+        foreach (var entry in SimulatorCatalog.All)
+            Simulators.Add(entry);
 
-    public bool HasLibraryEmptyHint => !string.IsNullOrWhiteSpace(LibraryEmptyHint);
-
-    // ── Contexto de simulador ────────────────────────────────────────
-    public void ClearGameContext()
-    {
-        GameContextCatalogId = null;
-    }
-
-    /// <summary>La biblioteca no expone Escape: el historial global gobierna el regreso (Fase C).</summary>
-    public bool TryNavigateBack()
-    {
-        if (!IsDetailSurface)
-            return false;
-        BackToLibrary();
-        return true;
-    }
-
-    public string ImportNameTip => Loc.T("setups.nameTip", Loc.T("brand.name"));
-
-    public bool HasImportRoot => ImportSimulator is not null
-        && !string.IsNullOrWhiteSpace(_lib.Paths.GetRoot(ImportSimulator.Id));
-
-    public string ImportRootDisplay
-    {
-        get
+        foreach (var simulator in Simulators)
         {
-            if (ImportSimulator is null)
-                return Loc.T("hub.noSetupFolder");
-            var root = _lib.Paths.GetRoot(ImportSimulator.Id);
-            return string.IsNullOrWhiteSpace(root) ? Loc.T("hub.noSetupFolder") : root;
+            if (_lib.Registry.Get(simulator.Id).Status == SetupConnectorStatus.Available)
+                ImportableSimulators.Add(simulator);
         }
-    }
 
-    public string EditHint
-    {
-        get
-        {
-            if (LimitsAvailable)
-                return Loc.T("setups.editHint");
-            return SelectedSetup?.SimulatorId == "lmu"
-                ? Loc.T("setups.lmuNoLimits")
-                : Loc.T("setups.noLimitsHint");
-        }
-    }
-
-    public string LibraryEmptyHint
-    {
-        get
-        {
-            if (SelectedSimulator is null)
-                return Loc.T("setups.pickSim");
-            if (SimulatorCatalog.IsF1Title(SelectedSimulator.Id))
-                return string.Empty;
-            if (!ConnectorAvailable)
-                return SetupSupportMessage.Unsupported(SelectedSimulator.DefaultStatus, SelectedSimulator.DisplayName);
-            if (SelectedSimulator.Id == "assetto_corsa")
-                return Loc.T("setups.acHint");
-            if (SelectedSimulator.Id == "ams2")
-                return Loc.T("setups.ams2Hint");
-            if (SelectedSimulator.Id == "lmu")
-                return Loc.T("setups.lmuHint");
-            return Loc.T("setups.addOf", SelectedSimulator.DisplayName);
-        }
-    }
-
-    public bool CanRestoreHistoryVersion =>
-        SelectedSetup != null && SelectedHistoryVersion != null
-        && SelectedHistoryVersion.Id != SelectedSetup.ActiveVersionId;
-
-    private void RefreshRoot()
-    {
-        if (SelectedSimulator == null)
-        {
-            RootPathDisplay = string.Empty;
-            return;
-        }
-
-        RootPathDisplay = _lib.Paths.GetRoot(SelectedSimulator.Id);
-    }
-
-    [RelayCommand]
-    private void RefreshList()
-    {
-        Setups.Clear();
-        var simId = SelectedSimulator?.Id;
-        foreach (var item in _lib.ListActive(simId, SearchText))
-            Setups.Add(item);
-        OnPropertyChanged(nameof(HasSetups));
-    }
-
-    [RelayCommand]
-    private void BrowseRoot()
-    {
-        if (SelectedSimulator == null || !CanBrowseRoot)
-            return;
-        var dialog = new OpenFolderDialog
-        {
-            Title = Loc.T("hub.setupFolderTitle", SelectedSimulator.DisplayName),
-            Multiselect = false
-        };
-        if (!string.IsNullOrWhiteSpace(RootPathDisplay) && Directory.Exists(RootPathDisplay))
-            dialog.InitialDirectory = RootPathDisplay;
-        if (dialog.ShowDialog() != true || string.IsNullOrWhiteSpace(dialog.FolderName))
-            return;
-        _lib.Paths.SetRoot(SelectedSimulator.Id, dialog.FolderName);
+        SelectedSimulator = Simulators.FirstOrDefault(s => s.Id == "assetto_corsa");
+        _lib.PurgeExpiredTrash();
         RefreshRoot();
-        ConfirmDialog.Success(Loc.T("setups.pathSaved", SelectedSimulator.DisplayName));
+        RefreshList();
+        Loc.Instance.LanguageChanged += OnLanguageChanged;
     }
 
-    [RelayCommand]
-    private void BeginAddSetup()
+    private void OnLanguageChanged(object? sender, EventArgs e)
     {
-        if (ImportableSimulators.Count == 0)
-            return;
-        ImportSimulator = ImportableSimulators.FirstOrDefault(s => s.Id == SelectedSimulator?.Id)
-            ?? ImportableSimulators[0];
-        IsChoosingImportSource = true;
-    }
-
-    [RelayCommand]
-    private void CancelImportSource() => IsChoosingImportSource = false;
-
-    [RelayCommand]
-    private void BrowseImportRoot()
-    {
-        if (ImportSimulator is null)
-            return;
-        var current = _lib.Paths.GetRoot(ImportSimulator.Id);
-        var dialog = new OpenFolderDialog
-        {
-            Title = Loc.T("hub.setupFolderTitle", ImportSimulator.DisplayName),
-            Multiselect = false
-        };
-        if (!string.IsNullOrWhiteSpace(current) && Directory.Exists(current))
-            dialog.InitialDirectory = current;
-        if (dialog.ShowDialog() != true || string.IsNullOrWhiteSpace(dialog.FolderName))
-            return;
-        _lib.Paths.SetRoot(ImportSimulator.Id, dialog.FolderName);
-
-        // Si coincide con el simulador visible, sincroniza la ruta de biblioteca.
-        if (SelectedSimulator?.Id == ImportSimulator.Id)
-            RefreshRoot();
-
-        OnPropertyChanged(nameof(HasImportRoot));
+        OnPropertyChanged(nameof(BackButtonLabel));
+        OnPropertyChanged(nameof(LibraryEmptyHint));
+        OnPropertyChanged(nameof(ImportNameTip));
+        OnPropertyChanged(nameof(ApplyActionLabel));
+        OnPropertyChanged(nameof(EditHint));
         OnPropertyChanged(nameof(ImportRootDisplay));
-    }
 
-    [RelayCommand]
-    private void ChooseImportFile()
-    {
-        var sim = ImportSimulator;
-        if (sim is null)
-            return;
-
-        var initial = _lib.Paths.GetRoot(sim.Id);
-        var dialog = new OpenFileDialog
+        if (_garageDocument is not null && SelectedSetup is not null)
         {
-            Title = Loc.T("diary.chooseSetupTitle", sim.DisplayName),
-            Filter = NativeFileFilter(sim),
-            CheckFileExists = true,
-            Multiselect = false
-        };
-        if (!string.IsNullOrWhiteSpace(initial) && Directory.Exists(initial))
-            dialog.InitialDirectory = initial;
-        if (dialog.ShowDialog() != true || string.IsNullOrWhiteSpace(dialog.FileName))
-            return;
-
-        var identified = _lib.IdentifyNativeFile(sim.Id, dialog.FileName);
-        if (!identified.Ok || identified.Value is null)
-        {
-            ClearPickedNative();
-            ConfirmDialog.Error(identified.Message, Loc.T("setups.unrecognizedFile"));
-            return;
+            var prior = IsEditSurface
+                ? FieldGroups.SelectMany(g => g.Cards).SelectMany(c => c.Fields)
+                    .ToDictionary(row => (row.SectionId, row.Key), row => row.DisplayValue)
+                : null;
+            LoadDetailFields(IsEditSurface);
+            if (prior is not null)
+            {
+                foreach (var row in FieldGroups.SelectMany(g => g.Cards).SelectMany(c => c.Fields))
+                {
+                    if (prior.TryGetValue((row.SectionId, row.Key), out var value))
+                    {
+                        row.DisplayValue = value;
+                        row.TryValidate();
+                    }
+                }
+            }
         }
 
-        var file = identified.Value;
-        SelectedSimulator = sim;
-        CarId = file.CarId;
-        TrackId = file.TrackId;
-        DetectedCarDisplay = file.CarDisplayName;
-        DetectedTrackDisplay = file.TrackDisplayName;
-        DetectedNativePath = file.FullPath;
-        ImportName = file.NativeName;
-        ImportNote = DefaultImportNote;
-        ImportNameInvalid = false;
-        SelectedNativeFile = file;
-        NativeFiles.Clear();
-        NativeFiles.Add(SelectedNativeFile);
-        ClearContextWarning();
-        IsChoosingImportSource = false;
-        HasPickedNativeFile = true;
+        RefreshVersionCompare();
+        RefreshSocialLanguage();
     }
 
-    [RelayCommand]
-    private void ImportSelected()
+    public SetupLibraryService Library => _lib;
+
+    public bool HasSelectedSetup => SelectedSetup is not null;
+
+    public bool HasSetups => Setups.Count > 0;
+
+    public bool IsLibrarySurface => string.Equals(HubSurface, "Library", StringComparison.Ordinal);
+
+    public bool IsViewSurface => string.Equals(HubSurface, "View", StringComparison.Ordinal);
+
+    public bool IsEditSurface => string.Equals(HubSurface, "Edit", StringComparison.Ordinal);
+
+    public bool IsVersionsSurface => string.Equals(HubSurface, "Versions", StringComparison.Ordinal);
+
+    public bool IsSetupFieldsSurface => IsViewSurface || IsEditSurface;
+
+    public bool IsDetailSurface => IsViewSurface || IsEditSurface || IsVersionsSurface;
+
+    public bool HasVersionDiff => DiffRows.Count > 0;
+
+    public bool HasContextWarning => !string.IsNullOrWhiteSpace(ContextWarning);
+
+    public string BackButtonLabel => IsVersionsSurface ? Loc.T("setups.backToSetup") : Loc.T("setups.back");
+
+    public bool CanBrowseRoot => ConnectorAvailable && SelectedSimulator?.Family == SimulatorFamily.PcFiles;
+
+    public bool NeedsImportCarTrack => SelectedSimulator?.Id == "ams2";
+
+    public Func<string?>? CurrentSessionCar { get; set; }
+
+    public bool HasGameContext => !string.IsNullOrWhiteSpace(GameContextCatalogId);
+
+    public bool CanNavigateBack => IsDetailSurface;
+
+    public bool AllowsFileSetupActions => SelectedSimulator is not null && !SimulatorCatalog.IsF1Title(SelectedSimulator.Id);
+
+    public bool AllowsParameterEditing
     {
-        if (SelectedSimulator == null || SelectedNativeFile == null)
-            return;
-        if (string.IsNullOrWhiteSpace(ImportName))
+        get
         {
-            ImportNameInvalid = true;
-            ConfirmDialog.Info(Loc.T("setups.needName"));
-            return;
-        }
-
-        if (NeedsImportCarTrack && (string.IsNullOrWhiteSpace(CarId) || string.IsNullOrWhiteSpace(TrackId)))
-        {
-            ConfirmDialog.Info(Loc.T("setups.needCarTrackVts"));
-            return;
-        }
-
-        var name = ImportName.Trim();
-        var note = string.IsNullOrWhiteSpace(ImportNote) ? DefaultImportNote : ImportNote.Trim();
-        var result = string.IsNullOrWhiteSpace(SelectedNativeFile.FullPath)
-            ? _lib.Import(SelectedSimulator.Id, CarId.Trim(), TrackId.Trim(), SelectedNativeFile.NativeName, name, note, _api)
-            : _lib.ImportFromFile(SelectedSimulator.Id, SelectedNativeFile.FullPath, name, note, _api, CarId.Trim(), TrackId.Trim());
-        if (!result.Ok && result.Error == SetupLibraryError.NameConflict)
-        {
-            ImportNameInvalid = true;
-            ConfirmDialog.Info(Loc.T("setups.retryName", result.Message));
-            return;
-        }
-
-        if (!result.Ok)
-        {
-            ConfirmDialog.Error(result.Message, Loc.T("setups.importFailed"));
-            return;
-        }
-
-        ConfirmDialog.Success(
-            Loc.T("setups.addedToLibrary", result.Value!.Name),
-            Loc.T("setups.imported"));
-        ClearPickedNative();
-        RefreshList();
-        SelectedSetup = Setups.FirstOrDefault(s => s.Id == result.Value.Id);
-        ActiveTab = "Resumen";
-    }
-
-    [RelayCommand]
-    private void CancelImport()
-    {
-        ClearPickedNative();
-    }
-
-    // La Biblioteca es la raíz; Ver es vista y Editar una variante autorizada con Escape (Fase C).
-    [RelayCommand]
-    private void OpenView(SetupSummaryDto? item)
-    {
-        if (item is null)
-            return;
-        SelectedSetup = item;
-        LoadDetailFields(false);
-        HubSurface = "View";
-    }
-
-    private bool CanOpenEdit(SetupSummaryDto? item)
-    {
-        if (!AllowsFileSetupMutation(item))
+            if (!AllowsFileSetupActions)
+                return false;
+            if (SelectedSimulator?.Id != "pista_motorsport")
+                return true;
+            if (SelectedSetup?.SimulatorId == "pista_motorsport" && SelectedVersion?.Snapshot is { } snapshot)
+                return _lib.Garage.Get("pista_motorsport")?.ToDocument(snapshot, SelectedSetup.CarId).HasLimits ?? false;
             return false;
-        if (item!.SimulatorId == "pista_motorsport")
-        {
-            var versionSnapshot = _lib.GetVersion(item.ActiveVersionId)?.Snapshot;
-            return versionSnapshot != null
-                && (_lib.Garage.Get(item.SimulatorId)?.ToDocument(versionSnapshot, item.CarId).HasLimits ?? false);
-        }
-        return true;
-    }
-
-    [RelayCommand(CanExecute = nameof(CanOpenEdit))]
-    private void OpenEdit(SetupSummaryDto? item)
-    {
-        if (!CanOpenEdit(item)) return;
-        SelectedSetup = item;
-        VersionNote = string.Empty;
-        ClearContextWarning();
-        LoadDetailFields(true);
-        HubSurface = "Edit";
-    }
-
-    [RelayCommand]
-    private void OpenVersions()
-    {
-        if (!IsSetupFieldsSurface) return;
-        _versionsReturnSurface = HubSurface;
-        HubSurface = "Versions";
-        SelectedHistoryVersion ??= Versions.FirstOrDefault(v => v.Id == SelectedSetup?.ActiveVersionId)
-            ?? Versions.FirstOrDefault();
-        OnPropertyChanged(nameof(CanRestoreHistoryVersion));
-        RefreshVersionCompare();
-    }
-
-    [RelayCommand]
-    private void BackToLibrary()
-    {
-        if (IsVersionsSurface)
-        {
-            HubSurface = string.IsNullOrWhiteSpace(_versionsReturnSurface)
-                ? "View"
-                : _versionsReturnSurface;
-            return;
-        }
-        HubSurface = "Library";
-        DiffRows.Clear();
-        CompareHint = string.Empty;
-        OnPropertyChanged(nameof(HasVersionDiff));
-    }
-
-    [RelayCommand]
-    private async Task ApplySetupAsync(SetupSummaryDto? item)
-    {
-        if (!AllowsFileSetupMutation(item))
-            return;
-        SelectedSetup = item;
-        await ApplyAsync();
-    }
-
-    [RelayCommand]
-    private async Task DeleteSetupAsync(SetupSummaryDto? item)
-    {
-        if (!AllowsFileSetupMutation(item))
-            return;
-        SelectedSetup = item;
-        await MoveToTrashAsync();
-    }
-
-    [RelayCommand]
-    private async Task ApplyAsync()
-    {
-        if (SelectedSetup == null || SimulatorCatalog.IsF1Title(SelectedSetup.SimulatorId))
-            return;
-
-        var carIdInSession = CurrentSessionCar?.Invoke();
-        var confirmMismatch = false;
-        var result = _lib.Apply(SelectedSetup.Id, SelectedVersion?.Id, confirmOverwrite: false, api: _api, confirmCarMismatch: confirmMismatch, sessionCar: carIdInSession);
-        if (result.Error == SetupLibraryError.NeedsCarConfirm)
-        {
-            if (!ConfirmDialog.Confirm(result.Message, Loc.T("setups.applyToSim"), ConfirmDialogKind.Warning))
-                return;
-            confirmMismatch = true;
-            result = _lib.Apply(SelectedSetup.Id, SelectedVersion?.Id, confirmOverwrite: false, api: _api, confirmCarMismatch: confirmMismatch, sessionCar: carIdInSession);
-        }
-
-        if (result.Error == SetupLibraryError.NeedsOverwriteConfirm)
-        {
-            if (!ConfirmDialog.Confirm(Loc.T("setups.overwriteQ", result.Message), Loc.T("setups.applyToSim"), ConfirmDialogKind.Warning))
-                return;
-            result = _lib.Apply(SelectedSetup.Id, SelectedVersion?.Id, confirmOverwrite: true, api: _api, confirmCarMismatch: confirmMismatch, sessionCar: carIdInSession);
-        }
-
-        if (result.Ok)
-        {
-            ConfirmDialog.Success(SelectedSetup.SimulatorId == "pista_motorsport"
-                ? result.Message
-                : Loc.T("setups.applied"),
-                SelectedSetup.SimulatorId == "pista_motorsport" ? Loc.T("setups.pista.copy") : Loc.T("setups.appliedTitle"));
-        }
-        else if (result.Error == SetupLibraryError.LiveCaptureNotWritable)
-            ConfirmDialog.Alert(result.Message, Loc.T("setups.liveCapture"), ConfirmDialogKind.Information);
-        else
-            ConfirmDialog.Error(result.Message, Loc.T("setups.applyFailed"));
-
-        await Task.CompletedTask;
-    }
-
-    [RelayCommand]
-    private void ImportPistaVersion()
-    {
-        if (!CanImportPistaVersion || SelectedSetup is null)
-            return;
-        var dialog = new OpenFileDialog
-        {
-            Title = Loc.T("setups.pista.importVersion"),
-            Filter = "PISTA (*.json)|*.json",
-            InitialDirectory = _lib.Paths.GetRoot("pista_motorsport"),
-            CheckFileExists = true
-        };
-        if (dialog.ShowDialog() != true) return;
-        var setupId = SelectedSetup.Id;
-        var imported = _lib.ImportPistaVersion(setupId, dialog.FileName, Loc.T("setups.importedFromSim"), api: _api);
-        if (!imported.Ok)
-        {
-            if (imported.Error == SetupLibraryError.NoChanges) ConfirmDialog.Info(imported.Message);
-            else ConfirmDialog.Error(imported.Message);
-            return;
-        }
-        RefreshList();
-        SelectedSetup = Setups.FirstOrDefault(s => s.Id == setupId);
-        HubSurface = "Versions";
-        SelectedHistoryVersion = Versions.Skip(1).FirstOrDefault() ?? Versions.FirstOrDefault();
-        RefreshVersionCompare();
-    }
-
-    [RelayCommand]
-    private void RestoreSelectedVersion()
-    {
-        if (SelectedSetup == null || SelectedHistoryVersion == null)
-            return;
-
-        if (SelectedHistoryVersion.Id == SelectedSetup.ActiveVersionId)
-        {
-            ConfirmDialog.Info(Loc.T("setups.alreadyActive"));
-            return;
-        }
-
-        var result = _lib.RestoreVersion(SelectedSetup.Id, SelectedHistoryVersion.Id, _api);
-        if (!result.Ok)
-        {
-            ConfirmDialog.Error(result.Message, Loc.T("setups.restoreFailed"));
-            return;
-        }
-
-        var setupId = SelectedSetup.Id;
-        RefreshList();
-        SelectedSetup = Setups.FirstOrDefault(s => s.Id == setupId);
-        LoadDetailFields(false);
-        HubSurface = "Versions";
-        SelectedHistoryVersion = Versions.FirstOrDefault(v => v.Id == result.Value!.Id);
-        ConfirmDialog.Success(Loc.T("setups.versionRestored"), Loc.T("setups.restoredTitle"));
-    }
-
-    [RelayCommand]
-    private void ApplyTags()
-    {
-        if (SelectedVersion == null)
-            return;
-        var list = TagsText.Split([',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        _lib.SetTags(SelectedVersion.Id, list);
-        if (SelectedSetup != null)
-            OnSelectedSetupChanged(SelectedSetup);
-        RefreshList();
-        ConfirmDialog.Success(Loc.T("setups.tagsUpdated"));
-    }
-
-    [RelayCommand]
-    private async Task MoveToTrashAsync()
-    {
-        if (SelectedSetup == null || SimulatorCatalog.IsF1Title(SelectedSetup.SimulatorId))
-            return;
-        if (!ConfirmDialog.Confirm(
-                Loc.T("setups.trashConfirm", SelectedSetup.Name, Loc.T("brand.name")),
-                Loc.T("setups.sendToTrash"), ConfirmDialogKind.Warning))
-            return;
-        var removed = SelectedSetup;
-        var outcome = await RemoveSourceAsync(removed.Id, SeldeVel.Client.Services.Social.SourceRemovalAction.MoveToTrash);
-        switch (outcome.Kind)
-        {
-            case SeldeVel.Client.Services.Social.RemovalOutcomeKind.Completed:
-            case SeldeVel.Client.Services.Social.RemovalOutcomeKind.NoSession:
-                SelectedSetup = null;
-                HubSurface = "Library";
-                RefreshList();
-                ConfirmDialog.Success(Loc.T("setups.trashedOk"), Loc.T("setups.trashedTitle"));
-                break;
-            default:
-                ReportRemovalOutcome(outcome);
-                break;
         }
     }
 
-    [RelayCommand]
-    private void RenameSetup()
-    {
-        if (SelectedSetup is null || string.IsNullOrWhiteSpace(RenameDraft))
-            return;
-        var newName = RenameDraft.Trim();
-        if (string.Equals(newName, SelectedSetup.Name, StringComparison.Ordinal))
-        {
-            ConfirmDialog.Info(Loc.T("setups.nameUnchanged"));
-            return;
-        }
-
-        var scope = SelectedSetup.SimulatorId == "ams2"
-            ? Loc.T("setups.renameHintAms2")
-            : SelectedSetup.SimulatorId == "pista_motorsport"
-                ? Loc.T("setups.pista.rename")
-                : SelectedSetup.SimulatorId == "lmu"
-                    ? Loc.T("setups.renameHintSvm", newName)
-                    : Loc.T("setups.renameHintIni", newName);
-        if (!ConfirmDialog.Confirm(
-                Loc.T("setups.renameConfirm", SelectedSetup.Name, newName, scope),
-                Loc.T("setups.renameTitle"), ConfirmDialogKind.Question))
-        {
-            return;
-        }
-
-        var result = _lib.Rename(SelectedSetup.Id, newName);
-        if (result.Ok)
-        {
-            var setupId = SelectedSetup.Id;
-            RefreshList();
-            SelectedSetup = Setups.FirstOrDefault(s => s.Id == setupId);
-            ConfirmDialog.Success(Loc.T("setups.nameUpdated"), Loc.T("setups.nameChanged"));
-            return;
-        }
-        ConfirmDialog.Error(result.Message, Loc.T("setups.renameFailed"));
-    }
-
-    [RelayCommand]
-    private void LoadTrash()
-    {
-        TrashItems.Clear();
-        foreach (var item in _lib.ListTrash())
-            TrashItems.Add(item);
-    }
-
-    [RelayCommand]
-    private void RestoreFromTrash(SetupSummaryDto? item)
-    {
-        if (item is null)
-            return;
-        _ = TryRestoreFromTrash(item, out _);
-        LoadTrash();
-        RefreshList();
-    }
-
-    [RelayCommand]
-    private async Task DeletePermanentAsync(SetupSummaryDto? item)
-    {
-        if (item is null)
-            return;
-        if (!ConfirmDialog.Confirm(
-                Loc.T("setups.permanentDelete", item.Name, Loc.T("brand.name")),
-                Loc.T("setups.permanentTitle"), ConfirmDialogKind.Warning))
-            return;
-        var outcome = await RemoveSourceAsync(item.Id, SeldeVel.Client.Services.Social.SourceRemovalAction.Delete);
-        switch (outcome.Kind)
-        {
-            case SeldeVel.Client.Services.Social.RemovalOutcomeKind.Completed:
-            case SeldeVel.Client.Services.Social.RemovalOutcomeKind.NoSession:
-                LoadTrash();
-                ConfirmDialog.Success(Loc.T("setups.deletedDetail", Loc.T("brand.name")), Loc.T("setups.deletedTitle"));
-                break;
-            default:
-                ReportRemovalOutcome(outcome);
-                break;
-        }
-    }
+    public bool CanImportPistaVersion => SelectedSetup?.SimulatorId == "pista_motorsport";
 }

@@ -1,9 +1,0 @@
-namespace SeldeVel.Client.Services.Launcher;
-
-public enum LaunchOutcome
-{
-    Started,
-    AlreadyRunning,
-    PathMissing,
-    Failed
-}

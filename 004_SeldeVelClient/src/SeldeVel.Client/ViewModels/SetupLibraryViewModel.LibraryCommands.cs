@@ -27,7 +27,7 @@ public partial class SetupLibraryViewModel
         GameContextCatalogId = null;
     }
 
-    /// <summary>La biblioteca no expone Escape: el historial global gobierna el regreso (Fase C).</summary>
+    /// <summary>La biblioteca no expone Escape: el historial global gobierna el regreso.</summary>
     public bool TryNavigateBack()
     {
         if (!IsDetailSurface)
@@ -263,7 +263,7 @@ public partial class SetupLibraryViewModel
         ClearPickedNative();
     }
 
-    // La Biblioteca es la raíz; Ver es vista y Editar una variante autorizada con Escape (Fase C).
+    // La Biblioteca es la raíz; Ver es vista y Editar una variante autorizada con Escape.
     [RelayCommand]
     private void OpenView(SetupSummaryDto? item)
     {

@@ -204,7 +204,7 @@ public partial class SetupLibraryViewModel : ObservableObject, IHistoryNavigable
 
     private const int SocialComparePageSize = 6;
 
-    // Progresivo (DESIGN §6.18): 6 por página.
+    // Progresivo: 6 por página.
     [ObservableProperty]
     private int _socialCompareShown = SocialComparePageSize;
 

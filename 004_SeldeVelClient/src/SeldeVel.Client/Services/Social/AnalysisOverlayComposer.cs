@@ -1,7 +1,7 @@
 namespace SeldeVel.Client.Services.Social;
 
 /// <summary>
-/// Toca P1: composes the analysis overlay list -- the session's own two overlays first,
+/// Composes the analysis overlay list -- the session's own two overlays first,
 /// the selected saved reference appended LAST -- and resolves the primary (first)
 /// overlay for header/pedal/gear readouts, so a standalone saved card shows its own
 /// ghost's live inputs instead of falling back to the current session.
@@ -19,7 +19,7 @@ public static class AnalysisOverlayComposer
         => Compose(sessionOverlays, saved is null ? [] : [saved], create);
 
     /// <summary>
-    /// Toca P2: the multi-reference form. Same session-first / references-appended /
+    /// The multi-reference form. Same session-first / references-appended /
     /// first-primary contract as the single form, which now delegates here.
     /// </summary>
     public static (List<T> Overlays, T? Primary) Compose<T>(

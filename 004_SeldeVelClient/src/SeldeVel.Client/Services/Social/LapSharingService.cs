@@ -39,7 +39,7 @@ public sealed class LapSharingService(ISocialLapApi api, string? workDirectory =
             return new(false, null, existing.Code);
         }
 
-        // [AUDIENCE_AMENDMENT_002] Resolve the open publication first: a model that was
+        // Resolve the open publication first: a model that was
         // already shared is re-addressed, never re-created, and it must work offline too —
         // the export it references already lives on the server, so no recording is needed.
         var active = existing.Data;
@@ -55,7 +55,7 @@ public sealed class LapSharingService(ISocialLapApi api, string? workDirectory =
                 return await ResharedOutcomeAsync(active, exportId, cancellationToken).ConfigureAwait(false);
             }
 
-            // VERSION_CONFLICT is not an exception (INV-001): a concurrent grant or another
+            // VERSION_CONFLICT is not an exception: a concurrent grant or another
             // tab moved the record, so re-read it and continue there. The artifact is still
             // there, so a full re-publish would recreate what already exists.
             if (reshared.Code is not ("VERSION_CONFLICT" or "STATE_CONFLICT" or "NOT_FOUND"
@@ -70,7 +70,7 @@ public sealed class LapSharingService(ISocialLapApi api, string? workDirectory =
             }
         }
 
-        // [INV-128-10] A previously withdrawn (or source-deleted) publication must not be
+        // A previously withdrawn (or source-deleted) publication must not be
         // re-reserved for the same lap: the recorded withdrawal would poison every
         // future reservation for this lap.
         if (existing.Data?.State is "withdrawn" or "source_deleted")
@@ -138,13 +138,13 @@ public sealed class LapSharingService(ISocialLapApi api, string? workDirectory =
         bool friendsAudienceEnabled, IReadOnlyList<Guid> recipientIds, long sourceEpoch, Guid? chosenSetupEntryId,
         CancellationToken cancellationToken)
     {
-        // [INV-128-10] The ledger re-adds an existing withdrawn recipient row in place,
+        // The ledger re-adds an existing withdrawn recipient row in place,
         // and crypto_shreds nulls the artifact bytes without clearing artifact_id. The
         // publication's own ReplacementArtifactId (optional) carries a fresh artifact.
         var key = ReshareKey(found.Id, found.RowVersion, friendsAudienceEnabled, recipientIds, sourceEpoch);
         var reshared = await _api.ResharePublicationAsync(
             found.Id, sourceEpoch, friendsAudienceEnabled, recipientIds, found.RowVersion, key, null, cancellationToken).ConfigureAwait(false);
-        // [INV-141-09] Exactly one packaging retry, and only in the targeted case where the record still exists
+        // Exactly one packaging retry, and only in the targeted case where the record still exists
         // but its artifact is gone: resharing is never a general publication-recovery path.
         if (reshared is { Success: false, Code: "ARTIFACT_UNAVAILABLE" })
         {
@@ -171,7 +171,7 @@ public sealed class LapSharingService(ISocialLapApi api, string? workDirectory =
         return FindOwnPublicationAsync(lapId, SocialLapExporter.ExportIdFor(lapId), cancellationToken);
     }
 
-    /// <summary>[AUDIENCE_AMENDMENT_002] The single serialization boundary from recipient statuses to control standing.</summary>
+    /// <summary>The single serialization boundary from recipient statuses to control standing.</summary>
     public static IReadOnlyDictionary<Guid, LapRecipientStanding> StandingOf(SocialPublicationDto publication) =>
         (publication.Deliveries ?? Array.Empty<PersonalDeliveryDto>())
         .GroupBy(delivery => delivery.RecipientId)
@@ -198,7 +198,7 @@ public sealed class LapSharingService(ISocialLapApi api, string? workDirectory =
             {
                 return new(false, null, flipped.Code);
             }
-            // The flip bumps exactly one version (INV-009); the returned DTO names it.
+            // The flip bumps exactly one version; the returned DTO names it.
             version = flipped.Data?.Version is > 0 and var returned ? returned : version + 1;
             widened = true;
         }
@@ -230,7 +230,7 @@ public sealed class LapSharingService(ISocialLapApi api, string? workDirectory =
     private async Task<ChallengeApiResult<LapShareOutcome>> ResharedOutcomeAsync(SocialPublicationDto previous, Guid exportId, CancellationToken cancellationToken, string? state = null)
     {
         var refreshed = await _api.PublicationAsync(previous.Id, cancellationToken).ConfigureAwait(false);
-        // The version bump closes the open record (INV-013): the client must never
+        // The version bump closes the open record: the client must never
         // keep treating the old one as its current share.
         var current = refreshed is { Success: true, Data: not null } ? refreshed.Data : previous with { State = state ?? "active" };
         return new(true, new LapShareOutcome(current, exportId, "", false, Array.Empty<string>(), true, false, 0, false), null);
@@ -308,7 +308,7 @@ public sealed class LapSharingService(ISocialLapApi api, string? workDirectory =
         if (setupCode is not null)
         {
             // Setup is optional for a lap, but never silently dropped: the viewer
-            // sees the omission as a named coverage gap (AC-033-6).
+            // sees the omission as a named coverage gap.
             context = context with { CoverageGaps = [..context.CoverageGaps, setupCode] };
         }
         return new(context, setup!, null);
@@ -431,7 +431,7 @@ public sealed class LapSharingService(ISocialLapApi api, string? workDirectory =
         SessionSetupEntry? selected;
         if (chosen is { } chosenId)
         {
-            // An explicit choice is exclusive: the captured value or nothing (AC-033-6).
+            // An explicit choice is exclusive: the captured value or nothing.
             selected = captures.FirstOrDefault(entry => entry.Id == chosenId);
         }
         else if (captures.Count == 1)

@@ -4,9 +4,9 @@ using SeldeVel.Shared.Telemetry.Analysis;
 
 namespace SeldeVel.Client.Services.Social;
 
-/// <summary>P1 source seam over the Client store: the
+/// <summary>Source seam over the Client store: the
 /// current session's saved laps as overlay candidates. Unauthenticated === no
-/// candidates (790a: never "everything").</summary>
+/// candidates (never "everything").</summary>
 public sealed class SavedLapLibrarySource : ISavedLapSource
 {
     private readonly SetupLibraryStore _store;

@@ -8,7 +8,7 @@ namespace SeldeVel.Client.Services.Social;
 public sealed record SavedSocialLap(Guid LocalSavedCopyId, bool RequiresAcknowledgement);
 
 /// <summary>
-/// Toca P0: saving content the app did NOT author as an analysis reference. Two
+/// Saving content the app did NOT author as an analysis reference. Two
 /// independent paths -- a direct delivery and a friends-feed lap -- both ending in
 /// the same download-and-save step.
 /// </summary>

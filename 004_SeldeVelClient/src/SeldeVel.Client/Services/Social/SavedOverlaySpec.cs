@@ -3,7 +3,7 @@ using SeldeVel.Shared.Telemetry;
 namespace SeldeVel.Client.Services.Social;
 
 /// <summary>
-/// Toca P1: the value form of an overlay reference -- what the analysis UI needs to
+/// The value form of an overlay reference -- what the analysis UI needs to
 /// DRAW one ghost, detached from how the lap was stored. Pure-module vocabulary only
 /// (shared telemetry pack/frame plus the Client's own plan), so this seam is testable
 /// with no WPF and no ScottPlot.

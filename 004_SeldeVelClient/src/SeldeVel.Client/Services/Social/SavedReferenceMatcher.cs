@@ -2,10 +2,10 @@ using SeldeVel.Shared.Telemetry.Storage;
 namespace SeldeVel.Client.Services.Social;
 
 /// <summary>
-/// Toca P1: narrows the saved library to the current session's overlay candidates --
+/// Narrows the saved library to the current session's overlay candidates --
 /// same simulator, and, when the identity is complete and the caller wants it, same
 /// layout and (by default) same car. Null identity or null supported simulator === no
-/// candidates, never "everything" (790a). The "also show slower laps" flag lives on
+/// candidates, never "everything". The "also show slower laps" flag lives on
 /// <see cref="SavedLapFilter"/>, consulted by the picker; it never widens candidates.
 /// </summary>
 public static class SavedReferenceMatcher

@@ -3,7 +3,7 @@ using SeldeVel.Shared.DTOs;
 
 namespace SeldeVel.Client.Services.Social;
 
-/// <summary>Toca P3 §J: tolerant session withdrawal. Partial failures are visible.</summary>
+/// <summary>Tolerant session withdrawal. Partial failures are visible.</summary>
 public sealed record SessionWithdrawalResult(int Withdrawn, int Pending)
 {
     public bool Complete => Pending == 0;

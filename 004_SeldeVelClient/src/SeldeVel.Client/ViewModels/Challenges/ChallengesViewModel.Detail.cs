@@ -7,7 +7,7 @@ using SeldeVel.Shared.Telemetry;
 
 namespace SeldeVel.Client.ViewModels.Challenges;
 
-/// <summary>Card detail: previews of lap and setup, saving and applying both, report (CHG-193).</summary>
+/// <summary>Card detail: previews of lap and setup, saving and applying both, report.</summary>
 public partial class ChallengesViewModel
 {
     public string DetailTitle =>
@@ -192,7 +192,7 @@ public partial class ChallengesViewModel
         }
 
         // Active artifact detail first; measurement availability and lap preview
-        // preparation may still follow instead of delaying it (CHG-191, FR-015).
+        // preparation may still follow instead of delaying it.
         if (version == _detailVersion && Detail is { } loaded)
         {
             await LoadPreviewAsync(version, loaded).ConfigureAwait(true);
@@ -331,7 +331,7 @@ public partial class ChallengesViewModel
             { Code: "NEEDS_OVERWRITE_CONFIRM" } => Loc.T("challenges.detail.overwrite"),
             _ => Loc.T("challenges.detail.applyFailed"),
         };
-        // Every failure keeps the saved setup and all measured files usable (CHG-191).
+        // Every failure keeps the saved setup and all measured files usable.
         if (outcome.Ok)
         {
             _notifySuccess(DetailStatusText);
@@ -360,7 +360,7 @@ public partial class ChallengesViewModel
             SetupHistoryLines.Add(Loc.T("challenges.detail.omitted"));
         }
 
-        // States an empty list explains itself (CHG-198 m-003); both texts are
+        // States an empty list explains itself; both texts are
         // running copy only, not payload data.
         SetupCopyNotice = (copy.History.Changes.Count > 0
             ? Loc.T("challenges.setup.hadChanges", copy.History.Changes.Count)

@@ -13,7 +13,7 @@ namespace SeldeVel.Client.ViewModels.Challenges;
 
 /// <summary>
 /// Second half of the card UI: unit conversion, comparison with <em>my</em> stored
-/// lap, mark navigation and the grouped setup display (P-033).
+/// lap, mark navigation and the grouped setup display.
 /// </summary>
 public partial class ChallengesViewModel
 {
@@ -50,7 +50,7 @@ public partial class ChallengesViewModel
 
     /// <summary>
     /// Metric summary rows straight from the measurement calculator and fixed
-    /// localization keys (CHG-196, FR-037/038).
+    /// localization keys.
     /// </summary>
     public ObservableCollection<LapStatRow> LapStatRows { get; } = new();
 
@@ -118,13 +118,13 @@ public partial class ChallengesViewModel
 
     public bool HasPreviewStatus => !string.IsNullOrEmpty(PreviewStatusText);
 
-    /// <summary>File-free cards show a hint and the library command (CHG-193, HL-013).</summary>
+    /// <summary>File-free cards show a hint and the library command.</summary>
     public bool ShowNoSetupHint =>
         Detail is not null && !IsDetailAnonymized && !ActionsRevoked && !OffersSetup;
 
     public bool CanOpenSavedSetup => _savedSetup is not null && OpenSetupInLibrary is not null;
 
-    /// <summary>Ordered setup fields of the current copy, grouped by their relation id (CHG-196).</summary>
+    /// <summary>Ordered setup fields of the current copy, grouped by their relation id.</summary>
     public Func<ChallengeSetupCopy, IReadOnlyList<object>>? SetupFieldsBuilder { get; set; }
 
     public bool HasSetupFields => SetupFieldGroups.Count > 0;
@@ -528,7 +528,7 @@ public partial class ChallengesViewModel
 
     /// <summary>
     /// Distance-axis time delta in seconds (+ = my tested lap is slower), with the
-    /// fixed-width speed series (CHG-196, FR-040).
+    /// fixed-width speed series.
     /// </summary>
     public static LapComparison? BuildComparison(
         IReadOnlyList<TelemetryFrameSlim> other, IReadOnlyList<TelemetryFrameSlim> mine)
@@ -570,7 +570,7 @@ public partial class ChallengesViewModel
             return null;
         }
 
-        // Measurement calculator sign: positive = `other` lap time ahead (CHG-181).
+        // Measurement calculator sign: positive = `other` lap time ahead.
         var raw = TelemetryAnalysisEngine.CalculateDeltaTime(other, mine, false, false);
         if (raw.Length != other.Count)
         {
@@ -686,7 +686,7 @@ public partial class ChallengesViewModel
 
     /// <summary>
     /// Up to <see cref="PreviewPoints"/> samples by deterministic index decimation
-    /// with the last sample guaranteed (NFR-011); null for tracks of length &lt; 2.
+    /// with the last sample guaranteed; null for tracks of length &lt; 2.
     /// </summary>
     public static LapPreview? BuildPreview(
         IReadOnlyList<TelemetryFrameSlim> frames,

@@ -10,7 +10,7 @@ using SeldeVel.Shared.Telemetry.Analysis;
 
 namespace SeldeVel.Client.ViewModels.Challenges;
 
-/// <summary>Main Challenges experience, anchored to P-026 and the P-027/P-028 read contract.</summary>
+/// <summary>Main Challenges experience, anchored to the challenge read contract.</summary>
 public partial class ChallengesViewModel : ObservableObject, IHistoryNavigable
 {
     public const int PageSize = 20;
@@ -63,7 +63,7 @@ public partial class ChallengesViewModel : ObservableObject, IHistoryNavigable
     [ObservableProperty]
     private string _abandonStatusText = string.Empty;
 
-    /// <summary>True while the explicit post-launch 5 s re-check is in flight (CHG-198 M-003).</summary>
+    /// <summary>True while the explicit post-launch 5 s re-check is in flight.</summary>
     [ObservableProperty]
     private bool _isAwaitingAttemptResult;
 
@@ -634,7 +634,7 @@ public partial class ChallengesViewModel : ObservableObject, IHistoryNavigable
         ? FormatDelta(mine.DeltaToLeaderMs)
         : string.Empty;
 
-    /// <summary>Start/Resume is offered only for an open, non-abandoned, joined active challenge (FR-024).</summary>
+    /// <summary>Start/Resume is offered only for an open, non-abandoned, joined active challenge.</summary>
     public bool CanParticipate =>
         SelectedChallenge is { IsCancelled: false } challenge
         && Me is { CanStartAttempt: true }
@@ -661,7 +661,7 @@ public partial class ChallengesViewModel : ObservableObject, IHistoryNavigable
 
     // ---- Commands -----------------------------------------------------------
 
-    /// <summary>Lightweight authenticated read deciding whether the section is offered (NFR-010).</summary>
+    /// <summary>Lightweight authenticated read deciding whether the section is offered.</summary>
     public async Task CheckAvailabilityAsync(CancellationToken cancellationToken = default)
     {
         var outcome = await _reads.ListAsync("active", null, null, 1, cancellationToken)
@@ -742,7 +742,7 @@ public partial class ChallengesViewModel : ObservableObject, IHistoryNavigable
 
     private int _listVersion;
 
-    /// <summary>Every load bumps the list version; older responses are discarded (FR-031).</summary>
+    /// <summary>Every load bumps the list version; older responses are discarded.</summary>
     private async Task LoadSectionAsync(bool append)
     {
         var version = ++_listVersion;
@@ -859,7 +859,7 @@ public partial class ChallengesViewModel : ObservableObject, IHistoryNavigable
     private int _boardLoadingVersion;
 
     /// <summary>
-    /// Reloads the caller's entry on fresh loads only (P-029): reloading on
+    /// Reloads the caller's entry on fresh loads only: reloading on
     /// pagination or nickname filtering returns a different <c>me</c> snapshot
     /// (null while the caller is on an earlier page) and unwrites a shown result.
     /// </summary>

@@ -141,7 +141,7 @@ internal static class LapCursorFormatter
         Wheels(rows, mask, legacy, LapChannelMask.TyrePressure,
             Loc.T("telemetry.cursor.pressure"), frame.TyrePressures,
             pressureKpa
-                ? (Func<float, string>)LmuPressure.Format
+                ? LmuPressure.Format
                 : UnitDisplay.Instance.FormatPressure);
         Wheels(rows, mask, legacy, LapChannelMask.TyreCore,
             Loc.T("telemetry.cursor.temp"), frame.TyreTemps, UnitDisplay.Instance.FormatTemp);

@@ -1279,7 +1279,7 @@ public partial class TelemetryInputsChart : UserControl
         if (TelemetryObservations.IsExplicit(frames, requireObservations)
             && frames.Any(frame => !TelemetryObservations.Has(frame, LapChannelMask.Gear, true)))
         {
-            var ys = frames.Select(f => TelemetryObservations.Has(f, LapChannelMask.Gear, true) ? (double)f.Gear : double.NaN).ToArray();
+            var ys = frames.Select(f => TelemetryObservations.Has(f, LapChannelMask.Gear, true) ? f.Gear : double.NaN).ToArray();
             if (FiniteRunCount(ys) > 64)
             {
                 var fast = plot.Plot.Add.Scatter(xs, ys);
@@ -1495,7 +1495,7 @@ public partial class TelemetryInputsChart : UserControl
         // Delta to the primary lap at the hovered point.
         var delta = series.Index is not null ? exactDelta
             : series.Delta is not null && primaryIndex >= 0 && primaryIndex < series.Delta.Length
-                ? series.Delta[primaryIndex] : (double?)null;
+                ? series.Delta[primaryIndex] : null;
         if (delta is not null && double.IsFinite(delta.Value))
         {
             var sign = delta.Value > 0 ? "+" : "";

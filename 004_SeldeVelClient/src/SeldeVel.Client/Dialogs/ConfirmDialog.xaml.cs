@@ -60,12 +60,12 @@ namespace SeldeVel.Client.Dialogs
 
         private void OnLanguageChanged(object sender, EventArgs e)
         {
-            Dispatcher.Invoke((Action)(() =>
+            Dispatcher.Invoke(() =>
             {
                 if (_useDefaultTitle)
                     ApplyTitle(null);
                 ApplyButtons(_buttons, _kind, _confirmText, _cancelText, _extraText);
-            }));
+            });
         }
 
         private void ApplyTitle(string title)

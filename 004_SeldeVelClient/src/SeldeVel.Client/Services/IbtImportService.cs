@@ -84,9 +84,9 @@ public sealed class IbtImportService
         var bufLen = Int(36);
         var bufOffset = Int(52);
         var recordCount = Int(HeaderSize + 28);
-        if (numVars <= 0 || bufLen <= 0 || varHeaderOffset < 0 || (long)varHeaderOffset + (long)numVars * VarHeaderSize > data.Length
+        if (numVars <= 0 || bufLen <= 0 || varHeaderOffset < 0 || varHeaderOffset + (long)numVars * VarHeaderSize > data.Length
             || sessionInfoOffset < 0 || sessionInfoLen < 0 || (long)sessionInfoOffset + sessionInfoLen > data.Length
-            || bufOffset < 0 || recordCount < 0 || (long)bufOffset + (long)recordCount * bufLen > data.Length)
+            || bufOffset < 0 || recordCount < 0 || bufOffset + (long)recordCount * bufLen > data.Length)
             return false;
 
         var vars = new Dictionary<string, IbtVar>(StringComparer.Ordinal);

@@ -249,7 +249,7 @@ namespace SeldeVel.Client.ViewModels
                 var doc = SetupLibraryVM.Library.Garage.Get(copy.Artifact.Payload.SimulatorId)
                            ?.ToDocument(SocialSetupReferenceService.SnapshotOf(copy.Artifact), copy.Artifact.Payload.CarId);
                 return doc == null
-                    ? (IReadOnlyList<object>)new List<object>()
+                    ? new List<object>()
                     : SetupGarageUi.FromDocument(doc).Cast<object>().ToList();
             };
             UnitDisplay.Instance.UnitsChanged += (_, _) => ChallengesVM.RefreshUnits();

@@ -240,7 +240,7 @@ public partial class RaceDiaryViewModel : ObservableObject, IHistoryNavigable, C
         }
         if (feedback.IsError)
         {
-            ConfirmDialog.Error(feedback.Message, feedback.Title, (string?)null);
+            ConfirmDialog.Error(feedback.Message, feedback.Title, null);
             return;
         }
         ConfirmDialog.Success(feedback.Message, feedback.Title, null);

@@ -15,7 +15,7 @@ namespace SeldeVel.Client.ViewModels;
 /// <summary>ViewModel del Diario de Carreras.</summary>
 public partial class RaceDiaryViewModel : ObservableObject, IHistoryNavigable, ILapCursorHost
 {
-    public bool CanAddRivalComparison => ComparisonEntries.Count < 3 && AvailableRivalsToAdd.Count > 0;
+    public bool CanAddRivalComparison => ComparisonEntries.Count < MaxComparisonLaps && AvailableRivalsToAdd.Count > 0;
 
     private void NotifyDetailChrome()
     {
@@ -61,7 +61,7 @@ public partial class RaceDiaryViewModel : ObservableObject, IHistoryNavigable, I
     [RelayCommand]
     private void AddComparison()
     {
-        if (LapToAdd is null || ComparisonEntries.Count >= 3) return;
+        if (LapToAdd is null || ComparisonEntries.Count >= MaxComparisonLaps) return;
         if (!IsTimedLap(LapToAdd)) return;
         if (PrimaryChartLap is not null && LapToAdd.SequenceNumber == PrimaryChartLap.SequenceNumber) return;
         if (ComparisonEntries.Any(c => c.SequenceIndex == LapToAdd.SequenceNumber)) return;
@@ -78,7 +78,7 @@ public partial class RaceDiaryViewModel : ObservableObject, IHistoryNavigable, I
     [RelayCommand]
     private async Task AddRivalComparison()
     {
-        if (RivalToAdd is null || ComparisonEntries.Count >= 3) return;
+        if (RivalToAdd is null || ComparisonEntries.Count >= MaxComparisonLaps) return;
         if (!RivalToAdd.HasTrace) return; // no ofrecer en Añadir lo que no existe
         if (ComparisonEntries.Any(c => c.IsRival && c.RivalCarIndex == RivalToAdd.CarIndex)) return;
 
@@ -531,7 +531,7 @@ public partial class RaceDiaryViewModel : ObservableObject, IHistoryNavigable, I
             CarModel = _lmuOpenRival.CarModel?.Trim() ?? string.Empty,
         };
 
-        if (ComparisonEntries.Count >= 3)
+        if (ComparisonEntries.Count >= MaxComparisonLaps)
         {
             ComparisonEntries.RemoveAt(0);
         }

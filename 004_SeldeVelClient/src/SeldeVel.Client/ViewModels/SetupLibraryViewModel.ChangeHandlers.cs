@@ -178,7 +178,7 @@ public partial class SetupLibraryViewModel : ObservableObject, IHistoryNavigable
         OnPropertyChanged(nameof(IsCompareFilterAll));
         OnPropertyChanged(nameof(IsCompareFilterOwn));
         OnPropertyChanged(nameof(IsCompareFilterReceived));
-        SocialCompareShown = 6;
+        SocialCompareShown = SocialComparePageSize;
         RefreshSocialCompareCards();
     }
 
@@ -186,7 +186,7 @@ public partial class SetupLibraryViewModel : ObservableObject, IHistoryNavigable
 
     partial void OnSocialCompareSearchChanged(string value)
     {
-        SocialCompareShown = 6;
+        SocialCompareShown = SocialComparePageSize;
         RefreshSocialCompareCards();
     }
 

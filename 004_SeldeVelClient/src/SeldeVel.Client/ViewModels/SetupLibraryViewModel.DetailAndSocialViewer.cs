@@ -540,7 +540,7 @@ public partial class SetupLibraryViewModel : ObservableObject, IHistoryNavigable
         SocialCompareSearch = string.Empty;
         SocialCompareFilter = "all";
         IsSocialCompareLoading = false;
-        SocialCompareShown = 6;
+        SocialCompareShown = SocialComparePageSize;
         RefreshSocialCompareCards();
         SocialViewerIntro = string.Empty;
         SocialCompareSummary = string.Empty;

@@ -120,7 +120,7 @@ public partial class SetupLibraryViewModel : ObservableObject, IHistoryNavigable
         SelectedSocialCompare = null;
         SocialCompareSearch = string.Empty;
         SocialCompareFilter = "all";
-        SocialCompareShown = 6;
+        SocialCompareShown = SocialComparePageSize;
         RefreshSocialCompareCards();
         SocialViewerGroups.Clear();
         SocialDiffRows.Clear();
@@ -137,7 +137,7 @@ public partial class SetupLibraryViewModel : ObservableObject, IHistoryNavigable
     [RelayCommand]
     private void ShowMoreSocialCompare()
     {
-        SocialCompareShown += 6;
+        SocialCompareShown += SocialComparePageSize;
         RefreshSocialCompareCards();
     }
 

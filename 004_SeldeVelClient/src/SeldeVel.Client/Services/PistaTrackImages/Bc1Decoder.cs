@@ -8,7 +8,7 @@ internal static class Bc1Decoder
 {
     public static byte[] DecodeBgraFlipped(ReadOnlySpan<byte> blocks, int width, int height)
     {
-        if (width <= 0 || height <= 0 || width % 4 != 0 || height % 4 != 0 || width > 2048 || height > 1024)
+        if (width <= 0 || height <= 0 || width % 4 != 0 || height % 4 != 0 || width > PistaTrackImageCatalog.MaxWidth || height > PistaTrackImageCatalog.MaxHeight)
             throw new InvalidDataException("Unsupported BC1 dimensions.");
         var horizontalBlocks = width / 4;
         var verticalBlocks = height / 4;

@@ -156,7 +156,7 @@ internal sealed class PistaTrackImageCache
 
     private string? Prepare(PistaTrackImageEntry entry, PistaSourceSnapshot snapshot)
     {
-        if (entry.Width is <= 0 or > 2048 || entry.Height is <= 0 or > 1024 || entry.Mip0Bytes != (entry.Width / 4) * (entry.Height / 4) * 8)
+        if (entry.Width is <= 0 or > PistaTrackImageCatalog.MaxWidth || entry.Height is <= 0 or > PistaTrackImageCatalog.MaxHeight || entry.Mip0Bytes != (entry.Width / 4) * (entry.Height / 4) * 8)
             return null;
         var dest = DestinationFor(entry);
         if (!IsUnder(dest, Path.Combine(_root, "pista"))) return null;

@@ -633,22 +633,22 @@ public partial class TelemetryInputsChart : UserControl
             var delta = primaryOk
                 ? CalculateDeltaTime(primaryFrames, [.. overlay.Frames], hasMeters, exactX)
                 : null;
-            SplineCrossingIndex? delataIndex;
-            splines.TryGetValue(overlay, out delataIndex);
+            SplineCrossingIndex? overlayDeltaIndex;
+            splines.TryGetValue(overlay, out overlayDeltaIndex);
             if (delta is not null && delta.Any(double.IsFinite))
             {
                 if (deltaSeries is null)
                 {
                     deltaSeries = overlay;
                     deltaValues = delta;
-                    deltaIndex = delataIndex;
+                    deltaIndex = overlayDeltaIndex;
                 }
             }
             else
             {
                 delta = null;
             }
-            _inputSeries.Add(new InputSeries(overlay.Label, overlay.ColorHex, overlay.Frames, overlay.HasDriverInputs, overlay.HasGear, delta, overlay.Channels, exactX, delataIndex));
+            _inputSeries.Add(new InputSeries(overlay.Label, overlay.ColorHex, overlay.Frames, overlay.HasDriverInputs, overlay.HasGear, delta, overlay.Channels, exactX, overlayDeltaIndex));
 
             if (overlay.HasGear)
             {

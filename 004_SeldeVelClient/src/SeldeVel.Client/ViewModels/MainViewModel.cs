@@ -285,8 +285,8 @@ namespace SeldeVel.Client.ViewModels
             { RegisterLocalSources = RaceDiaryVM.RegisterLocalSourcesAsync };
             Cleanup = new SessionCleanupController(_apiClient, new FileSessionCleanupStore(
                 FileSessionCleanupStore.DefaultRoot()), deletion,
-                () => _apiClient.TryGetSocialSessionScope(out var userId, out var accountScope)
-                    ? new CleanupScope(userId, accountScope) : null, new WindowCleanupPresenter(),
+                () => _apiClient.TryGetSocialSessionScope(out var userId, out var origin)
+                    ? new CleanupScope(userId, origin) : null, new WindowCleanupPresenter(),
                 InstallCohortState.Current,
                 async (scope, ct) => (await sessionStore.ListOperationsAsync(DiaryDeletionService.Owner(scope), false, 500, ct))
                     .Select(x => x.SessionId).ToHashSet());
@@ -294,8 +294,8 @@ namespace SeldeVel.Client.ViewModels
             RaceDiaryVM.RecordDiaryOwnership = (scope, ids, ct) =>
                 sessionStore.RecordDiaryPageEvidenceAsync(DiaryDeletionService.Owner(scope), ids, ct);
             RaceDiaryVM.DeleteWithCoordinator = id =>
-                _apiClient.TryGetSocialSessionScope(out var userId, out var accountScope)
-                    ? deletion.ManualAsync(new(userId, accountScope), id)
+                _apiClient.TryGetSocialSessionScope(out var userId, out var origin)
+                    ? deletion.ManualAsync(new(userId, origin), id)
                     : Task.FromResult(new SessionDeletionOutcome(SessionDeletionOutcomeKind.Failed));
             var analysisLeases = new AnalysisSessionLeases(sessionStore, () =>
                 ReferenceEquals(CurrentView, AnalysisWorkspaceVM)
@@ -312,8 +312,8 @@ namespace SeldeVel.Client.ViewModels
             PropertyChanged += (_, e) => { if (e.PropertyName == nameof(CurrentView)) _ = analysisLeases.RefreshAsync(); };
             deletion.Deleted += (scope, id) =>
             {
-                if (!_apiClient.TryGetSocialSessionScope(out var left, out var right) ||
-                    new CleanupScope(left, right) != scope) return;
+                if (!_apiClient.TryGetSocialSessionScope(out var userId, out var origin) ||
+                    new CleanupScope(userId, origin) != scope) return;
                 Cleanup.MarkDeletionComplete(id);
                 if (AnalysisWorkspaceVM.Sessions.FirstOrDefault(x => x.Id == id) is { } a) AnalysisWorkspaceVM.Sessions.Remove(a);
                 if (RaceDiaryVM.Sessions.FirstOrDefault(x => x.Id == id) is { } b) RaceDiaryVM.Sessions.Remove(b);

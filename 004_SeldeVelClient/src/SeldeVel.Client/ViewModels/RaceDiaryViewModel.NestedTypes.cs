@@ -35,7 +35,7 @@ public partial class RaceDiaryViewModel : ObservableObject, IHistoryNavigable, I
             Guid actionId,
             CancellationToken cancellationToken = default)
         {
-            if (!api.TryGetSocialSessionScope(out var accountId, out var sessionToken))
+            if (!api.TryGetSocialSessionScope(out var accountId, out var serviceOrigin))
             {
                 return new SocialSetupResult<SavedSocialLap>(
                     false, null, "UNAUTHENTICATED");
@@ -48,7 +48,7 @@ public partial class RaceDiaryViewModel : ObservableObject, IHistoryNavigable, I
                     knownAuthorName ?? "",
                     publication.Id,
                     deliveryId,
-                    sessionToken,
+                    serviceOrigin,
                     actionId,
                     cancellationToken)
                 : await _service.SaveFriendsAsync(

@@ -101,9 +101,9 @@ public partial class SetupLibraryViewModel : ObservableObject, IHistoryNavigable
 
     private string AuthorOf(SetupSummaryDto setup)
     {
-        var agregada = _lib.GetVersion(setup.ActiveVersionId)?.AuthorDisplay;
-        if (!string.IsNullOrWhiteSpace(agregada))
-            return agregada!;
+        var authorDisplay = _lib.GetVersion(setup.ActiveVersionId)?.AuthorDisplay;
+        if (!string.IsNullOrWhiteSpace(authorDisplay))
+            return authorDisplay!;
         if (!string.IsNullOrWhiteSpace(setup.OwnerDisplay))
             return setup.OwnerDisplay!;
         return _api.CurrentUser?.Nickname ?? string.Empty;

@@ -27,12 +27,12 @@ public sealed class ReceivedSetupAcknowledgementDrain
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            if (!_api.TryGetSocialSessionScope(out var employeeId, out var sessionAccessToken))
+            if (!_api.TryGetSocialSessionScope(out var accountId, out var serviceOrigin))
                 return new PassResult(0, DeliveryAcknowledgementOutcome.Retryable);
 
             var entries = await _setups.GetSavedLapDeliveryAcksAsync(
-                    employeeId, 64,
-                    sessionAccessToken)
+                    accountId, 64,
+                    serviceOrigin)
                 .ConfigureAwait(false);
 
             var completed = 0;

@@ -633,22 +633,22 @@ public partial class TelemetryInputsChart : UserControl
             var delta = primaryOk
                 ? CalculateDeltaTime(primaryFrames, [.. overlay.Frames], hasMeters, exactX)
                 : null;
-            SplineCrossingIndex? delataIndex;
-            splines.TryGetValue(overlay, out delataIndex);
+            SplineCrossingIndex? overlayDeltaIndex;
+            splines.TryGetValue(overlay, out overlayDeltaIndex);
             if (delta is not null && delta.Any(double.IsFinite))
             {
                 if (deltaSeries is null)
                 {
                     deltaSeries = overlay;
                     deltaValues = delta;
-                    deltaIndex = delataIndex;
+                    deltaIndex = overlayDeltaIndex;
                 }
             }
             else
             {
                 delta = null;
             }
-            _inputSeries.Add(new InputSeries(overlay.Label, overlay.ColorHex, overlay.Frames, overlay.HasDriverInputs, overlay.HasGear, delta, overlay.Channels, exactX, delataIndex));
+            _inputSeries.Add(new InputSeries(overlay.Label, overlay.ColorHex, overlay.Frames, overlay.HasDriverInputs, overlay.HasGear, delta, overlay.Channels, exactX, overlayDeltaIndex));
 
             if (overlay.HasGear)
             {
@@ -1279,7 +1279,7 @@ public partial class TelemetryInputsChart : UserControl
         if (TelemetryObservations.IsExplicit(frames, requireObservations)
             && frames.Any(frame => !TelemetryObservations.Has(frame, LapChannelMask.Gear, true)))
         {
-            var ys = frames.Select(f => TelemetryObservations.Has(f, LapChannelMask.Gear, true) ? (double)f.Gear : double.NaN).ToArray();
+            var ys = frames.Select(f => TelemetryObservations.Has(f, LapChannelMask.Gear, true) ? f.Gear : double.NaN).ToArray();
             if (FiniteRunCount(ys) > 64)
             {
                 var fast = plot.Plot.Add.Scatter(xs, ys);
@@ -1495,7 +1495,7 @@ public partial class TelemetryInputsChart : UserControl
         // Delta to the primary lap at the hovered point.
         var delta = series.Index is not null ? exactDelta
             : series.Delta is not null && primaryIndex >= 0 && primaryIndex < series.Delta.Length
-                ? series.Delta[primaryIndex] : (double?)null;
+                ? series.Delta[primaryIndex] : null;
         if (delta is not null && double.IsFinite(delta.Value))
         {
             var sign = delta.Value > 0 ? "+" : "";

@@ -11,7 +11,7 @@ public sealed record SessionIdentity(string? CarId, string? TrackId, string Layo
     public static bool IsExactLayout(string? kind, string? id) =>
         kind == Named && SetupArtifactCodec.IsSafeLibraryComponent(id) ? true :
         kind == Default && id is null;
-    public static bool IsCompleteOrNull(SessionIdentity? identity) => identity is not null && identity.IsComplete;
+    public static bool IsPresentAndComplete(SessionIdentity? identity) => identity is not null && identity.IsComplete;
 }
 
 /// <summary>Internal sensitive owner residue. It deliberately has no session list, count, age, free-space or reusable-data field.</summary>

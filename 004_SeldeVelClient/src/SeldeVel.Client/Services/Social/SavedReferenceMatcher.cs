@@ -20,7 +20,7 @@ public static class SavedReferenceMatcher
     {
         if (catalogSimulatorId is null)
             return ([], Reason.UnsupportedSimulator);
-        if (!SessionIdentity.IsCompleteOrNull(identity))
+        if (!SessionIdentity.IsPresentAndComplete(identity))
             return ([], Reason.NoIdentity);
         if (saved.Count == 0)
             return ([], Reason.NoSavedLaps);

@@ -37,7 +37,7 @@ public sealed class SocialLapSourceBuilder
         }
 
         var identity = await _reader.IdentityAsync(session.Id, cancellationToken).ConfigureAwait(false);
-        if (!SessionIdentity.IsCompleteOrNull(identity))
+        if (!SessionIdentity.IsPresentAndComplete(identity))
         {
             return new SocialLapReadiness(SocialLapShareBlock.IdentityUnavailable, identity);
         }

@@ -49,6 +49,40 @@ public sealed partial class CompetitionTests
         Assert.Equal((AcLapCorrelationOutcome.Rejected, "CSP_LAP_PAYLOAD_INVALID"), (result.Outcome, result.Diagnostic!.Code));
     }
 
+    [Fact]
+    public async Task TwoOverlappingJournalAppendsKeepTheirClockInSequenceOrder()
+    {
+        var store = new LapTelemetryStore(TempRoot());
+        var attemptId = Guid.NewGuid();
+        AttemptJournal journal = null!;
+        Task? second = null;
+        long ticks = 0;
+        journal = await AttemptJournal.OpenAsync(store, new AttemptJournalContext(attemptId, 0, Guid.NewGuid(),
+            JsonSerializer.SerializeToElement(new { boot = "test" }), 1000), () =>
+        {
+            // The first append's clock read lets a second append start before the first is written.
+            if (++ticks == 1) second = journal.RecordGapAsync("second");
+            return ticks * 10;
+        });
+
+        await journal.RecordGapAsync("first");
+        await second!;
+
+        Assert.Equal(["10", "20"], (await store.ListAttemptJournalEventsAsync(attemptId)).Select(item => item.QpcTicks));
+    }
+
+    [Fact]
+    public void CoverageConfiguredAtRestOpensAtTheLastRestingFrameBeforeTheCarMoves()
+    {
+        var lap = new SeldeVel.Agent.Telemetry.LapAccumulator();
+        lap.ConfigureCoverage(new LapCoverageConfig([new LapCoverageChannelSpec("speed", "kmh", "ac.physics")], 10, 100));
+        var epoch = Guid.NewGuid();
+        foreach (var (qpc, speed) in new[] { (100L, 0f), (110L, 0f), (120L, 30f) })
+            lap.Accumulate(new TelemetryFrame { SpeedKmh = speed, AcConditions = new AcConditionFrameSlice(epoch, qpc / 10, qpc, true, false, [], []) });
+
+        Assert.Equal(110, lap.CompleteCoverage()!.OpenQpc);
+    }
+
     // ---------------------------------------------------------------------------------------------
 
     private static string TempRoot()

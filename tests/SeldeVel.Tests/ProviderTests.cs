@@ -151,7 +151,8 @@ public sealed class ProviderTests : IDisposable
         var path = Path.Combine(_dir, "irsdk");
         File.WriteAllBytes(path, IRacingMap(
             "---\nWeekendInfo:\n TrackName: lagunaseca\nDriverInfo:\n DriverCarIdx: 1\n Drivers:\n - CarIdx: 0\n   UserName: Other\n   CarScreenName: Other car\n - CarIdx: 1\n   UserName: Test Driver\n   CarScreenName: Mazda MX-5 Cup\n   CarPath: mx5 mx52016\n...\n",
-            ("Throttle", 0.8f), ("Brake", 0.1f), ("Speed", 30f), ("Lap", 4), ("Gear", 2), ("LapCurrentLapTime", 52.5f)));
+            ("Throttle", 0.8f), ("Brake", 0.1f), ("Speed", 30f), ("Lap", 4), ("Gear", 2), ("LapCurrentLapTime", 52.5f),
+            ("VelocityX", 12f), ("VelocityY", 3f)));
         IRacingSdk.OpenMemoryMap = () => MemoryMappedFile.CreateFromFile(path, FileMode.Open, null, 0, MemoryMappedFileAccess.Read);
 
         var provider = new IRacingProvider();
@@ -169,6 +170,7 @@ public sealed class ProviderTests : IDisposable
         Assert.Equal(("lagunaseca", "Mazda MX-5 Cup", "Test Driver"), (frame.TrackName, frame.CarModel, frame.PlayerName));
         Assert.Equal((4, 2, 52_500), (frame.LapCount, frame.Gear, frame.CurrentLapTimeMs));
         Assert.Equal((0.8f, 0.1f, 108f), (frame.Throttle, frame.Brake, frame.SpeedKmh));
+        Assert.Equal((0f, 0f), (frame.CarWorldX, frame.CarWorldZ));
     }
 
     [Fact]

@@ -70,6 +70,18 @@ public sealed class SharedStorageTests : IDisposable
     }
 
     [Fact]
+    public async Task AQueuedLapSaveThatFailsFailsItsCaller()
+    {
+        var store = new LapTelemetryStore(_root);
+        var sessionId = Guid.NewGuid();
+        await store.RegisterSessionAsync(sessionId, "AssettoCorsa", "Monza", "Mazda MX-5 Cup");
+        Directory.CreateDirectory(Path.Combine(_root, "laps"));
+        File.WriteAllText(Path.Combine(_root, "laps", sessionId.ToString("N")), "not a folder");
+
+        await Assert.ThrowsAnyAsync<IOException>(() => store.EnqueueSaveAsync(sessionId, 1, 1, Lap(10, 0f)));
+    }
+
+    [Fact]
     public async Task DeletedNoLoginSessionIsPurgedFromTheIndexAndTheLapFiles()
     {
         var store = new LapTelemetryStore(_root);

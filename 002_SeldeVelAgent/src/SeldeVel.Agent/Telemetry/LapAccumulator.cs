@@ -136,6 +136,7 @@ public sealed class LapAccumulator
         // frame that carries real physics.
         if (frame.AcConditions is null) return;
         Reset(frame);
+        _coverageStartPending = true;
     }
 
     public LapCoverageSummary CompleteCoverage(long? closeQpc = null)

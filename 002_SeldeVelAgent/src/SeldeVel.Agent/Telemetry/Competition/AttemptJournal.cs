@@ -112,15 +112,15 @@ public sealed class AttemptJournal
             throw new ArgumentException("The payload must be a JSON object.", nameof(payload));
         }
 
-        var qpc = _qpc();
-        if (qpc < 0)
-        {
-            throw new InvalidOperationException("QPC must be non-negative.");
-        }
-
         await _gate.WaitAsync().ConfigureAwait(false);
         try
         {
+            var qpc = _qpc();
+            if (qpc < 0)
+            {
+                throw new InvalidOperationException("QPC must be non-negative.");
+            }
+
             var normalizedPayload = payload.Clone();
             var sequence = _sequence + 1;
             var payloadDigest = CanonicalJson.Sha256Hex(normalizedPayload);

@@ -559,10 +559,17 @@ public sealed class LapTelemetryStore : ILapTelemetryStore
         var snapshot = frames.ToList();
         var outline = trackOutline != null ? trackOutline.ToList() : null;
 
-        _writeQueue.Enqueue(() => PersistCoreAsync(sessionId, lapNumber, sequenceIndex, snapshot, outline, channelMask));
+        // The returned task completes with this lap's save, whichever drain runs it.
+        var saved = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        _writeQueue.Enqueue(async () =>
+        {
+            try { await PersistCoreAsync(sessionId, lapNumber, sequenceIndex, snapshot, outline, channelMask); saved.SetResult(); }
+            catch (Exception ex) { saved.SetException(ex); }
+        });
 
         // Fire-and-forget background queue-draining loop
-        return Task.Run(DrainWriteQueueAsync);
+        _ = Task.Run(DrainWriteQueueAsync);
+        return saved.Task;
     }
 
     private async Task PersistCoreAsync(Guid sessionId, int lapNumber, int sequenceIndex,

@@ -140,9 +140,9 @@ public partial class NotificationsViewModel : ObservableObject
         if (row is null || !row.IsUnread)
             return;
         var outcome = await _service.MarkReadAsync(row.Item.Id).ConfigureAwait(true);
+        Apply();
         if (!outcome.Ok)
             StatusText = Loc.T("notifications.actionFailed");
-        Apply();
     }
 
     [RelayCommand]

@@ -141,8 +141,6 @@ public sealed class IRacingProvider : ISimulatorProvider
                 AccGVertical = SafeFloat(d, "VertAccel") / 9.81f,
 
                 NormalizedCarPosition = lapPct,
-                CarWorldX = SafeFloat(d, "VelocityX"),
-                CarWorldZ = SafeFloat(d, "VelocityY"),
 
                 FuelLiters = SafeFloat(d, "FuelLevel"),
                 LapCount = SafeInt(d, "Lap"),
